@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace BelbeTec.UserControls;
+
+public partial class Timer : UserControl
+{
+    public Timer()
+    {
+        // Loads the markup; its bindings read StartTime, EndTime and Duration from the inherited
+        // DataContext.
+        InitializeComponent();
+    }
+}
