@@ -1,0 +1,10 @@
+// Stand-in for Avalonia.Labs.Input's CommandManager (the package is not served here): only the
+// members Zaldelin Desktop calls. Commands listen to RequerySuggested and re-query CanExecute.
+namespace Avalonia.Labs.Input;
+
+public static class CommandManager
+{
+    public static event EventHandler? RequerySuggested;
+
+    public static void InvalidateRequerySuggested() => RequerySuggested?.Invoke(null, EventArgs.Empty);
+}
