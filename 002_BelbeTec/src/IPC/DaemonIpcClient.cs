@@ -43,7 +43,7 @@ public static class DaemonIpcClient
             if (response is not null)
             {
                 // Tracking and accessibility state are applied from any reply, even one that is
-                // not TrackingToggled.
+                // not ToggleTrackingResponse.
                 var status = response.GetPayload<DaemonStatus>();
                 if (status.IsTracking != IsTracking)
                 {
@@ -51,8 +51,8 @@ public static class DaemonIpcClient
                     TrackingStateChanged?.Invoke(IsTracking);
                 }
                 ApplyAccessibility(status);
-                // True only when the daemon answers with TrackingToggled.
-                return response.Command == IpcCommand.TrackingToggled;
+                // True only when the daemon answers with ToggleTrackingResponse.
+                return response.Command == IpcCommand.ToggleTrackingResponse;
             }
             return false;
         }
@@ -77,7 +77,7 @@ public static class DaemonIpcClient
     {
         try
         {
-            var response = await SendAndReceive(IpcMessage.For(IpcCommand.PingDaemonStatus), 3000);
+            var response = await SendAndReceive(IpcMessage.For(IpcCommand.Ping), 3000);
             _log.Debug("Pong {@Response}", response);
             if (response is not null)
             {
@@ -89,8 +89,8 @@ public static class DaemonIpcClient
                 }
                 ApplyAccessibility(status);
             }
-            // A null reply or any command other than DaemonStatusPing counts as not alive.
-            return response?.Command == IpcCommand.DaemonStatusPing;
+            // A null reply or any command other than Pong counts as not alive.
+            return response?.Command == IpcCommand.Pong;
         }
         catch (Exception ex)
         {
@@ -103,7 +103,7 @@ public static class DaemonIpcClient
     {
         try
         {
-            var response = await SendAndReceive(IpcMessage.For(IpcCommand.GetStatus), 3000);
+            var response = await SendAndReceive(IpcMessage.For(IpcCommand.StatusRequest), 3000);
             return response?.Payload;
         }
         catch
@@ -139,7 +139,7 @@ public static class DaemonIpcClient
     public static async Task<User?> GetLoggedUserInfo()
     {
         // No try here, so connect timeouts and read cancellations reach the caller.
-        var response = await SendAndReceive(IpcMessage.For(IpcCommand.GetUser), 3000);
+        var response = await SendAndReceive(IpcMessage.For(IpcCommand.LoggedUserInfo), 3000);
         // No reply gives an empty User, never null.
         return response?.GetPayload<User>() ?? new User();
     }
@@ -147,7 +147,7 @@ public static class DaemonIpcClient
     public static async Task<string?> SetLoggedUserInfo(User newUser)
     {
         var response = await SendAndReceive(
-            IpcMessage.For(IpcCommand.SetUser, newUser), 3000);
+            IpcMessage.For(IpcCommand.SaveUserInfo, newUser), 3000);
 
         // "ERR" stands for no reply; exceptions still propagate.
         return response?.Payload ?? "ERR";
@@ -156,7 +156,7 @@ public static class DaemonIpcClient
     public static async Task<User?> GetLoggedUserByEmail(string email)
     {
         var response = await SendAndReceive(
-            IpcMessage.For(IpcCommand.GetUserByEmail, email), 3000);
+            IpcMessage.For(IpcCommand.UserByEmail, email), 3000);
 
         // Unlike GetLoggedUserInfo, no reply gives null.
         return response?.GetPayload<User>();
@@ -166,7 +166,7 @@ public static class DaemonIpcClient
     public static async Task<Setting?> GetLoggedUserSettings(int UserID)
     {
         var response = await SendAndReceive(
-            IpcMessage.For(IpcCommand.GetUserSettingsData, UserID), 3000);
+            IpcMessage.For(IpcCommand.LoggedUserSettings, UserID), 3000);
 
         // No reply gives an empty Setting, never null.
         return response?.GetPayload<Setting>() ?? new Setting();
@@ -174,34 +174,34 @@ public static class DaemonIpcClient
     public static async Task<SettingRes?> GetLoggedUserSettingsAPI(string UserEmail)
     {
         var response = await SendAndReceive(
-            IpcMessage.For(IpcCommand.GetUserSettingsDataAPI, UserEmail), 3000);
+            IpcMessage.For(IpcCommand.LoggedUserSettingsAPI, UserEmail), 3000);
 
         return response?.GetPayload<SettingRes>();
     }
     public static async Task<string?> SetLoggedUserSettings(Setting newSettings)
     {
         var response = await SendAndReceive(
-            IpcMessage.For(IpcCommand.SetUserSettingsData, newSettings), 3000);
+            IpcMessage.For(IpcCommand.SaveUserSettings, newSettings), 3000);
 
         return response?.Payload ?? "ERR";
     }
 
     public static Task PatchUserLanguage(int userId, string language)
-        => SendOneWay(IpcMessage.For(IpcCommand.PatchUserSettingLanguage,
+        => SendOneWay(IpcMessage.For(IpcCommand.PatchUserLanguage,
             new IPCUserLanguageRequest { UserId = userId, Language = language }));
 
     public static Task SkipVersion(int userId, string version)
-        => SendOneWay(IpcMessage.For(IpcCommand.SkipUpdateVersion,
+        => SendOneWay(IpcMessage.For(IpcCommand.SkipVersion,
             new IPCUserSkipVersionRequest { UserId = userId, Version = version }));
 
     /// <summary>
     /// Fire-and-forget; SendOneWay catches its own failures, so nothing escapes this async void.
     /// </summary>
     public static async void PatchUserAutoLog(IPCUserLogRequest newAutoLogState)
-        => await SendOneWay(IpcMessage.For(IpcCommand.PatchUserAutoLog, newAutoLogState));
+        => await SendOneWay(IpcMessage.For(IpcCommand.UpdateUserAutoLog, newAutoLogState));
 
     public static async void PatchUserPassword(IPCUserPatcEncryptionRequest newEncryptionKey)
-        => await SendOneWay(IpcMessage.For(IpcCommand.PatchUserPassword, newEncryptionKey));
+        => await SendOneWay(IpcMessage.For(IpcCommand.PatchUserEncryptionPass, newEncryptionKey));
 
     public static async Task<bool> SyncNowAsync()
     {
@@ -210,9 +210,9 @@ public static class DaemonIpcClient
             // The 15 s limit covers only the reply; connecting is still capped at 3 s.
             var response = await SendAndReceive(
                 IpcMessage.For(IpcCommand.SyncNow), 15000);
-            // True only for SyncCompleted with a payload of true.
+            // True only for SyncNowResponse with a payload of true.
             return response is not null
-                && response.Command == IpcCommand.SyncCompleted
+                && response.Command == IpcCommand.SyncNowResponse
                 && response.GetPayload<bool>();
         }
         catch (Exception ex)
@@ -229,12 +229,12 @@ public static class DaemonIpcClient
             var response = await SendAndReceive(
                 IpcMessage.For(IpcCommand.Shutdown), 3000);
 
-            if (response?.Command == IpcCommand.ShutdownAcknowledged)
+            if (response?.Command == IpcCommand.ShutdownResponse)
                 _log.Information("Daemon acknowledged shutdown");
             else
                 _log.Warning("No shutdown acknowledgement from the daemon");
 
-            return response?.Command == IpcCommand.ShutdownAcknowledged;
+            return response?.Command == IpcCommand.ShutdownResponse;
         }
         catch (Exception ex)
         {
@@ -258,7 +258,7 @@ public static class DaemonIpcClient
                 IpcMessage.For(IpcCommand.InsertManualLog, request), 15000);
 
             // Covers both a missing reply and an unexpected command.
-            if (response?.Command != IpcCommand.ManualLogResult)
+            if (response?.Command != IpcCommand.InsertManualLogResponse)
             {
                 _log.Warning("Manual entry: no response from the daemon");
                 return ManualLogResult.Failed;
@@ -266,8 +266,8 @@ public static class DaemonIpcClient
 
             var result = response.GetPayload<ManualLogResponse>();
             var outcome = result?.Result ?? ManualLogResult.Failed;
-            // Only Logged is written at Information; every other outcome is a Warning.
-            _log.Write(outcome == ManualLogResult.Logged
+            // Only Inserted is written at Information; every other outcome is a Warning.
+            _log.Write(outcome == ManualLogResult.Inserted
                     ? Serilog.Events.LogEventLevel.Information
                     : Serilog.Events.LogEventLevel.Warning,
                 "Manual entry {Result} {Message}", outcome, result?.Message);
@@ -288,7 +288,7 @@ public static class DaemonIpcClient
         try
         {
             var response = await SendAndReceive(
-                IpcMessage.For(IpcCommand.GetDashboardTimerInfo), 3000);
+                IpcMessage.For(IpcCommand.DashboardTimerInfo), 3000);
             return response?.GetPayload<Day>();
         }
         catch (Exception ex) when (ex is TimeoutException or OperationCanceledException or IOException)
@@ -308,7 +308,7 @@ public static class DaemonIpcClient
         try
         {
             var response = await SendAndReceive(
-                IpcMessage.For(IpcCommand.GetDaemonVersion, forceCheck), 15000);
+                IpcMessage.For(IpcCommand.DaemonVersionInfo, forceCheck), 15000);
             var version = response?.GetPayload<DaemonLatestVersionResponse>();
             // Never returns null; on failure, callers get an empty response object.
             if (version is null)
@@ -330,7 +330,7 @@ public static class DaemonIpcClient
         try
         {
             var response = await SendAndReceive(
-                IpcMessage.For(IpcCommand.GetDailyEvents), 15000);
+                IpcMessage.For(IpcCommand.DashboardGetDailyEventList), 15000);
             if (response is null)
             {
                 _log.Warning("Daily events: no response from the daemon");

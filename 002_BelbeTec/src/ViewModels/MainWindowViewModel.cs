@@ -54,7 +54,7 @@ public class MainWindowViewModel : BaseViewModel
     /// The current view model
     /// </summary>
     private BaseViewModel _currentViewModel;
-    public Func<Window>? OwnerWindowProvider { get; set; }
+    public Func<Avalonia.Controls.Window>? OwnerWindowProvider { get; set; }
 
     /// <summary>
     /// Gets or sets the current view model.
@@ -213,7 +213,7 @@ public class MainWindowViewModel : BaseViewModel
 
         // On Windows the shell starts the executable, and elsewhere it is started directly. The
         // returned Process is not kept.
-        Process.Start(new ProcessStartInfo(daemonPath)
+        System.Diagnostics.Process.Start(new ProcessStartInfo(daemonPath)
         {
             // Detached: the desktop must not keep the daemon alive.
             UseShellExecute = OperatingSystem.IsWindows(),
