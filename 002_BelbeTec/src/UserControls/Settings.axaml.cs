@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using BelbeTec.Controllers;
@@ -83,7 +84,7 @@ public partial class Settings : UserControl
     private HotKeyModifiers SelectedHotKeyModifiers =>
         combobox_hotKeyModifiers.SelectedItem is ComboBoxItem item
             ? (HotKeyModifiers)(int)item.Tag!
-            : HotKeyModifiers.Control | HotKeyModifiers.Shift;
+            : HotKeyModifiers.Ctrl | HotKeyModifiers.Shift;
 
     // Key from selected combo or F12
     private string SelectedHotKeyCode =>
@@ -98,7 +99,7 @@ public partial class Settings : UserControl
         // missing too, nothing is selected, and SelectedHotKeyModifiers still returns Ctrl+Shift.
         combobox_hotKeyModifiers.SelectedIndex = modifierIndex >= 0
             ? modifierIndex
-            : HotKeyHelper.ModifierOptions.ToList().IndexOf(HotKeyModifiers.Control | HotKeyModifiers.Shift);
+            : HotKeyHelper.ModifierOptions.ToList().IndexOf(HotKeyModifiers.Ctrl | HotKeyModifiers.Shift);
 
         // A null or empty saved key code means F12.
         var wanted = string.IsNullOrEmpty(keyCode) ? KeyCode.VcF12.ToString() : keyCode;

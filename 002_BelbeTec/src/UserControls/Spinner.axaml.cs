@@ -10,18 +10,7 @@ using Avalonia.VisualTree;
 
 namespace BelbeTec.UserControls;
 
-public class Spinner : UserControl
+public partial class Spinner : UserControl
 {
     public Spinner() => InitializeComponent();
-    /// <summary>
-    /// Passing false skips loading the XAML, leaving the control without dots.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-            return;
-        }
-    }
 }

@@ -8,8 +8,6 @@ using Avalonia.Input;
 using System.Linq;
 using Avalonia.Collections;
 using Avalonia.VisualTree;
-using Activity = BelbeTec.Data.Models.Activity;
-using ActivityKind = Zaldelin.Shared.Enums.ActivityKind;
 namespace BelbeTec.UserControls;
 
 public partial class TrackedActivities : UserControl

@@ -578,8 +578,8 @@ public class DashboardViewModel : BaseViewModel
         }
 
         Zaldelin.Shared.Models.ManualLogResult result = await DaemonIpcClient.InsertManualLogAsync(window, isComment, isPhoneCall);
-        // The list is refreshed only when the daemon reports the entry as Saved.
-        if (result != Zaldelin.Shared.Models.ManualLogResult.Saved)
+        // The list is refreshed only when the daemon reports the entry as Inserted.
+        if (result != Zaldelin.Shared.Models.ManualLogResult.Inserted)
         {
             _log.Debug("Manual entry not stored: {Result}", result);
             return false;

@@ -1,0 +1,8 @@
+namespace BelbeTec.Models;
+
+public enum NativeNotificationType
+{
+    Info,
+    Warning,
+    Error,
+}
