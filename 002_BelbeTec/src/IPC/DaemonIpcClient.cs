@@ -114,12 +114,14 @@ public static class DaemonIpcClient
 
     /// <summary>
     /// The first ping runs at once. Events are raised on a thread-pool thread. Each cycle is a 5 s
-    /// pause plus up to 3 s to connect and 3 s to read.
+    /// pause plus up to 3 s to connect and 3 s to read; while alive it also reads today's timer and
+    /// raises TimerInfoChanged when it changed.
     /// </summary>
     public static void StartWatchdog(CancellationToken ct)
     {
         _ = Task.Run(async () =>
         {
+            Day? lastDay = null;
             while (!ct.IsCancellationRequested)
             {
                 bool alive = await PingAsync();
@@ -127,6 +129,12 @@ public static class DaemonIpcClient
                 {
                     IsDaemonAlive = alive;
                     DaemonAliveChanged?.Invoke(alive);
+                }
+                if (alive && await GetDashboardTimerInfoAsync() is { } day
+                    && (lastDay is null || day.First_Record != lastDay.First_Record || day.Last_Record != lastDay.Last_Record))
+                {
+                    lastDay = day;
+                    TimerInfoChanged?.Invoke(day);
                 }
                 // ContinueWith swallows the cancellation, so the loop ends through its condition
                 // instead of faulting the task.

@@ -282,6 +282,8 @@ public class DashboardViewModel : BaseViewModel
         // arrived.
         _mainWindowVisible = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?.IsVisible ?? false;
         _log.Debug("Main window visible at construction: {Visible}", _mainWindowVisible);
+        if (_mainWindowVisible)
+            StartDurationTimer();
 
         // The duration timer runs only while the main window is visible.
         WeakReferenceMessenger.Default.Register<WindowVisibilityChangedMessage>(this, (r, msg) =>
@@ -453,6 +455,7 @@ public class DashboardViewModel : BaseViewModel
 
     public async void StartTracking()
     {
+        await DaemonIpcClient.SendStartTracking();
     }
 
     public void LogoffUser()
@@ -604,14 +607,17 @@ public class DashboardViewModel : BaseViewModel
 
     private async void StopStartTracking(object action)
     {
+        await DaemonIpcClient.SendToggleTracking();
     }
 
     private async void StopTracking()
     {
+        await DaemonIpcClient.SendStopTracking();
     }
 
     public void StartTrackingAfterPasswordSet()
     {
+        StartTracking();
     }
 
     private void CheckAndSetTimer()
@@ -676,14 +682,14 @@ public class DashboardViewModel : BaseViewModel
         _ = GetDailyLogs();
     }
 
-    private void StartStopPhoneCall(object action)
+    private async void StartStopPhoneCall(object action)
     {
         // PhoneCall true means a call is running, so this press ends it.
         if (PhoneCall) // If call stopped
         {
             PhoneCallTimer.Stop();
             ManualInputWindow phoneWindow = new ManualInputWindow("mainwindow", "phone");
-            phoneWindow.ShowDialog(phoneWindow);
+            await phoneWindow.ShowDialog((Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)!.MainWindow!);
             if (phoneWindow.IsEventClose) // Close Event
             {
                 // Closing the dialog without saving resumes the running call.

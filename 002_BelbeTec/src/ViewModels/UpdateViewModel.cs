@@ -61,6 +61,7 @@ public class UpdateViewModel : BaseViewModel
             // Blocks a second download while one is still running.
             if (IsLoading) { return; }
             IsLoading = true;
+            IsBusy = true;
 
             bool result = await DownloadLatestVersionAsync();
 
