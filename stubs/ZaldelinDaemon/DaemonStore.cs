@@ -183,15 +183,15 @@ internal static class DaemonStore
     }
 
     /// <summary>
-    /// Today's entries at least as long as the signed-in user's MinTimeDurationDisplay (comments,
-    /// which have no duration, always show), with their icons as base64.
+    /// Today's entries at least as long as the signed-in user's MinTimeDurationDisplay, with their
+    /// icons as base64.
     /// </summary>
     public static List<DeamonLog> DailyEvents()
     {
         using var db = new TempDBContext();
         int minimum = db.Users.AsNoTracking().Where(u => u.AutoLogin == 1).OrderBy(u => u.Id)
             .Select(u => u.MinTimeDurationDisplay).FirstOrDefault();
-        var rows = OfToday(db).Where(w => w.TimeInterval >= minimum || w.IsComment).OrderBy(w => w.TrackStart).ToList();
+        var rows = OfToday(db).Where(w => w.TimeInterval >= minimum).OrderBy(w => w.TrackStart).ToList();
         var names = rows.Select(r => r.ProcessName).Where(n => n != null).Distinct().ToList();
         var icons = db.Icons.AsNoTracking().Where(i => names.Contains(i.ProcessName)).ToList()
             .GroupBy(i => i.ProcessName).ToDictionary(g => g.Key, g => g.First().Image);
