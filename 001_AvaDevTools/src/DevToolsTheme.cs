@@ -101,6 +101,63 @@ internal static partial class DevToolsTheme
         resources["SystemAccentColorLight3"] = Mix(accent, Colors.White, 0.45);
     }
 
+    /// <summary>
+    /// The fixed control colors under Fluent's own resource keys, so buttons, inputs, popups and
+    /// list rows take the devtools palette instead of the stock dark one.
+    /// </summary>
+    private static void ApplyControlResources(IResourceDictionary resources)
+    {
+        // Buttons, repeat buttons, toggle buttons and combo boxes share one fill, hover and pressed step.
+        foreach (var prefix in new[] { "Button", "RepeatButton", "ToggleButton", "ComboBox" })
+        {
+            resources[prefix + "Background"] = s_controlFill;
+            resources[prefix + "BackgroundPointerOver"] = s_controlFillHover;
+            resources[prefix + "BackgroundPressed"] = s_controlFillPressed;
+            resources[prefix + "BorderBrush"] = s_controlBorder;
+            resources[prefix + "BorderBrushPointerOver"] = s_controlBorderHover;
+            resources[prefix + "BorderBrushPressed"] = s_controlBorder;
+        }
+        resources["ToggleButtonBackgroundChecked"] = s_checkedFill;
+        resources["ToggleButtonBackgroundCheckedPointerOver"] = s_checkedFillHover;
+        resources["ToggleButtonBackgroundCheckedPressed"] = s_checkedFill;
+        resources["ToggleButtonBorderBrushChecked"] = s_checkedFillHover;
+        resources["ToggleButtonBorderBrushCheckedPointerOver"] = s_checkedFillHover;
+        resources["ToggleButtonBorderBrushCheckedPressed"] = s_checkedFillHover;
+
+        // Text inputs sit in a darker well than the buttons around them.
+        resources["TextControlBackground"] = s_inputWell;
+        resources["TextControlBackgroundPointerOver"] = s_inputWell;
+        resources["TextControlBackgroundFocused"] = s_inputWell;
+        resources["TextControlBorderBrush"] = s_inputBorder;
+        resources["TextControlBorderBrushPointerOver"] = s_controlBorderHover;
+        resources["CheckBoxCheckBackgroundFillUnchecked"] = s_inputWell;
+        resources["CheckBoxCheckBackgroundFillUncheckedPointerOver"] = s_inputWell;
+        resources["CheckBoxCheckBackgroundStrokeUnchecked"] = s_controlBorderHover;
+
+        // Popups: flyouts, menus, combo box drop-downs and tool tips.
+        resources["FlyoutPresenterBackground"] = s_popupBg;
+        resources["FlyoutBorderThemeBrush"] = s_controlBorder;
+        resources["MenuFlyoutPresenterBackground"] = s_popupBg;
+        resources["MenuFlyoutPresenterBorderBrush"] = s_controlBorder;
+        resources["ComboBoxDropDownBackground"] = s_popupBg;
+        resources["ComboBoxDropDownBorderBrush"] = s_controlBorder;
+        resources["ToolTipBackground"] = s_popupBg;
+        resources["ToolTipBorderBrush"] = s_controlBorder;
+
+        // Rows: menu items, combo box items and list box items.
+        resources["MenuFlyoutItemBackgroundPointerOver"] = s_rowSelected;
+        resources["MenuFlyoutItemBackgroundPressed"] = s_rowSelectedHover;
+        resources["MenuFlyoutItemForegroundDisabled"] = s_menuDisabled;
+        resources["MenuFlyoutItemKeyboardAcceleratorTextForegroundDisabled"] = s_menuDisabled;
+        resources["ComboBoxItemBackgroundPointerOver"] = s_rowHover;
+        resources["ComboBoxItemBackgroundSelected"] = s_rowSelected;
+        resources["ComboBoxItemBackgroundSelectedPointerOver"] = s_rowSelectedHover;
+        resources["SystemControlHighlightListLowBrush"] = s_rowHover;
+        resources["SystemControlHighlightListAccentLowBrush"] = s_rowSelected;
+        resources["SystemControlHighlightListAccentMediumBrush"] = s_rowSelectedHover;
+        resources["SystemControlHighlightListAccentHighBrush"] = s_rowSelectedHover;
+    }
+
     private static void ApplyControlStyles(Styles styles)
     {
         styles.Add(MetricStyle<Button>(

@@ -16,7 +16,7 @@ internal sealed class A11yNameColumn : ITreeColumn
     public AvaloniaProperty LiveProperty => null;
 
     /// <inheritdoc />
-    public string GetCellText(TreeLine line) => line.Kind is not TreeLine.LineKind.Row
+    public string GetCellText(TreeLine line) => line.Kind is not TreeLineKind.Element
         ? "" : AutomationInspector.NameOf(line.Element);
 
     /// <inheritdoc />
@@ -34,7 +34,7 @@ internal sealed class A11yRoleColumn : ITreeColumn
 
     /// <inheritdoc />
     public string GetCellText(TreeLine line)
-        => line.Kind is not TreeLine.LineKind.Row || AutomationInspector.RoleOf(line.Element) is not { } role
+        => line.Kind is not TreeLineKind.Element || AutomationInspector.RoleOf(line.Element) is not { } role
             ? "" : role.ToString();
 
     /// <inheritdoc />

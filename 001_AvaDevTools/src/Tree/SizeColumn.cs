@@ -17,7 +17,7 @@ internal sealed class SizeColumn : ITreeColumn
     /// <inheritdoc />
     public string GetCellText(TreeLine line)
     {
-        if (line?.Kind != TreeLine.LineKind.Row || line.Element is not Visual visual)
+        if (line?.Kind != TreeLineKind.Element || line.Element is not Visual visual)
         {
             return "";
         }

@@ -239,7 +239,7 @@ internal sealed class TreeDocument {
 	/// Returns the line of the element that was unfolded.</summary>
 	public TreeLine? SplitPlaceholder(TreeLine line, AvaloniaObject root) {
 		if (line.Kind != TreeLineKind.Placeholder) return null;
-		int rootIndex = line.CoveredRoots.IndexOf(root);
+		int rootIndex = line.CoveredRoots.ToList().IndexOf(root);
 		if (rootIndex < 0) return null;
 		int index = IndexOf(line);
 		if (index < 0) return null;
@@ -538,7 +538,7 @@ internal sealed class TreeDocument {
 
 	/// <summary>One step from the element: its parent (ancestor), or its first child that has a line, else
 	/// its first child. The flag tells whether the element stepped to still lacks a line.</summary>
-	public (AvaloniaObject?, bool) ResolveStep(AvaloniaObject element, bool ancestor) {
+	public (AvaloniaObject? Target, bool Reveals) ResolveStep(AvaloniaObject element, bool ancestor) {
 		if (ancestor) {
 			if (element == Root) return (null, false);
 			var parent = _structure.GetParent(element);
@@ -886,7 +886,7 @@ internal sealed class TreeDocument {
 		var parent = line.ParentLine;
 		if (parent is null) return null;
 		var siblings = DirectChildLines(parent);
-		int index = siblings.IndexOf(line);
+		int index = siblings.ToList().IndexOf(line);
 		if (index < 0) return null;
 		int target = index + direction;
 		return target < 0 || target >= siblings.Count ? null : siblings[target];

@@ -181,13 +181,15 @@ internal sealed partial class TreeEditorView : Grid
     /// <summary>The selected line — null when none.</summary>
     public TreeLine? SelectedLine => _selectedLine;
 
-    public void SetSelectedLine(TreeLine? line, bool announce = true, bool ensureVisible = true)
+    public void SetSelectedLine(TreeLine? line, bool announce = true, bool ensureVisible = true, bool focus = false)
     {
         // A click elsewhere (or a selection from another source) cancels a half-pending
         // single-click placeholder pick.
         if (_pendingPick is not null && !ReferenceEquals(_pendingPick, line)) CancelPendingPick();
         _selectedLine = line;
         if (ensureVisible && line is not null) EnsureVisible(line);
+        // focus also moves the keyboard focus to the tree, so the arrow keys go on from the line.
+        if (focus) _surface.Focus();
         _surface.InvalidateVisual();
         // Placeholder lines and lines without an element are selected but never announced.
         if (announce && line is { Kind: not TreeLineKind.Placeholder } && line.Element is { } element)
@@ -351,9 +353,9 @@ internal sealed partial class TreeEditorView : Grid
     /// Control with an element, neither direction resolves, or there is no room left of the rail.</summary>
     private (Rect Back, Rect Forward, bool BackDim, bool BackReveals, bool ForwardDim, bool ForwardReveals)? StepButtons(TreeLine line, int index)
     {
-        if (_document is not { } doc || line is not { Kind: TreeLineKind.Control } || line.Element is not { } element) return null;
-        var (back, reveals) = doc.ResolveStep(element, up: true);
-        var (forward, forwardReveals) = doc.ResolveStep(element, up: false);
+        if (_document is not { } doc || line is not { Kind: TreeLineKind.Element } || line.Element is not { } element) return null;
+        var (back, reveals) = doc.ResolveStep(element, ancestor: true);
+        var (forward, forwardReveals) = doc.ResolveStep(element, ancestor: false);
         if (back is null && forward is null) return null;
         double y = index * LineH - _offset;
         double rail = Columns.Sum(c => c.Width);
@@ -373,7 +375,7 @@ internal sealed partial class TreeEditorView : Grid
     /// Control lines with children have an expander.
     /// </summary>
     private bool IsOverChevron(TreeLine line, double x) =>
-        line is { Kind: TreeLineKind.Control, HasChildren: true }
+        line is { Kind: TreeLineKind.Element, HasChildren: true }
         && x >= ChevronX(line) - 3 && x <= ChevronX(line) + ChevronW - 1;
 
     // --- input ------------------------------------------------------------
@@ -441,7 +443,7 @@ internal sealed partial class TreeEditorView : Grid
                 _pickTimer.Stop(); _pickTimer.Start();
             }
         }
-        else if (clickCount == 2 && line is { Kind: TreeLineKind.Control, HasChildren: true })
+        else if (clickCount == 2 && line is { Kind: TreeLineKind.Element, HasChildren: true })
             ToggleExpand(line);
         return true;
     }
@@ -540,12 +542,12 @@ internal sealed partial class TreeEditorView : Grid
             case Key.Left:
                 // Left collapses an expanded Control. Otherwise it moves to the parent, as in
                 // usual tree keyboard handling.
-                if (_selectedLine is { Kind: TreeLineKind.Control, IsExpanded: true } l) doc.Collapse(l);
+                if (_selectedLine is { Kind: TreeLineKind.Element, IsExpanded: true } l) doc.Collapse(l);
                 else if (_selectedLine?.ParentLine is { } parent) SetSelectedLine(parent);
                 e.Handled = true; break;
             case Key.Right:
                 if (_selectedLine?.Kind == TreeLineKind.Placeholder) doc.ExpandPlaceholder(_selectedLine);
-                else if (_selectedLine is { Kind: TreeLineKind.Control, HasChildren: true } r)
+                else if (_selectedLine is { Kind: TreeLineKind.Element, HasChildren: true } r)
                 {
                     if (!r.IsExpanded) doc.Expand(r);
                     else if (doc.FirstChildLine(r) is { } child) SetSelectedLine(child);
@@ -576,10 +578,23 @@ internal sealed partial class TreeEditorView : Grid
     private void ToggleExpand(TreeLine line)
     {
         var doc = _document;
-        if (doc is null || line.Kind != TreeLineKind.Control || !line.HasChildren) return;
+        if (doc is null || line.Kind != TreeLineKind.Element || !line.HasChildren) return;
         if (line.IsExpanded) doc.Collapse(line);
         else doc.Expand(line);
     }
+
+    /// <summary>Show the next level under an element line, as the Right key does.</summary>
+    public void VisualChildrenRequested(TreeLine line) => _document?.Expand(line);
+
+    /// <summary>Expand an element line with its whole subtree, as Shift+Right does.</summary>
+    public void ExpandFullySelected(TreeLine line) => _document?.Expand(line, allDescendants: true);
+
+    /// <summary>Fold an element line's children into one ⋯ placeholder, as Shift+Left does.</summary>
+    public void FoldRequested(TreeLine line) => _document?.CollapseChildrenToPlaceholder(line);
+
+    /// <summary>Fold an element line's descendants into placeholders but keep the app's own views,
+    /// as Shift+Down does.</summary>
+    public void FoldKeepingPlaceholdersRequested(TreeLine line) => _document?.FoldDescendantsKeepViews(line);
 
     // --- live property subscriptions (only the visible rows) -------------
 
@@ -598,7 +613,7 @@ internal sealed partial class TreeEditorView : Grid
         for (int i = first; i <= lastIndex && i < doc.Lines.Count; i++)
         {
             var line = doc.Lines[i];
-            if (line.Kind != TreeLineKind.Control || line.Element is not { } e) continue;
+            if (line.Kind != TreeLineKind.Element || line.Element is not { } e) continue;
             wanted[e] = line;
         }
         // Unsubscribe stale, subscribe new.

@@ -19,6 +19,8 @@ internal sealed class ElementSlot : ChildSlot
     /// Fixed for the slot's lifetime.
     /// </summary>
     public AvaloniaObject Element { get; }
+
+    public void Deconstruct(out AvaloniaObject element) => element = Element;
 }
 
 /// <summary>A slot standing in for a run of hidden elements.</summary>
@@ -33,4 +35,6 @@ internal sealed class HiddenSlot : ChildSlot
     }
 
     public IReadOnlyList<AvaloniaObject> Roots { get; }
+
+    public void Deconstruct(out IReadOnlyList<AvaloniaObject> roots) => roots = Roots;
 }

@@ -13,8 +13,4 @@ interface ITreeColumn
     AvaloniaProperty? LiveProperty { get; }
 }
 
-enum TreeLineKind { Element, Closing, Placeholder }
-
-enum TreeSegmentKind { Punct, Tag, Attr, Str, Dim, Frozen }
-
 enum TreeStructureMode { Key, Logical, Visual, Automation }
