@@ -87,8 +87,9 @@ internal sealed partial class TreeEditorView
 
         var cached = GetCachedLine(line);
         double textX = TextX(line);
-        // The chip and the frozen outline hug the text, 4 px either side, and stop at the limit.
-        var around = new Rect(textX - 4, y + 2, Math.Max(0, Math.Min(cached.TotalWidth + 8, limit - textX + 4)), LineH - 4);
+        // The chip and the frozen outline hug the text, 2 px left (clear of the chevron) and 4 px
+        // right, and stop at the limit.
+        var around = new Rect(textX - 2, y + 2, Math.Max(0, Math.Min(cached.TotalWidth + 6, limit - textX + 2)), LineH - 4);
         if (line.Kind == TreeLineKind.Placeholder)
             ctx.DrawRectangle(s_placeholderBg, s_placeholderPen, around, 3, 3);
         DrawSpans(ctx, cached, textX, y, limit);

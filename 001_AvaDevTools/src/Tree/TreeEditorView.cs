@@ -54,7 +54,7 @@ internal sealed partial class TreeEditorView : Grid
     private static readonly IPen s_columnEdgeActive = new Pen(new SolidColorBrush(Color.FromArgb(0xC8, 0x7F, 0xA7, 0xFF)), 1.5);
     private static readonly Color s_flashColor = Color.FromRgb(0xE5, 0xA5, 0x3A);
     private static readonly IBrush s_frozen = new SolidColorBrush(Color.FromRgb(0xA8, 0xD8, 0xF0));
-    private static readonly IPen s_frozenPen = new Pen(new SolidColorBrush(Color.FromArgb(0xB4, 0xA8, 0xD8, 0xF0)), 1.5, DashStyle.Dot);
+    private static readonly IPen s_frozenPen = new Pen(new SolidColorBrush(Color.FromArgb(0xB4, 0xA8, 0xD8, 0xF0)), 1.5, DashStyle.Dot, PenLineCap.Round);
     private static readonly Cursor s_handCursor = new(StandardCursorType.Hand);
     private static readonly IBrush s_stepBg = new SolidColorBrush(Color.FromRgb(0x2A, 0x2D, 0x36));
     private static readonly Dictionary<Color, IBrush> s_trackBrushes = new();
