@@ -18,14 +18,8 @@ using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using AvaDevTools.Clr;
-using AvaDevTools.Capture;
-using AvaDevTools.Exec;
 using AvaDevTools.Hold;
-using AvaDevTools.Logs;
 using AvaDevTools.Mcp;
-using AvaDevTools.Mcp.Model;
-using AvaDevTools.Problems;
 using AvaDevTools.Tree;
 
 namespace AvaDevTools;

@@ -11,15 +11,6 @@ using Avalonia.Threading;
 
 namespace AvaDevTools;
 
-/// <summary>Severity of a flagged problem.</summary>
-internal enum ProblemSeverity
-{
-    /// <summary>Binding exception/status — something the user can fix.</summary>
-    Error,
-    /// <summary>Structurally suspicious but currently producing no visible symptom.</summary>
-    Warning,
-}
-
 /// <summary>
 /// One flagged problem. Element and Source are weak references. <see cref="Key"/> dedupes by
 /// element + property + reason so repeated scans update <see cref="Count"/>/<see cref="LastSeen"/>
