@@ -36,7 +36,7 @@ public sealed partial class DevToolsWindow : Window {
             var root = doc.Lines[0];
             Check("root is element line", root != null && root.Kind == TreeLineKind.Element && root.Depth == 0);
 
-            doc.Expand(root, expandDescendants: true);
+            doc.Expand(root, allDescendants: true);
             Check("expand-all grows", doc.Lines.Count > 10);
             // After expand-all the root's subtree must cover every line, so its end index is the
             // last index.
@@ -52,7 +52,7 @@ public sealed partial class DevToolsWindow : Window {
             // root count.
             Check("placeholder counts hidden nodes", ph!.CoveredRoots.Count >= 1 && ph.CoveredNodeCount >= ph.CoveredRoots.Count);
 
-            doc.ExpandPlaceholder(ph!, toggle: false);
+            doc.ExpandPlaceholder(ph!, allDescendants: false);
             Check("placeholder expands back to elements", doc.DirectChildLines(stack!).All(l => l.Kind == TreeLineKind.Element));
 
             // Reveal + auto-expand: find a deep button line in the app content.
@@ -113,7 +113,7 @@ public sealed partial class DevToolsWindow : Window {
             var chain = doc.Lines.FirstOrDefault(l => l != null && l.Kind == TreeLineKind.Placeholder && l.IsChain);
             Check("compact view has a chain placeholder", chain != null);
             if (chain != null) {
-                doc.ExpandPlaceholder(chain, toggle: false);
+                doc.ExpandPlaceholder(chain, allDescendants: false);
                 Check("chain expands and keeps the target visible", doc.FindLine(btn!) != null);
             }
 
@@ -135,7 +135,7 @@ public sealed partial class DevToolsWindow : Window {
                 Check("deeper ancestors stay folded after peel", aux == null || aux is TextBox || doc.FindLine(aux!) == null);
 
                 // Stepping down from the selected ancestor prefers the visible child over hidden siblings.
-                var down = outer != null ? doc.ResolveStep(outer!, up: false) : (by: (Avalonia.AvaloniaObject?)null, sibling: false);
+                var down = outer != null ? doc.ResolveStep(outer!, ancestor: false) : (by: (Avalonia.AvaloniaObject?)null, sibling: false);
                 // Item1 and Item2 are the by and sibling fields of the step result.
                 Check("step-down prefers the visible child over hidden siblings", ReferenceEquals(down.Item1, presenter) && !down.Item2);
 
@@ -164,7 +164,7 @@ public sealed partial class DevToolsWindow : Window {
             doc.Rebuild();
 
             // Hide: folding a concrete element leaves a placeholder covering it.
-            doc.Expand(doc.Lines[0], expandDescendants: true);
+            doc.Expand(doc.Lines[0], allDescendants: true);
             var levelLine = doc.Lines.FirstOrDefault(l => l != null && l.Kind == TreeLineKind.Element && l.ParentLine != null);
             var dirAnchor = levelLine == null ? null : doc.HideElement(levelLine!);
             Check("hide concrete element folds to a chip",
@@ -173,7 +173,7 @@ public sealed partial class DevToolsWindow : Window {
             doc.Rebuild();
 
             // --- Incremental tree surgery ---
-            doc.Expand(doc.Lines[0], expandDescendants: true);
+            doc.Expand(doc.Lines[0], allDescendants: true);
 
             // Index maps stay synchronized with the linear list.
             bool indexOk = true;
@@ -204,7 +204,7 @@ public sealed partial class DevToolsWindow : Window {
                     !(removedChild!.Element is { } re && doc.FindLine(re) != null));
             }
             doc.Rebuild();
-            doc.Expand(doc.Lines[0], expandDescendants: true);
+            doc.Expand(doc.Lines[0], allDescendants: true);
 
             // ResyncChildren(hostLine): add → splice report → flash.
             var host = _inspectedRoot.GetVisualDescendants().OfType<StackPanel>().First();
@@ -232,7 +232,7 @@ public sealed partial class DevToolsWindow : Window {
             Check("no-op resync raises nothing", doc.ResyncChildren(hostLine!) == false && spliceCount == 0);
 
             // Remove the added child: drops, flashes the parent, selection falls back.
-            _treeView.SetSelectedLine(addedLine, recordHistory: false, scrollIntoView: true);
+            _treeView.SetSelectedLine(addedLine, announce: false, ensureVisible: true);
             // The parent's flash is cleared so that a positive tick afterwards can only come from
             // the removal.
             hostLine.FlashTick = 0;
@@ -255,7 +255,7 @@ public sealed partial class DevToolsWindow : Window {
                 changedGrow && emptyLine.HasChildren && emptyLine.IsExpanded == false);
             // The line is expanded here so the document remembers it as open. The re-expand check
             // at the end of this block depends on that.
-            doc.Expand(emptyLine, expandDescendants: false);
+            doc.Expand(emptyLine, allDescendants: false);
             emptyHost.Children.Clear();
             bool changedShrink = doc.ResyncChildren(emptyLine);
             Check("expanded element folds shut when children leave",
@@ -282,7 +282,7 @@ public sealed partial class DevToolsWindow : Window {
             doc.ResyncChildren(hostLine!);
             // This reopens the host's placeholder, so later blocks find the host's children as
             // element lines again.
-            doc.ExpandPlaceholder(doc.DirectChildLines(hostLine!).First(), toggle: false);
+            doc.ExpandPlaceholder(doc.DirectChildLines(hostLine!).First(), allDescendants: false);
             doc.Spliced -= OnSpliced;
 
             // Focus view: a structural change under a focused ancestor shows the new sibling and
@@ -316,7 +316,7 @@ public sealed partial class DevToolsWindow : Window {
                 var tbLine = doc.FindLine(tb)!;
                 // The TextBlock is expanded so the new Run arrives as a visible line rather than
                 // being absorbed under a fold.
-                doc.Expand(tbLine, expandDescendants: false);
+                doc.Expand(tbLine, allDescendants: false);
                 var run = new Run("live");
                 tb.Inlines!.Add(run);
                 bool changedRun = doc.ResyncChildren(tbLine);
@@ -346,7 +346,7 @@ public sealed partial class DevToolsWindow : Window {
             wrap0.Children.Add(sibC);
             host.Children.Add(wrap0);
             doc.Rebuild();
-            doc.Expand(doc.Lines[0], expandDescendants: true);
+            doc.Expand(doc.Lines[0], allDescendants: true);
             var holdLine = doc.FindLine(wrap0)!;
             doc.FoldDescendantsWhere(holdLine, el => el is Button);
             var sibBLine0 = doc.FindLine(sibB);
@@ -383,7 +383,7 @@ public sealed partial class DevToolsWindow : Window {
                 bRoot.Children.Add(bInner);
                 host.Children.Add(bRoot);
                 doc.Rebuild();
-                doc.Expand(doc.Lines[0], expandDescendants: true);
+                doc.Expand(doc.Lines[0], allDescendants: true);
                 Check("live sync watches the new subtree",
                     ls!.IsWatchedForTest(bRoot) && ls.IsWatchedForTest(bInner));
                 int beforeWatches = ls.WatchCountForTest;
@@ -401,7 +401,7 @@ public sealed partial class DevToolsWindow : Window {
                 fa.Children.Add(fb);
                 host.Children.Add(fa);
                 doc.Rebuild();
-                doc.Expand(doc.Lines[0], expandDescendants: true);
+                doc.Expand(doc.Lines[0], allDescendants: true);
                 var faLine = doc.FindLine(fa)!;
                 doc.Collapse(faLine);
                 // This pass absorbs the collapse itself before the flash is cleared, so the next
@@ -412,7 +412,7 @@ public sealed partial class DevToolsWindow : Window {
                 ls.RunPassNowForTest();
                 Check("a change below the fold flashes the nearest visible line",
                     doc.FindLine(fa) is { } ffLine && !ffLine.IsExpanded && ffLine.FlashTick > 0);
-                doc.Expand(faLine, expandDescendants: true);
+                doc.Expand(faLine, allDescendants: true);
                 // Same as above: the expansion is synced first so the cleared flash on fa stays at
                 // zero unless the new Border is attributed to it.
                 ls.RunPassNowForTest();

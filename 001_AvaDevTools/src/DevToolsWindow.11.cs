@@ -297,7 +297,7 @@ namespace AvaDevTools
                         l.Kind == TreeLineKind.Placeholder);
                 if (chip != null)
                 {
-                    _treeView.SetSelectedLine(chip, fetch: false);
+                    _treeView.SetSelectedLine(chip, announce: false);
                     await Task.Delay(300);
                     ShowPlaceholderPicker(chip);
                     await Task.Delay(700);

@@ -97,7 +97,7 @@ public sealed partial class DevToolsWindow
             // element with no parent always returns true.
             return parent is null || !ReferenceEquals(tracker.GroupOf(element), tracker.GroupOf(parent));
         });
-        _treeView.SetSelectedLine(root, andFocus: false, scroll: true);
+        _treeView.SetSelectedLine(root, ensureVisible: true);
     }
 
     /// <summary>The footer's value-tracking legend: the tracked property, then one group per distinct
@@ -364,7 +364,7 @@ public sealed partial class DevToolsWindow
         {
             HoldMoment.PinClass(item, ":pointerover", true);
             if (_treeDoc.FindLine(item) is { } line)
-                _treeView.SetSelectedLine(line, andFocus: true, scroll: true);
+                { _treeView.SetSelectedLine(line, ensureVisible: true); _treeView.InputTarget.Focus(); }
             SelectTab("Styles");
         }
     }
@@ -381,7 +381,7 @@ public sealed partial class DevToolsWindow
         {
             return null;
         }
-        _treeDoc.Expand(hostLine, includeDescendants: true);
+        _treeDoc.Expand(hostLine, allDescendants: true);
         // Expanding a placeholder can reveal new ones. The cap of 20 rounds keeps this loop
         // finite.
         for (var i = 0; i < 20; i++)
@@ -434,7 +434,7 @@ public sealed partial class DevToolsWindow
     /// pointer events use.</summary>
     private void Press(Avalonia.Point pos, int clickCount = 1, KeyModifiers modifiers = KeyModifiers.None)
     {
-        _treeView.HandlePress(pos, modifiers, extend: false, clickCount: clickCount);
+        _treeView.HandlePress(pos, modifiers, rightButton: false, clickCount: clickCount);
     }
 }
 

@@ -123,7 +123,7 @@ public sealed partial class DevToolsWindow : Window
 
     void OnResourceExplained(string key, ResourceDefinition? focus) => _resourceExplainer.Show(key, focus);
 
-    void OnSettingsRequested() => OpenSettings(_settingsButton, external: true);
+    void OnSettingsRequested() => OpenSettings(_settingsButton, mcpPage: true);
 
     AvaloniaObject SelectionSubject() => _viewModel.SelectedElement;
 

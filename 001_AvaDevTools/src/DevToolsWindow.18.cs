@@ -81,7 +81,7 @@ public sealed partial class DevToolsWindow : Window
             ReadFrame(frameDir, "h03");
             // The pin is applied after h03 is saved, so only h04 shows the item in its pinned
             // :pointerover state.
-            if (holder is not null) HoldMoment.PinClass(holder, ":pointerover");
+            if (holder is not null) HoldMoment.PinClass(holder, ":pointerover", pin: true);
 
             // h04: the styles of that item.
             SelectTab("Styles");

@@ -27,8 +27,8 @@ namespace AvaDevTools
                     .OfType<WrapPanel>().First(p => p.Name == "FleetPods");
                 _treeDoc.Reveal(fleetPanel);
                 var fleetLine = _treeDoc.FindLine(fleetPanel);
-                _treeDoc.Expand(fleetLine, withChildren: false);
-                _treeView.SetSelectedLine(fleetLine, true, focus: true); // spotlight it
+                _treeDoc.Expand(fleetLine, allDescendants: false);
+                _treeView.SetSelectedLine(fleetLine, true); _treeView.InputTarget.Focus(); // spotlight it
                 await Task.Delay(400);
 
                 var fleetButton = _inspectedRoot.GetVisualDescendants()
@@ -76,7 +76,7 @@ namespace AvaDevTools
                     var ln = _treeDoc.FindLine(prefs);
                     if (ln != null)
                     {
-                        _treeDoc.Expand(ln, withChildren: false);
+                        _treeDoc.Expand(ln, allDescendants: false);
                         _treeView.SetSelectedLine(ln, true, true);
                     }
                 }
@@ -94,7 +94,7 @@ namespace AvaDevTools
                 await Task.Delay(300);
 
                 // 5) Settings opens last
-                OpenSettings(_settingsButton, forcePopup: false);
+                OpenSettings(_settingsButton, mcpPage: false);
                 await Task.Delay(500);
                 FrameSamplerLog.Mark("l06");
             }

@@ -417,7 +417,7 @@ public sealed partial class DevToolsWindow : Window
         _problemsTab = new ProblemsTab(_scope, SelectElement,
             source => _timelineTab.ObserveNotify(source), DefinitionsForKey, (key, focus) => _resourceExplainer.Show(key, focus));
         _logsTab = new LogsTab();
-        _mcpTab = new McpTab(_options, () => OpenSettings(_settingsButton, focusMcp: true));
+        _mcpTab = new McpTab(_options, () => OpenSettings(_settingsButton, mcpPage: true));
         _sessionTab = new SessionTab(() => _viewModel.SelectedElement, SelectElement);
         _variantsTab = new VariantsTab(_scope, _options, SelectElement,
             findings => _problemsTab.Collector.FileVariantFindings(findings));

@@ -52,8 +52,8 @@ public sealed partial class DevToolsWindow : Window
             bool isRoot = ReferenceEquals(line.Element, _treeDoc.Root);
             // Both step targets are resolved when the menu is built. If the tree changes while the
             // menu is open, they are not recomputed.
-            var stepDown = _treeDoc.ResolveStep(line.Element, ancestor: false).Target as Visual;
-            var stepUp = _treeDoc.ResolveStep(line.Element, ancestor: true).Target as Visual;
+            var stepDown = _treeDoc.ResolveStep(line.Element, ancestor: false).Item1 as Visual;
+            var stepUp = _treeDoc.ResolveStep(line.Element, ancestor: true).Item1 as Visual;
             var ancestors = menu.Item("Ancestors", "collapse-all");
             ancestors.Item("Show next", "step-up", () => StepTo(stepUp), shortcut: "Alt+Up", enabled: stepUp is not null);
             ancestors.Item("Collapse · keep views", "fold-views", () => CollapseToSegment(line, keepViews: true), shortcut: "Shift+Up", enabled: !isRoot);
@@ -144,7 +144,7 @@ public sealed partial class DevToolsWindow : Window
     private void OnTreeStepRequested(AvaloniaObject element, bool ancestor)
     {
         // Targets that are not Visuals are ignored, so nothing is selected.
-        if (_treeDoc.ResolveStep(element, ancestor).Target is Visual target)
+        if (_treeDoc.ResolveStep(element, ancestor).Item1 is Visual target)
             StepTo(target);
     }
 
@@ -183,7 +183,7 @@ public sealed partial class DevToolsWindow : Window
                     ? _treeDoc.MaterializeInCompact(root)
                     : _treeDoc.SplitPlaceholder(chip, root);
                 if (revealed != null)
-                    _treeView.SetSelectedLine(revealed, focus: true);
+                    { _treeView.SetSelectedLine(revealed); _treeView.InputTarget.Focus(); }
             };
             flyout.Items.Add(entry);
         }
@@ -232,7 +232,7 @@ public sealed partial class DevToolsWindow : Window
         var root = fromBottom ? chainLine.CoveredRoots[^1] : chainLine.CoveredRoots[0];
         var revealed = _treeDoc.MaterializeInCompact(root);
         if (revealed != null)
-            _treeView.SetSelectedLine(revealed, focus: true);
+            { _treeView.SetSelectedLine(revealed); _treeView.InputTarget.Focus(); }
     }
 
     /// <summary>Reveals what is hidden around the line's element in the compact tree
@@ -244,7 +244,7 @@ public sealed partial class DevToolsWindow : Window
         if (target == null) return;
         var revealed = _treeDoc.RevealCompact(target, keepUserRoots);
         if (revealed != null)
-            _treeView.SetSelectedLine(revealed, focus: true);
+            { _treeView.SetSelectedLine(revealed); _treeView.InputTarget.Focus(); }
     }
 
     /// <summary>An element's opening tag as it'd be written in a XAML file —
@@ -441,7 +441,7 @@ public sealed partial class DevToolsWindow : Window
         var headerGrid = BuildRowGrid(
             HeaderCell("Property"),
             HeaderCell("Value"),
-            HeaderCell("Source", tip: "Where the value comes from:  ∅ default · ✏\uFE0F set locally · 🎨 style · 🎨! style trigger · ⧉ template · ⇡ inherited · ▶ animation"),
+            HeaderCell("Source", tooltip: "Where the value comes from:  ∅ default · ✏\uFE0F set locally · 🎨 style · 🎨! style trigger · ⧉ template · ⇡ inherited · ▶ animation"),
             HeaderCell("Type"));
         // Assigned only after the header's own BuildRowGrid call, so on the first build the header
         // does not bind its widths to anything. Every later BuildRowGrid call binds its columns to

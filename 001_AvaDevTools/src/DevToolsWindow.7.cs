@@ -215,7 +215,7 @@ public sealed partial class DevToolsWindow : Window
             // that holds a value. The setter is the last one in that frame naming this property,
             // or null when none does.
             providingFrame = frames.LastOrDefault(f => f.Priority == "StyleTrigger") ?? frames.LastOrDefault();
-            setter = providingFrame?.Values.LastOrDefault(v => v.Property == entry.ShortName);
+            setter = providingFrame?.Values.LastOrDefault(v => v.Name == entry.ShortName);
         }
         catch
         {

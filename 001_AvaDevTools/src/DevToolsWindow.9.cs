@@ -249,7 +249,7 @@ public sealed partial class DevToolsWindow : Window {
         // A pick ends any focus snapshot.
         _focusSnapshot = null;
         _focusTarget = null;
-        TreeLine? line = _treeDoc.RevealCompact(visual, balloon: true);
+        TreeLine? line = _treeDoc.RevealCompact(visual, keepUserRoots: true);
         // Not reachable inside the current scope: leave it and retry from the
         // scope's tree root.
         if (line is null && _scopeStack.Count > 0) {
@@ -257,12 +257,12 @@ public sealed partial class DevToolsWindow : Window {
             // couldn't be revealed inside it.
             _scopeStack.Clear();
             _treeDoc.SetRoot(_scope.TreeRoot);
-            line = _treeDoc.RevealCompact(visual, balloon: true);
+            line = _treeDoc.RevealCompact(visual, keepUserRoots: true);
         }
         // Still not found: switch to the first structure mode and retry.
         if (line is null && _treeDoc.Mode != TreeStructureMode.Visual) {
             _modeCombo.SelectedIndex = 0;
-            line = _treeDoc.RevealCompact(visual, balloon: true);
+            line = _treeDoc.RevealCompact(visual, keepUserRoots: true);
         }
         // The banner is refreshed even when nothing was found, since the scope or mode may already
         // have changed above.

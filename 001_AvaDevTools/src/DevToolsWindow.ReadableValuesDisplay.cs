@@ -29,7 +29,7 @@ public sealed partial class DevToolsWindow
             => owner._palette.Entries.Any((en) => en.Category=="Elements");
 
         internal bool HasClickRoute()
-            => owner._timelineTab.Capture.Snapshot().Any((en) => en.Lane==TimelineLane.Events
+            => owner._timelineTab.Capture.Snapshot().Any((en) => en.Lane==TimelineLane.Event
                     &&en.Event==Button.ClickEvent && en.Hops is not null && en.Hops.Count>0);
     }
 

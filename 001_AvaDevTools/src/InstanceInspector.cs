@@ -49,7 +49,7 @@ internal static class InstanceInspector
     }
 
     /// <summary>Magnifier link for a strongly-held object; the card is built each time the flyout opens.</summary>
-    public static Control CreateStrongLink(object value, Action<INotifyPropertyChanged> observe)
+    public static Control CreateStrongLink(object value, Action<INotifyPropertyChanged>? observe = null)
     {
         var link = LinkButton("🔍");
         var flyout = new Flyout { Placement = PlacementMode.Bottom };

@@ -103,8 +103,8 @@ internal sealed class ProblemsCollector : IDisposable
         bool isBinding = entry.Area == "Binding";
         // Binding entries count from Warning up. Every other area needs Error or above.
         if (isBinding
-                ? entry.Level < AvaLogLevel.Warning
-                : entry.Level < AvaLogLevel.Error)
+                ? entry.Level < Avalonia.Logging.LogEventLevel.Warning
+                : entry.Level < Avalonia.Logging.LogEventLevel.Error)
             return;
 
         object? rawSource = null;
@@ -139,7 +139,7 @@ internal sealed class ProblemsCollector : IDisposable
 
         Upsert(
             key,
-            entry.Level >= AvaLogLevel.Error ? ProblemSeverity.Error : ProblemSeverity.Warning,
+            entry.Level >= Avalonia.Logging.LogEventLevel.Error ? ProblemSeverity.Error : ProblemSeverity.Warning,
             reason:       isBinding ? Humanize(entry.Message) : entry.Message,
             element:      sourceObject,
             property:     null,

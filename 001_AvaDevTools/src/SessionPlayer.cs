@@ -388,7 +388,7 @@ internal static class SessionPlayer
 		}
 	}
 
-	private static int BindingErrors() => LogCapture.Snapshot().Count(e => e.Area == "Binding" && e.Level >= LogEntryLevel.Error);
+	private static int BindingErrors() => LogCapture.Snapshot().Count(e => e.Area == "Binding" && e.Level >= Avalonia.Logging.LogEventLevel.Error);
 
 	private static string Recent(string? area = null)
 	{

@@ -488,7 +488,7 @@ sealed class SessionRecorder : IDisposable
         try
         {
             foreach (var window in ElementSelector.AppWindows())
-                count += PopupDiagnostics.ScanOpen(window).open.Count;
+                count += PopupDiagnostics.ScanOpen(window).Popups.Count;
         }
         catch
         {

@@ -35,7 +35,11 @@ internal static class StyleDiagnostics
     private static readonly PropertyInfo? s_entryValue = typeof(ValueEntryDiagnostic).GetProperty("Value");
 
     /// <summary>One applied style frame: the style that won at some priority, and its setters.</summary>
-    internal sealed record FrameInfo(string Type, object? Source, bool IsActive, string Priority, IReadOnlyList<SetterInfo> Values);
+    internal sealed record FrameInfo(string Type, object? Source, bool IsActive, string Priority, IReadOnlyList<SetterInfo> Values)
+    {
+        /// <summary>The frame contributed at least one value.</summary>
+        public bool HasValue => Values.Count > 0;
+    }
 
     /// <summary>One property a frame ultimately contributed, with its computed value.</summary>
     internal sealed record SetterInfo(AvaloniaProperty? Property, string Name, object? Value);

@@ -281,7 +281,7 @@ internal sealed class TimelineCapture : IDisposable
 
         // Same scoping as OnRouteFinished — focus is observed regardless of the element watch
         // list, but never outside the inspected context.
-        if (!_scope.OwnsTopLevel(source.GetVisualRoot() as TopLevel)) return;
+        if (!_scope.OwnsTopLevel(TopLevel.GetTopLevel(source))) return;
 
         // Args that aren't FocusChangedEventArgs, or a method of Unspecified, produce no suffix.
         string nav = (args as FocusChangedEventArgs)?.NavigationMethod.ToString() ?? "";
@@ -366,7 +366,7 @@ internal sealed class TimelineCapture : IDisposable
                 // first record older than the window.
                 if ((entry.Time - notify.Time).TotalMilliseconds > CorrelationWindowMs) break;
                 if (notify.Source.TryGetTarget(out var notifySource) &&
-                    causes.Any(c => c.Source == notifySource && c.Name == notify.PropertyName))
+                    causes.Any(c => c.Source == notifySource && c.PropertyName == notify.PropertyName))
                 {
                     entry.CausedByTitle = notify.Title;
                     break;
@@ -374,7 +374,7 @@ internal sealed class TimelineCapture : IDisposable
             }
             // Remembered even when already linked. A notification that arrives later only fills
             // entries whose CausedByTitle is still null.
-            _recentBoundChanges.Add(new(entry, causes.Select(c => (new WeakReference<object>(c.Source), c.Name)).ToList(), entry.Time));
+            _recentBoundChanges.Add(new(entry, causes.Select(c => (new WeakReference<object>(c.Source), c.PropertyName)).ToList(), entry.Time));
             if (_recentBoundChanges.Count > CorrelationRing) _recentBoundChanges.RemoveAt(0);
         }
     }
@@ -449,8 +449,8 @@ internal sealed class TimelineCapture : IDisposable
             Time = DateTime.Now,
             Sequence = NextSequence(),
             Lane = TimelineLane.Perf,
-            Title = perf.Kind == PerfEvent.EventKind.Frame ? "Slow frame" : "Slow layout",
-            Detail = perf.Kind == PerfEvent.EventKind.Frame
+            Title = perf.Kind == PerfKind.Frame ? "Slow frame" : "Slow layout",
+            Detail = perf.Kind == PerfKind.Frame
                 ? $"{perf.Milliseconds:0.#} ms between frames{budgetText}"
                 : $"{perf.Milliseconds:0.#} ms in layout" + (perf.Passes > 0 ? $"  ·  {perf.Passes} pass{(perf.Passes == 1 ? "" : "es")}" : ""),
             Perf = perf

@@ -105,7 +105,7 @@ internal sealed class DevToolsSession
     /// A shared collector wins over this session's own.
     /// </summary>
     public ProblemsCollector Problems
-        => s_shared ?? _problems ??= new ProblemsCollector(Scope);
+        => s_shared ?? (_problems ??= new ProblemsCollector(Scope));
 
     /// <summary>
     /// The record of what the application's visual tree did — how often it

@@ -180,7 +180,7 @@ internal static class McpSession
         // Only a session read from a file has a folder to pass as baseDirectory. Inline json gets
         // null.
         var directory = path is { Length: > 0 } ? System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)) : null;
-        var report = await SessionPlayer.ReplayAsync(script, baseDirectory: directory);
+        var report = await SessionPlayer.ReplayAsync(script, evidenceDirectory: directory);
 
         var body = new StringBuilder();
         foreach (var outcome in report.Steps)
