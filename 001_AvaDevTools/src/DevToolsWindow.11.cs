@@ -180,6 +180,7 @@ namespace AvaDevTools
         private async void RunTimelineStoryScenario(string frameDir)
         {
             Directory.CreateDirectory(frameDir);
+            var scene = new TimelineSceneState { owner = this, frameDir = frameDir };
             try
             {
                 SelectTab("Timeline");
@@ -196,7 +197,7 @@ namespace AvaDevTools
                 _timelineTab.ObserveElement(deploy);
                 _timelineTab.ObserveNotify(vm);
                 await Task.Delay(600);
-                ShtShot("u01");
+                SaveStill2x(this, Path.Combine(frameDir, "u01.png"));
 
                 // A binding with no source, and the slider bound to the model.
                 toggle.Bind(ToggleButton.IsCheckedProperty,
@@ -212,14 +213,14 @@ namespace AvaDevTools
                 await Task.Delay(150);
                 vm.Throttle = 78;
                 await Task.Delay(700);
-                ShtShot("u02");
+                SaveStill2x(this, Path.Combine(frameDir, "u02.png"));
 
                 // The lookup text "78" matches the last Throttle write above. Change them
                 // together.
-                await RightClickPin(ReadoutButtonOf(new[] { "Value", "78" }), "u03");
+                await scene.ShowRowFlyout(scene.FindRow(new[] { "Value", "78" }), "u03");
 
                 // Throttle readout -> inspect popup.
-                var throttleCell = ReadoutButtonOf(new[] { "Throttle" });
+                var throttleCell = scene.FindRow(new[] { "Throttle" });
                 if (throttleCell != null)
                 {
                     var flyout = new Flyout
@@ -229,12 +230,12 @@ namespace AvaDevTools
                     };
                     flyout.ShowAt(throttleCell);
                     await Task.Delay(500);
-                    ShtShot("u04");
+                    SaveStill2x(this, Path.Combine(frameDir, "u04.png"));
                     flyout.Hide();
                     await Task.Delay(300);
                 }
 
-                await RightClickPin(ReadoutButtonOf(new[] { "Button.Click" }), "u05");
+                await scene.ShowRowFlyout(scene.FindRow(new[] { "Button.Click" }), "u05");
 
                 // The event log, popped over the same header.
                 var eventsButton = _timelineTab.GetVisualDescendants()
@@ -246,7 +247,7 @@ namespace AvaDevTools
                 {
                     events.ShowAt(eventsButton);
                     await Task.Delay(500);
-                    ShtShot("u06");
+                    SaveStill2x(this, Path.Combine(frameDir, "u06.png"));
                 }
                 await Task.Delay(300);
             }
@@ -282,10 +283,10 @@ namespace AvaDevTools
                 if (deploy == null) return;
                 SelectVisualCompact(deploy);
                 await Task.Delay(500);
-                ShtShot("s01");
+                SaveStill2x(this, Path.Combine(frameDir, "s01.png"));
                 RaiseKey(Avalonia.Input.Key.Up, Avalonia.Input.KeyModifiers.Alt);
                 await Task.Delay(500);
-                ShtShot("s02");
+                SaveStill2x(this, Path.Combine(frameDir, "s02.png"));
 
                 // A chain placeholder if there is one, else any placeholder.
                 var chip = _treeDoc.Lines.FirstOrDefault(l => l != null
@@ -301,7 +302,7 @@ namespace AvaDevTools
                     await Task.Delay(300);
                     ShowPlaceholderPicker(chip);
                     await Task.Delay(700);
-                    ShtShot("s03");
+                    SaveStill2x(this, Path.Combine(frameDir, "s03.png"));
                     _openTreeMenu?.Hide();
                     await Task.Delay(300);
                     // Unfold step: the compact line of a covered root.
@@ -312,12 +313,12 @@ namespace AvaDevTools
                     var unfolded = _treeDoc.MaterializeInCompact(mid);
                     if (unfolded != null) _treeView.SetSelectedLine(unfolded);
                     await Task.Delay(500);
-                    ShtShot("s04");
+                    SaveStill2x(this, Path.Combine(frameDir, "s04.png"));
                 }
 
                 RaiseKey(Avalonia.Input.Key.Delete, Avalonia.Input.KeyModifiers.None);
                 await Task.Delay(500);
-                ShtShot("s05");
+                SaveStill2x(this, Path.Combine(frameDir, "s05.png"));
 
                 // Context menu, driven by the same context-request event a
                 // pointer right-click fires.
@@ -330,12 +331,12 @@ namespace AvaDevTools
                     RoutedEvent = InputElement.ContextRequestedEvent,
                 });
                 await Task.Delay(700);
-                ShtShot("s06");
+                SaveStill2x(this, Path.Combine(frameDir, "s06.png"));
                 _openTreeMenu?.Hide();
                 await Task.Delay(300);
                 RaiseKey(Avalonia.Input.Key.Up, Avalonia.Input.KeyModifiers.Shift);
                 await Task.Delay(500);
-                ShtShot("s07");
+                SaveStill2x(this, Path.Combine(frameDir, "s07.png"));
                 // Scoped view: reveal puts the box into the TREE and selects
                 // it, then the view scopes down onto it.
                 var boxVisual = FindAppControl("ThrottleCard");
@@ -348,7 +349,7 @@ namespace AvaDevTools
                         await Task.Delay(300);
                         ScopeToLine(boxLine);
                         await Task.Delay(600);
-                        ShtShot("s08");
+                        SaveStill2x(this, Path.Combine(frameDir, "s08.png"));
                         ExitScope();
                         await Task.Delay(400);
                     }
@@ -360,12 +361,12 @@ namespace AvaDevTools
                 // The search text is set and given time to apply before the first match is taken.
                 SearchNext();
                 await Task.Delay(500);
-                ShtShot("s09");
+                SaveStill2x(this, Path.Combine(frameDir, "s09.png"));
 
                 // The narrower width is the only change for the last still.
                 if (_inspectedRoot is Window wr) wr.Width = 600;
                 await Task.Delay(300);
-                ShtShot("s10");
+                SaveStill2x(this, Path.Combine(frameDir, "s10.png"));
             }
             catch (Exception ex)
             {
@@ -410,7 +411,7 @@ namespace AvaDevTools
                 // the click.
                 RevealRowActions("DataContext");
                 await Task.Delay(300);
-                ShtShot("t01");
+                SaveStill2x(this, Path.Combine(frameDir, "t01.png"));
                 ClickButton(RowActionButtonOf("DataContext", "⊙"));
                 await Task.Delay(600);
 
@@ -423,9 +424,9 @@ namespace AvaDevTools
                 _treeDoc.Expand(_treeDoc.Lines[0], true);
                 SetFilter("");
                 await Task.Delay(700);
-                ShtShot("t02");
+                SaveStill2x(this, Path.Combine(frameDir, "t02.png"));
                 // Both stills are taken of the same state with no delay between them.
-                ShtShot("t03");
+                SaveStill2x(this, Path.Combine(frameDir, "t03.png"));
 
                 var builds = FindAppControl("Builds") as Control;
                 // Giving Builds a new model is the change that the 1300 ms wait and the "Fold to
@@ -433,10 +434,10 @@ namespace AvaDevTools
                 if (builds != null)
                     builds.DataContext = new OrbitViewModel();
                 await Task.Delay(1300);
-                ShtShot("t04");
+                SaveStill2x(this, Path.Combine(frameDir, "t04.png"));
                 ClickButton(LegendButton("Fold to changes"));
                 await Task.Delay(700);
-                ShtShot("t05");
+                SaveStill2x(this, Path.Combine(frameDir, "t05.png"));
 
                 // The actions are revealed again before each pin, since they only appear on hover.
                 RevealRowActions("DataContext");
@@ -450,7 +451,7 @@ namespace AvaDevTools
                 await Task.Delay(400);
                 ClickButton(ShowMoreButton());
                 await Task.Delay(600);
-                ShtShot("t06");
+                SaveStill2x(this, Path.Combine(frameDir, "t06.png"));
             }
             catch (Exception ex)
             {
@@ -475,7 +476,7 @@ namespace AvaDevTools
                 int stop = 0;
                 // Stills are numbered in two digits, so they sort in capture order. The own-paint
                 // stills continue the same counter and sort after the orbit.
-                foreach (var (yaw, pitch, zoom, name) in OrbitStops())
+                foreach (var (yaw, pitch, zoom, name) in GestureShots())
                 {
                     // Set the camera, then a fixed settle before the grab.
                     _view3DTab.SetCamera(yaw, pitch, zoom);

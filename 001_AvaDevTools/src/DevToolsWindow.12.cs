@@ -386,7 +386,7 @@ public sealed partial class DevToolsWindow
         // finite.
         for (var i = 0; i < 20; i++)
         {
-            var placeholder = _treeDoc.Lines.FirstOrDefault(l => l.Kind == TreeLineKind.Placeholder && LinkedVisual(l, hostLine));
+            var placeholder = _treeDoc.Lines.FirstOrDefault(l => l.Kind == TreeLineKind.Placeholder && FromTreeSelection(l, hostLine));
             if (placeholder is null)
                 break;
             _treeDoc.ExpandPlaceholder(placeholder, false);

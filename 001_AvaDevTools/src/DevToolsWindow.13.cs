@@ -471,3 +471,24 @@ public sealed partial class DevToolsWindow : Window
     {
     }
 }
+
+/// <summary>The line menu's <c>menu.Item(...)</c> and <c>submenu.Item(...)</c>: <see cref="DevToolsWindow.Item"/>
+/// added to the menu it is called on.</summary>
+internal static class MenuItemExtensions
+{
+    internal static MenuItem Item(this MenuFlyout menu, string header, string icon, Action? action = null,
+        bool enabled = true, string? shortcut = null)
+    {
+        var item = DevToolsWindow.Item(header, icon, action, enabled, shortcut);
+        menu.Items.Add(item);
+        return item;
+    }
+
+    internal static MenuItem Item(this MenuItem parent, string header, string icon, Action? action = null,
+        bool enabled = true, string? shortcut = null)
+    {
+        var item = DevToolsWindow.Item(header, icon, action, enabled, shortcut);
+        parent.Items.Add(item);
+        return item;
+    }
+}

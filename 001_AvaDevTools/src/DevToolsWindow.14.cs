@@ -59,13 +59,13 @@ public sealed partial class DevToolsWindow : Window
         internal AvaloniaObject element;
 
         internal void Add(string header, string icon, Action action, bool enabled = true, string? gesture = null)
-            => menu.Items.Add(wq(header, icon, action, enabled, gesture));
+            => menu.Items.Add(Item(header, icon, action, enabled, gesture));
 
         internal MenuItem AddSubmenu(string header, string icon)
         {
             // A submenu has no action of its own. The caller adds its children to the returned
             // item's Items.
-            MenuItem item = wq(header, icon, null, true, null);
+            MenuItem item = Item(header, icon, null, true, null);
             menu.Items.Add(item);
             return item;
         }

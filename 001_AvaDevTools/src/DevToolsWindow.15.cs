@@ -20,7 +20,7 @@ public sealed partial class DevToolsWindow : Window
     {
       // frame advances only after both shots save, so a failed tick retries the same number and
       // may overwrite an app_ file. D4 keeps names sorting in order up to 9999.
-      try { SaveFrame(_inspectedRoot, Path.Combine(frameDir, $"app_{frame:D4}.png")); SaveFrame(this, Path.Combine(frameDir, $"dt_{frame:D4}.png")); frame++; } catch { }
+      try { SaveStill2x(_inspectedRoot, Path.Combine(frameDir, $"app_{frame:D4}.png")); SaveStill2x(this, Path.Combine(frameDir, $"dt_{frame:D4}.png")); frame++; } catch { }
     }
     t.Tick += Tick; t.Start();
     // Tags with the frame the next tick will write, not the last one saved.

@@ -72,29 +72,29 @@ public sealed partial class DevToolsWindow : Window
             {
                 bg.Flyout?.ShowAt(bg);
                 await Task.Delay(900);
-                Save("x-provenance");
+                SaveStill2x(this, Path.Combine(frameDir, "x-provenance.png"));
                 (bg.Flyout as PopupFlyoutBase)?.Hide();
             }
             SetFilter("");
             await Task.Delay(300);
             SelectElement(anchor);
             await Task.Delay(600);
-            Save("x-hero");
+            SaveStill2x(this, Path.Combine(frameDir, "x-hero.png"));
             SelectTab("3D");
             await Task.Delay(1500);
-            Save("x-3d");
+            SaveStill2x(this, Path.Combine(frameDir, "x-3d.png"));
             SelectTab("Problems");
             await _problemsTab.TriggerScan();
             await WaitUntil(() => _problemsTab.LastIssueCount > 0, 3000);
             await Task.Delay(500);
-            Save("x-problems");
+            SaveStill2x(this, Path.Combine(frameDir, "x-problems.png"));
 
-            var rows = MctCatalog(_problemsTab);
-            if (rows.FirstOrDefault(r => CardText(r).Contains("LatencyReadout")) is Button lat)
+            var rows = FlyoutButtons(_problemsTab);
+            if (rows.FirstOrDefault(r => GlyphText(r).Contains("LatencyReadout")) is Button lat)
             {
                 lat.Flyout.ShowAt(lat);
                 await Task.Delay(900);
-                Save("x-problem-detail");
+                SaveStill2x(this, Path.Combine(frameDir, "x-problem-detail.png"));
                 (lat.Flyout as PopupFlyoutBase)?.Hide();
                 await Task.Delay(300);
             }
@@ -104,22 +104,22 @@ public sealed partial class DevToolsWindow : Window
             LogCapture.Publish(LogEventLevel.Warning, "Gateway", "gw-eu-2 handshake retry 3/5 — TLS session cache miss");
             SelectTab("Logs");
             await Task.Delay(600);
-            Save("x-logs");
+            SaveStill2x(this, Path.Combine(frameDir, "x-logs.png"));
 
             _palette.Show();
             await WaitUntil(() => _palette.List.ItemCount > 5, 3000);
             await Task.Delay(400);
-            Save("x-palette-empty");
+            SaveStill2x(this, Path.Combine(frameDir, "x-palette-empty.png"));
             _palette.Input.Text = "deploy";
             await WaitUntil(() => _palette.List.ItemCount > 0, 3000);
             await Task.Delay(400);
-            Save("x-palette-deploy");
+            SaveStill2x(this, Path.Combine(frameDir, "x-palette-deploy.png"));
             _palette.Hide();
             await Task.Delay(300);
 
             _resourceExplainer.Show("AccentBrush", null);
             await Task.Delay(700);
-            Save("x-resources");
+            SaveStill2x(this, Path.Combine(frameDir, "x-resources.png"));
             _resourceExplainer.Hide();
             await Task.Delay(300);
 
@@ -130,12 +130,12 @@ public sealed partial class DevToolsWindow : Window
             ClickButton(anchor);
             await WaitUntil(() => _timelineTab.Capture.Count > 0, 3000);
             await Task.Delay(500);
-            var recs = MctCatalog(_timelineTab);
-            if (recs.LastOrDefault(r => CardText(r).Contains("Click")) is Button rec)
+            var recs = FlyoutButtons(_timelineTab);
+            if (recs.LastOrDefault(r => GlyphText(r).Contains("Click")) is Button rec)
             {
                 rec.Flyout.ShowAt(rec);
                 await Task.Delay(900);
-                Save("x-route");
+                SaveStill2x(this, Path.Combine(frameDir, "x-route.png"));
                 (rec.Flyout as PopupFlyoutBase)?.Hide();
                 await Task.Delay(300);
             }
@@ -151,7 +151,7 @@ public sealed partial class DevToolsWindow : Window
                 var filterBox = boxes.FirstOrDefault(t => t.PlaceholderText == "Filter properties…");
                 if (filterBox != null) filterBox.Text = "foreground";
                 await Task.Delay(600);
-                Save("x-inlines");
+                SaveStill2x(this, Path.Combine(frameDir, "x-inlines.png"));
                 if (filterBox != null) filterBox.Text = "";
                 await Task.Delay(300);
             }
@@ -164,7 +164,7 @@ public sealed partial class DevToolsWindow : Window
                 new Action(() => { DevLog($"CHOOSER pick -> {Path.GetFileName("MainWindow.axaml")}"); chooserFlyout.Hide(); }));
             chooserFlyout.ShowAt(_pickButton);
             await Task.Delay(700);
-            Save("x-chooser");
+            SaveStill2x(this, Path.Combine(frameDir, "x-chooser.png"));
             chooserFlyout.Hide();
             await Task.Delay(300);
 
@@ -183,7 +183,7 @@ public sealed partial class DevToolsWindow : Window
                 }));
             _updateFlyout.ShowAt(_versionBadge);
             await Task.Delay(700);
-            Save("x-update");
+            SaveStill2x(this, Path.Combine(frameDir, "x-update.png"));
             _updateFlyout.Hide();
 
             _versionText.Text = "12.1.8";
@@ -208,7 +208,7 @@ public sealed partial class DevToolsWindow : Window
                 .First(b => b.Name == "FleetUp"));
             var pod = pods.Children[pods.Children.Count - 1];
             await WaitUntil(() => _treeDoc.FindLine(pod) != null, 1500);
-            Save("x-live");
+            SaveStill2x(this, Path.Combine(frameDir, "x-live.png"));
 
             // A second window, so the tree shows every window.
             var auxWindow = new Window { Title = "Preferences", Width = 420, Height = 300,
@@ -222,7 +222,7 @@ public sealed partial class DevToolsWindow : Window
             var auxLine = _treeDoc.FindLine(auxWindow);
             if (auxLine != null) _treeView.SetSelectedLine(auxLine, true, true);
             await Task.Delay(500);
-            Save("x-windows");
+            SaveStill2x(this, Path.Combine(frameDir, "x-windows.png"));
             auxWindow.Close();
             await Task.Delay(400);
 
@@ -230,13 +230,13 @@ public sealed partial class DevToolsWindow : Window
             // its MCP page — two captures from one launch.
             OpenSettings(_settingsButton, false);
             await Task.Delay(500);
-            Save("x-settings");
+            SaveStill2x(this, Path.Combine(frameDir, "x-settings.png"));
             if (_settingsFlyout?.Content is Control host &&
                 host.GetVisualDescendants().OfType<TabControl>().FirstOrDefault() is { } flyTabs)
             {
                 flyTabs.SelectedIndex = 1;
                 await Task.Delay(600);
-                Save("x-settings-mcp");
+                SaveStill2x(this, Path.Combine(frameDir, "x-settings-mcp.png"));
             }
             _settingsFlyout?.Hide();
             await Task.Delay(300);
@@ -247,7 +247,7 @@ public sealed partial class DevToolsWindow : Window
                 await CallOwnEndpoint();
                 SelectTab("MCP Server");
                 await Task.Delay(700);
-                Save("");
+                SaveStill2x(this, Path.Combine(frameDir, ".png"));
             }
         }
         catch (Exception e)

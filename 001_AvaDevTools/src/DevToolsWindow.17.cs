@@ -52,7 +52,7 @@ namespace AvaDevTools
             {
                 try
                 {
-                    SaveWindowSurfaceTo(this,
+                    SaveStill2x(this,
                         Path.Combine(frameDir, name + ".png"));
                 }
                 catch { }

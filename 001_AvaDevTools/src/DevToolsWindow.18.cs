@@ -65,7 +65,7 @@ public sealed partial class DevToolsWindow : Window
             var scene = ExpandHeldScene();
             if (scene is not null) _treeView.SetSelectedLine(scene);
             await Task.Delay(500);
-            ReadFrame(frameDir, "h02");
+            SaveStill2x(this, Path.Combine(frameDir, "h02.png"));
 
             // h03: the properties of the first menu item, which is then
             // pinned to :pointerover.
@@ -78,7 +78,7 @@ public sealed partial class DevToolsWindow : Window
             }
             SelectTab("Properties");
             await Task.Delay(500);
-            ReadFrame(frameDir, "h03");
+            SaveStill2x(this, Path.Combine(frameDir, "h03.png"));
             // The pin is applied after h03 is saved, so only h04 shows the item in its pinned
             // :pointerover state.
             if (holder is not null) HoldMoment.PinClass(holder, ":pointerover", pin: true);
@@ -86,7 +86,7 @@ public sealed partial class DevToolsWindow : Window
             // h04: the styles of that item.
             SelectTab("Styles");
             await Task.Delay(500);
-            ReadFrame(frameDir, "h04");
+            SaveStill2x(this, Path.Combine(frameDir, "h04.png"));
 
             // h05: the first button after the hold button, clicked.
             var dragSurface = _holdButton.Parent as Avalonia.Controls.Panel;
@@ -97,14 +97,14 @@ public sealed partial class DevToolsWindow : Window
                 .OfType<Button>().FirstOrDefault();
             ClickButton(pill);
             await Task.Delay(500);
-            ReadFrame(frameDir, "h05");
+            SaveStill2x(this, Path.Combine(frameDir, "h05.png"));
 
             // h06: the capture flyout hidden and the hold chooser open.
             _captureFlyout?.Hide();
             await Task.Delay(300);
             OpenHoldChooser();
             await Task.Delay(500);
-            ReadFrame(frameDir, "h06");
+            SaveStill2x(this, Path.Combine(frameDir, "h06.png"));
         }
         catch (Exception ex) { Console.WriteLine("HOLDSTORY FAIL " + ex); }
         finally { Environment.Exit(0); }
@@ -135,9 +135,9 @@ public sealed partial class DevToolsWindow : Window
             if (deployButton is null) return;
             // The story goes through the tool's own MCP endpoint, with the
             // same find_elements queries an external agent would send.
-            var idResult = await CallOwnTool("find_elements", "{\"query\":\"Deploy\"}");
+            var idResult = await McpCall("find_elements", "{\"query\":\"Deploy\"}");
             int deployId = IdInReply(idResult, "DeployButton");
-            var filterResult = await CallOwnTool("find_elements", "{\"query\":\"filter\"}");
+            var filterResult = await McpCall("find_elements", "{\"query\":\"filter\"}");
             int filterId = IdInReply(filterResult, "BuildFilter");
             // Without a deploy id there is nothing to click, so the story stops here. A missing
             // filter id only skips the typing step.
@@ -153,7 +153,7 @@ public sealed partial class DevToolsWindow : Window
                 if (box.BoxShadow.Count > 0) box.BoxShadow = default;
 
             // i02: one click on the deploy button through the MCP click tool.
-            await CallOwnTool("click", $"{{\"elementId\":{deployId}}}");
+            await McpCall("click", $"{{\"elementId\":{deployId}}}");
             // The still is saved only once the click has settled, or after 4 s at most.
             await WaitUntil(() => !AvaDevTools.Mcp.McpInput.ClickInFlight, 4000);
             await Task.Delay(500);
@@ -165,13 +165,13 @@ public sealed partial class DevToolsWindow : Window
             await Task.Delay(300);
             if (filterId > 0)
             {
-                await CallOwnTool("type_text", $"{{\"elementId\":{filterId},\"text\":\"orbit\"}}");
-                await CallOwnTool("press_key", "{\"keys\":\"Ctrl+A\"}");
+                await McpCall("type_text", $"{{\"elementId\":{filterId},\"text\":\"orbit\"}}");
+                await McpCall("press_key", "{\"keys\":\"Ctrl+A\"}");
             }
             // This wait runs even when no keys were sent because the filter id was not found.
             await WaitUntil(() => !AvaDevTools.Mcp.McpInput.KeyInFlight, 4000);
             await Task.Delay(600);
-            ReadFrame(frameDir, "i03");
+            SaveStill2x(this, Path.Combine(frameDir, "i03.png"));
 
             // i04: the settings flyout, on its second tab.
             OpenSettings(_settingsButton);
@@ -184,7 +184,7 @@ public sealed partial class DevToolsWindow : Window
                 {
                     settingsTabs.SelectedIndex = 1; // Timeline
                     await Task.Delay(600);
-                    ReadFrame(frameDir, "i04");
+                    SaveStill2x(this, Path.Combine(frameDir, "i04.png"));
                 }
             }
             _settingsFlyout?.Hide();
@@ -195,7 +195,7 @@ public sealed partial class DevToolsWindow : Window
             await CallOwnEndpoint();
             SelectTab("MCP Server");
             await Task.Delay(700);
-            ReadFrame(frameDir, "i05");
+            SaveStill2x(this, Path.Combine(frameDir, "i05.png"));
         }
         catch (Exception ex) { Console.WriteLine("INPUTSTORY FAIL " + ex); }
         finally { Environment.Exit(0); }

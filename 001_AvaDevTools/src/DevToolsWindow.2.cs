@@ -539,19 +539,19 @@ public sealed partial class DevToolsWindow : Window
         // are subscribed here.
         if (!string.IsNullOrEmpty(scenario))
         {
-            Opened += (_, _) => _ = RunScenarioAsync(scenario);
+            Opened += (_, _) => StartDemoScene(scenario);
         }
 
         var treeScenario = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_TREE");
         if (!string.IsNullOrEmpty(treeScenario))
         {
-            Opened += (_, _) => _ = RunTreeScenarioAsync(treeScenario);
+            Opened += (_, _) => _ = RunTreeSceneAsync(treeScenario);
         }
 
         var trackScenario = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_TRACK");
         if (!string.IsNullOrEmpty(trackScenario))
         {
-            Opened += (_, _) => _ = RunTrackScenarioAsync(trackScenario);
+            Opened += (_, _) => RunTrackTabScene(trackScenario);
         }
 
         // Flags like this one are enabled only by the exact value "1". The path-style variables
@@ -563,15 +563,17 @@ public sealed partial class DevToolsWindow : Window
             Opened += (_, _) => Dispatcher.UIThread.Post(RunTreeSelfTest, DispatcherPriority.Background);
         }
 
+#if false // RunTreeUiTest has no body anywhere (see README)
         if (Environment.GetEnvironmentVariable("AVA_DEVTOOLS_UI_TEST") == "1")
         {
             Opened += (_, _) => Dispatcher.UIThread.Post(() => RunTreeUiTest(), DispatcherPriority.Background);
         }
+#endif
 
         var replayPath = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_REPLAY");
         if (!string.IsNullOrEmpty(replayPath))
         {
-            Opened += (_, _) => ReplayFile(replayPath);
+            Opened += (_, _) => _ = SessionRunner.RunAsync(replayPath);
         }
 
         if (Environment.GetEnvironmentVariable("AVA_DEVTOOLS_TIMELINE_DEMO") == "1")
@@ -582,85 +584,93 @@ public sealed partial class DevToolsWindow : Window
         var storyDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_TIMELINE");
         if (!string.IsNullOrEmpty(storyDir))
         {
-            Opened += (_, _) => _ = RunTimelineStoryAsync(storyDir);
+            Opened += (_, _) => RunTimelineStoryScenario(storyDir);
         }
 
         var holdStoryDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_HOLD");
         if (!string.IsNullOrEmpty(holdStoryDir))
         {
-            Opened += (_, _) => _ = RunHoldStoryAsync(holdStoryDir);
+            Opened += (_, _) => StartHoldStory(holdStoryDir);
         }
 
         var treeStoryDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_TREE_STORY");
         if (!string.IsNullOrEmpty(treeStoryDir))
         {
-            Opened += (_, _) => _ = RunTreeStoryAsync(treeStoryDir);
+            Opened += (_, _) => RunTreeStoryScenario(treeStoryDir);
         }
 
         var trackStoryDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_TRACK_STORY");
         if (!string.IsNullOrEmpty(trackStoryDir))
         {
-            Opened += (_, _) => _ = RunTrackStoryAsync(trackStoryDir);
+            Opened += (_, _) => RunTrackStoryScenario(trackStoryDir);
         }
 
         var explainStoryDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_EXPLAIN_STORY");
         if (!string.IsNullOrEmpty(explainStoryDir))
         {
-            Opened += (_, _) => _ = RunExplainStoryAsync(explainStoryDir);
+            Opened += (_, _) => ExplainStory(explainStoryDir);
         }
 
         var liveStoryDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_LIVE_STORY");
         if (!string.IsNullOrEmpty(liveStoryDir))
         {
-            Opened += (_, _) => _ = RunLiveStoryAsync(liveStoryDir);
+            Opened += (_, _) => RunLiveStory(liveStoryDir);
         }
 
+#if false // its story has no body anywhere (see README)
         var agentStoryDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_AGENT_STORY");
         if (!string.IsNullOrEmpty(agentStoryDir))
         {
             Opened += (_, _) => _ = RunAgentStoryAsync(agentStoryDir);
         }
+#endif
 
+#if false // its story has no body anywhere (see README)
         var reproStoryDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_REPRO_STORY");
         if (!string.IsNullOrEmpty(reproStoryDir))
         {
             Opened += (_, _) => _ = RunReproStoryAsync(reproStoryDir);
         }
+#endif
 
+#if false // its story has no body anywhere (see README)
         var variantsStoryDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_VARIANTS_STORY");
         if (!string.IsNullOrEmpty(variantsStoryDir))
         {
             Opened += (_, _) => _ = RunVariantsStoryAsync(variantsStoryDir);
         }
+#endif
 
         var orbitDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_3D");
         if (!string.IsNullOrEmpty(orbitDir))
         {
-            Opened += (_, _) => _ = RunOrbitScenarioAsync(orbitDir);
+            Opened += (_, _) => RunView3DOrbitScenario(orbitDir);
         }
 
         var docsShotsDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_DOCS_SHOTS");
         if (!string.IsNullOrEmpty(docsShotsDir))
         {
-            Opened += (_, _) => _ = RunDocsShotsAsync(docsShotsDir);
+            Opened += (_, _) => _ = DocsAssets(docsShotsDir);
         }
 
+#if false // its story has no body anywhere (see README)
         var a11yStoryDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_A11Y_STORY");
         if (!string.IsNullOrEmpty(a11yStoryDir))
         {
             Opened += (_, _) => _ = RunA11yStoryAsync(a11yStoryDir);
         }
+#endif
 
         var inputStoryDir = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SCENARIO_INPUT_STORY");
         if (!string.IsNullOrEmpty(inputStoryDir))
         {
-            Opened += (_, _) => _ = RunInputStoryAsync(inputStoryDir);
+            Opened += (_, _) => StartInputStory(inputStoryDir);
         }
 
         var startTab = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_TAB");
         if (!string.IsNullOrEmpty(startTab))
         {
-            Opened += (_, _) => Dispatcher.UIThread.Post(() => ShowTabByTitle(startTab!), DispatcherPriority.Background);
+            Opened += (_, _) => Dispatcher.UIThread.Post(() => SelectTab(startTab!), DispatcherPriority.Background);
         }
 
         var selectType = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SELECT");
@@ -672,7 +682,7 @@ public sealed partial class DevToolsWindow : Window
         var treeUi = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_TREE_UI");
         if (!string.IsNullOrEmpty(treeUi))
         {
-            Opened += (_, _) => _ = RunTreeUiScreenshotsAsync(treeUi);
+            Opened += (_, _) => Dispatcher.UIThread.Post(() => RunTreeUiSteps(treeUi), DispatcherPriority.Background);
         }
 
         var elementShotPath = Environment.GetEnvironmentVariable("AVA_DEVTOOLS_SHOT_ELEMENT");

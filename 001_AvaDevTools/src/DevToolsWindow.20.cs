@@ -19,8 +19,8 @@ namespace AvaDevTools
         /// </summary>
         private async void RunTrackTabScene(string frameDir)
         {
-            var recorder = new SceneRecorder();
-            recorder.Owner = this;
+            var recorder = new TrackSceneState();
+            recorder.owner = this;
             recorder.frameDir = frameDir;
             // This has no effect when the directory already exists.
             Directory.CreateDirectory(recorder.frameDir);
@@ -38,18 +38,18 @@ namespace AvaDevTools
             // Ticks run on the UI thread, so frames are captured only while the script is
             // awaiting. At 100 ms, that is about ten frames per second.
             var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-            timer.Tick += recorder.OnFrameTick;
+            timer.Tick += recorder.OnTick;
             timer.Start();
             PrepareTrackBuckets();
             try
             {
-                recorder.Scene("intro");
-                recorder.MoveTo(new Point(Width - 120, Height - 80), false);
+                recorder.Announce("intro");
+                recorder.CursorAtPoint(new Point(Width - 120, Height - 80), false);
                 await Task.Delay(3000);
 
-                recorder.Scene("pick");
+                recorder.Announce("pick");
                 await Task.Delay(600);
-                recorder.PointAt(_pickButton, true);
+                recorder.CursorAt(_pickButton, true);
                 _pickButton.IsChecked = true;
                 await Task.Delay(600);
                 foreach (string name in new[] { "AutoScale", "DeployButton" })
@@ -59,7 +59,7 @@ namespace AvaDevTools
                     // scene timing stays the same.
                     if (control != null)
                     {
-                        recorder.PointAt(control, false);
+                        recorder.CursorAt(control, false);
                         RemoveAdorner();
                         AddAdorner(control, null);
                     }
@@ -71,22 +71,22 @@ namespace AvaDevTools
                 TextBlock? deployText = FindAppControl("DeployButton")?.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault();
                 if (deployText != null)
                 {
-                    recorder.PointAt(deployText, true);
+                    recorder.CursorAt(deployText, true);
                     SelectVisualCompact(deployText);
                 }
                 await Task.Delay(2200);
 
-                recorder.Scene("hover");
+                recorder.Announce("hover");
                 await Task.Delay(500);
                 SetFilter("DataContext");
                 await Task.Delay(900);
                 RevealRowActions("DataContext");
-                recorder.PointAt(RowActionButtonOf("DataContext", "⊙"), false);
+                recorder.CursorAt(RowActionButtonOf("DataContext", "⊙"), false);
                 await Task.Delay(1900);
 
-                recorder.Scene("track");
+                recorder.Announce("track");
                 await Task.Delay(400);
-                recorder.PointAt(RowActionButtonOf("DataContext", "⊙"), true);
+                recorder.CursorAt(RowActionButtonOf("DataContext", "⊙"), true);
                 ClickButton(RowActionButtonOf("DataContext", "⊙"));
                 await Task.Delay(1600);
                 // Entries in Lines can be null, so they are skipped before their kind is checked.
@@ -100,24 +100,24 @@ namespace AvaDevTools
                 SetFilter("");
                 await Task.Delay(1000);
 
-                recorder.Scene("legend");
+                recorder.Announce("legend");
                 await Task.Delay(500);
                 List<StackPanel>? legendItems = ((Visual)_trackLegend).GetVisualDescendants().OfType<WrapPanel>().FirstOrDefault()
                     ?.Children.OfType<StackPanel>().ToList();
                 if (legendItems != null && legendItems.Count > 0)
                 {
-                    recorder.PointAt(legendItems[0], false);
+                    recorder.CursorAt(legendItems[0], false);
                     await Task.Delay(1500);
                     // Points at the middle legend item: 5 items gives index 2. With a single item,
                     // the pointer returns to index 0.
-                    recorder.PointAt(legendItems[legendItems.Count / 2], false);
+                    recorder.CursorAt(legendItems[legendItems.Count / 2], false);
                     await Task.Delay(1500);
                 }
                 await Task.Delay(900);
 
-                recorder.Scene("change");
+                recorder.Announce("change");
                 await Task.Delay(600);
-                recorder.PointAt(FindAppControl("Builds"), false);
+                recorder.CursorAt(FindAppControl("Builds"), false);
                 await Task.Delay(700);
                 // The assignment is skipped when "Builds" is not found or is not a Control.
                 // Replacing its DataContext gives the tracker a change to show.
@@ -125,37 +125,37 @@ namespace AvaDevTools
                     builds.DataContext = new OrbitViewModel();
                 await Task.Delay(3400);
 
-                recorder.Scene("fold");
+                recorder.Announce("fold");
                 await Task.Delay(600);
                 Button fold = LegendButton("Fold to changes");
-                recorder.PointAt(fold, true);
+                recorder.CursorAt(fold, true);
                 await Task.Delay(500);
                 ClickButton(fold);
                 await Task.Delay(3400);
 
-                recorder.Scene("pin");
+                recorder.Announce("pin");
                 await Task.Delay(600);
                 RevealRowActions("DataContext");
-                recorder.PointAt(RowPinButtonOf("DataContext"), true);
+                recorder.CursorAt(RowPinButtonOf("DataContext"), true);
                 await Task.Delay(500);
                 ClickButton(RowPinButtonOf("DataContext"));
                 await Task.Delay(2100);
-                recorder.PointAt(ShowMoreButton(), true);
+                recorder.CursorAt(ShowMoreButton(), true);
                 await Task.Delay(400);
                 ClickButton(ShowMoreButton());
                 await Task.Delay(1500);
                 RevealRowActions("Background");
-                recorder.PointAt(RowPinButtonOf("Background"), true);
+                recorder.CursorAt(RowPinButtonOf("Background"), true);
                 await Task.Delay(500);
                 ClickButton(RowPinButtonOf("Background"));
                 await Task.Delay(1800);
-                recorder.PointAt(ShowMoreButton(), true);
+                recorder.CursorAt(ShowMoreButton(), true);
                 await Task.Delay(400);
                 ClickButton(ShowMoreButton());
                 await Task.Delay(2200);
 
-                recorder.Scene("outro");
-                recorder.MoveTo(new Point(Width / 2 + 220, Height - 60), false);
+                recorder.Announce("outro");
+                recorder.CursorAtPoint(new Point(Width / 2 + 220, Height - 60), false);
                 await Task.Delay(600);
                 SaveStill2x(this, Path.Combine(recorder.frameDir, "tab-track@2x.png"));
                 await Task.Delay(3000);

@@ -26,7 +26,7 @@ namespace AvaDevTools
             if (_inspectedRoot is Window win) { win.Width = 640; win.Height = 1000; }
             // Lets layout settle before any frame is captured.
             await Task.Delay(500);
-            int frame = 0;
+            var scene = new TreeSceneState { owner = this, frameDir = frameDir };
             // Taken after the settle delay, so the printed elapsed time covers only the captured
             // run.
             var rigStart = DateTime.UtcNow;
@@ -34,21 +34,21 @@ namespace AvaDevTools
             // The ticks run on the UI thread, and each await below frees it, so frames land
             // between steps. The post-increment numbers frames from 0, so after 30 ticks frame is
             // 30. At 100 ms per tick, the 3200 ms intro gives about 32 frames.
-            timer.Tick += (_, __) => CaptureSceneFrame(frameDir, frame++);
+            timer.Tick += scene.OnTick;
             timer.Start();
 
             try
             {
                 // Intro: cursor arrives near the program's right edge
-                Stage("intro");
-                MoveCursorTo(
-                    new Avalonia.Point(Width - 120, Height - 80), curved: false);
+                scene.Announce("intro");
+                scene.CursorAtPoint(
+                    new Avalonia.Point(Width - 120, Height - 80));
                 await Task.Delay(3200);
 
                 // pick button
-                Stage("pick");
+                scene.Announce("pick");
                 await Task.Delay(700);
-                RipplesAt(_pickButton, hover: true);
+                scene.CursorAt(_pickButton, click: false);
                 _pickButton.IsChecked = true;
                 await Task.Delay(600);
 
@@ -58,7 +58,7 @@ namespace AvaDevTools
                     var ctl = FindAppControl(name);
                     if (ctl != null)
                     {
-                        RipplesAt(ctl, hover: false);
+                        scene.CursorAt(ctl, click: true);
                         RemoveAdorner();
                         AddAdorner(ctl, null);
                     }
@@ -71,13 +71,13 @@ namespace AvaDevTools
                 var label = deploy?.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault();
                 if (label != null)
                 {
-                    RipplesAt(label, hover: true);
+                    scene.CursorAt(label, click: false);
                     SelectVisualCompact(label);
                 }
                 await Task.Delay(2600);
 
                 // peel from the selected label, one step at a time
-                Stage("peel");
+                scene.Announce("peel");
                 await Task.Delay(700);
                 // Three Alt+Up steps. The cursor moves to the step button only when the third
                 // field of the tuple is true; the key is raised either way.
@@ -88,7 +88,7 @@ namespace AvaDevTools
                     {
                         var step = _treeView.StepButtonsFor(sel);
                         if (step.HasValue && step.Value.Item3)
-                            MoveCursorTo(TreeToRoot(step.Value.Item1.Center), curved: true);
+                            scene.CursorAtPoint(scene.ToHost(step.Value.Item1.Center));
                     }
                     await Task.Delay(350);
                     RaiseKey(Key.Up, KeyModifiers.Alt);
@@ -96,13 +96,13 @@ namespace AvaDevTools
                 }
 
                 // open the picker on a chain's placeholder
-                Stage("picker");
+                scene.Announce("picker");
                 await Task.Delay(700);
                 // The null check skips empty slots in Lines.
                 var ph = _treeDoc.Lines.FirstOrDefault(l => l != null && l.Kind == TreeLineKind.Placeholder && l.IsChain);
                 if (ph != null)
                 {
-                    MoveCursorTo(TreeToRoot(_treeView.LineTextPoint(ph)), curved: true);
+                    scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(ph)));
                     _treeView.SetSelectedLine(ph, announce: true);
                     await Task.Delay(400);
                     ShowPlaceholderPicker(ph); // the placeholder button opens this menu
@@ -114,7 +114,7 @@ namespace AvaDevTools
                     var items = (_openTreeMenu as MenuFlyout)?.Items.OfType<MenuItem>().Skip(mid).FirstOrDefault();
                     if (items != null)
                     {
-                        RipplesAt(items, hover: true);
+                        scene.CursorAt(items, click: false);
                         items.Focus();
                     }
                     await Task.Delay(2200);
@@ -127,40 +127,40 @@ namespace AvaDevTools
                 }
 
                 await Task.Delay(1800);
-                Stage("hide");
+                scene.Announce("hide");
                 await Task.Delay(700);
                 var hdr = _treeView.SelectedLine;
-                if (hdr != null) MoveCursorTo(TreeToRoot(_treeView.LineTextPoint(hdr)), curved: true);
+                if (hdr != null) scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(hdr)));
                 await Task.Delay(350);
                 RaiseKey(Key.Delete, KeyModifiers.None);
                 await Task.Delay(2000);
-                Stage("menu");
+                scene.Announce("menu");
                 await Task.Delay(700);
                 // right-click an element line, preferring a button
                 var cm = _treeDoc.Lines.FirstOrDefault(l => l.Kind == TreeLineKind.Element && l.Element is Button)
                          ?? _treeDoc.Lines.FirstOrDefault(l => l.Kind == TreeLineKind.Element);
                 if (cm != null)
                 {
-                    MoveCursorTo(TreeToRoot(_treeView.LineTextPoint(cm)), curved: true);
+                    scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(cm)));
                     _treeView.SetSelectedLine(cm, announce: true); _treeView.InputTarget.Focus();
                     await Task.Delay(400);
                     ShowLineContextMenu(cm);
                     await Task.Delay(1200);
                     // The third menu item, or null when the menu has fewer than three.
                     var mi = (_openTreeMenu as MenuFlyout)?.Items.OfType<MenuItem>().Skip(2).FirstOrDefault();
-                    if (mi != null) RipplesAt(mi, hover: false);
+                    if (mi != null) scene.CursorAt(mi, click: true);
                     await Task.Delay(2200);
                     ((FlyoutBase)_openTreeMenu)?.Hide();
                     await Task.Delay(400);
                 }
                 // Fold by key
-                Stage("fold");
+                scene.Announce("fold");
                 await Task.Delay(700);
                 var sel2 = _treeView.SelectedLine;
-                if (sel2 != null) MoveCursorTo(TreeToRoot(_treeView.LineTextPoint(sel2)), curved: false);
+                if (sel2 != null) scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(sel2)));
                 RaiseKey(Key.Up, KeyModifiers.Shift);
                 await Task.Delay(2200);
-                Stage("scope");
+                scene.Announce("scope");
                 await Task.Delay(700);
                 // scope: select a text box's line, scope the view to it, then leave the scope
                 var btn = _inspectedRoot.GetVisualDescendants().OfType<TextBox>().FirstOrDefault();
@@ -168,33 +168,33 @@ namespace AvaDevTools
                 var target = btn == null ? null : _treeDoc.Reveal(btn);
                 if (target != null)
                 {
-                    MoveCursorTo(TreeToRoot(_treeView.LineTextPoint(target)), curved: true);
+                    scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(target)));
                     _treeView.SetSelectedLine(target, announce: true); _treeView.InputTarget.Focus();
                     await Task.Delay(700);
                     ScopeToLine(target);
                     await Task.Delay(1200);
-                    RipplesAt(_treeBanner, hover: false);
+                    scene.CursorAt(_treeBanner, click: true);
                     await Task.Delay(2000);
                     ExitScope();
                 }
 
                 // Search: type a query, step, then step again with the same query
                 await Task.Delay(1200);
-                Stage("search");
+                scene.Announce("search");
                 await Task.Delay(700);
-                RipplesAt(_treeSearchBox, hover: true);
+                scene.CursorAt(_treeSearchBox, click: false);
                 _treeSearchBox.Text = "Slider";
                 await Task.Delay(500);
                 // The second SearchNext with the same query steps on to the following match.
                 SearchNext();
                 await Task.Delay(1700);
-                RipplesAt(_treeSearchBox, hover: true);
+                scene.CursorAt(_treeSearchBox, click: false);
                 SearchNext();
                 await Task.Delay(1500);
 
-                Stage("live");
+                scene.Announce("live");
                 await Task.Delay(700);
-                MoveCursorTo(TreeToRoot(new Avalonia.Point(_treeView.Bounds.Width - 90, 150)), curved: false);
+                scene.CursorAtPoint(scene.ToHost(new Avalonia.Point(_treeView.Bounds.Width - 90, 150)));
 
                 // Widen the inspected window in steps and hold
                 if (_inspectedRoot is Window wWide)
@@ -204,9 +204,9 @@ namespace AvaDevTools
                     { wWide.Width = wid; await Task.Delay(900); }
                 }
                 await Task.Delay(1300);
-                Stage("outro");
-                MoveCursorTo(
-                    new Avalonia.Point(Width / 2 + 220, Height - 60), curved: false);
+                scene.Announce("outro");
+                scene.CursorAtPoint(
+                    new Avalonia.Point(Width / 2 + 220, Height - 60));
                 await Task.Delay(700);
                 // Together with the line above, this holds the outro for 3.7 s of frames.
                 await Task.Delay(3000);
@@ -216,7 +216,7 @@ namespace AvaDevTools
                 // Runs even when a step throws, so capture stops and the counts are always
                 // printed.
                 timer.Stop();
-                Console.WriteLine($"TREESCENE {frame} end");
+                Console.WriteLine($"TREESCENE {scene.frame} end");
                 // Up to three decimals, for example 61.25.
                 Console.WriteLine($"TREEELAPSED {(DateTime.UtcNow - rigStart).TotalSeconds:0.###}");
                 // Ends the process with code 0 even after a failed step.

@@ -90,10 +90,10 @@ public sealed partial class DevToolsWindow : Window
         if (element2 != null)
         {
             var copy = menu.Item("Copy", "copy");
-            copy.Item("Path", "path", () => CopyPath(element2), shortcut: "Ctrl+C");
-            copy.Item("As XAML", "xaml", () => CopyXaml(element2), shortcut: "Ctrl+Shift+C");
-            copy.Item("Screenshot", "camera", () => CopyScreenshot(element2), enabled: element2 is Visual);
-            copy.Item("As bug report", "report", () => BugReport.CopyReport(_treeDoc, line, _scope.TopLevels), enabled: element2 is Visual);
+            copy.Item("Path", "path", () => CopyPath(line), shortcut: "Ctrl+C");
+            copy.Item("As XAML", "xaml", () => CopyXaml(line), shortcut: "Ctrl+Shift+C");
+            copy.Item("Screenshot", "camera", () => CopyElementScreenshot(element2), enabled: element2 is Visual);
+            copy.Item("As bug report", "report", () => CopyBugReport(line), enabled: element2 is Visual);
             var location = SourceInfoHelper.Get(element2);
             // Disabled both when no source info is found and when it has no file path.
             menu.Item("Select in editor", "editor", () => SelectInEditor(line), shortcut: "Ctrl+E", enabled: location?.FilePath != null);
@@ -109,18 +109,68 @@ public sealed partial class DevToolsWindow : Window
         }
         else
         {
-            menu.Item("Copy path", "path", () =>
-            {
-                // A line with an anchor value copies the anchor with its property name and value
-                // instead of a path.
-                if (line.AnchorValue is { } anchor)
-                    LineCopy.Text(anchor, line.PropertyName, line.PropertyValue);
-                else
-                    CopyLinePath(line);
-            }, shortcut: "Ctrl+C");
+            menu.Item("Copy path", "path", () => CopyLinePath(line), shortcut: "Ctrl+C");
         }
 
         return menu;
+    }
+
+    // ---- the line menu's actions ----
+
+    /// <summary>Collapses the ancestors around the line into the compact path; keepViews keeps the
+    /// user's own view roots on it.</summary>
+    private void CollapseToSegment(TreeLine line, bool keepViews) => CompactAround(line, keepViews);
+
+    private void CollapseLineTree(TreeLine line) => _treeDoc.Collapse(line);
+
+    private void EnterFocusedTree(TreeLine line) => FocusOnLine(line);
+
+    private void EnterScope(TreeLine line) => ScopeToLine(line);
+
+    /// <summary>
+    /// Only a Control can be brought into view. Any other element makes this a no-op.
+    /// </summary>
+    private static void BringToView(TreeLine line) => (line.Element as Control)?.BringIntoView();
+
+    /// <summary>
+    /// Elements that are not an InputElement are ignored through the null-conditional.
+    /// </summary>
+    private static void FocusElement(TreeLine line)
+        => (line.Element as InputElement)?.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
+
+    private static void InvalidateVisual(TreeLine line) => (line.Element as Visual)?.InvalidateVisual();
+
+    private void CopyPath(TreeLine line) => CopyToClipboard(TreeDocument.PathOf(line));
+
+    private void CopyXaml(TreeLine line) => CopyToClipboard(OpenTagOf(line));
+
+    private void CopyLinePath(TreeLine line) => CopyToClipboard(TreeDocument.PathOf(line));
+
+    /// <summary>Opens the XAML site of the line's element in the editor, when it has one.</summary>
+    private void SelectInEditor(TreeLine line)
+    {
+        if (line.Element is { } element && SourceInfoHelper.Get(element) is { FilePath: { } path } location)
+            EditorLauncher.Open(path, location.Line, this);
+    }
+
+    private void SelectProperties(TreeLine line)
+    {
+        // The line is selected before the tab switch, so the Properties tab opens on this
+        // element.
+        _treeView.SetSelectedLine(line, true, true);
+        SelectTab("Properties");
+    }
+
+    private void ObserveInTimeline(TreeLine line)
+    {
+        if (line.Element is { } element) _timelineTab.ObserveElement(element);
+        SelectTab("Timeline");
+    }
+
+    private void ObserveDataContext(System.ComponentModel.INotifyPropertyChanged dataContext)
+    {
+        _timelineTab.ObserveNotify(dataContext);
+        SelectTab("Timeline");
     }
 
     /// <summary>Shows a flyout anchored at a point of the line rather than its whole

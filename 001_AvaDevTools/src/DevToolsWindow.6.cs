@@ -162,10 +162,10 @@ public sealed partial class DevToolsWindow : Window
         var trackButton = RowActionButton();
         trackButton.Click += (_, _) =>
         {
-            // With no tracker the toggle does nothing, but the view model's track state is still
-            // refreshed.
-            _tracker?.Toggle(entry.Name, _viewModel.Inspected);
-            _viewModel.RefreshTrackState();
+            // Tracking is matched by property name. Clicking on an already tracked name stops
+            // tracking instead of restarting it; either way the rows' track state is refreshed.
+            if (_tracker?.Matches(entry.Name) ?? false) StopTracking();
+            else StartTracking(entry);
         };
 
         var pinButton = new Button

@@ -26,8 +26,8 @@ public sealed partial class DevToolsWindow
             {
                 // The frame number is zero-padded to four digits. Frame 7 saves app_0007.png and
                 // dt_0007.png.
-                SaveFrame(owner._inspectedRoot, Path.Combine(frameDir, $"app_{frame:D4}.png"));
-                SaveFrame(owner, Path.Combine(frameDir, $"dt_{frame:D4}.png"));
+                SaveStill2x(owner._inspectedRoot, Path.Combine(frameDir, $"app_{frame:D4}.png"));
+                SaveStill2x(owner, Path.Combine(frameDir, $"dt_{frame:D4}.png"));
                 // The counter advances only when both saves succeed. A failing tick is dropped,
                 // and the same index is reused on the next tick.
                 frame++;
@@ -74,8 +74,8 @@ public sealed partial class DevToolsWindow
         {
             try
             {
-                SaveFrame(owner._inspectedRoot, Path.Combine(frameDir, $"app_{frame:D4}.png"));
-                SaveFrame(owner, Path.Combine(frameDir, $"dt_{frame:D4}.png"));
+                SaveStill2x(owner._inspectedRoot, Path.Combine(frameDir, $"app_{frame:D4}.png"));
+                SaveStill2x(owner, Path.Combine(frameDir, $"dt_{frame:D4}.png"));
                 frame++;
             }
             catch { }

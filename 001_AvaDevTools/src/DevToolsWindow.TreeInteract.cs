@@ -36,42 +36,16 @@ public sealed partial class DevToolsWindow : Window
         string? inputStoryDir, string? startTab, string? selectType, string? treeUi,
         string? elementShotPath)
     {
-        captureButton.Click += (_, _) =>
-        {
-            // The flyout is created once and reused, but its content is rebuilt on every click so
-            // the chooser reflects the current state.
-            _captureFlyout ??= new Flyout { Placement = PlacementMode.Bottom };
-            _captureFlyout.Content = BuildCaptureChooser();
-            _captureFlyout.ShowAt(captureButton);
-        };
+        captureButton.Click += (_, _) => ShowCaptureMenu(captureButton);
 
-        modeCombo.SelectionChanged += (_, _) =>
-        {
-            // The adorner is removed before the structure changes and put back after a line is
-            // selected again.
-            RemoveAdorner();
-            // Index 0, an unselected combo (-1) and any unknown index all fall back to the visual
-            // structure.
-            _treeDoc.SetMode(modeCombo.SelectedIndex switch
-            {
-                1 => TreeStructureMode.Logical,
-                2 => TreeStructureMode.Automation,
-                _ => TreeStructureMode.Visual,
-            });
-            ApplyModeColumns();
-            // Switching structure can leave nothing selected. Falling back to the root keeps the
-            // adorner and the columns tied to some element.
-            if (_treeView?.SelectedLine == null)
-                SelectRootNode();
-            UpdateAdorner();
-        };
+        modeCombo.SelectionChanged += (_, _) => SelectMode((Mode)modeCombo.SelectedIndex);
 
         if (scenarioDir != null)
-            Opened += (_, _) => RunDemoScenario(scenarioDir);
+            Opened += (_, _) => StartDemoScene(scenarioDir);
         if (treeScenarioDir != null)
-            Opened += (_, _) => RunTreeScenario(treeScenarioDir);
+            Opened += (_, _) => _ = RunTreeSceneAsync(treeScenarioDir);
         if (trackScenarioDir != null)
-            Opened += (_, _) => RunTrackScenario(trackScenarioDir);
+            Opened += (_, _) => RunTrackTabScene(trackScenarioDir);
         // Posting at Background priority defers each run until the Opened handler has returned and
         // higher-priority layout and render work has been done. The three scenarios above run
         // directly inside the Opened handler instead.
@@ -80,29 +54,37 @@ public sealed partial class DevToolsWindow : Window
         if (timelineStoryDir != null)
             Opened += (_, _) => Dispatcher.UIThread.Post(() => RunTimelineStoryScenario(timelineStoryDir), DispatcherPriority.Background);
         if (holdStoryDir != null)
-            Opened += (_, _) => Dispatcher.UIThread.Post(() => RunHoldStoryScenario(holdStoryDir), DispatcherPriority.Background);
+            Opened += (_, _) => Dispatcher.UIThread.Post(() => StartHoldStory(holdStoryDir), DispatcherPriority.Background);
         if (treeStoryDir != null)
             Opened += (_, _) => Dispatcher.UIThread.Post(() => RunTreeStoryScenario(treeStoryDir), DispatcherPriority.Background);
         if (trackStoryDir != null)
             Opened += (_, _) => Dispatcher.UIThread.Post(() => RunTrackStoryScenario(trackStoryDir), DispatcherPriority.Background);
         if (explainStoryDir != null)
-            Opened += (_, _) => Dispatcher.UIThread.Post(() => RunExplainStoryScenario(explainStoryDir), DispatcherPriority.Background);
+            Opened += (_, _) => Dispatcher.UIThread.Post(() => ExplainStory(explainStoryDir), DispatcherPriority.Background);
         if (liveStoryDir != null)
-            Opened += (_, _) => Dispatcher.UIThread.Post(() => RunLiveStoryScenario(liveStoryDir), DispatcherPriority.Background);
+            Opened += (_, _) => Dispatcher.UIThread.Post(() => RunLiveStory(liveStoryDir), DispatcherPriority.Background);
+#if false // its story has no body anywhere (see README)
         if (agentStoryDir != null)
             Opened += (_, _) => Dispatcher.UIThread.Post(() => RunAgentStoryScenario(agentStoryDir), DispatcherPriority.Background);
+#endif
+#if false // its story has no body anywhere (see README)
         if (reproStoryDir != null)
             Opened += (_, _) => Dispatcher.UIThread.Post(() => RunReproStoryScenario(reproStoryDir), DispatcherPriority.Background);
+#endif
+#if false // its story has no body anywhere (see README)
         if (variantsStoryDir != null)
             Opened += (_, _) => Dispatcher.UIThread.Post(() => RunVariantsStoryScenario(variantsStoryDir), DispatcherPriority.Background);
+#endif
         if (orbitDir != null)
             Opened += (_, _) => Dispatcher.UIThread.Post(() => RunView3DOrbitScenario(orbitDir), DispatcherPriority.Background);
         if (docsShotsDir != null)
-            Opened += (_, _) => Dispatcher.UIThread.Post(() => RunDocsShotsScenario(docsShotsDir), DispatcherPriority.Background);
+            Opened += (_, _) => Dispatcher.UIThread.Post(() => _ = DocsAssets(docsShotsDir), DispatcherPriority.Background);
+#if false // its story has no body anywhere (see README)
         if (a11yStoryDir != null)
             Opened += (_, _) => Dispatcher.UIThread.Post(() => RunA11yStoryScenario(a11yStoryDir), DispatcherPriority.Background);
+#endif
         if (inputStoryDir != null)
-            Opened += (_, _) => Dispatcher.UIThread.Post(() => RunInputStoryScenario(inputStoryDir), DispatcherPriority.Background);
+            Opened += (_, _) => Dispatcher.UIThread.Post(() => StartInputStory(inputStoryDir), DispatcherPriority.Background);
         if (startTab != null)
             Opened += (_, _) => Dispatcher.UIThread.Post(() => SelectTab(startTab), DispatcherPriority.Background);
 
@@ -111,58 +93,11 @@ public sealed partial class DevToolsWindow : Window
         // selected line.
         if (selectType != null)
         {
-            Opened += (_, _) => Dispatcher.UIThread.Post(() =>
-            {
-                // "Type" or "Type#Name": the first element of that type (and name) in any open window.
-                var parts = selectType.Split('#', 2);
-                var match = _scope.TopLevels
-                    .SelectMany(top => top.GetVisualDescendants())
-                    .FirstOrDefault(v => v.GetType().Name == parts[0]
-                        && (parts.Length < 2 || v?.Name == parts[1]));
-                if (match != null)
-                    SelectVisual(match);
-            }, DispatcherPriority.Background);
+            Opened += (_, _) => Dispatcher.UIThread.Post(() => SelectByType(selectType), DispatcherPriority.Background);
         }
 
         if (treeUi != null)
-        {
-            Opened += (_, _) => Dispatcher.UIThread.Post(() =>
-            {
-                foreach (var step in treeUi.Split(','))
-                {
-                    // The selection is read again for each step because an earlier step may change
-                    // it.
-                    var line = _treeView.SelectedLine;
-                    // This returns rather than skipping, so once no line is selected none of the
-                    // remaining steps run.
-                    if (line == null) return;
-
-                    if (step == "focus")
-                        FocusOnLine(line);
-                    else if (step == "scope")
-                        ScopeToLine(line);
-                    else if (step == "compact" && _viewModel.SelectedElement is Visual selected)
-                        SelectVisualCompact(selected);
-                    else if (step is "track" or "trackfold")
-                    {
-                        StartTracking(new PropertyEntryViewModel(_inspectedRoot, StyledElement.DataContextProperty));
-                        if (step == "trackfold")
-                            CollapseToValueChanges();
-                    }
-                    else if (step == "pickchip")
-                    {
-                        // Only the first placeholder line in the document is opened.
-                        var placeholder = _treeDoc.Lines.FirstOrDefault(l => l.Kind == TreeLineKind.Placeholder);
-                        if (placeholder != null)
-                            ShowPlaceholderPicker(placeholder);
-                    }
-                    else if (step == "menu")
-                        _treeView.InputTarget.RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = InputElement.ContextRequestedEvent });
-                    else if (step == "hold")
-                        StageHoldForScreenshot();
-                }
-            }, DispatcherPriority.Background);
-        }
+            Opened += (_, _) => Dispatcher.UIThread.Post(() => RunTreeUiSteps(treeUi), DispatcherPriority.Background);
 
         if (elementShotPath != null)
         {
@@ -193,6 +128,95 @@ public sealed partial class DevToolsWindow : Window
                 timer.Start();
             };
         }
+    }
+
+    /// <summary>
+    /// Selects the first element of the given type in any open window: "Type" or "Type#Name".
+    /// </summary>
+    private void SelectByType(string selectType)
+    {
+        // "Type" or "Type#Name": the first element of that type (and name) in any open window.
+        var parts = selectType.Split('#', 2);
+        var match = _scope.TopLevels
+            .SelectMany(top => top.GetVisualDescendants())
+            .FirstOrDefault(v => v.GetType().Name == parts[0]
+                && (parts.Length < 2 || v?.Name == parts[1]));
+        if (match != null)
+            SelectVisual(match);
+    }
+
+    /// <summary>
+    /// Runs the comma-separated tree steps (focus, scope, compact, track, trackfold, pickchip,
+    /// menu, hold) on the selected line, for the tree screenshots.
+    /// </summary>
+    private void RunTreeUiSteps(string treeUi)
+    {
+        foreach (var step in treeUi.Split(','))
+        {
+            // The selection is read again for each step because an earlier step may change
+            // it.
+            var line = _treeView.SelectedLine;
+            // This returns rather than skipping, so once no line is selected none of the
+            // remaining steps run.
+            if (line == null) return;
+
+            if (step == "focus")
+                FocusOnLine(line);
+            else if (step == "scope")
+                ScopeToLine(line);
+            else if (step == "compact" && _viewModel.SelectedElement is Visual selected)
+                SelectVisualCompact(selected);
+            else if (step is "track" or "trackfold")
+            {
+                StartTracking(new PropertyEntryViewModel(_inspectedRoot, StyledElement.DataContextProperty));
+                if (step == "trackfold")
+                    CollapseToValueChanges();
+            }
+            else if (step == "pickchip")
+            {
+                // Only the first placeholder line in the document is opened.
+                var placeholder = _treeDoc.Lines.FirstOrDefault(l => l.Kind == TreeLineKind.Placeholder);
+                if (placeholder != null)
+                    ShowPlaceholderPicker(placeholder);
+            }
+            else if (step == "menu")
+                _treeView.InputTarget.RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = InputElement.ContextRequestedEvent });
+            else if (step == "hold")
+                StageHoldForScreenshot();
+        }
+    }
+
+    /// <summary>The capture button's chooser: a screenshot or a full report of the selection.</summary>
+    private void ShowCaptureMenu(Button captureButton)
+    {
+        // The flyout is created once and reused, but its content is rebuilt on every click so
+        // the chooser reflects the current state.
+        _captureFlyout ??= new Flyout { Placement = PlacementMode.Bottom };
+        _captureFlyout.Content = BuildCaptureChooser();
+        _captureFlyout.ShowAt(captureButton);
+    }
+
+    /// <summary>The tree's structures, in the order of the structure selector's items.</summary>
+    private enum Mode { Visual, Logical, Accessibility }
+
+    private void SelectMode(Mode mode)
+    {
+        // The adorner is removed before the structure changes and put back after a line is
+        // selected again.
+        RemoveAdorner();
+        // An unselected combo (-1) and any unknown value fall back to the visual structure.
+        _treeDoc.SetMode(mode switch
+        {
+            Mode.Logical => TreeStructureMode.Logical,
+            Mode.Accessibility => TreeStructureMode.Automation,
+            _ => TreeStructureMode.Visual,
+        });
+        ApplyModeColumns();
+        // Switching structure can leave nothing selected. Falling back to the root keeps the
+        // adorner and the columns tied to some element.
+        if (_treeView?.SelectedLine == null)
+            SelectRootNode();
+        UpdateAdorner();
     }
 
     // ---- what the self-checks search with -------------------------------------------
