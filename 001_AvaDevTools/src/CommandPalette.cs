@@ -100,6 +100,9 @@ internal sealed class CommandPalette : Panel
 
     internal TextBox Input => _input;
 
+    /// <summary>The result rows, section headers included.</summary>
+    internal StackPanel List => _list;
+
     internal IReadOnlyList<PaletteEntry> Entries => _entries;
 
     internal int SelectedIndex => _selected;

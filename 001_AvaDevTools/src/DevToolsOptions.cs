@@ -124,6 +124,10 @@ public sealed class DevToolsOptions
     public Size WindowSize { get; set; } = new Size(1150, 700);
     public bool StayOnTop { get; set; } = true;
 
+    /// <summary>Persists the choices the window changes at run time (stay on top), so the next
+    /// window opens with them.</summary>
+    public void Save() => Settings.Set("window.stayOnTop", StayOnTop ? "true" : "false");
+
     /// <summary>
     /// Get-only: the list instance is fixed and callers add to it.
     /// </summary>

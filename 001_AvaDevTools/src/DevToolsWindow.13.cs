@@ -148,8 +148,10 @@ public sealed partial class DevToolsWindow : Window
     void OnTreeSelfTestClicked(object? sender, EventArgs e)
         => Dispatcher.UIThread.Post(RunTreeSelfTest, DispatcherPriority.Background);
 
+#if false // RunTreeUiTest has no body anywhere (see README)
     void OnTreeUiTestClicked(object? sender, EventArgs e)
         => Dispatcher.UIThread.Post(() => RunTreeUiTest(), DispatcherPriority.Background);
+#endif
 
     void OnTimelineDemoClicked(object? sender, EventArgs e)
         => Dispatcher.UIThread.Post(RunTimelineDemo, DispatcherPriority.Background);

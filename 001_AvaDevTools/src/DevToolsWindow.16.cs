@@ -107,11 +107,11 @@ public sealed partial class DevToolsWindow : Window
             SaveStill2x(this, Path.Combine(frameDir, "x-logs.png"));
 
             _palette.Show();
-            await WaitUntil(() => _palette.List.ItemCount > 5, 3000);
+            await WaitUntil(() => _palette.List.Children.Count > 5, 3000);
             await Task.Delay(400);
             SaveStill2x(this, Path.Combine(frameDir, "x-palette-empty.png"));
             _palette.Input.Text = "deploy";
-            await WaitUntil(() => _palette.List.ItemCount > 0, 3000);
+            await WaitUntil(() => _palette.List.Children.Count > 0, 3000);
             await Task.Delay(400);
             SaveStill2x(this, Path.Combine(frameDir, "x-palette-deploy.png"));
             _palette.Hide();

@@ -85,7 +85,7 @@ public sealed partial class DevToolsWindow : Window
         var nameFlyout = new Flyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
         // ??= builds the card on the first opening only. Later openings reuse it, and rows that
         // are never clicked never build one.
-        nameFlyout.Opening += (_, _) => nameFlyout.Content ??= PropertyDetailCard.Build(entry.Target);
+        nameFlyout.Opening += (_, _) => nameFlyout.Content ??= BuildPropertyInfoCard(entry);
 
         var nameButton = new Button
         {
@@ -136,7 +136,8 @@ public sealed partial class DevToolsWindow : Window
             $"Inspect this {entry.TypeName} value");
         inspectLink.IsVisible = InstanceInspector.IsReferenceDrillable(entry.RawValue);
         PropertyChangedEventHandler onEntryChanged =
-            (_, e) => InstanceInspector.RefreshIfLabelChanged(inspectLink, e.PropertyName);
+            // Only RawValue changes can alter whether the value is drillable.
+            (_, e) => { if (e.PropertyName == "RawValue") inspectLink.IsVisible = InstanceInspector.IsReferenceDrillable(entry.RawValue); };
         // Subscribing on attach and unsubscribing on detach means a detached link no longer
         // receives the entry's change events. Re-attaching subscribes again.
         inspectLink.AttachedToVisualTree += (_, _) =>
@@ -370,7 +371,7 @@ public sealed partial class DevToolsWindow : Window
         {
             var inheritedFlyout = new Flyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
             inheritedFlyout.Opening += (_, _) =>
-                inheritedFlyout.Content ??= InheritedValueCard.Build(inheritedSource);
+                inheritedFlyout.Content ??= BuildInheritedCard(entry, inheritedSource, inheritedFlyout);
             cell = new Button
             {
                 Background = Brushes.Transparent,
@@ -387,7 +388,7 @@ public sealed partial class DevToolsWindow : Window
         {
             var priorityFlyout = new Flyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
             priorityFlyout.Opening += (_, _) =>
-                priorityFlyout.Content ??= StyleInspector.TryBuildSource(entry);
+                priorityFlyout.Content ??= BuildValueSourceCard(entry);
             cell = new Button
             {
                 Background = Brushes.Transparent,

@@ -233,7 +233,7 @@ public sealed partial class DevToolsWindow
         page.Children.Add(_mcpServeCheck);
         page.Children.Add(SettingsRow("Port", _mcpPortBox));
         _mcpHoldCheck = SettingsCheck("Allow freezing (hold, pinned states)", Mcp.McpHold.Allowed,
-            on => Settings.Set("mcp.allow-hold", on == _options.McpAllowHold ? null : on ? "true" : "false"));
+            on => { Mcp.McpHold.Allowed = on; Settings.Set("mcp.allowHold", on == _options.McpAllowHold ? null : on ? "true" : "false"); });
         ToolTip.SetTip(_mcpHoldCheck,
             "Two tools that change transient state: they hold popups open and "
             + "force pseudo-classes like :pointerover, so an agent with no pointer "
@@ -242,8 +242,8 @@ public sealed partial class DevToolsWindow
         page.Children.Add(_mcpHoldCheck);
         _mcpVariantsCheck = SettingsCheck("Allow other variants (theme, text scale, window size…)",
             Mcp.McpVariants.Allowed,
-            on => Settings.Set("mcp.allow-variants",
-                on == _options.McpAllowVariants ? null : on ? "true" : "false"));
+            on => { Mcp.McpVariants.Allowed = on; Settings.Set("mcp.allowVariants",
+                on == _options.McpAllowVariants ? null : on ? "true" : "false"); });
         ToolTip.SetTip(_mcpVariantsCheck,
             "One tool that reads the application under circumstances it is not "
             + "running in: another theme, doubled text, another window size, right "
@@ -252,7 +252,7 @@ public sealed partial class DevToolsWindow
             + "injected and nothing is pressed.");
         page.Children.Add(_mcpVariantsCheck);
         _mcpInputCheck = SettingsCheck("Allow input (click, type, keys)", Mcp.McpInput.Allowed,
-            on => Settings.Set("mcp.allow-input", on == _options.McpAllowInput ? null : on ? "true" : "false"));
+            on => { Mcp.McpInput.Allowed = on; Settings.Set("mcp.allowInput", on == _options.McpAllowInput ? null : on ? "true" : "false"); });
         ToolTip.SetTip(_mcpInputCheck,
             "Input, not only reads: click, hover, drag, scroll, keys, typed text "
             + "and focus, injected as real platform input — so the application's "

@@ -272,8 +272,8 @@ public sealed partial class DevToolsWindow : Window
     private bool _treeHeaderHovered;
     private Border? _treeGripHot;
     private Border? _treeGripDragging;
-    private readonly A11yNameColumn _a11yNameColumn;
-    private readonly A11yRoleColumn _a11yRoleColumn;
+    private readonly A11yNameColumn _a11yNameColumn = new();
+    private readonly A11yRoleColumn _a11yRoleColumn = new();
     private Grid? _mainGrid;
     private GridLength? _treePaneWidthBeforeColumns;
     private string? _captureSettingKey;

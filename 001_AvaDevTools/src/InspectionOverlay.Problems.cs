@@ -111,6 +111,8 @@ internal sealed class ProblemsTab : DockPanel, IDisposable
 
     internal ProblemsCollector Collector => _collector;
     internal int RowCount => _rows.Count;
+    /// <summary>Problems the last scan found; 0 before the first scan.</summary>
+    internal int LastIssueCount => _lastScan?.ProblemsFound ?? 0;
     internal TextBox SearchBox => _searchBox;
 
     internal Control BuildDetailsForTest(Problem problem) => BuildDetails(problem);

@@ -21,6 +21,9 @@ internal static class Palette
     public static readonly IBrush TextSecondary = new SolidColorBrush(Color.FromRgb(138, 143, 156));
     public static readonly IBrush Accent = new SolidColorBrush(AccentColor);
     public static readonly IBrush AccentSoft = new SolidColorBrush(Color.FromRgb(127, 167, 255));
+    /// <summary>The accent, faint enough to fill behind text.</summary>
+    public static readonly IBrush AccentTint = new SolidColorBrush(AccentColor, 0.18);
+    public static readonly IBrush RowHoverBg = new SolidColorBrush(Color.FromRgb(38, 42, 51));
     /// <summary>
     /// Fallback list: the first family installed on the platform is used.
     /// </summary>

@@ -183,6 +183,12 @@ internal sealed class TimelineCapture : IDisposable
         }
     }
 
+    /// <summary>How many entries are captured so far.</summary>
+    public int Count
+    {
+        get { lock (_lock) return _entries.Count + _focusEntries.Count; }
+    }
+
     /// <summary>Everything captured so far, oldest first.</summary>
     public IReadOnlyList<TimelineEntry> Snapshot()
     {

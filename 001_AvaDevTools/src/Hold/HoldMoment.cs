@@ -142,6 +142,9 @@ internal static class HoldMoment
 
     public static bool IsArming(TopLevel root) => s_countdowns.ContainsKey(root);
 
+    /// <summary>Whether an arming countdown is running on any root.</summary>
+    public static bool CountdownRunning => s_countdowns.Count > 0;
+
     /// <summary>Seconds left in an arming countdown; null when none is running.</summary>
     public static int? CountdownSecondsLeft(TopLevel root)
         => s_countdowns.TryGetValue(root, out var c) ? c.Remaining : null;

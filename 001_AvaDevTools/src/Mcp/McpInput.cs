@@ -46,6 +46,15 @@ internal static class McpInput
     /// </remarks>
     public static bool Allowed { get; set; }
 
+    /// <summary>A click is being sent, or the interface is still settling after one.</summary>
+    internal static bool ClickInFlight => s_clicksInFlight > 0;
+
+    /// <summary>Keys or typed text are being sent, or the interface is still settling after them.</summary>
+    internal static bool KeyInFlight => s_keysInFlight > 0;
+
+    private static int s_clicksInFlight;
+    private static int s_keysInFlight;
+
     /// <summary>
     /// Clicks <paramref name="element"/>, or the point inside it at
     /// (<paramref name="x"/>, <paramref name="y"/>); the centre when both are omitted.
@@ -98,6 +107,7 @@ internal static class McpInput
         var what = presses == 2 ? "double-click" : presses == 1 ? "click" : "triple-click";
         Mark(target.Root, $"click {Describe(target.Element)}");
         Record(what, target, held, flag);
+        s_clicksInFlight++;
 
         // The pointer moves onto the point before the first press, as a real mouse would arrive,
         // so enter and over handling runs before the press does.
@@ -115,6 +125,7 @@ internal static class McpInput
         // Settling happens once, after the last release, so a double- or triple-click is not
         // broken up by a wait between presses.
         await UiSettle.SettleAsync(target.Root);
+        s_clicksInFlight--;
 
         // Invariant culture keeps the coordinates the same whatever the machine's locale is.
         var point = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"({target.Point.X:0}, {target.Point.Y:0})");
@@ -357,6 +368,7 @@ internal static class McpInput
         var before = Observe(root, focused as Visual);
         Mark(root, $"key {given}");
         Publish("⌁ key " + given, $"agent pressed {given}{(times > 1 ? $" ×{times}" : "")} · focus was {Describe(focused)}", focused);
+        s_keysInFlight++;
 
         var handled = false;
         for (var i = 0; i < times; i++)
@@ -368,6 +380,7 @@ internal static class McpInput
         }
 
         await UiSettle.SettleAsync(root);
+        s_keysInFlight--;
 
         var reply = Report(
             (times > 1 ? $"Pressed {given} {times} times" : $"Pressed {given}") + ", with focus on " + Describe(focused),
@@ -417,8 +430,10 @@ internal static class McpInput
         Publish($"⌁ type \"{Ellipsis(typed, 40)}\"", $"agent typed {typed.Length} character(s) into {Describe(focused)}", focused);
 
         // The whole string goes in as one text event, not one per character.
+        s_keysInFlight++;
         var handled = SendText(root, typed);
         await UiSettle.SettleAsync(root);
+        s_keysInFlight--;
 
         var reply = Report($"Typed \"{Ellipsis(typed, 60)}\" into {Describe(focused)}", handled, before, root, focused as Visual);
         return (reply + note, false);

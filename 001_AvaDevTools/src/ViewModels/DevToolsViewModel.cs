@@ -50,6 +50,9 @@ public sealed class DevToolsViewModel : ViewModelBase
 
     public void RefreshView() => ApplyFilter();
 
+    /// <summary>The list is rebuilt, so every row reads again whether its property is tracked.</summary>
+    public void RefreshTrackState() => ApplyFilter();
+
     public void ToggleShowUnpinned()
     {
         _showUnpinned = !_showUnpinned;

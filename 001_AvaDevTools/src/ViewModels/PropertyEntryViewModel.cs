@@ -104,6 +104,24 @@ namespace AvaDevTools.ViewModels
 
         public bool IsPinned => PinnedProperties.Contains(Name);
 
+        /// <summary>The value is inherited from an ancestor that has it from a style.</summary>
+        public bool IsInheritedFromStyle
+        {
+            get
+            {
+                if (InheritedFrom is not { } source || _avaloniaProperty is null) return false;
+                try
+                {
+                    // Style and StyleTrigger both count.
+                    return source.GetDiagnostic(_avaloniaProperty).Priority.ToString().StartsWith("Style", StringComparison.Ordinal);
+                }
+                catch
+                {
+                    return false;
+                }
+            }
+        }
+
         public void RefreshValue()
         {
             // When the read fails, the row shows an error text and RawValue becomes null. The
