@@ -123,7 +123,7 @@ public sealed partial class DevToolsWindow : Window
 
     void OnResourceExplained(string key, ResourceDefinition? focus) => _resourceExplainer.Show(key, focus);
 
-    void OnSettingsRequested() => OpenSettings(_settingsButton, external: true);
+    void OnSettingsRequested() => OpenSettings(_settingsButton, mcpPage: true);
 
     AvaloniaObject SelectionSubject() => _viewModel.SelectedElement;
 
@@ -148,8 +148,10 @@ public sealed partial class DevToolsWindow : Window
     void OnTreeSelfTestClicked(object? sender, EventArgs e)
         => Dispatcher.UIThread.Post(RunTreeSelfTest, DispatcherPriority.Background);
 
+#if false // RunTreeUiTest has no body anywhere (see README)
     void OnTreeUiTestClicked(object? sender, EventArgs e)
         => Dispatcher.UIThread.Post(() => RunTreeUiTest(), DispatcherPriority.Background);
+#endif
 
     void OnTimelineDemoClicked(object? sender, EventArgs e)
         => Dispatcher.UIThread.Post(RunTimelineDemo, DispatcherPriority.Background);
@@ -469,5 +471,26 @@ public sealed partial class DevToolsWindow : Window
 
     internal static void ReportActivation(object? s, RoutedEventArgs e)
     {
+    }
+}
+
+/// <summary>The line menu's <c>menu.Item(...)</c> and <c>submenu.Item(...)</c>: <see cref="DevToolsWindow.Item"/>
+/// added to the menu it is called on.</summary>
+internal static class MenuItemExtensions
+{
+    internal static MenuItem Item(this MenuFlyout menu, string header, string icon, Action? action = null,
+        bool enabled = true, string? shortcut = null)
+    {
+        var item = DevToolsWindow.Item(header, icon, action, enabled, shortcut);
+        menu.Items.Add(item);
+        return item;
+    }
+
+    internal static MenuItem Item(this MenuItem parent, string header, string icon, Action? action = null,
+        bool enabled = true, string? shortcut = null)
+    {
+        var item = DevToolsWindow.Item(header, icon, action, enabled, shortcut);
+        parent.Items.Add(item);
+        return item;
     }
 }
