@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
+using AvaDevTools;
 using BelbeTec.Controllers;
 using BelbeTec.Helpers;
 using BelbeTec.Views;
@@ -16,6 +17,10 @@ public class App : Application
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
+#if DEBUG
+        // The devtools inspector (F12) over every window of the program.
+        this.AttachAvaDevTools();
+#endif
         // Only logs; Handled stays false, so the exception still propagates after logging.
         Dispatcher.UIThread.UnhandledException += (_, e) =>
         {

@@ -1,15 +1,14 @@
 using System;
 using System.Globalization;
-using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Markup.Xaml;
 
 namespace BelbeTec.Helpers;
 
 /// <summary>
-/// Swaps the string dictionary (Resources/Strings.en.axaml or Strings.sl.axaml) merged into the
-/// application's resources; DynamicResource texts follow at once.
+/// Swaps the string dictionary (Resources/Strings.en.axaml or Strings.sl.axaml) merged first into
+/// the application's resources; DynamicResource texts follow at once.
 /// </summary>
 public static class LanguageHelper
 {
@@ -25,15 +24,12 @@ public static class LanguageHelper
         var app = Application.Current;
         if (app is null) return;
 
+        // The string dictionary is merged first (App.axaml).
         var merged = app.Resources.MergedDictionaries;
-        var index = merged.ToList().FindIndex(d => d is ResourceInclude include && include.Source?.OriginalString.Contains("/Resources/Strings.") == true);
-        var strings = new ResourceInclude(new Uri("avares://Zaldelin Desktop/App.axaml"))
-        {
-            Source = new Uri($"avares://Zaldelin Desktop/Resources/Strings.{CurrentLanguage}.axaml")
-        };
-        if (index >= 0) merged[index] = strings;
-        else merged.Insert(0, strings);
-        ViewModelHelper.ResourceDictionary = strings.Loaded;
+        var strings = (ResourceDictionary)AvaloniaXamlLoader.Load(new Uri($"avares://Zaldelin Desktop/Resources/Strings.{CurrentLanguage}.axaml"));
+        if (merged.Count > 0) merged[0] = strings;
+        else merged.Add(strings);
+        ViewModelHelper.ResourceDictionary = strings;
     }
 
     public static string Get(string key, string fallback) =>

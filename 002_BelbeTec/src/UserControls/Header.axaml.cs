@@ -61,7 +61,7 @@ public partial class Header : UserControl
 
     private void btn_comment_phone_Click(object? sender, RoutedEventArgs e)
     {
-        vm.StartStopPhoneCallCommand.Execute(null);
+
     }
 
     /// <summary>

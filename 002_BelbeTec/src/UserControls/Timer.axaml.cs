@@ -7,7 +7,7 @@ public partial class Timer : UserControl
 {
     public Timer()
     {
-        // Loads the markup; its bindings read StartTime, EndTime and Duration from the inherited
+        // Loads the markup; its bindings read DayStart, DayStop and Duration from the inherited
         // DataContext.
         InitializeComponent();
     }
