@@ -22,6 +22,9 @@ public sealed class Services : IAsyncLifetime
 
     public async ValueTask InitializeAsync()
     {
+        // The daemon's pipe lives in the temporary folder: a folder of the run's own keeps it apart
+        // from a program running on this machine.
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("zaldelin-tests").FullName);
         ServerUrl = $"http://127.0.0.1:{FreePort()}";
         _server = StartServer(ServerUrl);
         using var http = new HttpClient();
