@@ -53,6 +53,7 @@ public sealed class Services : IAsyncLifetime
     {
         if (await DaemonIpcClient.PingAsync()) return;
         var start = new ProcessStartInfo(AppInfo.DaemonPath) { UseShellExecute = false };
+        Directory.CreateDirectory(DaemonData);
         start.Environment["XDG_DATA_HOME"] = DaemonData;
         Process.Start(start);
         for (var i = 0; i < 100 && !await DaemonIpcClient.PingAsync(); i++)

@@ -61,6 +61,41 @@ internal static class Desk
         AuthController.LoginUser = new User();
     }
 
+    /// <summary>
+    /// Windows of type T as they open.
+    /// </summary>
+    public static List<T> Capture<T>() where T : Avalonia.Controls.Window
+    {
+        var opened = new List<T>();
+        Avalonia.Controls.Control.LoadedEvent.AddClassHandler<T>((w, _) => { if (!opened.Contains(w)) opened.Add(w); });
+        return opened;
+    }
+
+    /// <summary>
+    /// The program's main window, as the desktop lifetime knows it. The headless platform has no
+    /// lifetime, so the test sets one up.
+    /// </summary>
+    public static void UseAsMainWindow(Avalonia.Controls.Window window)
+    {
+        var app = Avalonia.Application.Current!;
+        if (app.ApplicationLifetime is not Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime lifetime)
+        {
+            lifetime = new() { ShutdownMode = Avalonia.Controls.ShutdownMode.OnExplicitShutdown };
+            typeof(Avalonia.Application).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Single(f => f.FieldType == typeof(Avalonia.Controls.ApplicationLifetimes.IApplicationLifetime)).SetValue(app, lifetime);
+        }
+        lifetime.MainWindow = window;
+    }
+
+    public static void Execute(string sql)
+    {
+        using var connection = new SqliteConnection($"Data Source={Services.DaemonDatabase}");
+        connection.Open();
+        using var cmd = connection.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+
     public static T? Scalar<T>(string sql)
     {
         using var connection = new SqliteConnection($"Data Source={Services.DaemonDatabase}");

@@ -19,6 +19,7 @@ public class SignInTests
         ViewModelHelper.ViewModel?.Dispose();
         ViewModelHelper.ViewModel = null;
         var window = new MainWindow();
+        Desk.UseAsMainWindow(window);
         window.Show();
         await Desk.Until(() => window.vm.CurrentViewModel is not null);
         return window;
