@@ -18,7 +18,8 @@ public sealed class Services : IAsyncLifetime
     public static string DaemonDatabase => Path.Combine(DaemonData, "zaldelin", AppPaths.DatabaseFileName);
     public static string RepoRoot { get; } = FindRoot();
 
-    private Process? _server;
+    public static Process? Server { get; set; }
+    public static Process? Daemon { get; set; }
 
     public async ValueTask InitializeAsync()
     {
@@ -26,7 +27,7 @@ public sealed class Services : IAsyncLifetime
         // from a program running on this machine.
         Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("zaldelin-tests").FullName);
         ServerUrl = $"http://127.0.0.1:{FreePort()}";
-        _server = StartServer(ServerUrl);
+        Server = StartServer(ServerUrl);
         using var http = new HttpClient();
         for (var i = 0; i < 100; i++)
         {
@@ -55,7 +56,7 @@ public sealed class Services : IAsyncLifetime
         var start = new ProcessStartInfo(AppInfo.DaemonPath) { UseShellExecute = false };
         Directory.CreateDirectory(DaemonData);
         start.Environment["XDG_DATA_HOME"] = DaemonData;
-        Process.Start(start);
+        Daemon = Process.Start(start);
         for (var i = 0; i < 100 && !await DaemonIpcClient.PingAsync(); i++)
             await Task.Delay(100);
     }
@@ -63,7 +64,7 @@ public sealed class Services : IAsyncLifetime
     public async ValueTask DisposeAsync()
     {
         await DaemonIpcClient.SendShutdownAsync();
-        _server?.Kill();
+        Server?.Kill();
     }
 
     public static int FreePort()

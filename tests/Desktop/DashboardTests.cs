@@ -156,4 +156,91 @@ public class DashboardTests
         Assert.InRange(Desk.Scalar<long>("SELECT TimeInterval FROM WorkLogs WHERE IsPhoneCall = 1 AND WindowName = 'client call'"), 2, 3);
         SignInTests.Close(window);
     }
+
+    [AvaloniaFact]
+    public async Task EncryptionPasswordNeedsTwoMatchingEntriesThenUnlocksAndLocksTheList()
+    {
+        var (window, vm) = await Dashboard("secret@example.com");
+        Desk.Execute("UPDATE Users SET EncryptionKey = NULL");
+        AuthController.LoginUser.EncryptionKey = null;
+        var passwords = Desk.Capture<PasswordWindow>();
+        var profil = Find<Profil>(window);
+        Click(profil.btn_set_password);
+        await Desk.Until(() => passwords.Count == 1);
+        (passwords[0].textbox_password.Text, passwords[0].textbox_password2.Text) = ("secret", "secrets");
+        Click(passwords[0].btn_confirm);
+        Assert.True(passwords[0].label_change_password_error.IsVisible);
+        passwords[0].textbox_password2.Text = "secret";
+        Click(passwords[0].btn_confirm);
+        await Desk.Until(() => Desk.Scalar<string>("SELECT EncryptionKey FROM Users WHERE Email = 'secret@example.com'") == EncryptionController.EncryptKey("secret"));
+
+        await DaemonIpcClient.InsertManualLogAsync(new Zaldelin.Shared.Models.Window { ProcessName = "Comment", WindowName = "private note", Icon = ConfigController.DefaultIcon, StartTracking = DateTime.Now, StopTracking = DateTime.Now }, true, false);
+        await vm.UpdateActivitiesContent(true);
+        await Desk.Until(() => vm.DailyListOfEvents.Count == 1);
+        Assert.True(vm.LockContent && vm.LockContentBlur > 0);
+        Assert.NotEqual("private note", vm.DailyListOfEvents[0].WindowName);
+
+        var activities = Find<Activities>(window);
+        Click(activities.btn_enter_password);
+        activities.textBox_password.Text = "secret";
+        Click(activities.btn_continue);
+        await Desk.Until(() => !vm.LockContent);
+        Assert.Equal("private note", vm.DailyListOfEvents[0].WindowName);
+
+        Find<TrackedActivities>(window).btn_lock_content.Command!.Execute(null);
+        Assert.True(vm.LockContent && vm.LockContentBlur > 0);
+        SignInTests.Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task SyncNowSendsTheEntriesAndSaysWhenTheServerIsDown()
+    {
+        var (window, vm) = await Dashboard("sync@example.com");
+        await Insert("synced call", DateTime.Now.AddMinutes(-5), 60, phone: true);
+        var profil = Find<Profil>(window);
+        Click(profil.btn_manual_data_synchronization);
+        await Desk.Until(() => vm.ProcessStatus == LanguageHelper.Get("DataHasBeenSuccessfullySynchronized", "?"));
+        using (var http = new HttpClient())
+            Assert.Contains("synced call", await http.GetStringAsync(Services.ServerUrl + "/api/Activity"));
+
+        Services.Server!.Kill();
+        Services.Server.WaitForExit();
+        try
+        {
+            Click(profil.btn_manual_data_synchronization);
+            await Desk.Until(() => vm.ProcessStatus == LanguageHelper.Get("DataSynchronizationFailed", "?"));
+        }
+        finally
+        {
+            Services.Server = Services.StartServer(Services.ServerUrl);
+            await Task.Delay(1500);
+        }
+        SignInTests.Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task DaemonDownShowsTheBannerAndANotificationAndRestartBringsItBack()
+    {
+        var (window, vm) = await Dashboard("down@example.com");
+        var toasts = Desk.Capture<CustomToastNotification>();
+        Services.Daemon!.Kill();
+        await Desk.Until(() => !vm.TrackingAvailable, 12000);
+        var banner = window.GetVisualDescendants().OfType<Border>().Single(b => b.Classes.Contains("DaemonNotAvailableNotification"));
+        Assert.True(banner.IsEffectivelyVisible);
+        await Desk.Until(() => toasts.Count > 0);
+
+        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Services.DaemonData);
+        try
+        {
+            Click(banner.GetVisualDescendants().OfType<Button>().Single());
+            await Desk.Until(() => vm.TrackingAvailable, 12000);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        }
+        Assert.False(banner.IsEffectivelyVisible);
+        SignInTests.Close(window);
+    }
 }
