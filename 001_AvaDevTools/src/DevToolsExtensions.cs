@@ -47,6 +47,9 @@ public static class DevToolsExtensions
     /// <summary>The attached options. Internal seam for the MCP server bootstrap.</summary>
     internal static DevToolsOptions CurrentOptions => s_options;
 
+    /// <summary>The app windows seen loading and not yet closed, for a process with no desktop lifetime.</summary>
+    internal static IReadOnlyCollection<Window> TrackedWindows => s_trackedWindows;
+
     /// <summary>A tracked app window loaded. Internal seam for the MCP server bootstrap.</summary>
     internal static event Action<Window>? AppWindowOpened;
 

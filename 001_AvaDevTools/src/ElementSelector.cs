@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
 using AvaDevTools.Hold;
@@ -194,11 +195,14 @@ internal sealed class ElementSelector
         return kept.Count > 0 ? kept : found;
     }
 
-    /// <summary>Every window of the application, without DevTools' own.</summary>
+    /// <summary>
+    /// Every window of the application, without DevTools' own. Without a desktop lifetime
+    /// (headless, an agent's run) these are the windows the devtools saw load.
+    /// </summary>
     public static IReadOnlyList<Window> AppWindows()
-        => Application.Current is { } app
+        => Application.Current is { ApplicationLifetime: IClassicDesktopStyleApplicationLifetime } app
             ? TreeStructure.AppWindowsOf(app).OfType<Window>().ToList()
-            : Array.Empty<Window>();
+            : DevToolsExtensions.TrackedWindows.Where(w => w.IsVisible).ToList();
 
     /// <summary>
     /// The application window an element belongs to. Popups, flyouts and tooltips count as part
