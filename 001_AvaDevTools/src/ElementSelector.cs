@@ -138,14 +138,19 @@ internal sealed class ElementSelector
         {
             foreach (var window in scope)
             {
-                AvaloniaObject? from = Anchor is { Length: > 0 }
-                    ? Descendants(structure, window).OfType<StyledElement>().FirstOrDefault(e => e.Name == Anchor)
-                    : window;
-                if (from is not null && Follow(structure, from, Path) is { } found && (Type.Length == 0 || found.GetType().Name == Type))
+                // Template parts repeat their names inside one window (every button has its
+                // PART_ContentPresenter), so each element bearing the anchor's name is tried.
+                var froms = Anchor is { Length: > 0 }
+                    ? Descendants(structure, window).Where(e => e is StyledElement { Name: { } n } && n == Anchor)
+                    : new AvaloniaObject[] { window };
+                foreach (var from in froms)
                 {
-                    element = found;
-                    matchedBy = Anchor is { Length: > 0 } ? "anchor" : "path";
-                    return true;
+                    if (Follow(structure, from, Path) is { } found && (Type.Length == 0 || found.GetType().Name == Type))
+                    {
+                        element = found;
+                        matchedBy = Anchor is { Length: > 0 } ? "anchor" : "path";
+                        return true;
+                    }
                 }
             }
             reasons.Add(Anchor is { Length: > 0 }

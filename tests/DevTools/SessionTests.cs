@@ -81,4 +81,76 @@ public class SessionTests
         }
         finally { app.Close(); Dispatcher.UIThread.RunJobs(); }
     }
+
+    /// <summary>Presses Replay at the given pace and pumps the UI until the replay is over (Next pressed when it waits).</summary>
+    static TimeSpan Replay(SessionTab tab, int pace)
+    {
+        tab.PaceBoxForTest.SelectedIndex = pace;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        Click(tab.ReplayButtonForTest);
+        while (tab.ReplayingForTest && clock.Elapsed < TimeSpan.FromSeconds(20))
+        {
+            if (tab.NextButtonForTest is { IsVisible: true, IsEnabled: true } next) Click(next);
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(5);
+        }
+        Assert.False(tab.ReplayingForTest);
+        return clock.Elapsed;
+    }
+
+    [AvaloniaFact]
+    public void Replays_marks_each_step_and_stops_at_the_first_divergence()
+    {
+        var (app, tools, tab) = OpenSession("Session replay");
+        var folder = Directory.CreateTempSubdirectory("session").FullName;
+        try
+        {
+            tab.PathBoxForTest.Text = Path.Combine(folder, "take.json");
+            var box = ElementSelector.For(app.textbox_comment);
+            var confirm = ElementSelector.For(app.btn_confirm);
+            var caption = ElementSelector.For(app.btn_confirm.GetVisualDescendants().OfType<TextBlock>().First());
+            var error = ElementSelector.For(app.label_error);
+            // A later build renamed the box and the button and dropped the caption's words: they are found by anchor and text.
+            box.Name = "comment_box"; confirm.Name = "btn_ok"; caption.Text = null;
+            var script = new SessionScript
+            {
+                Steps =
+                {
+                    new SessionStep { Kind = "click", Target = box, AtMs = 0 },
+                    new SessionStep { Kind = "type_text", Target = ElementSelector.For(app.textbox_comment), Text = "hi" },
+                    new SessionStep { Kind = "click", Target = confirm, Handled = true },
+                    new SessionStep { Kind = "check", Check = "exists", Target = caption },
+                    new SessionStep { Kind = "check", Check = "property", Target = error, Property = "IsVisible", Expect = "True" },
+                    new SessionStep { Kind = "check", Check = "gone", Target = new ElementSelector { Window = "ManualInputWindow", Type = "Button", Name = "btn_gone" } },
+                    new SessionStep { Kind = "check", Check = "property", Target = error, Property = "Text", Expect = "Something else", AtMs = 1200 },
+                    new SessionStep { Kind = "check", Check = "no_new_problems" },
+                },
+            };
+            tab.LoadForTest(script);
+            var asRecorded = Replay(tab, 1);
+            Assert.Equal("hi", app.textbox_comment.Text);
+            Assert.True(app.label_error.IsVisible);
+            var rows = Texts(tab);
+            Assert.Equal("✓✓✓✓✓✓✗✓", string.Concat(rows.Split('\n').Where(l => l is "✓" or "✗" or "⌁")));
+            Assert.Equal(2, rows.Split('\n').Count(l => l == "by anchor"));
+            Assert.Contains("by text", rows);
+            Assert.Contains("by anchor", rows);
+            Assert.StartsWith("Failed at step 7 of 8: ✓ TextBlock #label_error.Text is Something else — Text is A comment is required., and the session expected Something else.", tab.StatusForTest);
+            Assert.True(File.Exists(Path.Combine(folder, "session-step-7.png")));
+            Assert.Same(app.label_error, ((AvaDevTools.ViewModels.DevToolsViewModel)tools.DataContext!).SelectedElement);
+            Assert.True(asRecorded >= TimeSpan.FromMilliseconds(1200), asRecorded.ToString());
+
+            // Immediate and four times faster wait less; step by step runs only as Next is pressed.
+            app.textbox_comment.Text = "";
+            Assert.True(Replay(tab, 2) < asRecorded);
+            Assert.Equal("hi", app.textbox_comment.Text);
+            app.textbox_comment.Text = "";
+            Assert.True(Replay(tab, 0) < TimeSpan.FromMilliseconds(1200));
+            app.textbox_comment.Text = "";
+            Replay(tab, 3);
+            Assert.Equal("hi", app.textbox_comment.Text);
+            Assert.StartsWith("Failed at step 7 of 8", tab.StatusForTest);
+        }
+        finally { app.Close(); Dispatcher.UIThread.RunJobs(); }
+    }
 }
