@@ -194,7 +194,7 @@ internal sealed class VariantsTab : DockPanel
             ShowResult(result, problems);
             _status.Text = result.Findings.Count == 0
                 ? $"Done — {result.Variants.Count} variants, nothing got worse."
-                : $"Done — {result.Findings.Count} findings ({result.ErrorCount} errors), also in Problems under Variants.";
+                : $"Done — {result.Findings.Count} finding{(result.Findings.Count == 1 ? "" : "s")} ({result.ErrorCount} errors), also in Problems under Variants.";
         }
         catch (InvalidOperationException)
         {

@@ -6,6 +6,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaDevTools;
@@ -201,5 +202,107 @@ public class SessionTests
             Assert.StartsWith("REPLAY FAIL cannot read missing.json", RunReplay(Path.Combine(folder, "missing.json")).Printed);
         }
         finally { app.Close(); Dispatcher.UIThread.RunJobs(); }
+    }
+
+    /// <summary>Opens the Variants tab over the comment window (with the desktop's languages declared), runs it, and returns what it shows.</summary>
+    static (ManualInputWindow App, DevToolsWindow Tools, VariantsTab Tab) OpenVariants(string title)
+    {
+        var (app, tools, _) = OpenSession(title);
+        tools.SelectTab("Variants");
+        Dispatcher.UIThread.RunJobs();
+        return (app, tools, tools.GetVisualDescendants().OfType<VariantsTab>().Single());
+    }
+
+    static string RunVariants(VariantsTab tab)
+    {
+        Click(tab.GetVisualDescendants().OfType<Button>().Single(b => b.Content is "▶ Run variants"));
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!Texts(tab).Contains("Done — ") && clock.Elapsed < TimeSpan.FromSeconds(30)) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(5); }
+        return Texts(tab);
+    }
+
+    static string Problems(DevToolsWindow tools)
+    {
+        tools.SelectTab("Problems");
+        Dispatcher.UIThread.RunJobs();
+        return Texts(tools.GetVisualDescendants().OfType<ProblemsTab>().Single());
+    }
+
+    [AvaloniaFact]
+    public void Variants_tab_runs_each_axis_compares_with_the_baseline_and_puts_everything_back()
+    {
+        // What the desktop would declare: its two string dictionaries, swapped by LanguageHelper (not "sl" is English, as at its start).
+        var options = DevToolsExtensions.CurrentOptions;
+        options.Languages.Add("en"); options.Languages.Add("sl");
+        options.ApplyLanguage = c => BelbeTec.Helpers.LanguageHelper.Apply(c.TwoLetterISOLanguageName == "sl" ? "sl" : "en");
+        var (app, tools, tab) = OpenVariants("Variants");
+        try
+        {
+            app.textbox_comment.Text = "hello";
+            var shown = RunVariants(tab);
+            foreach (var axis in new[] { "Theme", "Text scale", "Window size", "Text direction", "Language" })
+                Assert.Contains(axis + "\n", shown);
+            Assert.Contains("Done — 3 findings (2 errors), also in Problems under Variants.", shown);
+            Assert.DoesNotContain("not run", shown);
+            Assert.Contains("Theme · Dark\n— 1 finding\n▲\nText too faint to read\nTextBox \"textbox_comment\"", shown);
+            Assert.Contains("Text scale · 200%\n— 1 finding\n●\n4 pieces of text did not get bigger", shown);
+            Assert.Contains("Window size · 360 × 640\n— 1 finding\n●\nPushed off the window", shown);
+            Assert.Contains("Text direction · Right to left\n— nothing changed for the worse\nLanguage · en\n— nothing changed for the worse\nLanguage · sl\n", shown);
+            Assert.Equal(2, tab.GetVisualDescendants().OfType<Image>().Count(i => i.Source is not null));
+            Assert.Contains("at Window size · 360 × 640: pushed outside the window", Problems(tools));
+
+            // Everything the run changed is back.
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(new Size(500, 230), app.Bounds.Size);
+            Assert.Equal((14d, FlowDirection.LeftToRight, "Light", "A comment is required."),
+                (app.FontSize, app.FlowDirection, app.ActualThemeVariant.ToString(), app.label_error.Text));
+        }
+        finally { options.Languages.Clear(); options.ApplyLanguage = null; app.Close(); Dispatcher.UIThread.RunJobs(); }
+    }
+
+    /// <summary>A host's own axis: the comment window's labels drawn in a muted ink.</summary>
+    sealed class LabelInkAxis : AvaDevTools.Variants.VariantAxis
+    {
+        public override string Id => "ink";
+        public override string Name => "Label ink";
+        public override string Varies => "the colour labels are drawn in";
+        public override IReadOnlyList<AvaDevTools.Variants.VariantChoice> Suggested { get; } = [new("muted", "Muted", () => new Muted())];
+
+        public sealed class Muted : AvaDevTools.Variants.Variant
+        {
+            public override string Axis => "Label ink";
+            public override string Label => "Muted";
+            public override bool TryApply(IReadOnlyList<TopLevel> roots, AvaDevTools.Variants.RestoreLedger ledger, out string refusal)
+            {
+                refusal = "";
+                foreach (var label in roots.SelectMany(r => r.GetVisualDescendants()).OfType<TextBlock>().Where(t => t.Classes.Contains("LabelComment")))
+                    ledger.Set(label, TextBlock.ForegroundProperty, Brushes.WhiteSmoke);
+                return true;
+            }
+        }
+    }
+
+    [AvaloniaFact]
+    public void A_custom_axis_from_the_options_is_offered_and_run_like_the_others()
+    {
+        var options = DevToolsExtensions.CurrentOptions;
+        var axis = new LabelInkAxis();
+        options.ExtraAxes.Add(axis);
+        var (app, tools, tab) = OpenVariants("Variants custom");
+        try
+        {
+            var label = app.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Classes.Contains("LabelComment"));
+            var ink = label.Foreground;
+            foreach (var builtIn in tab.GetVisualDescendants().OfType<CheckBox>().Where(c => c.Content is "Theme" or "Text scale" or "Window size" or "Text direction"))
+                Click(builtIn);
+            var shown = RunVariants(tab);
+            Assert.Contains("Label ink\nMuted\n", shown);
+            Assert.Contains("Done — 1 finding (0 errors), also in Problems under Variants.", shown);
+            Assert.Contains("Label ink · Muted\n— 1 finding\n▲\nText too faint to read\nTextBlock “Enter a comment”", shown);
+            Assert.Single(tab.GetVisualDescendants().OfType<Image>(), i => i.Source is not null);
+            Assert.Contains("at Label ink · Muted: the text and the colour behind it are too close here", Problems(tools));
+            Assert.Same(ink, label.Foreground);
+        }
+        finally { options.ExtraAxes.Remove(axis); app.Close(); Dispatcher.UIThread.RunJobs(); }
     }
 }
