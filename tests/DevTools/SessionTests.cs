@@ -69,10 +69,9 @@ public class SessionTests
 
             tab.PathBoxForTest.Text = path;
             Click(tools.GetVisualDescendants().OfType<Button>().Single(b => b.Content is "Save"));
-            Assert.True(File.Exists(path), tab.StatusForTest + "|" + Texts(tab));
-            var steps = JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetProperty("steps").EnumerateArray()
-                .Select(s => s.GetProperty("kind").GetString() + ":" + (s.TryGetProperty("check", out var c) ? c.GetString() : s.TryGetProperty("text", out var t) ? t.GetString() : s.TryGetProperty("keys", out var k) ? k.GetString() : s.GetProperty("target").GetProperty("name").GetString()))
-                .ToList();
+            var steps = JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetProperty("steps").EnumerateArray().Select(s =>
+                s.GetProperty("kind").GetString() + ":" + (s.TryGetProperty("check", out var c) ? c : s.TryGetProperty("text", out var t) ? t
+                    : s.TryGetProperty("keys", out var k) ? k : s.GetProperty("target").GetProperty("name")).GetString());
             Assert.Equal(new[] { "click:textbox_comment", "type_text:hello", "press_key:Return", "click:btn_confirm", "check:property", "check:exists", "check:no_new_problems", "check:no_binding_errors" }, steps);
 
             tab.LoadForTest(new SessionScript { Steps = { new SessionStep { Kind = "check", Check = "no_new_problems" } } });
@@ -84,19 +83,19 @@ public class SessionTests
     }
 
     /// <summary>Presses Replay at the given pace and pumps the UI until the replay is over (Next pressed when it waits).</summary>
-    static TimeSpan Replay(SessionTab tab, int pace)
+    static (TimeSpan Took, int Nexts) Replay(SessionTab tab, int pace)
     {
         tab.PaceBoxForTest.SelectedIndex = pace;
-        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var (clock, nexts) = (System.Diagnostics.Stopwatch.StartNew(), 0);
         Click(tab.ReplayButtonForTest);
         while (tab.ReplayingForTest && clock.Elapsed < TimeSpan.FromSeconds(20))
         {
-            if (tab.NextButtonForTest is { IsVisible: true, IsEnabled: true } next) Click(next);
+            if (tab.NextButtonForTest is { IsVisible: true, IsEnabled: true } next) { Click(next); nexts++; }
             Dispatcher.UIThread.RunJobs();
             Thread.Sleep(5);
         }
         Assert.False(tab.ReplayingForTest);
-        return clock.Elapsed;
+        return (clock.Elapsed, nexts);
     }
 
     [AvaloniaFact]
@@ -128,14 +127,14 @@ public class SessionTests
                 },
             };
             tab.LoadForTest(script);
-            var asRecorded = Replay(tab, 1);
+            var (asRecorded, nexts) = Replay(tab, 1);
+            Assert.Equal(0, nexts);
             Assert.Equal("hi", app.textbox_comment.Text);
             Assert.True(app.label_error.IsVisible);
             var rows = Texts(tab);
             Assert.Equal("✓✓✓✓✓✓✗✓", string.Concat(rows.Split('\n').Where(l => l is "✓" or "✗" or "⌁")));
             Assert.Equal(2, rows.Split('\n').Count(l => l == "by anchor"));
             Assert.Contains("by text", rows);
-            Assert.Contains("by anchor", rows);
             Assert.StartsWith("Failed at step 7 of 8: ✓ TextBlock #label_error.Text is Something else — Text is A comment is required., and the session expected Something else.", tab.StatusForTest);
             Assert.True(File.Exists(Path.Combine(folder, "session-step-7.png")));
             Assert.Same(app.label_error, ((AvaDevTools.ViewModels.DevToolsViewModel)tools.DataContext!).SelectedElement);
@@ -143,12 +142,12 @@ public class SessionTests
 
             // Immediate and four times faster wait less; step by step runs only as Next is pressed.
             app.textbox_comment.Text = "";
-            Assert.True(Replay(tab, 2) < asRecorded);
+            Assert.InRange(Replay(tab, 2).Took, TimeSpan.FromMilliseconds(300), asRecorded);
             Assert.Equal("hi", app.textbox_comment.Text);
             app.textbox_comment.Text = "";
-            Assert.True(Replay(tab, 0) < TimeSpan.FromMilliseconds(1200));
+            Assert.True(Replay(tab, 0).Took < TimeSpan.FromMilliseconds(1200));
             app.textbox_comment.Text = "";
-            Replay(tab, 3);
+            Assert.Equal(7, Replay(tab, 3).Nexts);
             Assert.Equal("hi", app.textbox_comment.Text);
             Assert.StartsWith("Failed at step 7 of 8", tab.StatusForTest);
         }
@@ -166,6 +165,7 @@ public class SessionTests
             var run = SessionRunner.PlayAsync(path);
             var clock = System.Diagnostics.Stopwatch.StartNew();
             while (!run.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(20)) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(5); }
+            Assert.True(run.IsCompleted);
             return (run.Result, printed.ToString());
         }
         finally { Console.SetOut(was); }
