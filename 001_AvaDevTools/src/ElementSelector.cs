@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
 using AvaDevTools.Hold;
@@ -137,14 +138,19 @@ internal sealed class ElementSelector
         {
             foreach (var window in scope)
             {
-                AvaloniaObject? from = Anchor is { Length: > 0 }
-                    ? Descendants(structure, window).OfType<StyledElement>().FirstOrDefault(e => e.Name == Anchor)
-                    : window;
-                if (from is not null && Follow(structure, from, Path) is { } found && (Type.Length == 0 || found.GetType().Name == Type))
+                // Template parts repeat their names inside one window (every button has its
+                // PART_ContentPresenter), so each element bearing the anchor's name is tried.
+                var froms = Anchor is { Length: > 0 }
+                    ? Descendants(structure, window).Where(e => e is StyledElement { Name: { } n } && n == Anchor)
+                    : new AvaloniaObject[] { window };
+                foreach (var from in froms)
                 {
-                    element = found;
-                    matchedBy = Anchor is { Length: > 0 } ? "anchor" : "path";
-                    return true;
+                    if (Follow(structure, from, Path) is { } found && (Type.Length == 0 || found.GetType().Name == Type))
+                    {
+                        element = found;
+                        matchedBy = Anchor is { Length: > 0 } ? "anchor" : "path";
+                        return true;
+                    }
                 }
             }
             reasons.Add(Anchor is { Length: > 0 }
@@ -194,11 +200,14 @@ internal sealed class ElementSelector
         return kept.Count > 0 ? kept : found;
     }
 
-    /// <summary>Every window of the application, without DevTools' own.</summary>
+    /// <summary>
+    /// Every window of the application, without DevTools' own. Without a desktop lifetime
+    /// (headless, an agent's run) these are the windows the devtools saw load.
+    /// </summary>
     public static IReadOnlyList<Window> AppWindows()
-        => Application.Current is { } app
+        => Application.Current is { ApplicationLifetime: IClassicDesktopStyleApplicationLifetime } app
             ? TreeStructure.AppWindowsOf(app).OfType<Window>().ToList()
-            : Array.Empty<Window>();
+            : DevToolsExtensions.TrackedWindows.Where(w => w.IsVisible).ToList();
 
     /// <summary>
     /// The application window an element belongs to. Popups, flyouts and tooltips count as part
