@@ -87,6 +87,13 @@ internal static class Desk
         lifetime.MainWindow = window;
     }
 
+    public static Task InsertCall(string text, int seconds) =>
+        DaemonIpcClient.InsertManualLogAsync(new Zaldelin.Shared.Models.Window
+        {
+            ProcessName = "Phone", WindowName = text, StartTracking = DateTime.Now.AddSeconds(-seconds),
+            StopTracking = DateTime.Now, Duration = seconds, Icon = ConfigController.DefaultIcon,
+        }, false, true);
+
     public static void Execute(string sql)
     {
         using var connection = new SqliteConnection($"Data Source={Services.DaemonDatabase}");

@@ -33,9 +33,9 @@ public static class ReminderService
     {
         var dashboard = ViewModelHelper.ViewModel;
         if (ConfigController.ShowNotificationToday)
-            new CustomToastNotification(LanguageHelper.Get("ReminderToday", "Today's tracked time: {duration}")
+            new CustomToastNotification(LanguageHelper.Get("ReminderToday", "{duration}")
                 .Replace("{duration}", dashboard?.Duration ?? "00:00")).Show();
         if (ConfigController.ShowNotificationNotEnteredData && (dashboard?.DailyListOfEvents?.Count ?? 0) == 0)
-            new CustomToastNotification(LanguageHelper.Get("ReminderNoData", "Nothing is recorded today yet.")).Show();
+            new CustomToastNotification(LanguageHelper.Get("ReminderNoData", "")).Show();
     }
 }

@@ -2,6 +2,7 @@ using System;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using BelbeTec.Controllers;
+using BelbeTec.Helpers;
 using BelbeTec.IPC;
 using BelbeTec.Models;
 using Zaldelin.Shared;
@@ -45,6 +46,8 @@ public class SettingsViewModel : BaseViewModel
         // Apply the settings locally, then persist them through the daemon.
         UserSettingsController.Apply(setting);
         await DaemonIpcClient.SetLoggedUserSettings(setting);
+        // The dashboard's list is read again under the saved settings (minimum duration).
+        if (ViewModelHelper.ViewModel != null) await ViewModelHelper.ViewModel.OnChangeSettings();
 
         // Returns to the dashboard only after the daemon save has completed.
         if (ChangeToSecondViewCommand.CanExecute(null))
