@@ -14,14 +14,14 @@ namespace Zaldelin.Tests.Desktop;
 
 public class SignInTests
 {
-    internal static async Task<MainWindow> Start()
+    internal static async Task<MainWindow> Start(bool untilAScreenShows = true)
     {
         ViewModelHelper.ViewModel?.Dispose();
         ViewModelHelper.ViewModel = null;
         var window = new MainWindow();
         Desk.UseAsMainWindow(window);
         window.Show();
-        await Desk.Until(() => window.vm.CurrentViewModel is not null);
+        if (untilAScreenShows) await Desk.Until(() => window.vm.CurrentViewModel is not null);
         return window;
     }
 
