@@ -72,4 +72,37 @@ public class AttachTests
         Dispatcher.UIThread.RunJobs();
         Assert.True(closed);
     }
+
+    [AvaloniaFact]
+    public void OpenFromCodeOrPerWindowGesturePairsWithThatWindow()
+    {
+        using var _ = DesktopLifetime();
+        var perWindow = new DevToolsOptions { ClassicPerWindowMode = true, Gesture = new KeyGesture(Key.F12, KeyModifiers.Control) };
+        var card = new BelbeTec.Views.CardWindow();
+        var timer = new Window { Title = "Timer", Content = new BelbeTec.UserControls.Timer() };
+        card.Show(); timer.Show();
+        timer.AttachAvaDevTools(perWindow);
+
+        DevToolsExtensions.Open(card, perWindow);
+        Dispatcher.UIThread.RunJobs();
+        var forCard = Assert.Single(Inspectors());
+        Assert.StartsWith("<CardWindow", TreeText(forCard));
+        var raised = 0;
+        forCard.Activated += (_, _) => raised++;
+        DevToolsExtensions.Open(card, perWindow);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(forCard, Assert.Single(Inspectors()));
+        Assert.Equal(1, raised);
+
+        timer.KeyPressQwerty(PhysicalKey.F12, RawInputModifiers.Control);
+        Dispatcher.UIThread.RunJobs();
+        var forTimer = Assert.Single(Inspectors(), d => d != forCard);
+        Assert.Equal("AvaDevTools — Timer", forTimer.Title);
+        Assert.StartsWith("<Window", TreeText(forTimer));
+
+        card.Close();
+        Assert.Equal([forTimer], Inspectors());
+        timer.Close();
+        Assert.Empty(Inspectors());
+    }
 }
