@@ -34,6 +34,33 @@ public class AttachTests
         return string.Join("\n", view.Document!.Lines.Select(l => new string(' ', l.Depth * 2) + string.Concat(l.Segments.Select(s => s.Text))));
     }
 
+    /// <summary>The devtools keep their settings under the user's config folder (XDG_CONFIG_HOME); a test that
+    /// saves any points it at a folder of its own and drops the cached values before and after.</summary>
+    private static IDisposable TempSettings()
+    {
+        var before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("devtools-settings").FullName);
+        Restart();
+        return new Restore(() => { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); Restart(); });
+    }
+
+    /// <summary>What a new process does: the next read of a setting loads the settings file again.</summary>
+    private static void Restart() =>
+        typeof(DevToolsOptions).Assembly.GetType("AvaDevTools.Settings")!.GetField("s_values", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+
+    private static void Click(Control control)
+    {
+        var top = TopLevel.GetTopLevel(control)!;
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), top)!.Value;
+        top.MouseDown(at, MouseButton.Left);
+        top.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>A control of the inspector, its open flyouts included (they show in its overlay layer).</summary>
+    private static T Find<T>(Visual root, Func<T, bool> match) where T : Visual =>
+        root.GetVisualDescendants().OfType<T>().First(match);
+
     private static DevToolsWindow[] Inspectors() =>
         ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows.OfType<DevToolsWindow>().ToArray();
 
@@ -103,6 +130,43 @@ public class AttachTests
         card.Close();
         Assert.Equal([forTimer], Inspectors());
         timer.Close();
+        Assert.Empty(Inspectors());
+    }
+
+    [AvaloniaFact]
+    public void CodeOptionsTakeEffectAndSettingsSavedInTheInspectorWinAfterRestart()
+    {
+        using var settings = TempSettings();
+        using var _ = DesktopLifetime();
+        var cards = new List<Window>();
+        DevToolsWindow? OpenWith(RawInputModifiers modifiers, PhysicalKey key)
+        {
+            var card = new BelbeTec.Views.CardWindow();
+            cards.Add(card);
+            card.Show();
+            card.AttachAvaDevTools(new DevToolsOptions { ClassicPerWindowMode = true, Gesture = new KeyGesture(Key.F11, KeyModifiers.Control),
+                StayOnTop = false, LiveTree = false, WindowSize = new Size(900, 500) });
+            card.KeyPressQwerty(key, modifiers);
+            Dispatcher.UIThread.RunJobs();
+            return Inspectors().SingleOrDefault();
+        }
+
+        var devTools = OpenWith(RawInputModifiers.Control, PhysicalKey.F11)!;
+        Assert.Equal((false, 900d, 500d), (devTools.Topmost, devTools.Width, devTools.Height));
+        Click(Find<Button>(devTools, b => ToolTip.GetTip(b) is string tip && tip.StartsWith("Settings")));
+        Click(Find<Button>(devTools, b => b.Tag is "capture:gesture.open"));
+        devTools.KeyPressQwerty(PhysicalKey.F10, RawInputModifiers.Control);
+        var onTop = Find<CheckBox>(devTools, c => c.Content is TextBlock { Text: "Open staying on top" });
+        Assert.False(Find<CheckBox>(devTools, c => c.Content is TextBlock { Text: "Live tree" }).IsChecked);
+        Click(onTop);
+        Assert.Equal("Ctrl+F10", Find<Button>(devTools, b => b.Tag is "capture:gesture.open").Content);
+        devTools.Close();
+
+        Restart();
+        Assert.Null(OpenWith(RawInputModifiers.Control, PhysicalKey.F11));
+        devTools = OpenWith(RawInputModifiers.Control, PhysicalKey.F10)!;
+        Assert.True(devTools.Topmost);
+        cards.ForEach(c => c.Close());
         Assert.Empty(Inspectors());
     }
 }
