@@ -31,7 +31,8 @@ public class AttachTests
     private static string TreeText(DevToolsWindow devTools)
     {
         var view = devTools.GetVisualDescendants().OfType<TreeEditorView>().Single();
-        return string.Join("\n", view.Document!.Lines.Select(l => new string(' ', l.Depth * 2) + string.Concat(l.Segments.Select(s => s.Text))));
+        return string.Join("\n", view.Document!.Lines.Select(l => new string(' ', l.Depth * 2) + string.Concat(l.Segments.Select(s => s.Text))
+            + string.Concat(view.Columns.Select(c => " | " + c.GetCellText(l)))));
     }
 
     /// <summary>The devtools keep their settings under the user's config folder (XDG_CONFIG_HOME); a test that
@@ -168,5 +169,39 @@ public class AttachTests
         Assert.True(devTools.Topmost);
         cards.ForEach(c => c.Close());
         Assert.Empty(Inspectors());
+    }
+
+    [AvaloniaFact]
+    public void TreeDrawsVisualLogicalAndAccessibilityLinesAndTheStatusDescribesTheSelection()
+    {
+        using var _ = DesktopLifetime();
+        var card = new BelbeTec.Views.CardWindow();
+        card.Show();
+        DevToolsExtensions.Open(card);
+        var devTools = Inspectors().Single();
+        var search = Find<TextBox>(devTools, t => t.PlaceholderText == "Search (Ctrl+F)");
+        Click(search);
+        devTools.KeyTextInput("btn_close");
+        devTools.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+
+        var visual = TreeText(devTools);
+        Assert.Contains("<Button x:Name=\"btn_close\" Classes=\"AppBtnWhite\"", visual);
+        Assert.Contains("<VisualLayerManager", visual);
+        Assert.NotNull(Find<TextBlock>(devTools, t => t.Text?.StartsWith("Button \"btn_close\" .AppBtnWhite   |   Bounds:") == true));
+
+        var mode = Find<ComboBox>(devTools, c => c.ItemCount == 3);
+        mode.SelectedIndex = 1;
+        var logical = TreeText(devTools);
+        Assert.Contains("<Button x:Name=\"btn_close\"", logical);
+        Assert.DoesNotContain("<VisualLayerManager", logical);
+
+        mode.SelectedIndex = 2;
+        var a11y = TreeText(devTools);
+        Assert.Contains("<CardWindow> | 500×500 | Zaldelin Desktop | Window", a11y);
+        Assert.Contains("<Button x:Name=\"btn_close\" Classes=\"AppBtnWhite\" /> | 150×48 | Close | Button", a11y);
+        mode.SelectedIndex = 0;
+        Assert.DoesNotContain("| Window", TreeText(devTools));
+        card.Close();
     }
 }
