@@ -294,6 +294,8 @@ public sealed partial class DevToolsWindow : Window
             return;
         _adorner = new HighlightAdorner(visual) { Info = info };
         AdornerLayer.SetAdornedElement(_adorner, visual);
+        // The margin band and the size label lie outside the element, where the layer would clip.
+        AdornerLayer.SetIsClipEnabled(_adorner, false);
         layer.Children.Add(_adorner);
         _adornerLayer = layer;
     }

@@ -5,6 +5,8 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaDevTools;
@@ -61,6 +63,13 @@ public class AttachTests
     /// <summary>A control of the inspector, its open flyouts included (they show in its overlay layer).</summary>
     private static T Find<T>(Visual root, Func<T, bool> match) where T : Visual =>
         root.GetVisualDescendants().OfType<T>().First(match);
+
+    private static Color Pixel(WriteableBitmap bitmap, int x, int y)
+    {
+        using var frame = bitmap.Lock();
+        var c = Color.FromUInt32((uint)System.Runtime.InteropServices.Marshal.ReadInt32(frame.Address, y * frame.RowBytes + x * 4));
+        return frame.Format == Avalonia.Platform.PixelFormats.Rgba8888 ? Color.FromArgb(c.A, c.B, c.G, c.R) : c;
+    }
 
     private static DevToolsWindow[] Inspectors() =>
         ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows.OfType<DevToolsWindow>().ToArray();
@@ -202,6 +211,52 @@ public class AttachTests
         Assert.Contains("<Button x:Name=\"btn_close\" Classes=\"AppBtnWhite\" /> | 150×48 | Close | Button", a11y);
         mode.SelectedIndex = 0;
         Assert.DoesNotContain("| Window", TreeText(devTools));
+        card.Close();
+    }
+
+    [AvaloniaFact]
+    public void SelectingALineHighlightsTheElementAndFillsTheProperties()
+    {
+        using var _ = DesktopLifetime();
+        var card = new BelbeTec.Views.CardWindow();
+        card.Show();
+        var before = card.CaptureRenderedFrame();
+        DevToolsExtensions.Open(card);
+        var devTools = Inspectors().Single();
+        Click(Find<TextBox>(devTools, t => t.PlaceholderText == "Search (Ctrl+F)"));
+        devTools.KeyTextInput("btn_close");
+        devTools.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        var tree = devTools.GetVisualDescendants().OfType<TreeEditorView>().Single();
+        void ClickLine(Func<TreeLine, bool> match)
+        {
+            var at = tree.InputTarget.TranslatePoint(tree.LineTextPoint(tree.Document!.Lines.First(match)), devTools)!.Value;
+            devTools.MouseDown(at, MouseButton.Left);
+            devTools.MouseUp(at, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+        ClickLine(l => l.Element is Grid);
+        ClickLine(l => l.Element is Button);
+        var button = card.FindControl<Button>("btn_close")!;
+        Assert.Same(button, ((DevToolsViewModel)devTools.DataContext!).SelectedElement);
+
+        // Content blue, padding green, margin orange, and the size label above the element.
+        var frame = card.CaptureRenderedFrame();
+        var origin = button.TranslatePoint(default, card)!.Value;
+        var (x, y) = ((int)origin.X, (int)origin.Y);
+        var content = Pixel(frame, x + 30, y + 6);
+        var padding = Pixel(frame, x + 10, y + 24);
+        var margin = Pixel(frame, x - 12, y + 24);
+        Assert.True(content.B > content.R + 30 && padding.G > padding.R + 20 && margin.R > margin.G + 20 && margin.G > margin.B + 30, $"{content} {padding} {margin}");
+        Assert.True(Pixel(frame, x + 2, y - 14).R < 100);
+        Assert.All(new[] { (x + 30, y + 6), (x + 10, y + 24), (x - 12, y + 24), (x + 2, y - 14) }, p => Assert.Equal(Colors.White, Pixel(before, p.Item1, p.Item2)));
+
+        // The grid shows each property with its value and where the value comes from (✏ local, 🎨! style).
+        var rows = devTools.GetVisualDescendants().OfType<ItemsControl>().First(i => i.ItemsSource is System.Collections.IEnumerable e && e.OfType<PropertyEntryViewModel>().Any())
+            .GetVisualDescendants().OfType<Grid>().Where(g => g.ColumnDefinitions.Count == 7)
+            .Select(g => string.Join(" | ", g.GetVisualDescendants().Select(v => v switch { TextBox t => t.Text, TextBlock t => t.Text, _ => null }).Where(t => !string.IsNullOrEmpty(t)))).ToList();
+        Assert.Contains(rows, r => r.EndsWith("Margin | 24,0,24,0 | ✏️ | Thickness"));
+        Assert.Contains(rows, r => r.EndsWith("Padding | 20,0,20,0 | 🎨! | Thickness"));
+        Assert.Contains(rows, r => r.EndsWith("Name | btn_close | ✏️ | String"));
         card.Close();
     }
 }
