@@ -259,4 +259,39 @@ public class AttachTests
         Assert.Contains(rows, r => r.EndsWith("Name | btn_close | ✏️ | String"));
         card.Close();
     }
+
+    [AvaloniaFact]
+    public async Task McpEnvironmentSettingStartsTheServerAnsweringInitializeAndToolsList()
+    {
+        using var settings = TempSettings();
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Environment.SetEnvironmentVariable("AVA_DEVTOOLS_MCP", "1");
+        Environment.SetEnvironmentVariable("AVA_DEVTOOLS_MCP_PORT", port.ToString());
+        try
+        {
+            // What App.Initialize does at start-up.
+            Application.Current!.AttachAvaDevTools();
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = TimeSpan.FromSeconds(10) };
+            async Task<System.Text.Json.JsonElement> Call(string body)
+            {
+                var reply = await http.PostAsync("", new StringContent(body, System.Text.Encoding.UTF8, "application/json"));
+                return System.Text.Json.JsonDocument.Parse(await reply.Content.ReadAsStringAsync()).RootElement.GetProperty("result");
+            }
+            var init = await Call("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18"}}""");
+            Assert.Equal("2025-06-18", init.GetProperty("protocolVersion").GetString());
+            Assert.EndsWith("-avadevtools", init.GetProperty("serverInfo").GetProperty("name").GetString());
+            var tools = (await Call("""{"jsonrpc":"2.0","id":2,"method":"tools/list"}""")).GetProperty("tools").EnumerateArray().ToList();
+            Assert.Contains(tools, t => t.GetProperty("name").GetString() == "list_windows");
+            Assert.Contains(tools, t => t.GetProperty("name").GetString() == "get_tree" && t.GetProperty("inputSchema").GetProperty("type").GetString() == "object");
+        }
+        finally
+        {
+            AvaDevTools.Mcp.McpServer.Stop();
+            Environment.SetEnvironmentVariable("AVA_DEVTOOLS_MCP", null);
+            Environment.SetEnvironmentVariable("AVA_DEVTOOLS_MCP_PORT", null);
+        }
+    }
 }
