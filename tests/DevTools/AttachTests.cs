@@ -15,8 +15,13 @@ using AvaDevTools.ViewModels;
 
 namespace Zaldelin.Tests.DevTools;
 
-public class AttachTests
+public class AttachTests : IDisposable
 {
+    // Every test keeps the devtools' settings in a folder of its own.
+    private readonly IDisposable _settings = TempSettings();
+
+    public void Dispose() => _settings.Dispose();
+
     /// <summary>The desktop runs under the classic desktop lifetime; the headless session has none, so a
     /// test that needs the app's window list gives it one for its own span.</summary>
     private static IDisposable DesktopLifetime()
@@ -37,14 +42,16 @@ public class AttachTests
             + string.Concat(view.Columns.Select(c => " | " + c.GetCellText(l)))));
     }
 
-    /// <summary>The devtools keep their settings under the user's config folder (XDG_CONFIG_HOME); a test that
-    /// saves any points it at a folder of its own and drops the cached values before and after.</summary>
+    /// <summary>The devtools keep their settings in the user's config folder (ApplicationData, i.e.
+    /// XDG_CONFIG_HOME or ~/.config); this points it at a fresh folder and drops the cached values
+    /// before and after, so nothing reaches the user's file or another test.</summary>
     private static IDisposable TempSettings()
     {
         var before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("devtools-settings").FullName);
+        var folder = Directory.CreateTempSubdirectory("devtools-settings").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
         Restart();
-        return new Restore(() => { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); Restart(); });
+        return new Restore(() => { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); Restart(); Directory.Delete(folder, true); });
     }
 
     /// <summary>What a new process does: the next read of a setting loads the settings file again.</summary>
@@ -146,7 +153,6 @@ public class AttachTests
     [AvaloniaFact]
     public void CodeOptionsTakeEffectAndSettingsSavedInTheInspectorWinAfterRestart()
     {
-        using var settings = TempSettings();
         using var _ = DesktopLifetime();
         var cards = new List<Window>();
         DevToolsWindow? OpenWith(RawInputModifiers modifiers, PhysicalKey key)
@@ -263,7 +269,6 @@ public class AttachTests
     [AvaloniaFact]
     public async Task McpEnvironmentSettingStartsTheServerAnsweringInitializeAndToolsList()
     {
-        using var settings = TempSettings();
         using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
         var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
