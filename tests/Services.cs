@@ -26,6 +26,8 @@ public sealed class Services : IAsyncLifetime
         // The daemon's pipe lives in the temporary folder: a folder of the run's own keeps it apart
         // from a program running on this machine.
         Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("zaldelin-tests").FullName);
+        // Saved devtools settings and the autostart entry go to a configuration folder of the run's own.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("zaldelin-config").FullName);
         ServerUrl = $"http://127.0.0.1:{FreePort()}";
         Server = StartServer(ServerUrl);
         using var http = new HttpClient();

@@ -85,8 +85,7 @@ public class SettingsTests
     [AvaloniaFact]
     public async Task AutostartAddsAndRemovesTheLoginEntry()
     {
-        var config = Directory.CreateTempSubdirectory("config").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!;
         var entry = Path.Combine(config, "autostart", "zaldelin-desktop.desktop");
         var (window, _) = await Dashboard("autostart@example.com");
         var settings = await OpenSettings(window);
@@ -98,7 +97,6 @@ public class SettingsTests
         settings.cbx_autoStart.IsChecked = false;
         await Save(window, settings);
         Assert.False(File.Exists(entry));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         SignInTests.Close(window);
     }
 
