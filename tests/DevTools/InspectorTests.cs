@@ -1,0 +1,143 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using AvaDevTools;
+
+namespace Zaldelin.Tests.DevTools;
+
+/// <summary>
+/// The inspector window's own surfaces, driven over the running desktop: settings, palette,
+/// resource explainer, update badge and the property editors, explainers and trackers.
+/// The devtools settings file lives in a temporary folder for the length of each test.
+/// </summary>
+public sealed class InspectorTests : IDisposable
+{
+    static readonly List<Popup> s_popups = new();
+    static DevToolsWindow? s_opened;
+
+    static InspectorTests()
+    {
+        Control.LoadedEvent.AddClassHandler<DevToolsWindow>((w, _) => s_opened = w);
+        Popup.IsOpenProperty.Changed.Subscribe(new AnonymousObserver<AvaloniaPropertyChangedEventArgs<bool>>(e =>
+        {
+            if (e.Sender is Popup p) { s_popups.Remove(p); if (e.NewValue.GetValueOrDefault()) s_popups.Add(p); }
+        }));
+    }
+
+    static readonly FieldInfo s_settingsCache = typeof(DevToolsOptions).Assembly
+        .GetType("AvaDevTools.Settings")!.GetField("s_values", BindingFlags.NonPublic | BindingFlags.Static)!;
+    readonly string? _configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    readonly string _temp = Directory.CreateTempSubdirectory("devtools-settings").FullName;
+    readonly List<Window> _windows = new();
+
+    public InspectorTests()
+    {
+        // Settings read and write under $XDG_CONFIG_HOME/AvaDevTools; the cache is dropped so the
+        // empty temporary file is what the window sees.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _temp);
+        s_settingsCache.SetValue(null, null);
+    }
+
+    public void Dispose()
+    {
+        foreach (var w in _windows) w.Close();
+        s_settingsCache.SetValue(null, null);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
+        Environment.SetEnvironmentVariable("AVA_DEVTOOLS_UPDATE_FEED", null);
+        try { Directory.Delete(_temp, true); } catch (IOException) { }
+    }
+
+    static string? Saved(string key) => Settings.Get(key);
+
+    /// <summary>A desktop window, then the inspector opened over it with F12.</summary>
+    DevToolsWindow Open(Control? content = null)
+    {
+        Window app = content is null ? new BelbeTec.Views.CardWindow() : new Window { Content = content, Width = 500, Height = 400 };
+        app.Show();
+        _windows.Add(app);
+        s_opened = null;
+        app.KeyPressQwerty(PhysicalKey.F12, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        Assert.NotNull(s_opened);
+        _windows.Insert(0, s_opened!);
+        return s_opened!;
+    }
+
+    static void Pump(Func<bool>? until = null, int ms = 5000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(ms);
+        do
+        {
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            if (until?.Invoke() != false) return;
+            Thread.Sleep(10);
+        } while (DateTime.UtcNow < end);
+        Assert.Fail("timed out");
+    }
+
+    static IEnumerable<T> All<T>(ILogical root) => root.GetSelfAndLogicalDescendants().OfType<T>();
+
+    /// <summary>The content of the last popup opened (a flyout's card).</summary>
+    static Control PopupContent() => s_popups.Last(p => p.IsOpen).Child as Control ?? throw new InvalidOperationException();
+
+    static T Find<T>(ILogical root, Func<T, bool> match) => All<T>(root).First(match);
+
+    static bool Tip(Control c, string start) => ToolTip.GetTip(c) is string s && s.StartsWith(start, StringComparison.Ordinal);
+
+    static bool Says(Control c, string text) => c.GetSelfAndLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.Contains(text) == true);
+
+    static void Click(Button b)
+    {
+        b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        if (b.Flyout is { } f) f.ShowAt(b);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void Stay_on_top_and_settings_card_save_what_the_options_read()
+    {
+        var dt = Open();
+        var options = DevToolsExtensions.CurrentOptions;
+        Assert.True(dt.Topmost);
+        Find<ToggleButton>(dt, b => Tip(b, "Keep DevTools on top")).IsChecked = false;
+        Assert.False(dt.Topmost);
+        Assert.Equal("false", Saved("window.stayOnTop"));
+
+        Click(Find<Button>(dt, b => Tip(b, "Settings —")));
+        var card = PopupContent();
+        // Gestures: click the capture button, then press the chord.
+        Click(Find<Button>(card, b => (b.Tag as string) == "capture:gesture.open"));
+        dt.KeyPressQwerty(PhysicalKey.D, RawInputModifiers.Control | RawInputModifiers.Shift);
+        Assert.Equal(new KeyGesture(Key.D, KeyModifiers.Control | KeyModifiers.Shift), options.EffectiveGesture);
+        card = PopupContent();
+        Assert.Equal("Ctrl+Shift+D", Find<Button>(card, b => (b.Tag as string) == "capture:gesture.open").Content);
+        // Countdown: a number applies when the box loses focus; nonsense puts the value back.
+        var countdown = Find<TextBox>(card, t => t.Text == "3");
+        countdown.Text = "7";
+        countdown.RaiseEvent(new FocusChangedEventArgs(InputElement.LostFocusEvent));
+        Assert.Equal(7, options.EffectiveHoldCountdownSeconds);
+        CheckBox Box(string label) => Find<CheckBox>(PopupContent(), c => Says(c, label));
+        Box("Live tree").IsChecked = false;
+        Assert.False(options.EffectiveLiveTree);
+        Box("Check for updates daily").IsChecked = false;
+        Assert.False(DevToolsOptions.EffectiveUpdateCheck);
+        // The MCP page's Allow boxes write the keys the options read.
+        Box("Allow freezing").IsChecked = true;
+        Box("Allow input").IsChecked = true;
+        Box("Allow other variants").IsChecked = true;
+        Assert.True(options.EffectiveMcpAllowHold && options.EffectiveMcpAllowInput && options.EffectiveMcpAllowVariants);
+        // Saved to the settings file, so the next window opens with them.
+        var file = File.ReadAllText(Path.Combine(_temp, "AvaDevTools", "settings.txt"));
+        Assert.Contains("mcp.allowInput=true", file);
+        Assert.Contains("gesture.open=Ctrl+Shift+D", file);
+    }
+}
