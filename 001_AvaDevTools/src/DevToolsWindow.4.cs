@@ -693,7 +693,7 @@ public sealed partial class DevToolsWindow : Window
                 () =>
                 {
                     SelectTab("Properties");
-                    _viewModel.FilterText = name;
+                    SetFilter(name);
                 },
                 PaletteGlyph("◆", s_palettePropertyBrush)));
             if (++count >= 8)

@@ -140,4 +140,51 @@ public sealed class InspectorTests : IDisposable
         Assert.Contains("mcp.allowInput=true", file);
         Assert.Contains("gesture.open=Ctrl+Shift+D", file);
     }
+
+    [AvaloniaFact]
+    public void Command_palette_finds_actions_elements_resources_and_properties()
+    {
+        var dt = Open();
+        var vm = (AvaDevTools.ViewModels.DevToolsViewModel)dt.DataContext!;
+        var palette = Find<CommandPalette>(dt, _ => true);
+        string[] Search(string text)
+        {
+            dt.KeyPressQwerty(PhysicalKey.K, RawInputModifiers.Control);
+            Pump(() => palette.IsVisible && palette.Input.IsFocused);
+            dt.KeyTextInput(text);
+            Dispatcher.UIThread.RunJobs();
+            return palette.List.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
+        }
+        void Enter() { dt.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None); Dispatcher.UIThread.RunJobs(); }
+
+        Assert.Contains("Keep DevTools on top", Search("on top"));
+        Enter();
+        Assert.False(palette.IsVisible);
+        Assert.False(dt.Topmost);
+
+        var rows = Search("Sample Business");
+        Assert.Contains("Elements", rows);
+        Enter();
+        Assert.Equal("Sample Business Solutions Ltd.", (vm.SelectedElement as TextBlock)?.Text);
+
+        rows = Search("FilledBrush");
+        Assert.Contains("Resources", rows);
+        Assert.Contains("FilledBrush", rows);
+        Enter();
+        var explainer = Find<ResourceExplainer>(dt, _ => true);
+        Assert.True(explainer.IsVisible);
+        dt.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        Assert.False(explainer.IsVisible);
+
+        rows = Search("FontSize");
+        Assert.Contains("Properties of selection", rows);
+        // Down steers to the property while the text keeps focus.
+        for (var i = palette.Entries.ToList().FindIndex(e => e.Category == "Properties of selection"); i > 0; i--)
+            dt.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);
+        Enter();
+        Assert.Equal("FontSize", vm.FilterText);
+        Assert.Contains(vm.Properties, p => p is AvaDevTools.ViewModels.PropertyEntryViewModel { ShortName: "FontSize" });
+        Assert.Contains(All<TabControl>(dt), t => (t.SelectedItem as TabItem)?.Header as string == "Properties");
+        Assert.Contains(All<TextBox>(dt), t => t.PlaceholderText == "Filter properties…" && t.Text == "FontSize");
+    }
 }
