@@ -6,6 +6,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -102,6 +103,32 @@ public sealed class InspectorTests : IDisposable
         Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>Ctrl+K, then the text typed into the palette; returns the texts of its rows.</summary>
+    static string[] Palette(DevToolsWindow dt, string text)
+    {
+        var palette = Find<CommandPalette>(dt, _ => true);
+        dt.KeyPressQwerty(PhysicalKey.K, RawInputModifiers.Control);
+        Pump(() => palette.IsVisible && palette.Input.IsFocused);
+        dt.KeyTextInput(text);
+        Dispatcher.UIThread.RunJobs();
+        return palette.List.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
+    }
+
+    static void Press(TopLevel top, PhysicalKey key, RawInputModifiers mods = RawInputModifiers.None)
+    {
+        top.KeyPressQwerty(key, mods);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Replaces a text box's text the way a user does: focus, select all, type.</summary>
+    static void Type(TopLevel top, TextBox box, string text)
+    {
+        box.Focus();
+        box.SelectAll();
+        top.KeyTextInput(text);
+        Dispatcher.UIThread.RunJobs();
+    }
+
     [AvaloniaFact]
     public void Stay_on_top_and_settings_card_save_what_the_options_read()
     {
@@ -147,15 +174,8 @@ public sealed class InspectorTests : IDisposable
         var dt = Open();
         var vm = (AvaDevTools.ViewModels.DevToolsViewModel)dt.DataContext!;
         var palette = Find<CommandPalette>(dt, _ => true);
-        string[] Search(string text)
-        {
-            dt.KeyPressQwerty(PhysicalKey.K, RawInputModifiers.Control);
-            Pump(() => palette.IsVisible && palette.Input.IsFocused);
-            dt.KeyTextInput(text);
-            Dispatcher.UIThread.RunJobs();
-            return palette.List.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
-        }
-        void Enter() { dt.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None); Dispatcher.UIThread.RunJobs(); }
+        string[] Search(string text) => Palette(dt, text);
+        void Enter() => Press(dt, PhysicalKey.Enter);
 
         Assert.Contains("Keep DevTools on top", Search("on top"));
         Enter();
@@ -186,5 +206,33 @@ public sealed class InspectorTests : IDisposable
         Assert.Contains(vm.Properties, p => p is AvaDevTools.ViewModels.PropertyEntryViewModel { ShortName: "FontSize" });
         Assert.Contains(All<TabControl>(dt), t => (t.SelectedItem as TabItem)?.Header as string == "Properties");
         Assert.Contains(All<TextBox>(dt), t => t.PlaceholderText == "Filter properties…" && t.Text == "FontSize");
+    }
+
+    [AvaloniaFact]
+    public void Resource_explainer_lists_every_definition_in_resolution_order_and_edits_live()
+    {
+        var text = new TextBlock { Text = "Filled" };
+        text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("FilledBrush"));
+        var dt = Open(new Border { Resources = { ["FilledBrush"] = new SolidColorBrush(Colors.Red) }, Child = text });
+        Palette(dt, "FilledBrush");
+        Press(dt, PhysicalKey.Enter);
+        var explainer = Find<ResourceExplainer>(dt, _ => true);
+        Assert.True(explainer.IsVisible);
+        // The border's definition wins over the application's, which is shadowed.
+        Assert.Equal(new[] { "Border", "Application" }, explainer.Definitions.Select(d => d.Scope));
+        Assert.True(Says(explainer, "wins") && Says(explainer, "shadowed"));
+        // The application's definition comes from App.axaml, line 30.
+        Click(All<Button>(explainer).Where(b => Tip(b, "Show this definition")).Single());
+        Assert.Equal(1, explainer.SelectedIndex);
+        Assert.Equal("App.axaml:30", explainer.SelectedLocation?.Display);
+        // A live edit of the winner reaches the element at once; a bad value leaves it and says why.
+        explainer.SelectDefinition(0);
+        Type(dt, explainer.EditorBoxes[0], "#00FF00");
+        Press(dt, PhysicalKey.Enter);
+        Assert.Equal(Colors.Lime, ((ISolidColorBrush)text.Foreground!).Color);
+        Type(dt, explainer.EditorBoxes[0], "#nonsense");
+        Press(dt, PhysicalKey.Enter);
+        Assert.Equal(Colors.Lime, ((ISolidColorBrush)text.Foreground!).Color);
+        Assert.StartsWith("'#nonsense' —", ToolTip.GetTip(explainer.EditorBoxes[0]) as string);
     }
 }
