@@ -798,6 +798,9 @@ public sealed partial class DevToolsWindow : Window
             null, () => SourceInfoHelper.OpenUrl(FeedbackUrl),
             PaletteIcon("feedback"));
         yield return new PaletteEntry(
+            "Actions", "About AvaDevTools", "version, runtime and where to send feedback",
+            null, ShowAbout, PaletteIcon("feedback"));
+        yield return new PaletteEntry(
             "Actions", "Settings",
             "remap gestures, hold countdown, live tree, update check",
             null, () => OpenSettings(_settingsButton, false), PaletteIcon("gear"));

@@ -53,6 +53,7 @@ public sealed class InspectorTests : IDisposable
         s_settingsCache.SetValue(null, null);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
         Environment.SetEnvironmentVariable("AVA_DEVTOOLS_UPDATE_FEED", null);
+        if (_path is not null) Environment.SetEnvironmentVariable("PATH", _path);
         try { Directory.Delete(_temp, true); } catch (IOException) { }
     }
 
@@ -234,5 +235,77 @@ public sealed class InspectorTests : IDisposable
         Press(dt, PhysicalKey.Enter);
         Assert.Equal(Colors.Lime, ((ISolidColorBrush)text.Foreground!).Color);
         Assert.StartsWith("'#nonsense' —", ToolTip.GetTip(explainer.EditorBoxes[0]) as string);
+    }
+
+    /// <summary>A NuGet v3 flat container on 127.0.0.1 that knows one newer release.</summary>
+    static System.Net.HttpListener ServeFeed(out string feed)
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        feed = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        var listener = new System.Net.HttpListener { Prefixes = { feed } };
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var ctx = await listener.GetContextAsync();
+                var body = ctx.Request.Url!.AbsolutePath switch
+                {
+                    "/avadevtools/index.json" => """{"versions":["12.1.8","13.0.0","13.1.0-beta"]}""",
+                    "/avadevtools/13.0.0/avadevtools.nuspec" => """<package><metadata><projectUrl>http://127.0.0.1/notes</projectUrl><releaseNotes># Highlights&#10;- Faster tree — half the time</releaseNotes></metadata></package>""",
+                    _ => null,
+                };
+                ctx.Response.StatusCode = body is null ? 404 : 200;
+                await ctx.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(body ?? ""));
+                ctx.Response.Close();
+            }
+        });
+        return listener;
+    }
+
+    /// <summary>A stand-in xdg-open first on PATH: what the window asks the desktop to open lands in a file.</summary>
+    string FakeOpener()
+    {
+        var opened = Path.Combine(_temp, "opened.txt");
+        var script = Path.Combine(_temp, "xdg-open");
+        File.WriteAllText(script, $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
+        File.SetUnixFileMode(script, (UnixFileMode)0b111_101_101);
+        _path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", _temp + ":" + _path);
+        return opened;
+    }
+    string? _path;
+
+    [AvaloniaFact]
+    public void Update_badge_shows_the_newer_release_and_its_notes_feedback_and_about_open()
+    {
+        using var feedServer = ServeFeed(out var feed);
+        Environment.SetEnvironmentVariable("AVA_DEVTOOLS_UPDATE_FEED", feed);
+        var dt = Open();
+        var badge = Find<Button>(dt, b => b.Content is StackPanel p && Says(p, "12.1.8"));
+        Pump(() => badge.IsHitTestVisible);
+        Assert.Equal("AvaDevTools 13.0.0 is available — you are on 12.1.8", ToolTip.GetTip(badge));
+        Click(badge);
+        var card = PopupContent();
+        Assert.True(Says(card, "AvaDevTools 13.0.0 is available") && Says(card, "Highlights"));
+        Assert.Contains(All<TextBlock>(card), t => t.Inlines?.Any(i => i is Avalonia.Controls.Documents.Run { Text: "•  Faster tree" }) == true);
+        Assert.Equal("13.0.0", Saved("update.latest"));
+        Press(dt, PhysicalKey.Escape);
+        Assert.DoesNotContain(s_popups, p => p.IsOpen);
+
+        var opened = FakeOpener();
+        Click(Find<Button>(dt, b => Tip(b, "Found a bug")));
+        Pump(() => File.Exists(opened) && File.ReadAllText(opened).Contains(DevToolsWindow.FeedbackUrl));
+        Window? about = null;
+        using var _ = Control.LoadedEvent.AddClassHandler<Window>((w, _) => { if (w.Title == "About AvaDevTools") about = w; });
+        Palette(dt, "About");
+        Press(dt, PhysicalKey.Enter);
+        Pump(() => about is not null);
+        Assert.True(Says(about!, "12.1.8") && Says(about!, "Runtime:"));
+        Click(Find<Button>(about!, b => (b.Content as string) == "feedback@feedback.example"));
+        Pump(() => File.ReadAllText(opened).Contains("mailto:feedback@feedback.example?subject=AvaDevTools%2012.1.8"));
+        about!.Close();
     }
 }
