@@ -130,6 +130,19 @@ public sealed class InspectorTests : IDisposable
         Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>Selects the element the palette finds for the text, narrows the Properties list to
+    /// the name and returns that property's row.</summary>
+    static Border Row(DevToolsWindow dt, string property, string? element = null)
+    {
+        if (element is not null) { Palette(dt, element); Press(dt, PhysicalKey.Enter); }
+        Pump(() => dt.GetVisualDescendants().OfType<TextBox>().Any(t => t.PlaceholderText == "Filter properties…"));
+        Type(dt, dt.GetVisualDescendants().OfType<TextBox>().First(t => t.PlaceholderText == "Filter properties…"), property);
+        Border? row = null;
+        Pump(() => (row = dt.GetVisualDescendants().OfType<Border>().FirstOrDefault(b => b.Child is Grid
+            && b.DataContext is AvaDevTools.ViewModels.PropertyEntryViewModel { ShortName: var n } && n == property)) is not null);
+        return row!;
+    }
+
     [AvaloniaFact]
     public void Stay_on_top_and_settings_card_save_what_the_options_read()
     {
@@ -307,5 +320,43 @@ public sealed class InspectorTests : IDisposable
         Click(Find<Button>(about!, b => (b.Content as string) == "feedback@feedback.example"));
         Pump(() => File.ReadAllText(opened).Contains("mailto:feedback@feedback.example?subject=AvaDevTools%2012.1.8"));
         about!.Close();
+    }
+
+    [AvaloniaFact]
+    public void Property_editors_write_live_show_parse_errors_and_revert_on_escape()
+    {
+        var target = new Border { Name = "Target", Background = new LinearGradientBrush { GradientStops = { new(Colors.Red, 0), new(Colors.Blue, 1) } } };
+        var dt = Open(new StackPanel { Children = { target } });
+        // Text: Enter applies, a parse error shows on the box, Esc puts the live value back.
+        var width = All<TextBox>(Row(dt, "Width", "Target")).Single();
+        Type(dt, width, "120");
+        Press(dt, PhysicalKey.Enter);
+        Assert.Equal(120, target.Width);
+        Type(dt, width, "wide");
+        Press(dt, PhysicalKey.Enter);
+        Assert.Equal(120, target.Width);
+        Assert.Contains("wide", ToolTip.GetTip(width) as string);
+        Type(dt, width, "77");
+        Press(dt, PhysicalKey.Escape);
+        Assert.Equal("120", width.Text);
+        // Bool and enum editors: a check box, a segmented strip, a combo box.
+        All<CheckBox>(Row(dt, "IsEnabled")).Single().IsChecked = false;
+        Assert.False(target.IsEnabled);
+        Click(All<Button>(Row(dt, "HorizontalAlignment")).Single(b => Says(b, "Right")));
+        Assert.Equal(Avalonia.Layout.HorizontalAlignment.Right, target.HorizontalAlignment);
+        All<ComboBox>(Row(dt, "BackgroundSizing")).Single().SelectedItem = BackgroundSizing.OuterBorderEdge;
+        Assert.Equal(BackgroundSizing.OuterBorderEdge, target.BackgroundSizing);
+        // Colour: the swatch opens a colour picker that writes a solid brush.
+        Click(All<Button>(Row(dt, "BorderBrush")).First(b => Tip(b, "Edit color")));
+        All<ColorView>(PopupContent()).Single().Color = Colors.Lime;
+        Assert.Equal(Colors.Lime, ((ISolidColorBrush)target.BorderBrush!).Color);
+        // Gradient: the swatch opens the gradient editor; a stop offset applies on Enter.
+        Press(dt, PhysicalKey.Escape);
+        Click(All<Button>(Row(dt, "Background")).First(b => Tip(b, "Edit color")));
+        var offset = All<TextBox>(PopupContent()).First(t => Tip(t, "Stop offset"));
+        Type(TopLevel.GetTopLevel(offset)!, offset, "0.25");
+        Press(TopLevel.GetTopLevel(offset)!, PhysicalKey.Enter);
+        var stops = ((LinearGradientBrush)target.Background!).GradientStops;
+        Assert.Equal((0.25, Colors.Red), (stops[0].Offset, stops[0].Color));
     }
 }
