@@ -37,8 +37,9 @@ internal static class StyleDiagnostics
     /// <summary>One applied style frame: the style that won at some priority, and its setters.</summary>
     internal sealed record FrameInfo(string Type, object? Source, bool IsActive, string Priority, IReadOnlyList<SetterInfo> Values)
     {
-        /// <summary>The frame contributed at least one value.</summary>
-        public bool HasValue => Values.Count > 0;
+        /// <summary>The frame is active and contributes at least one value; an inactive frame (a style
+        /// whose selector does not match now) contributes nothing.</summary>
+        public bool HasValue => IsActive && Values.Count > 0;
     }
 
     /// <summary>One property a frame ultimately contributed, with its computed value.</summary>

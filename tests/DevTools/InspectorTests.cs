@@ -359,4 +359,34 @@ public sealed class InspectorTests : IDisposable
         var stops = ((LinearGradientBrush)target.Background!).GradientStops;
         Assert.Equal((0.25, Colors.Red), (stops[0].Offset, stops[0].Color));
     }
+
+    /// <summary>Clicks a button that opens a flyout card (closing any open one first); returns the card.</summary>
+    static Control Card(Button b)
+    {
+        foreach (var p in s_popups.Where(p => p.IsOpen).ToList()) p.IsOpen = false;
+        Click(b);
+        return PopupContent();
+    }
+
+    [AvaloniaFact]
+    public void Property_explained_by_info_value_source_inherited_from_and_type_cards()
+    {
+        var dt = Open();
+        var vm = (AvaDevTools.ViewModels.DevToolsViewModel)dt.DataContext!;
+        var row = Row(dt, "FontWeight", "Sample Business");
+        var info = Card(All<Button>(row).First(b => Tip(b, "TextElement.FontWeight\nClick for property info")));
+        Assert.True(Says(info, "Avalonia.Controls.Documents.TextElement") && Says(info, "yes — flows down to descendants"));
+        Assert.True(Says(info, "DemiBold") && Says(info, "StyleTrigger"));
+        // The value source: the style that set it, and its setter.
+        var source = Card(All<Button>(row).First(b => Tip(b, "Style trigger —")));
+        Assert.True(Says(source, "FontWeight — StyleTrigger") && Says(source, "FontWeight = DemiBold"));
+        Assert.True(Says(source, "Style · TextBlock.LabelCompany") && Says(source, "App.axaml:534"));
+        var type = Card(All<Button>(row).First(b => Tip(b, "Avalonia.Media.FontWeight\nClick for type info")));
+        Assert.True(Says(type, "enum") && Says(type, "Bold"));
+        // Inherited: the card names the ancestor and selects it.
+        var inherited = Card(All<Button>(Row(dt, "FontFamily")).First(b => Tip(b, "Inherited —")));
+        Assert.True(Says(inherited, "FontFamily — Inherited") && Says(inherited, "CardWindow"));
+        Click(All<Button>(inherited).Single(b => (b.Content as string)?.StartsWith("Select CardWindow") == true));
+        Assert.IsType<BelbeTec.Views.CardWindow>(vm.SelectedElement);
+    }
 }
