@@ -132,7 +132,7 @@ public sealed partial class DevToolsWindow : Window
         // An inspect link docked to the right of the value.
         var inspectLink = InstanceInspector.CreateLazyLink(
             () => entry.RawValue,
-            _ => { },
+            ObserveDataContext,
             $"Inspect this {entry.TypeName} value");
         inspectLink.IsVisible = InstanceInspector.IsReferenceDrillable(entry.RawValue);
         PropertyChangedEventHandler onEntryChanged =

@@ -11,6 +11,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaDevTools;
+using AvaDevTools.ViewModels;
 
 namespace Zaldelin.Tests.DevTools;
 
@@ -388,5 +389,34 @@ public sealed class InspectorTests : IDisposable
         Assert.True(Says(inherited, "FontFamily — Inherited") && Says(inherited, "CardWindow"));
         Click(All<Button>(inherited).Single(b => (b.Content as string)?.StartsWith("Select CardWindow") == true));
         Assert.IsType<BelbeTec.Views.CardWindow>(vm.SelectedElement);
+    }
+
+    [AvaloniaFact]
+    public void Object_value_card_searches_drills_down_and_observes_the_live_instance()
+    {
+        var dt = Open();
+        var card = Card(All<Button>(Row(dt, "Parent", "Sample Business")).First(b => Tip(b, "Inspect this")));
+        var panel = (StackPanel)((TextBlock)((DevToolsViewModel)dt.DataContext!).SelectedElement!).Parent!;
+        Assert.True(Says(card, "StackPanel") && Says(card, "Avalonia.Controls.StackPanel"));
+        // Member rows: a four-column grid, the name in the second column.
+        string[] Shown(Control c) => All<Grid>(c).Where(g => g.ColumnDefinitions.Count == 4 && g.IsVisible)
+            .Select(g => ((TextBlock)g.Children[0]).Text + "=" + (g.Children[1] as TextBlock)?.Text).ToArray();
+        var search = Find<TextBox>(card, t => t.Name == "InspectorSearch");
+        Type(TopLevel.GetTopLevel(search)!, search, "orientation");
+        Assert.Contains("Orientation=Vertical", Shown(card));
+        Assert.DoesNotContain(Shown(card), r => r.StartsWith("Children="));
+        Type(TopLevel.GetTopLevel(search)!, search, "Children");
+        var children = All<Grid>(card).First(g => g.IsVisible && g.Children[0] is TextBlock { Text: "Children" });
+        Click(All<Button>(children).Single(b => Tip(b, "Inspect ")));
+        var drilled = PopupContent();
+        Assert.True(Says(drilled, "Controls") && Shown(drilled).Contains("Count=2"));
+        // Observe: the live instance's changes land on the timeline.
+        Click(All<Button>(card).Single(b => (b.Content as string) == "👁 observe"));
+        Assert.Contains(All<TabControl>(dt), t => (t.SelectedItem as TabItem)?.Header as string == "Timeline");
+        var capture = Find<TimelineTab>(dt, _ => true).Capture;
+        Assert.Contains(panel, capture.ObservedNotifySources);
+        var before = capture.Count;
+        panel.Orientation = Avalonia.Layout.Orientation.Horizontal;
+        Pump(() => capture.Count > before);
     }
 }
