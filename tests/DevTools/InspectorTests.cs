@@ -419,4 +419,39 @@ public sealed class InspectorTests : IDisposable
         panel.Orientation = Avalonia.Layout.Orientation.Horizontal;
         Pump(() => capture.Count > before);
     }
+
+    [AvaloniaFact]
+    public void Tracking_a_value_marks_the_tree_lists_the_legend_and_folds_to_changes()
+    {
+        var dt = Open();
+        var text = Row(dt, "Foreground", "Sample Business").DataContext is PropertyEntryViewModel e ? (TextBlock)e.Target : null;
+        Click(All<Button>(Row(dt, "Foreground")).Single(b => Tip(b, "Track 'TextElement.Foreground'")));
+        // The legend: the property, then one chip per value with its colour and count.
+        var legend = (Control)Find<TextBlock>(dt, t => t.Text == "⊙ TextElement.Foreground").Parent!.Parent!;
+        Assert.True(legend.IsEffectivelyVisible);
+        // The text block's line is marked with its group's colour, which the legend lists with a count.
+        var tree = Find<AvaDevTools.Tree.TreeEditorView>(dt, _ => true);
+        var color = tree.TrackMarkProvider!(tree.Document!.FindLine(text!)!)!.Value.Color;
+        var chip = All<StackPanel>(legend).Single(c => c.Children.FirstOrDefault() is Border { Background: ISolidColorBrush b } && b.Color == color);
+        Assert.Matches(@"^×\d+$", ((TextBlock)chip.Children[2]).Text);
+        Assert.Contains("1e293b", (string)ToolTip.GetTip(chip)!, StringComparison.OrdinalIgnoreCase);
+        using var frame = dt.CaptureRenderedFrame()!;
+        using var pixels = frame.Lock();
+        var origin = tree.TranslatePoint(default, dt)!.Value;
+        var (r, b) = pixels.Format == Avalonia.Platform.PixelFormat.Rgba8888 ? (0, 2) : (2, 0);
+        bool Marked(int x, int y)
+        {
+            var at = pixels.Address + y * pixels.RowBytes + x * 4;
+            byte Byte(int i) => System.Runtime.InteropServices.Marshal.ReadByte(at, i);
+            return Byte(r) == color.R && Byte(1) == color.G && Byte(b) == color.B;
+        }
+        Assert.Contains(Enumerable.Range((int)origin.Y, (int)tree.Bounds.Height), y => Marked((int)origin.X + 8, y));
+        // Fold to changes: lines whose value equals their parent's fold into chips; the root is selected.
+        Click(All<Button>(legend).Single(b => (b.Content as string) == "Fold to changes"));
+        Assert.Contains(tree.Document!.Lines, l => l.Kind == AvaDevTools.Tree.TreeLineKind.Placeholder);
+        Assert.NotNull(tree.Document.FindLine(text!));
+        Assert.Same(tree.Document.Lines[0], tree.SelectedLine);
+        Click(All<Button>(legend).Single(b => Tip(b, "Stop tracking")));
+        Assert.False(legend.IsEffectivelyVisible);
+    }
 }
