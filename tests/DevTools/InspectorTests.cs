@@ -454,4 +454,26 @@ public sealed class InspectorTests : IDisposable
         Click(All<Button>(legend).Single(b => Tip(b, "Stop tracking")));
         Assert.False(legend.IsEffectivelyVisible);
     }
+
+    [AvaloniaFact]
+    public void Style_setters_show_resource_chips_binding_values_and_code_hints()
+    {
+        // The desktop's start/stop caption style sets Text from a DynamicResource; LabelCompany a brush.
+        var caption = new TextBlock { Name = "Caption", Classes = { "LabelCompany" } };
+        var button = new Button { Classes = { "StartStopButton" }, Content = new StackPanel { Children = { caption } } };
+        button.Styles.Add(new Avalonia.Styling.Style(x => Avalonia.Styling.Selectors.Name(Avalonia.Styling.Selectors.OfType<TextBlock>(x), "Caption")) { Setters = { new Avalonia.Styling.Setter(Control.TagProperty, new Avalonia.Data.Binding("Title")) } });
+        var dt = Open(button);
+        Palette(dt, "Caption"); Press(dt, PhysicalKey.Enter);
+        Palette(dt, "Go to Styles"); Press(dt, PhysicalKey.Enter);
+        var frames = Find<StylesTab>(dt, _ => true).FramesPanel;
+        // The resource chip: its key and the value it resolves to here.
+        var chip = Find<Border>(frames, b => (ToolTip.GetTip(b) as string) == "DynamicResource StartTracking\nResolved: Start");
+        Assert.True(Says(chip, "StartTracking") && Says(chip, "= Start"));
+        // A binding value reads as its path.
+        Assert.Contains(All<TextBox>(frames), t => t.Text == "Binding Title");
+        // The code hint opens the XAML that declared the brush.
+        var code = Card(Find<Button>(frames, b => (b.Content as string) == "</>" && Tip(b, "App.axaml:537")));
+        Assert.Contains(All<TextBlock>(code), t => string.Concat(t.Inlines?.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text) ?? [])
+            .Contains("<Setter Property=\"Foreground\" Value=\"#FF1E293B\" />"));
+    }
 }
