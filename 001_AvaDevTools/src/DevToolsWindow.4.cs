@@ -693,7 +693,7 @@ public sealed partial class DevToolsWindow : Window
                 () =>
                 {
                     SelectTab("Properties");
-                    _viewModel.FilterText = name;
+                    SetFilter(name);
                 },
                 PaletteGlyph("◆", s_palettePropertyBrush)));
             if (++count >= 8)
@@ -797,6 +797,9 @@ public sealed partial class DevToolsWindow : Window
             "report a bug or ask for a feature on the issue tracker",
             null, () => SourceInfoHelper.OpenUrl(FeedbackUrl),
             PaletteIcon("feedback"));
+        yield return new PaletteEntry(
+            "Actions", "About AvaDevTools", "version, runtime and where to send feedback",
+            null, ShowAbout, PaletteIcon("feedback"));
         yield return new PaletteEntry(
             "Actions", "Settings",
             "remap gestures, hold countdown, live tree, update check",
