@@ -199,4 +199,107 @@ public class McpTests
             Allow(false);
         }
     }
+
+    // ── 3. protocol ───────────────────────────────────────────────────
+
+    [AvaloniaFact]
+    public async Task Protocol_over_http_answers_each_method_and_guards()
+    {
+        var window = Show(new ManualInputWindow());
+        McpServer.Start(FreePort());
+        using var http = new HttpClient();
+        async Task<(int Status, string Body)> Post(string body, string? origin = null)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, McpServer.Endpoint) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+            if (origin is not null) request.Headers.Add("Origin", origin);
+            using var response = await http.SendAsync(request);
+            return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+        }
+        JsonElement Result(string body) => JsonDocument.Parse(body).RootElement.GetProperty("result");
+        try
+        {
+            var init = Result((await Post("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2025-03-26\"}}")).Body);
+            Assert.Equal("2025-03-26", init.GetProperty("protocolVersion").GetString());
+            Assert.Equal(McpServer.ServerName, init.GetProperty("serverInfo").GetProperty("name").GetString());
+            Assert.Equal("{}", Result((await Post("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"ping\"}")).Body).GetRawText());
+            var tools = Result((await Post("{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"tools/list\"}", "http://localhost:6274")).Body).GetProperty("tools");
+            Assert.Equal(McpTools.All.Select(t => t.Name), tools.EnumerateArray().Select(t => t.GetProperty("name").GetString()));
+            Assert.Equal("elementId", tools.EnumerateArray().First(t => t.GetProperty("name").GetString() == "click").GetProperty("inputSchema").GetProperty("required")[0].GetString());
+            var call = Result((await Post("{\"jsonrpc\":\"2.0\",\"id\":4,\"method\":\"tools/call\",\"params\":{\"name\":\"list_windows\",\"arguments\":{}}}")).Body);
+            Assert.Contains("ManualInputWindow", call.GetProperty("content")[0].GetProperty("text").GetString());
+            Assert.False(call.GetProperty("isError").GetBoolean());
+            Assert.Contains("-32601", (await Post("{\"jsonrpc\":\"2.0\",\"id\":5,\"method\":\"nope\"}")).Body);
+
+            using (var get = await http.GetAsync(McpServer.Endpoint))
+                Assert.Equal((405, "POST"), ((int)get.StatusCode, get.Content.Headers.Allow.Single()));
+            Assert.Equal(403, (await Post("{\"jsonrpc\":\"2.0\",\"id\":6,\"method\":\"ping\"}", "http://evil.example")).Status);
+            var (status, body) = await Post("{\"jsonrpc\":\"2.0\",\"id\":");
+            Assert.Equal(400, status);
+            Assert.Equal((-32700, JsonValueKind.Null), (JsonDocument.Parse(body).RootElement.GetProperty("error").GetProperty("code").GetInt32(), JsonDocument.Parse(body).RootElement.GetProperty("id").ValueKind));
+            Assert.Equal((202, ""), await Post("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}"));
+            var batch = JsonDocument.Parse((await Post("[{\"jsonrpc\":\"2.0\",\"id\":8,\"method\":\"ping\"},{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"},{\"jsonrpc\":\"2.0\",\"id\":9,\"method\":\"tools/list\"}]")).Body).RootElement;
+            Assert.Equal([8, 9], batch.EnumerateArray().Select(r => r.GetProperty("id").GetInt32()));
+        }
+        finally
+        {
+            McpServer.Stop();
+            window.Close();
+        }
+    }
+
+    // ── 4. read tools ─────────────────────────────────────────────────
+
+    [AvaloniaFact]
+    public async Task Read_tools_describe_the_running_window()
+    {
+        var window = Show(new ManualInputWindow());
+        var confirm = Named<Button>(window, "btn_confirm");
+        var label = Named<TextBlock>(window, "label_error");
+        async Task<string> Read(string tool, string args = "{}")
+        {
+            var (text, error) = await Tool(tool, args);
+            Assert.False(error, text);
+            return text;
+        }
+        try
+        {
+            Assert.Contains($"#{ElementHandles.For(window)} ManualInputWindow  \"Zaldelin Desktop\"  500x230  active  focus: #{ElementHandles.For(Named<TextBox>(window, "textbox_comment"))} TextBox", await Read("list_windows"));
+            var key = await Read("get_tree", On(window, ",\"depth\":2"));
+            Assert.Contains("hidden", key);
+            Assert.DoesNotContain("hidden", await Read("get_tree", On(window, ",\"mode\":\"visual\",\"depth\":2")));
+            var logical = await Read("get_tree", On(window, ",\"mode\":\"logical\",\"depth\":2"));
+            Assert.Contains("Border .AppWindowBorder\n    #", logical);
+            Assert.Contains("more below — get_tree elementId=", logical);
+            Assert.Contains($"#{ElementHandles.For(confirm)} Button \"btn_confirm\"  “Confirm” .AppBtnPrimary  in ManualInputWindow", await Read("find_elements", "{\"query\":\".AppBtnPrimary\"}"));
+            var element = await Read("get_element", On(confirm));
+            Assert.Contains("Width = 150  [LocalValue]", element);
+            Assert.Contains("Background = #ff2196f3  [StyleTrigger]", element);
+            Assert.Contains("Width: Width = 150 — set explicitly", await Read("explain_layout", On(confirm)));
+            Assert.Matches(@"\[StyleTrigger\] Button.AppBtnPrimary\n\s+Background = #ff2196f3", await Read("get_styles", On(confirm)));
+            Assert.Contains("Confirm — 1 definition(s)", await Read("get_resources", "{\"key\":\"Confirm\"}"));
+            Assert.Contains("TextBox \"textbox_comment\" — an Edit with no accessible name", await Read("get_problems", "{\"scan\":true}"));
+            Assert.Matches(@"3 tab stops, cycling\n  1\. #\d+ Confirm\n  2\. #\d+ Close\n  3\. #\d+ TextBox", await Read("get_tab_order", On(window)));
+            LogCapture.Publish(Avalonia.Logging.LogEventLevel.Warning, "McpTest", "a warning for the log");
+            Assert.EndsWith("[Warning] McpTest  a warning for the log", await Read("get_logs", "{\"area\":\"McpTest\",\"limit\":1}"));
+            Assert.Matches(@"^\[image image/png \d+\]\n.* 150x48 px$", await Read("screenshot", On(confirm)));
+            ToolTip.SetTip(confirm, "Saves it");
+            ToolTip.SetIsOpen(confirm, true);
+            Assert.StartsWith($"tooltip on #{ElementHandles.For(confirm)} Button", await Read("list_popups"));
+            Assert.Contains("value: Zaldelin Desktop", await Read("inspect_object", On(window, ",\"path\":\"Title\"")));
+
+            Assert.StartsWith("Watching #", await Read("watch_element", On(label)));
+            label.IsVisible = true;
+            Assert.Contains("IsVisible  False → True", await Read("get_timeline", On(label)));
+            DispatcherTimer.RunOnce(() => ((Panel)label.Parent!).Children.Add(new TextBlock { Text = "Saved it" }), TimeSpan.FromMilliseconds(150));
+            Assert.StartsWith("There after", await Read("wait_for", "{\"query\":\"Saved it\"}"));
+            DispatcherTimer.RunOnce(() => label.IsVisible = false, TimeSpan.FromMilliseconds(150));
+            Assert.StartsWith("Gone after", await Read("wait_for", On(label, ",\"gone\":true")));
+            Assert.Equal(("Not there after 100 ms.", true), await Tool("wait_for", "{\"query\":\"Never there\",\"timeoutMs\":100}"));
+        }
+        finally
+        {
+            await Tool("watch_element", On(label, ",\"stop\":true"));
+            window.Close();
+        }
+    }
 }
