@@ -9,6 +9,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -32,12 +33,13 @@ public class McpTests
     {
         if (Application.Current!.ApplicationLifetime is null)
         {
-            var life = new ClassicDesktopStyleApplicationLifetime();
+            var life = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             typeof(ClassicDesktopStyleApplicationLifetime).GetMethod("SubscribeGlobalEvents", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(life, null);
             typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Application.Current, life);
         }
         window.Show();
-        Dispatcher.UIThread.RunJobs();
+        // Hit testing reads the last rendered frame, which a shown window has on screen.
+        window.CaptureRenderedFrame();
         return window;
     }
 
@@ -81,9 +83,11 @@ public class McpTests
         var previous = DevToolsExtensions.CurrentOptions;
         var port = FreePort();
         using var http = new HttpClient();
+        Popup? settings = null;
         try
         {
-            // The code option, as the program attaches it.
+            // The code option, as the program attaches it (the server the app's own attach may have started goes first).
+            McpServer.Stop();
             Application.Current!.AttachAvaDevTools(new DevToolsOptions { McpServer = true, McpPort = port, McpAllowInput = true });
             Assert.Equal($"http://127.0.0.1:{port}/", McpServer.Endpoint);
             Assert.True(McpInput.Allowed);
@@ -109,15 +113,14 @@ public class McpTests
             var gear = devTools.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) is string tip && tip.StartsWith("Settings"));
             gear.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Dispatcher.UIThread.RunJobs();
-            var card = (Control)((FlyoutPresenter)AvaDevTools.Hold.PopupDiagnostics.ScanOpen(devTools).Popups.Single().Child!).Content!;
+            settings = AvaDevTools.Hold.PopupDiagnostics.ScanOpen(devTools).Popups.Single();
+            var card = (Control)((FlyoutPresenter)settings.Child!).Content!;
             CheckBox Box(string label) => card.GetLogicalDescendants().OfType<CheckBox>().First(c => (c.Content as TextBlock)?.Text?.StartsWith(label) == true);
             Box("Serve MCP").IsChecked = true;
             Assert.Equal($"http://127.0.0.1:{port}/", McpServer.Endpoint);
             string[] allow = ["Allow input", "Allow freezing", "Allow other variants"];
             foreach (var label in allow) Box(label).IsChecked = true;
             Assert.True(McpInput.Allowed && McpHold.Allowed && McpVariants.Allowed);
-            Assert.StartsWith("Clicked", (await Tool("click", On(Named<Button>(window, "btn_confirm")))).Text);
-            Assert.True(Named<TextBlock>(window, "label_error").IsVisible);
             foreach (var label in allow) Box(label).IsChecked = false;
             var (click, clickRefused) = await Tool("click", On(Named<Button>(window, "btn_close")));
             Assert.True(clickRefused);
@@ -138,10 +141,12 @@ public class McpTests
         finally
         {
             McpServer.Stop();
+            Settings.Set("mcp.enabled", null);
             Settings.Set("mcp.port", null);
             Settings.Set("mcp.allowInput", null);
             Settings.Set("mcp.allowHold", null);
             Settings.Set("mcp.allowVariants", null);
+            settings?.Close();
             DevToolsExtensions.AppInstance?.Close();
             Application.Current!.AttachAvaDevTools(previous);
             window.Close();
@@ -299,6 +304,113 @@ public class McpTests
         finally
         {
             await Tool("watch_element", On(label, ",\"stop\":true"));
+            window.Close();
+        }
+    }
+
+    // ── 5. acting tools ───────────────────────────────────────────────
+
+    [AvaloniaFact]
+    public async Task Acting_tools_change_the_desktop_as_input_would()
+    {
+        var window = Show(new ManualInputWindow());
+        var confirm = Named<Button>(window, "btn_confirm");
+        var close = Named<Button>(window, "btn_close");
+        var box = Named<TextBox>(window, "textbox_comment");
+        var scroller = new ScrollViewer { Height = 100, Content = new Border { Height = 1000 } };
+        var slider = new Slider { Width = 200, Maximum = 100 };
+        var other = Show(new Window { Width = 300, Height = 300, Content = new StackPanel { Children = { scroller, slider } } });
+        async Task<string> Act(string tool, string args)
+        {
+            var (text, error) = await Tool(tool, args);
+            Assert.False(error, text);
+            return text;
+        }
+        Allow(true, true, true);
+        try
+        {
+            var hover = await Act("hover", On(confirm));
+            Assert.StartsWith("The pointer is over #", hover);
+            Assert.True(confirm.IsPointerOver);
+            Assert.StartsWith("Clicked #", await Act("click", On(confirm)));
+            Assert.True(Named<TextBlock>(window, "label_error").IsVisible);
+            Assert.Contains("Its text is now \"hello\"", await Act("type_text", On(box, ",\"text\":\"hello\"")));
+            Assert.StartsWith("Pressed Backspace 2 times", await Act("press_key", "{\"keys\":\"Backspace\",\"repeat\":2}"));
+            Assert.Equal("hel", box.Text);
+            Assert.EndsWith("has keyboard focus. This moves focus inside the application rather than activating its window with the operating system — which is what press_key and type_text need.", await Act("focus_element", On(close)));
+            Assert.True(close.IsFocused);
+            Assert.EndsWith("The scroll offset moved from (0, 0) to (0, 150).", await Act("scroll", On(scroller, ",\"lines\":3")));
+            Assert.Equal(150, scroller.Offset.Y);
+            Assert.StartsWith("Dragged #", await Act("drag", On(slider.GetVisualDescendants().OfType<Thumb>().First(), ",\"dx\":80")));
+            Assert.InRange(slider.Value, 30, 60);
+
+            Assert.StartsWith($"#{ElementHandles.For(close)} now holds :pointerover.", await Act("pin_class", On(close, ",\"pseudoClass\":\"pointerover\"")));
+            Assert.Contains(":pointerover", close.Classes);
+            Assert.StartsWith("Holding ManualInputWindow.", await Act("hold", On(confirm, ",\"seconds\":10")));
+            Assert.StartsWith("❄ ManualInputWindow is held", await Act("list_popups", "{}"));
+            Assert.StartsWith("Released ManualInputWindow.", await Act("hold", On(confirm, ",\"stop\":true")));
+            Assert.DoesNotContain(":pointerover", close.Classes);
+
+            var variants = await Act("run_variants", "{\"axis\":\"text\",\"values\":[\"150\"]}");
+            Assert.StartsWith("Read the application under 1 variant", variants);
+            Assert.Contains("Text scale · 150%", variants);
+            Assert.Equal(14, confirm.FontSize);
+        }
+        finally
+        {
+            Allow(false);
+            other.Close();
+            window.Close();
+        }
+    }
+
+    // ── 6. session tools ──────────────────────────────────────────────
+
+    [AvaloniaFact]
+    public async Task Session_tools_record_check_and_replay()
+    {
+        var window = Show(new ManualInputWindow());
+        var confirm = Named<Button>(window, "btn_confirm");
+        var box = Named<TextBox>(window, "textbox_comment");
+        var label = Named<TextBlock>(window, "label_error");
+        var path = Path.Combine(Path.GetTempPath(), $"mcp-session-{Guid.NewGuid():N}.json");
+        var pathArg = $"{{\"path\":{JsonSerializer.Serialize(path)}}}";
+        try
+        {
+            Assert.StartsWith("Nothing is being recorded.", (await Tool("check_that", On(box))).Text);
+            Assert.StartsWith("Recording.", (await Tool("record_session", "{\"name\":\"comment\"}")).Text);
+            Allow(true);
+            await Tool("type_text", On(box, ",\"text\":\"hello\""));
+            Assert.Equal("Checked: ✓ TextBox #textbox_comment.Text is hello", (await Tool("check_that", On(box, ",\"property\":\"Text\""))).Text);
+            await Tool("click", On(confirm));
+            Assert.Equal("Checked: ✓ TextBlock #label_error.IsVisible is True", (await Tool("check_that", On(label, ",\"check\":\"property\",\"property\":\"IsVisible\""))).Text);
+            var stopped = (await Tool("record_session", $"{{\"stop\":true,\"path\":{JsonSerializer.Serialize(path)}}}")).Text;
+            Assert.Contains("1. type \"hello\" into TextBox #textbox_comment\n  2. ✓ TextBox #textbox_comment.Text is hello\n  3. click Button #btn_confirm\n", stopped);
+            Assert.Contains("Written to " + path, stopped);
+
+            // Put the window back as it was, and replay: the steps happen again and every check holds.
+            box.Text = "";
+            label.IsVisible = false;
+            var (replay, failed) = await Tool("replay_session", pathArg);
+            Assert.False(failed, replay);
+            Assert.Equal(("hello", true), (box.Text, label.IsVisible));
+
+            // A session whose expectation the application no longer meets stops at that step.
+            label.IsVisible = false;
+            box.Text = "";
+            var changed = File.ReadAllText(path).Replace("\"expect\": \"True\"", "\"expect\": \"False\"");
+            (replay, failed) = await Tool("replay_session", $"{{\"json\":{JsonSerializer.Serialize(changed)}}}");
+            Assert.True(failed);
+            Assert.Contains("Failed at step 4 of", replay);
+
+            Allow(false);
+            Assert.StartsWith("Replay is off.", (await Tool("replay_session", pathArg)).Text);
+        }
+        finally
+        {
+            if (AvaDevTools.SessionRecorder.Active is not null) await Tool("record_session", "{\"stop\":true}");
+            Allow(false);
+            File.Delete(path);
             window.Close();
         }
     }
