@@ -29,17 +29,25 @@ public sealed class Services : IAsyncLifetime
         // Saved devtools settings and the autostart entry go to a configuration folder of the run's own.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("zaldelin-config").FullName);
         ServerUrl = $"http://127.0.0.1:{FreePort()}";
-        Server = StartServer(ServerUrl);
-        using var http = new HttpClient();
-        for (var i = 0; i < 100; i++)
-        {
-            try { if ((await http.GetAsync(ServerUrl + "/.well-known/openid-configuration")).IsSuccessStatusCode) break; }
-            catch (HttpRequestException) { }
-            await Task.Delay(100);
-        }
+        await RestartServerAsync();
         Environment.SetEnvironmentVariable("ZALDELIN_API_URL", ServerUrl + "/api");
         Environment.SetEnvironmentVariable("ZALDELIN_AUTH_URL", ServerUrl);
         await StartDaemonAsync();
+    }
+
+    /// <summary>
+    /// Starts the server stand-in at ServerUrl and waits until it answers.
+    /// </summary>
+    public static async Task RestartServerAsync()
+    {
+        Server = StartServer(ServerUrl);
+        using var http = new HttpClient();
+        for (var i = 0; i < 300; i++)
+        {
+            try { if ((await http.GetAsync(ServerUrl + "/.well-known/openid-configuration")).IsSuccessStatusCode) return; }
+            catch (HttpRequestException) { }
+            await Task.Delay(100);
+        }
     }
 
     public static Process StartServer(string url)

@@ -212,8 +212,7 @@ public class DashboardTests
         }
         finally
         {
-            Services.Server = Services.StartServer(Services.ServerUrl);
-            await Task.Delay(1500);
+            await Services.RestartServerAsync();
         }
         SignInTests.Close(window);
     }

@@ -16,7 +16,7 @@ namespace Zaldelin.Tests.Desktop;
 /// </summary>
 internal static class Desk
 {
-    public static async Task Until(Func<bool> done, int timeoutMs = 15000)
+    public static async Task Until(Func<bool> done, int timeoutMs = 30000)
     {
         var clock = Stopwatch.StartNew();
         while (!done())

@@ -130,8 +130,7 @@ public sealed class UpdateTests : IDisposable
         }
         finally
         {
-            Services.Server = Services.StartServer(Services.ServerUrl);
-            await Task.Delay(1500);
+            await Services.RestartServerAsync();
         }
         SignInTests.Close(window);
     }
