@@ -1,0 +1,109 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using AvaDevTools;
+using AvaDevTools.Tree;
+
+namespace Zaldelin.Tests.DevTools;
+
+/// <summary>The inspector's tree, opened with F12 over a desktop window and driven through its keys, mouse and menus.</summary>
+public class TreeTests
+{
+    static DevToolsWindow? s_opened;
+    static Popup? s_popup;
+    static TreeTests()
+    {
+        Control.LoadedEvent.AddClassHandler<DevToolsWindow>((w, _) => s_opened = w);
+        Popup.IsOpenProperty.Changed.Subscribe(new AnonymousObserver<AvaloniaPropertyChangedEventArgs<bool>>(e => { if (e.NewValue.GetValueOrDefault()) s_popup = (Popup)e.Sender; }));
+    }
+    static void Log(string s) => File.AppendAllText("/tmp/t9a_probe.txt", s + "\n");
+
+    static (DevToolsWindow Dt, TreeEditorView View) Open(Window app)
+    {
+        s_opened = null;
+        app.Show();
+        app.KeyPressQwerty(PhysicalKey.F12, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        var view = s_opened!.GetVisualDescendants().OfType<TreeEditorView>().First();
+        view.InputTarget.Focus();
+        return (s_opened, view);
+    }
+
+    static void Press(TopLevel top, PhysicalKey key, RawInputModifiers mods = RawInputModifiers.None)
+    {
+        top.KeyPressQwerty(key, mods);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    static string Tree(TreeEditorView view) => string.Join("\n", view.Document!.Lines.Select(l => new string(' ', l.Depth * 2) + string.Concat(l.Segments.Select(s => s.Text))));
+
+    static string Selected(TreeEditorView view) => view.SelectedLine?.Describe() ?? "";
+
+    static List<MenuItem> MenuItems() => ((ItemsControl)s_popup!.Child!).Items.OfType<MenuItem>().ToList();
+
+    static void Click(DevToolsWindow dt, Visual target, Point at, MouseButton button = MouseButton.Left, RawInputModifiers mods = RawInputModifiers.None)
+    {
+        var p = target.TranslatePoint(at, dt)!.Value;
+        dt.MouseMove(p, mods);
+        dt.MouseDown(p, button, mods);
+        dt.MouseUp(p, button, mods);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Runs the dispatcher until the condition holds, for at most three seconds.</summary>
+    static async Task<bool> WaitFor(Func<bool> condition)
+    {
+        var until = DateTime.UtcNow.AddSeconds(3);
+        while (!condition() && DateTime.UtcNow < until) await Task.Delay(20);
+        return condition();
+    }
+
+    static string Texts(Visual v, string separator = " ") => string.Join(separator, v.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => !string.IsNullOrEmpty(t)));
+
+    [AvaloniaFact]
+    public async Task KeysWalkFoldAndHideTheTreeAndAChipsPickerListsWhatItHides()
+    {
+        var app = new BelbeTec.Views.CardWindow();
+        var (dt, view) = Open(app);
+        Assert.Equal("CardWindow", Selected(view));
+        Press(dt, PhysicalKey.ArrowDown);
+        Assert.Equal("Panel", Selected(view));
+        Press(dt, PhysicalKey.ArrowRight);
+        Assert.Contains("<VisualLayerManager x:Name=\"PART_VisualLayerManager\">", Tree(view));
+        Press(dt, PhysicalKey.ArrowRight);
+        Assert.Equal("Border #PART_TransparencyFallback", Selected(view));
+        Press(dt, PhysicalKey.ArrowRight, RawInputModifiers.Control);
+        Assert.Equal("Border", Selected(view));
+        Press(dt, PhysicalKey.Delete);
+        Assert.Contains("<Border x:Name=\"PART_TransparencyFallback\" />\n    ⋯ 1 element", Tree(view));
+        Press(dt, PhysicalKey.ArrowUp, RawInputModifiers.Control);
+        Assert.Equal("Panel", Selected(view));
+        Press(dt, PhysicalKey.Space);
+        Assert.DoesNotContain("VisualLayerManager", Tree(view));
+        Press(dt, PhysicalKey.ArrowRight, RawInputModifiers.Shift);
+        Assert.Contains("<Button x:Name=\"btn_close\"", Tree(view));
+        Press(dt, PhysicalKey.ArrowLeft, RawInputModifiers.Shift);
+        Assert.Equal("<CardWindow>\n  <Panel> ⧉\n    ⋯ 4 elements (26 nodes)\n  </Panel>\n</CardWindow>", Tree(view));
+
+        // One click on the chip opens its picker; picking an element splits it out of the chip.
+        var chip = view.Document!.Lines[2];
+        Click(dt, view.InputTarget, view.LineTextPoint(chip));
+        Assert.True(await WaitFor(() => s_popup?.IsOpen == true));
+        var items = MenuItems();
+        Assert.Equal(new[] { "<Border x:Name=\"PART_TransparencyFallback\" />", "<Border />", "<Panel />", "<VisualLayerManager x:Name=\"PART_VisualLayerManager\" />" },
+            items.Select(i => Texts((Visual)i.Header!, "")).ToArray());
+        items[3].RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Log(Tree(view));
+        Assert.Equal("VisualLayerManager #PART_VisualLayerManager", Selected(view));
+        Press(dt, PhysicalKey.Enter);
+        Assert.Equal("Properties", (dt.GetVisualDescendants().OfType<TabControl>().First().SelectedItem as TabItem)?.Header);
+        app.Close();
+    }
+}
