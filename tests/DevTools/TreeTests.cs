@@ -106,4 +106,35 @@ public class TreeTests
         Assert.Equal("Properties", (dt.GetVisualDescendants().OfType<TabControl>().First().SelectedItem as TabItem)?.Header);
         app.Close();
     }
+
+    static string Banner(DevToolsWindow dt) => dt.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Content is "Exit scope" or "Exit focus" && b.IsEffectivelyVisible)?.Parent is Visual bar ? Texts(bar) : "";
+
+    [AvaloniaFact]
+    public void FocusAndScopeShowTheirBannerAndEscapeLeavesThem()
+    {
+        var app = new BelbeTec.Views.CardWindow();
+        var (dt, view) = Open(app);
+        Press(dt, PhysicalKey.ArrowRight, RawInputModifiers.Shift);
+        Click(dt, view.InputTarget, view.LineTextPoint(view.Document!.Lines.First(l => l.Describe() == "Button #btn_close AppBtnWhite")));
+        var full = Tree(view);
+        Press(dt, PhysicalKey.F);
+        Assert.Equal("Exit focus ◎ Focused on Button#btn_close — everything else is folded", Banner(dt));
+        Assert.Contains("<Grid>\n            ⋯ 4 elements (13 nodes)\n            <StackPanel>\n              <Button x:Name=\"btn_close\"", Tree(view));
+        Press(dt, PhysicalKey.Escape);
+        Assert.Equal("", Banner(dt));
+        Assert.Equal(full, Tree(view));
+        Press(dt, PhysicalKey.S);
+        Assert.StartsWith("<Button x:Name=\"btn_close\" Classes=\"AppBtnWhite\">\n  <ContentPresenter", Tree(view));
+        Assert.Matches("^Exit scope ▴ ⌂ ▸ .* ▸ ◉ Button#btn_close$", Banner(dt));
+        Press(dt, PhysicalKey.ArrowDown);
+        Press(dt, PhysicalKey.S);
+        Assert.EndsWith("◉ ▸ ◫ ContentPresenter#PART_ContentPresenter", Banner(dt));
+        Press(dt, PhysicalKey.Escape);
+        Assert.EndsWith("◉ Button#btn_close", Banner(dt));
+        Press(dt, PhysicalKey.Escape);
+        Assert.Equal("", Banner(dt));
+        Assert.StartsWith("<CardWindow>", Tree(view));
+        Assert.Equal("ContentPresenter #PART_ContentPresenter", Selected(view));
+        app.Close();
+    }
 }
