@@ -137,4 +137,37 @@ public class TreeTests
         Assert.Equal("ContentPresenter #PART_ContentPresenter", Selected(view));
         app.Close();
     }
+
+    [AvaloniaFact]
+    public void SearchFindsByTypeNameClassAndTextCyclesAndEscapeClears()
+    {
+        var app = new BelbeTec.Views.ManualInputWindow();
+        var (dt, view) = Open(app);
+        string Find(string query)
+        {
+            view.InputTarget.Focus();
+            Press(dt, PhysicalKey.F, RawInputModifiers.Control);
+            Assert.IsType<TextBox>(dt.FocusManager!.GetFocusedElement());
+            dt.KeyTextInput(query);
+            Press(dt, PhysicalKey.Enter);
+            return Selected(view);
+        }
+        Assert.Equal("TextPresenter #PART_TextPresenter", Find("TextPresenter"));
+        Assert.Equal("TextBox #textbox_comment CommentTextbox", Find("box_comm"));
+        Assert.Equal("TextBlock #label_error LoginLabelFailed", Find("comment is required"));
+        var first = Find(".appbtn");
+        Press(dt, PhysicalKey.Enter);
+        Assert.Equal(new[] { "Button #btn_close AppBtnWhite", "Button #btn_confirm AppBtnPrimary" }, new[] { first, Selected(view) }.Order());
+        view.InputTarget.Focus();
+        Press(dt, PhysicalKey.F3);
+        Assert.Equal(first, Selected(view));
+        Press(dt, PhysicalKey.F, RawInputModifiers.Control);
+        Press(dt, PhysicalKey.Escape);
+        var box = (TextBox)dt.GetVisualDescendants().OfType<TextBox>().First(t => t.PlaceholderText == "Search (Ctrl+F)");
+        Assert.Equal("", box.Text);
+        Assert.Same(view.InputTarget, dt.FocusManager!.GetFocusedElement());
+        Press(dt, PhysicalKey.F3);
+        Assert.Equal(first, Selected(view)); // an empty search moves nothing
+        app.Close();
+    }
 }
