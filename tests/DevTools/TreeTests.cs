@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -168,6 +169,64 @@ public class TreeTests
         Assert.Same(view.InputTarget, dt.FocusManager!.GetFocusedElement());
         Press(dt, PhysicalKey.F3);
         Assert.Equal(first, Selected(view)); // an empty search moves nothing
+        app.Close();
+    }
+
+    static string Header(MenuItem item) => item.Header as string ?? "";
+
+    /// <summary>Right-clicks the line and clicks the menu item along the header path.</summary>
+    static async Task Menu(DevToolsWindow dt, TreeEditorView view, TreeLine line, params string[] path)
+    {
+        s_popup = null;
+        Click(dt, view.InputTarget, view.LineTextPoint(line), MouseButton.Right);
+        Assert.True(await WaitFor(() => s_popup?.IsOpen == true));
+        IEnumerable<MenuItem> items = MenuItems();
+        MenuItem item = null!;
+        foreach (var header in path) { item = items.First(i => Header(i) == header); items = item.Items.OfType<MenuItem>(); }
+        Assert.True(item.IsEnabled);
+        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        s_popup.IsOpen = false;
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    static string Tab(DevToolsWindow dt) => (dt.GetVisualDescendants().OfType<TabControl>().First().SelectedItem as TabItem)?.Header as string ?? "";
+
+    [AvaloniaFact]
+    public async Task LineMenuActsOnTheElement()
+    {
+        var app = new BelbeTec.Views.PasswordWindow();
+        var (dt, view) = Open(app);
+        Press(dt, PhysicalKey.ArrowRight, RawInputModifiers.Shift);
+        TreeLine Line(string text) => view.Document!.Lines.First(l => l.Describe() == text);
+        var confirm = (Button)app.FindControl<Button>("btn_confirm")!;
+        await Menu(dt, view, Line("Button #btn_confirm AppBtnPrimary"), "Element", "Focus element");
+        Assert.Same(confirm, app.FocusManager!.GetFocusedElement());
+        await Menu(dt, view, Line("Button #btn_confirm AppBtnPrimary"), "Copy", "Path");
+        Assert.Equal("PasswordWindow > Panel > VisualLayerManager#PART_VisualLayerManager > ContentPresenter#PART_ContentPresenter > Border > Grid > DockPanel > StackPanel > StackPanel > Button#btn_confirm",
+            await dt.Clipboard!.TryGetTextAsync());
+        await Menu(dt, view, Line("Button #btn_confirm AppBtnPrimary"), "Copy", "As XAML");
+        Assert.Equal("<Button x:Name=\"btn_confirm\" Classes=\"AppBtnPrimary\">", await dt.Clipboard!.TryGetTextAsync());
+        await Menu(dt, view, Line("Button #btn_confirm AppBtnPrimary"), "Observe in Timeline");
+        Assert.Equal("Timeline", Tab(dt));
+        await Menu(dt, view, Line("Button #btn_confirm AppBtnPrimary"), "Properties");
+        Assert.Equal("Properties", Tab(dt));
+        await Menu(dt, view, Line("Button #btn_confirm AppBtnPrimary"), "Observe DataContext · PasswordViewModel");
+        Assert.Equal("Timeline", Tab(dt));
+        Assert.Contains("Watching ▤ Button \"btn_confirm\" ✕ {} PasswordViewModel ✕", Texts(dt.GetVisualDescendants().OfType<TimelineTab>().First()));
+        await Menu(dt, view, Line("Button #btn_confirm AppBtnPrimary"), "Ancestors", "Show next");
+        var stack = view.SelectedLine!;
+        Assert.Same(confirm.Parent, stack.Element);
+        await Menu(dt, view, stack, "Descendants", "Fold into ⋯");
+        Assert.Contains("<StackPanel>\n                  ⋯ 2 elements (6 nodes)\n                </StackPanel>", Tree(view));
+        await Menu(dt, view, stack, "Focus");
+        Assert.Equal("Exit focus ◎ Focused on StackPanel — everything else is folded", Banner(dt));
+        await Menu(dt, view, view.SelectedLine!, "Exit focus");
+        await Menu(dt, view, view.SelectedLine!, "Scope");
+        Assert.StartsWith("<StackPanel>\n  ⋯ 2 elements", Tree(view));
+        await Menu(dt, view, view.SelectedLine!, "Exit scope");
+        Assert.Equal("", Banner(dt));
+        await Menu(dt, view, view.SelectedLine!, "Hide ⋯");
+        Assert.Contains("<StackPanel>\n                ⋯ 1 element (7 nodes)\n              </StackPanel>", Tree(view));
         app.Close();
     }
 }
