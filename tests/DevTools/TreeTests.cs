@@ -229,4 +229,31 @@ public class TreeTests
         Assert.Contains("<StackPanel>\n                ⋯ 1 element (7 nodes)\n              </StackPanel>", Tree(view));
         app.Close();
     }
+
+    [AvaloniaFact]
+    public async Task CtrlCCopiesPathCtrlShiftCTheTagAndCtrlEOpensTheXamlInTheEditor()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var script = Path.Combine(dir, "editor.sh");
+        File.WriteAllText(script, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("AVA_DEVTOOLS_EDITOR", $"'{script}' \"{{file}}\" {{line}}");
+        try
+        {
+            var app = new BelbeTec.Views.CardWindow();
+            var (dt, view) = Open(app);
+            Press(dt, PhysicalKey.ArrowRight, RawInputModifiers.Shift);
+            Click(dt, view.InputTarget, view.LineTextPoint(view.Document!.Lines.First(l => l.Describe() == "Button #btn_close AppBtnWhite")));
+            Press(dt, PhysicalKey.C, RawInputModifiers.Control);
+            Assert.EndsWith("> StackPanel > Button#btn_close", await dt.Clipboard!.TryGetTextAsync());
+            Press(dt, PhysicalKey.C, RawInputModifiers.Control | RawInputModifiers.Shift);
+            Assert.Equal("<Button x:Name=\"btn_close\" Classes=\"AppBtnWhite\">", await dt.Clipboard!.TryGetTextAsync());
+            Press(dt, PhysicalKey.E, RawInputModifiers.Control);
+            var args = Path.Combine(dir, "args.txt");
+            Assert.True(await WaitFor(() => File.Exists(args) && File.ReadAllText(args).EndsWith("\n")));
+            Assert.EndsWith("/002_BelbeTec/src/Views/CardWindow.axaml\n57\n", File.ReadAllText(args));
+            app.Close();
+        }
+        finally { Environment.SetEnvironmentVariable("AVA_DEVTOOLS_EDITOR", null); }
+    }
 }
