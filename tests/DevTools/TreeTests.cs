@@ -256,4 +256,32 @@ public class TreeTests
         }
         finally { Environment.SetEnvironmentVariable("AVA_DEVTOOLS_EDITOR", null); }
     }
+
+    static Point Center(Visual v, Visual root) => v.TranslatePoint(new Point(v.Bounds.Width / 2, v.Bounds.Height / 2), root)!.Value;
+
+    [AvaloniaFact]
+    public void PickByClickingInTheAppAndHoverInspectWithTheChord()
+    {
+        var app = new BelbeTec.Views.ManualInputWindow();
+        var (dt, view) = Open(app);
+        var pick = dt.GetVisualDescendants().OfType<ToggleButton>().First(b => ToolTip.GetTip(b) is string tip && tip.StartsWith("Pick an element"));
+        Click(dt, pick, new Point(5, 5));
+        Assert.True(pick.IsChecked);
+        var confirm = app.FindControl<Button>("btn_confirm")!;
+        app.MouseMove(Center(confirm, app));
+        Dispatcher.UIThread.RunJobs();
+        app.MouseDown(Center(confirm, app), MouseButton.Left);
+        app.MouseUp(Center(confirm, app), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(pick.IsChecked);
+        Assert.Equal("<ManualInputWindow>\n  ⋯ 10 levels\n  <AccessText Text=\"Confirm\" />\n</ManualInputWindow>", Tree(view));
+        Assert.True(confirm.IsVisualAncestorOf((Visual)view.SelectedLine!.Element!));
+        var box = app.FindControl<TextBox>("textbox_comment")!;
+        app.MouseMove(Center(box, app), RawInputModifiers.Control | RawInputModifiers.Shift);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("ScrollContentPresenter #PART_ContentPresenter", Selected(view));
+        Assert.True(box.IsVisualAncestorOf((Visual)view.SelectedLine!.Element!));
+        Assert.Contains("<TextBox x:Name=\"textbox_comment\" Classes=\"CommentTextbox\">", Tree(view));
+        app.Close();
+    }
 }
