@@ -284,4 +284,47 @@ public class TreeTests
         Assert.Contains("<TextBox x:Name=\"textbox_comment\" Classes=\"CommentTextbox\">", Tree(view));
         app.Close();
     }
+
+    [AvaloniaFact]
+    public async Task FollowsFocusAndTheLiveTreeSplicesPausesAndRefreshes()
+    {
+        var app = new BelbeTec.Views.ManualInputWindow();
+        var (dt, view) = Open(app);
+        var follow = dt.GetVisualDescendants().OfType<ToggleButton>().First(b => b.Content is "follow");
+        Click(dt, follow, new Point(3, 3));
+        var box = app.FindControl<TextBox>("textbox_comment")!;
+        box.Focus();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("TextBox #textbox_comment CommentTextbox", Selected(view));
+        Assert.Equal("Focus: TextBox \"textbox_comment\" follow", Texts((Visual)follow.Parent!));
+        Assert.Single(app.GetVisualDescendants().OfType<FocusRingAdorner>());
+
+        var panel = (Panel)app.FindControl<TextBlock>("label_error")!.Parent!;
+        view.InputTarget.Focus();
+        Press(dt, PhysicalKey.Home);
+        Press(dt, PhysicalKey.ArrowRight, RawInputModifiers.Shift);
+        var added = new TextBlock { Name = "live_added" };
+        panel.Children.Add(added);
+        Assert.True(await WaitFor(() => Tree(view).Contains("live_added")));
+        panel.Children.Remove(added);
+        Assert.True(await WaitFor(() => !Tree(view).Contains("live_added")));
+
+        var live = dt.GetVisualDescendants().OfType<ToggleButton>().First(b => b.Content is Panel p && p.Children.OfType<Avalonia.Controls.Shapes.Ellipse>().Any());
+        Click(dt, live, new Point(3, 3));
+        Assert.False(live.IsChecked);
+        panel.Children.Add(added);
+        await Task.Delay(600);
+        Assert.DoesNotContain("live_added", Tree(view));
+        Assert.True(((Panel)live.Content!).Children.OfType<Avalonia.Controls.Shapes.Ellipse>().Single().IsVisible);
+        Click(dt, live, new Point(3, 3));
+        Assert.Contains("live_added", Tree(view));
+
+        Click(dt, live, new Point(3, 3));
+        panel.Children.Remove(added);
+        var refresh = dt.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) is "Refresh the tree");
+        Assert.Contains("live_added", Tree(view));
+        Click(dt, refresh, new Point(3, 3));
+        Assert.DoesNotContain("live_added", Tree(view));
+        app.Close();
+    }
 }
