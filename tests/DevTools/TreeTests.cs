@@ -6,7 +6,9 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
+using Avalonia.Rendering;
 using Avalonia.Threading;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using AvaDevTools;
 using AvaDevTools.Tree;
@@ -48,7 +50,7 @@ public class TreeTests
 
     static List<MenuItem> MenuItems() => ((ItemsControl)s_popup!.Child!).Items.OfType<MenuItem>().ToList();
 
-    static void Click(DevToolsWindow dt, Visual target, Point at, MouseButton button = MouseButton.Left, RawInputModifiers mods = RawInputModifiers.None)
+    static void Click(TopLevel dt, Visual target, Point at, MouseButton button = MouseButton.Left, RawInputModifiers mods = RawInputModifiers.None)
     {
         var p = target.TranslatePoint(at, dt)!.Value;
         dt.MouseMove(p, mods);
@@ -325,6 +327,55 @@ public class TreeTests
         Assert.Contains("live_added", Tree(view));
         Click(dt, refresh, new Point(3, 3));
         Assert.DoesNotContain("live_added", Tree(view));
+        app.Close();
+    }
+
+    /// <summary>How many pixels differ between two frames inside the rectangle.</summary>
+    static int Diff(Avalonia.Media.Imaging.WriteableBitmap a, Avalonia.Media.Imaging.WriteableBitmap b, PixelRect rect)
+    {
+        static int[] Pixels(Avalonia.Media.Imaging.WriteableBitmap bitmap, out int stride)
+        {
+            using var locked = bitmap.Lock();
+            var pixels = new int[locked.RowBytes / 4 * locked.Size.Height];
+            System.Runtime.InteropServices.Marshal.Copy(locked.Address, pixels, 0, pixels.Length);
+            stride = locked.RowBytes / 4;
+            return pixels;
+        }
+        var (pa, pb) = (Pixels(a, out var stride), Pixels(b, out _));
+        int n = 0;
+        for (int y = rect.Y; y < rect.Bottom; y++)
+            for (int x = rect.X; x < rect.Right; x++)
+                if (pa[y * stride + x] != pb[y * stride + x]) n++;
+        return n;
+    }
+
+    [AvaloniaFact]
+    public void OverlaysSwitchTheRendererOverlaysAndTheTabOrderOverlayCountsStops()
+    {
+        var app = new BelbeTec.Views.ManualInputWindow();
+        var (dt, view) = Open(app);
+        var before = app.CaptureRenderedFrame()!;
+        var overlays = dt.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) is string tip && tip.StartsWith("Overlays drawn"));
+        Click(dt, overlays, new Point(3, 3));
+        var panel = (Panel)((ContentControl)s_popup!.Child!).Content!;
+        var boxes = panel.GetLogicalDescendants().OfType<CheckBox>().ToList();
+        Assert.Equal(new object[] { "Fps", "LayoutTimeGraph", "RenderTimeGraph", "DirtyRects", "Tab order" }, boxes.Select(b => b.Content).ToArray());
+        var popupRoot = TopLevel.GetTopLevel(panel)!;
+        Click(popupRoot, boxes[0], new Point(5, 5));
+        Assert.Equal(RendererDebugOverlays.Fps, app.RendererDiagnostics.DebugOverlays);
+        var after = app.CaptureRenderedFrame()!;
+        Assert.True(Diff(before, after, new PixelRect(0, 0, 200, 60)) > 500);    // the FPS counter in the corner
+        Assert.Equal(0, Diff(before, after, new PixelRect(0, 100, 200, 60)));
+        before = after;
+        Click(popupRoot, boxes[^1], new Point(5, 5));
+        Assert.EndsWith("Tab order 3 stops", Texts(panel));
+        Assert.Single(app.GetVisualDescendants().OfType<TabOrderAdorner>());
+        after = app.CaptureRenderedFrame()!;
+        var confirm = app.FindControl<Button>("btn_confirm")!;
+        var at = PixelPoint.FromPoint(confirm.TranslatePoint(new Point(0, 0), app)!.Value, 1);
+        Assert.True(Diff(before, after, new PixelRect(at, PixelSize.FromSize(confirm.Bounds.Size, 1))) > 100);    // its numbered badge
+        Click(popupRoot, boxes[0], new Point(5, 5));
+        Assert.Equal(RendererDebugOverlays.None, app.RendererDiagnostics.DebugOverlays);
         app.Close();
     }
 }
