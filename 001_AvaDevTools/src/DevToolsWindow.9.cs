@@ -56,17 +56,11 @@ public sealed partial class DevToolsWindow : Window {
             Padding = new Thickness(6, 1),
         };
         Button customFreezeButton = new() { Content = "Freeze", FontSize = 12, Padding = new Thickness(10, 2) };
-        // Empty or non-numeric text falls back to 1, and parsed values below 1 are raised to 1.
-        // For example "abc" gives 1, "0" and "-5" give 1, and "30" gives 30.
-        customFreezeButton.Click += (_, _) => ArmHold(Math.Max(1, int.TryParse(customBox.Text, out int value) ? value : 1));
-        customBox.KeyDown += (_, e) => {
-            if (e.Key == Key.Enter) {
-                e.Handled = true;
-                // Enter is marked handled and uses the same parse-and-clamp as the Freeze button,
-                // so both paths always arm the same number of seconds.
-                ArmHold(Math.Max(1, int.TryParse(customBox.Text, out int value) ? value : 1));
-            }
-        };
+        // The Freeze button and Enter both remember the custom time before arming it, so it gets
+        // its own row the next time the chooser opens.
+        HoldMenuState customState = new() { owner = this, customBox = customBox };
+        customFreezeButton.Click += customState.OnCustomClick;
+        customBox.KeyDown += customState.OnCustomKeyDown;
         panel.Children.Add(new StackPanel {
             Orientation = Orientation.Horizontal,
             Spacing = 7,

@@ -378,4 +378,66 @@ public class TreeTests
         Assert.Equal(RendererDebugOverlays.None, app.RendererDiagnostics.DebugOverlays);
         app.Close();
     }
+
+    [AvaloniaFact]
+    public async Task HoldFreezesPopupsAndHoverAfterACountdownEscapeReleasesAndStatesPin()
+    {
+        var config = Directory.CreateTempSubdirectory().FullName;    // custom hold times are kept under the user's config folder
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        var app = new BelbeTec.Views.ManualInputWindow();
+        var (dt, view) = Open(app);
+        var confirm = app.FindControl<Button>("btn_confirm")!;
+        void ClickApp() { app.MouseMove(new Point(5, 5)); app.MouseDown(new Point(5, 5), MouseButton.Left); app.MouseUp(new Point(5, 5), MouseButton.Left); Dispatcher.UIThread.RunJobs(); }
+
+        // Arm a custom one-second countdown from the ❄ chooser, then hover the button while it counts.
+        var hold = dt.GetVisualDescendants().OfType<ToggleButton>().First(b => b.Content is "❄");
+        Click(dt, hold, new Point(3, 3));
+        var chooser = (Panel)((ContentControl)s_popup!.Child!).Content!;
+        Assert.Equal("Unfreeze Freeze in 5 s Freeze in 10 s Freeze in 30 s Custom s Freeze", Texts(chooser));
+        chooser.GetLogicalDescendants().OfType<TextBox>().Single().Text = "1";
+        Click(TopLevel.GetTopLevel(chooser)!, chooser.GetLogicalDescendants().OfType<Button>().Last(), new Point(3, 3));
+        Assert.EndsWith("❄ Freezing in 1… — set the scene (Esc cancels)", Texts(app));
+        Assert.Equal("❄ 1…", hold.Content);
+        app.MouseMove(Center(confirm, app));
+        Assert.True(await WaitFor(() => Texts(app).EndsWith("❄ Moment held — Esc releases")));
+        Assert.True(hold.IsChecked);
+        ClickApp();
+        Assert.Contains(":pointerover", confirm.Classes);
+        Press(app, PhysicalKey.Escape);
+        Assert.DoesNotContain(":pointerover", confirm.Classes);
+        Assert.False(hold.IsChecked);
+
+        // The custom time now has its own row.
+        Click(dt, hold, new Point(3, 3));
+        Assert.Contains("Freeze in 30 s Freeze in 1 s Custom", Texts((Panel)((ContentControl)s_popup!.Child!).Content!));
+        Assert.Equal("1\n", File.ReadAllText(Path.Combine(config, "AvaDevTools", "hold-times.txt")));
+        s_popup.IsOpen = false;
+
+        // Shift+F12 in the app freezes an open flyout at once: a click outside no longer dismisses it.
+        new Flyout { Content = "held flyout" }.ShowAt(confirm);
+        var flyout = s_popup!;
+        Press(app, PhysicalKey.F12, RawInputModifiers.Shift);
+        Assert.True(hold.IsChecked);
+        ClickApp();
+        Assert.True(flyout.IsOpen);
+        app.Activate();    // Shift+F12 brought the inspector forward; back to the app
+        Press(app, PhysicalKey.Escape);
+        Assert.False(hold.IsChecked);
+        ClickApp();
+        Assert.False(flyout.IsOpen);
+
+        // Pin :pointerover on the selected button from the Styles tab.
+        view.InputTarget.Focus();
+        Press(dt, PhysicalKey.ArrowRight, RawInputModifiers.Shift);
+        Click(dt, view.InputTarget, view.LineTextPoint(view.Document!.FindLine(confirm)!));
+        Click(dt, dt.GetVisualDescendants().OfType<TabItem>().First(t => t.Header is "Styles"), new Point(5, 5));
+        ToggleButton Pin() => dt.GetVisualDescendants().OfType<StylesTab>().First().GetVisualDescendants().OfType<ToggleButton>().First(b => b.Content is string c && c.StartsWith(":pointerover"));
+        Click(dt, Pin(), new Point(3, 3));
+        Assert.Contains(":pointerover", confirm.Classes);
+        Assert.Contains("<Button x:Name=\"btn_confirm\" Classes=\"AppBtnPrimary\"> 📌", Tree(view));
+        Click(dt, Pin(), new Point(3, 3));
+        Assert.DoesNotContain(":pointerover", confirm.Classes);
+        app.Close();
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+    }
 }
