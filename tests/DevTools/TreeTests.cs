@@ -440,4 +440,45 @@ public class TreeTests
         app.Close();
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
     }
+
+    [AvaloniaFact]
+    public async Task CaptureCopiesAScreenshotAndABugReportAsPngHtmlAndMarkdown()
+    {
+        var app = new BelbeTec.Views.ManualInputWindow();
+        var (dt, view) = Open(app);
+        var confirm = app.FindControl<Button>("btn_confirm")!;
+        Press(dt, PhysicalKey.ArrowRight, RawInputModifiers.Shift);
+        Click(dt, view.InputTarget, view.LineTextPoint(view.Document!.FindLine(confirm)!));
+        var capture = dt.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) is string tip && tip.StartsWith("Copy a screenshot"));
+        async Task Choose(int row)
+        {
+            Click(dt, capture, new Point(3, 3));
+            var chooser = (Panel)((ContentControl)s_popup!.Child!).Content!;
+            Assert.Equal("Button #btn_confirm AppBtnPrimary Copy screenshot Copy report — screenshot + XAML", Texts(chooser));
+            Click(TopLevel.GetTopLevel(chooser)!, chooser.GetLogicalDescendants().OfType<Button>().ElementAt(row), new Point(3, 3));
+            await Task.Delay(50);
+        }
+
+        // The screenshot is the button alone: its size, its blue face.
+        await Choose(0);
+        var shot = (await dt.Clipboard!.TryGetBitmapAsync())!;
+        Assert.Equal(new PixelSize(150, 48), shot.PixelSize);
+        var pixel = new int[1];
+        var pin = System.Runtime.InteropServices.GCHandle.Alloc(pixel, System.Runtime.InteropServices.GCHandleType.Pinned);
+        shot.CopyPixels(new PixelRect(20, 24, 1, 1), pin.AddrOfPinnedObject(), 4, 4);
+        pin.Free();
+        Assert.Equal(unchecked((int)0xff2196f3), pixel[0]);
+
+        // The report carries the image, an HTML card and Markdown text.
+        await Choose(1);
+        var data = (await dt.Clipboard!.TryGetDataAsync())!;
+        Assert.Equal("Platform: text/html,Universal: Text,Universal: Bitmap", string.Join(",", data.Formats));
+        var markdown = await data.TryGetTextAsync();
+        Assert.StartsWith("### Button #btn_confirm .AppBtnPrimary — 150×48 at 89,160\n\n**Path:** `ManualInputWindow > Panel > ", markdown);
+        Assert.Contains("**Type:** `Avalonia.Controls.Button` (Avalonia.Controls)\n\n| Property | Value | Source |\n|---|---|---|\n| Content | Confirm | LocalValue |", markdown);
+        var html = (await data.TryGetValueAsync(DataFormat.CreateStringPlatformFormat("text/html")))!;
+        Assert.Matches("^<div><img src=\"data:image/png;base64,iVBOR[^\"]+\" width=\"150\" alt=\"screenshot\"/><br/><h3>Button #btn_confirm .AppBtnPrimary — 150×48 at 89,160</h3>", html);
+        Assert.Equal(new PixelSize(150, 48), (await data.TryGetBitmapAsync())!.PixelSize);
+        app.Close();
+    }
 }
