@@ -25,7 +25,6 @@ public class TreeTests
         Control.LoadedEvent.AddClassHandler<DevToolsWindow>((w, _) => s_opened = w);
         Popup.IsOpenProperty.Changed.Subscribe(new AnonymousObserver<AvaloniaPropertyChangedEventArgs<bool>>(e => { if (e.NewValue.GetValueOrDefault()) s_popup = (Popup)e.Sender; }));
     }
-    static void Log(string s) => File.AppendAllText("/tmp/t9a_probe.txt", s + "\n");
 
     static (DevToolsWindow Dt, TreeEditorView View) Open(Window app)
     {
@@ -50,12 +49,12 @@ public class TreeTests
 
     static List<MenuItem> MenuItems() => ((ItemsControl)s_popup!.Child!).Items.OfType<MenuItem>().ToList();
 
-    static void Click(TopLevel dt, Visual target, Point at, MouseButton button = MouseButton.Left, RawInputModifiers mods = RawInputModifiers.None)
+    static void Click(TopLevel top, Visual target, Point at, MouseButton button = MouseButton.Left, RawInputModifiers mods = RawInputModifiers.None)
     {
-        var p = target.TranslatePoint(at, dt)!.Value;
-        dt.MouseMove(p, mods);
-        dt.MouseDown(p, button, mods);
-        dt.MouseUp(p, button, mods);
+        var p = target.TranslatePoint(at, top)!.Value;
+        top.MouseMove(p, mods);
+        top.MouseDown(p, button, mods);
+        top.MouseUp(p, button, mods);
         Dispatcher.UIThread.RunJobs();
     }
 
@@ -103,7 +102,10 @@ public class TreeTests
             items.Select(i => Texts((Visual)i.Header!, "")).ToArray());
         items[3].RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Dispatcher.UIThread.RunJobs();
-        Log(Tree(view));
+        Assert.Equal("VisualLayerManager #PART_VisualLayerManager", Selected(view));
+        Press(dt, PhysicalKey.ArrowDown, RawInputModifiers.Alt);
+        Assert.Equal("ContentPresenter #PART_ContentPresenter", Selected(view));
+        Press(dt, PhysicalKey.ArrowUp, RawInputModifiers.Alt);
         Assert.Equal("VisualLayerManager #PART_VisualLayerManager", Selected(view));
         Press(dt, PhysicalKey.Enter);
         Assert.Equal("Properties", (dt.GetVisualDescendants().OfType<TabControl>().First().SelectedItem as TabItem)?.Header);
