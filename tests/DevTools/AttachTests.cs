@@ -27,6 +27,8 @@ public class AttachTests : IDisposable
     private static IDisposable DesktopLifetime()
     {
         var life = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnLastWindowClose };
+        // The last window closing asks to shut down; the test's process goes on.
+        life.ShutdownRequested += (_, e) => e.Cancel = true;
         typeof(ClassicDesktopStyleApplicationLifetime).GetMethod("SubscribeGlobalEvents", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(life, null);
         var field = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
         field.SetValue(Application.Current, life);
