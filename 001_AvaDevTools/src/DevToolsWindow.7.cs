@@ -211,10 +211,9 @@ public sealed partial class DevToolsWindow : Window
         try
         {
             var frames = StyleDiagnostics.GetFrames(entry.Target).Where(f => f.HasValue).ToList();
-            // Prefers the last frame reported with priority StyleTrigger, otherwise the last frame
-            // that holds a value. The setter is the last one in that frame naming this property,
-            // or null when none does.
-            providingFrame = frames.LastOrDefault(f => f.Priority == "StyleTrigger") ?? frames.LastOrDefault();
+            // The frames come highest priority first: the first active one naming this property
+            // provides the value. The setter is the last one in that frame naming it.
+            providingFrame = frames.FirstOrDefault(f => f.IsActive && f.Values.Any(v => v.Name == entry.ShortName));
             setter = providingFrame?.Values.LastOrDefault(v => v.Name == entry.ShortName);
         }
         catch

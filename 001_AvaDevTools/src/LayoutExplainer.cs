@@ -120,14 +120,14 @@ internal static class LayoutExplainer
             ? slot : content;
 
         // The Eps allowance keeps rounding noise from being reported as a clamp. An infinite Max
-        // never clamps, and because unclamped is never negative, a MinWidth of 0 can never win the
-        // next test.
+        // never clamps. The engine has already clamped the desired size into the Min band, so a
+        // content size sitting at a MinWidth above 0 is Min's doing.
         if (!double.IsInfinity(d.Max) && unclamped > d.Max + Eps && Near(d.Final, d.Max))
             Deciding(v, LayoutDecider.Max, d.MaxProperty, 2,
                 $"{d.Axis} = {Fmt(d.Final)} — would be {Fmt(unclamped)}, clamped by Max{d.Axis}.");
-        else if (d.Min > unclamped + Eps && Near(d.Final, d.Min))
+        else if (d.Min > 0 && d.Min + Eps >= unclamped && Near(d.Final, d.Min))
             Deciding(v, LayoutDecider.Min, d.MinProperty, 2,
-                $"{d.Axis} = {Fmt(d.Final)} — content wanted only {Fmt(unclamped)}, Min{d.Axis} pushes it up.");
+                $"{d.Axis} = {Fmt(d.Final)} — content wanted no more, Min{d.Axis} pushes it up.");
         // Stretch grew it to the slot — the parent allotted the element more
         // room than its content asked for.
         else if (d.Stretch && !double.IsInfinity(d.Offered)

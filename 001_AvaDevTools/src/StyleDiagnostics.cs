@@ -85,6 +85,10 @@ internal static class StyleDiagnostics
                 setters));
         }
 
+        // Avalonia lists the local frame first and the style frames lowest priority first, so the
+        // style frames are turned round.
+        int firstStyle = result.FindIndex(f => f.Type != "Local");
+        if (firstStyle >= 0) result.Reverse(firstStyle, result.Count - firstStyle);
         return result;
     }
 

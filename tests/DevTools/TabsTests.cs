@@ -1,0 +1,104 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using AvaDevTools;
+
+namespace Zaldelin.Tests.DevTools;
+
+public class TabsTests
+{
+    static DevToolsWindow? s_last;
+    static TabsTests() => Control.LoadedEvent.AddClassHandler<DevToolsWindow>((w, _) => s_last = w);
+
+    /// <summary>Shows the app window and opens the inspector over it with F12, as the program does.</summary>
+    static DevToolsWindow Open(Window app)
+    {
+        app.Show();
+        Dispatcher.UIThread.RunJobs();
+        s_last = null;
+        app.KeyPressQwerty(PhysicalKey.F12, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        return s_last ?? throw new InvalidOperationException("F12 opened no inspector");
+    }
+
+    static T Field<T>(object owner, string name)
+        => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    /// <summary>Reveals and selects an element in the inspector's tree (the reveal path the picker uses).</summary>
+    static void Select(DevToolsWindow dt, AvaloniaObject element)
+    {
+        typeof(DevToolsWindow).GetMethod("SelectElement", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(dt, [element]);
+        Settle(dt);
+    }
+
+    static void Settle(TopLevel top)
+    {
+        Dispatcher.UIThread.RunJobs();
+        top.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Every text shown under a control, in tree order.</summary>
+    static string Text(Control root) => string.Join("\n", root.GetVisualDescendants().OfType<TextBlock>()
+        .Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
+
+    /// <summary>A left click at the middle of a control, through the window's input.</summary>
+    static void Click(Control c, RawInputModifiers mods = RawInputModifiers.None)
+    {
+        var top = TopLevel.GetTopLevel(c)!;
+        c.BringIntoView();
+        Settle(top);
+        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), top)!.Value;
+        top.MouseDown(p, MouseButton.Left, mods);
+        top.MouseUp(p, MouseButton.Left, mods);
+        Settle(top);
+    }
+
+    static Button ButtonWith(Control root, string text) => root.GetVisualDescendants().OfType<Button>()
+        .First(b => b.Content as string == text || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text));
+
+    [AvaloniaFact]
+    public void Layout_tab_explains_the_size_and_the_deciding_property_and_redraws_only_on_change()
+    {
+        var app = new BelbeTec.Views.CardWindow();
+        var dt = Open(app);
+        var close = app.FindControl<Button>("btn_close")!;
+        dt.SelectTab("Layout");
+        Select(dt, close);
+        var tab = Field<LayoutTab>(dt, "_layoutTab");
+        var text = Text(tab);
+        // MinWidth and Height come from the style "Button.AppBtnPrimary, Button.AppBtnWhite".
+        Assert.Contains("Width = 150 — content wanted no more, MinWidth pushes it up.", text);
+        Assert.Contains("Height = 48 — set explicitly (Height = 48).", text);
+        Assert.Contains("MinWidth = 150", text);
+        Assert.Contains("Button.AppBtnPrimary, Button.AppBtnWhite", text);
+        Assert.Contains("The parent offered", text);
+        Assert.Contains("StackPanel stacks vertically", text);
+        Assert.Contains("Margin takes 24,0,24,0 out of the slot first.", text);
+
+        // A layout pass that changes nothing leaves the drawn explanation as it is.
+        var first = ((StackPanel)tab.Content!).Children[0];
+        close.InvalidateMeasure();
+        Settle(dt);
+        Assert.Same(first, ((StackPanel)tab.Content!).Children[0]);
+        close.Height = 60;
+        Settle(app);
+        Settle(dt);
+        Assert.NotSame(first, ((StackPanel)tab.Content!).Children[0]);
+        Assert.Contains("Height = 60 — set explicitly (Height = 60).", Text(tab));
+
+        // A Stretch child names its parent; the link selects it.
+        var border = close.FindAncestorOfType<Border>()!;
+        var grid = (Grid)border.Child!;
+        Select(dt, grid);
+        Assert.Contains("Stretch fills the slot the parent allotted.", Text(tab));
+        Click(ButtonWith(tab, "Border"));
+        Assert.Same(border, dt.DataContext is AvaDevTools.ViewModels.DevToolsViewModel vm ? vm.SelectedElement : null);
+    }
+}
