@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -100,5 +101,46 @@ public class TabsTests
         Assert.Contains("Stretch fills the slot the parent allotted.", Text(tab));
         Click(ButtonWith(tab, "Border"));
         Assert.Same(border, dt.DataContext is AvaDevTools.ViewModels.DevToolsViewModel vm ? vm.SelectedElement : null);
+    }
+
+    [AvaloniaFact]
+    public void Styles_tab_lists_frames_by_priority_copies_the_selector_edits_and_clears_local_values()
+    {
+        var app = new BelbeTec.Views.CardWindow();
+        var dt = Open(app);
+        var close = app.FindControl<Button>("btn_close")!;
+        dt.SelectTab("Styles");
+        Select(dt, close);
+        var tab = Field<StylesTab>(dt, "_stylesTab");
+        Assert.Equal("Button#btn_close.AppBtnWhite", tab.SelectorText);
+        Click(ButtonWith(tab, "Copy"));
+        var copied = dt.Clipboard!.TryGetTextAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Button#btn_close.AppBtnWhite", copied.Result);
+
+        // Highest priority first: local values, the later class styles, the theme last; inactive dimmed.
+        var frames = tab.FramesPanel.Children.OfType<Expander>().ToList();
+        var headers = frames.Select(f => ((TextBlock)((StackPanel)f.Header!).Children[0])).ToList();
+        Assert.StartsWith("Local", headers[0].Text);
+        Assert.Equal("Style · Button.AppBtnWhite · StyleTrigger", headers[1].Text);
+        Assert.Equal("Style · Button.AppBtnPrimary · StyleTrigger  (inactive)", headers[2].Text);
+        Assert.True(headers[2].Opacity < 1 && !frames[2].IsExpanded);
+        Assert.StartsWith("Theme · ControlTheme Button", headers[^1].Text);
+        var shared = frames[3];
+        Assert.StartsWith("Style · Button.AppBtnPrimary, Button.AppBtnWhite", headers[3].Text);
+        Assert.Contains("App.axaml:", Text((Control)shared.Header!));
+        Assert.Contains("Height", Text((Control)shared.Content!));
+
+        // An inline editor sets the value; the ✕ of a local value clears it.
+        var marginRow = ((StackPanel)frames[0].Content!).Children.OfType<DockPanel>()
+            .First(r => ((TextBlock)r.Children[0]).Text == "Margin");
+        var box = marginRow.Children.OfType<TextBox>().Single();
+        box.Focus();
+        box.Text = "1,2,3,4";
+        dt.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Equal(new Thickness(1, 2, 3, 4), close.Margin);
+        Click(marginRow.Children.OfType<Button>().First(b => b.Content as string == "✕"));
+        Assert.Equal(default, close.Margin);
+        Assert.DoesNotContain("Margin", Text((Control)((Expander)tab.FramesPanel.Children[0]).Content!));
     }
 }
