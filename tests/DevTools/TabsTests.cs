@@ -143,4 +143,65 @@ public class TabsTests
         Assert.Equal(default, close.Margin);
         Assert.DoesNotContain("Margin", Text((Control)((Expander)tab.FramesPanel.Children[0]).Content!));
     }
+
+    /// <summary>The pixels a control shows now.</summary>
+    static byte[] Shot(Control c)
+    {
+        Settle(TopLevel.GetTopLevel(c)!);
+        using var bmp = new Avalonia.Media.Imaging.RenderTargetBitmap(new PixelSize((int)c.Bounds.Width, (int)c.Bounds.Height));
+        bmp.Render(c);
+        var ms = new MemoryStream();
+        bmp.Save(ms);
+        return ms.ToArray();
+    }
+
+    [AvaloniaFact]
+    public void View3D_draws_depth_cards_that_orbit_zoom_select_and_follow_the_toolbar()
+    {
+        var app = new BelbeTec.Views.CardWindow();
+        var dt = Open(app);
+        dt.SelectTab("3D");
+        Settle(dt);
+        var tab = Field<View3DTab>(dt, "_view3DTab");
+        var scene = tab.ViewForTest;
+        var top = TopLevel.GetTopLevel(scene)!;
+        var centre = scene.TranslatePoint(new Point(scene.Bounds.Width / 2, scene.Bounds.Height / 2), dt)!.Value;
+        var start = scene.CameraForTest;
+        var before = Shot(scene);
+
+        // Drag orbits, the wheel zooms, Reset view puts the camera back.
+        dt.MouseDown(centre, MouseButton.Left);
+        dt.MouseMove(centre + new Point(60, 20), RawInputModifiers.LeftMouseButton);
+        dt.MouseUp(centre + new Point(60, 20), MouseButton.Left);
+        Assert.True(scene.CameraForTest.Yaw > start.Yaw && scene.CameraForTest.Pitch > start.Pitch);
+        dt.MouseWheel(centre, new Vector(0, 2));
+        Assert.True(scene.CameraForTest.Zoom > start.Zoom);
+        Assert.NotEqual(before, Shot(scene));
+        Click(ButtonWith(tab, "Reset view"));
+        Assert.Equal(start, scene.CameraForTest);
+        Assert.Equal(before, Shot(scene));
+
+        // A click on a card selects its element in the tree.
+        Click(scene);
+        var picked = Assert.IsAssignableFrom<Visual>(((AvaDevTools.ViewModels.DevToolsViewModel)dt.DataContext!).SelectedElement);
+        Assert.Same(app, TopLevel.GetTopLevel(picked));
+        Assert.NotSame(app, picked);
+
+        // Own paint off repeats children's pixels on their parents' cards; depth, opacity and mode redraw.
+        var toolbar = tab.ToolbarForTest.Children;
+        Click(toolbar.OfType<CheckBox>().Single());
+        Assert.True(scene.RepeatedPaintForTest() > 0);
+        var flat = Shot(scene);
+        Assert.NotEqual(before, flat);
+        toolbar.OfType<Slider>().First().Value = 60;
+        var deep = Shot(scene);
+        Assert.NotEqual(flat, deep);
+        toolbar.OfType<Slider>().Last().Value = 0.3;
+        var faint = Shot(scene);
+        Assert.NotEqual(deep, faint);
+        var cardsVisual = scene.RepeatedPaintForTest();
+        toolbar.OfType<ComboBox>().Single().SelectedIndex = 2;
+        Assert.NotEqual(cardsVisual, scene.RepeatedPaintForTest());
+        Assert.NotEqual(faint, Shot(scene));
+    }
 }
