@@ -68,13 +68,12 @@ internal sealed class TimelineCapture : IDisposable
 
     private readonly Dictionary<RoutedEvent, IDisposable[]> _eventSubscriptions = new();
 
-    // Hops of the routed event currently being dispatched, oldest first, with whether the event
-    // was already handled when each hop was raised. Reset when the underlying RoutedEventArgs
-    // instance changes (one event object per dispatch). See OnRouteFinished for how these become
-    // the answer to "which handler marked it handled".
+    // Hops of each routed event being dispatched, oldest first, with whether the event was already
+    // handled when each hop was raised. Kept per RoutedEventArgs instance (one event object per
+    // dispatch), so an event raised by a handler mid-route keeps its own hops apart. See
+    // OnRouteFinished for how these become the answer to "which handler marked it handled".
     private const int MaxRouteHops = 256;
-    private RoutedEventArgs _routeArgs;
-    private readonly List<(ObjectRef Sender, string Description, bool RunsTunnel, bool HandledAfter)> _routeHops = new();
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<RoutedEventArgs, List<(ObjectRef Sender, string Description, bool RunsTunnel, bool HandledAfter)>> _routes = new();
 
     private readonly Action<LogEntry> _onLogAdded;
 
@@ -211,11 +210,11 @@ internal sealed class TimelineCapture : IDisposable
 
     private void OnRaised(object? sender, RoutedEventArgs args) {
         if (Paused) return;
-        // A new RoutedEventArgs instance means a new dispatch — start over.
-        if (!ReferenceEquals(args, _routeArgs)) { _routeArgs = args; _routeHops.Clear(); }
+        // A new RoutedEventArgs instance means a new dispatch with hops of its own.
+        var routeHops = _routes.GetValue(args, _ => new());
         // Hops past MaxRouteHops are dropped. On such a long route the handled hop may not be
         // recorded, and a later one can be named instead.
-        if (_routeHops.Count < MaxRouteHops) _routeHops.Add((ObjectRef.For(sender), Describe(sender), args.Route == RoutingStrategies.Tunnel, args.Handled));
+        if (routeHops.Count < MaxRouteHops) routeHops.Add((ObjectRef.For(sender), Describe(sender), args.Route == RoutingStrategies.Tunnel, args.Handled));
     }
 
     private void OnRouteFinished(RoutedEvent routedEvent, RoutedEventArgs args)
@@ -230,25 +229,23 @@ internal sealed class TimelineCapture : IDisposable
 
         if (!IsInObservedScope(source)) return;
 
-        // The hops collected by OnRaised belong to this dispatch only if they were recorded for
-        // this very RoutedEventArgs instance.
+        // The hops collected by OnRaised are looked up by this very RoutedEventArgs instance, so
+        // hops of another dispatch never mix in.
         IReadOnlyList<RouteHop> hops = null;
         int handledIndex = -1;
         IReadOnlyList<HandlerInfo> handlers = null;
-        // Hops from an earlier dispatch whose route finished unobserved, or was paused mid-way,
-        // fail the reference check and are ignored here.
-        if (ReferenceEquals(_routeArgs, args) && _routeHops.Count > 0) {
+        if (_routes.TryGetValue(args, out var routeHops) && routeHops.Count > 0) {
             // Handlers are looked up here, at the route's end, rather than in OnRaised mid-dispatch.
-            hops = _routeHops.Select(h => new RouteHop(h.Sender, h.Description, h.RunsTunnel,
+            hops = routeHops.Select(h => new RouteHop(h.Sender, h.Description, h.RunsTunnel,
                 h.Sender?.Get() is Interactive i && HandlerInspector.TryGetHandlers(i, routedEvent) is { } handlerList ? handlerList.Where(x => HandlerInspector.RunsOn(x, h.RunsTunnel)).ToList() is { Count: > 0 } runners ? runners : null : null)).ToList();
-            int handledHop = _routeHops.FindIndex(h => h.HandledAfter);
+            int handledHop = routeHops.FindIndex(h => h.HandledAfter);
             // The hop before the first one that saw the event handled marked it; if no hop saw it
             // handled but it ended handled, the last hop did.
-            handledIndex = handledHop > 0 ? handledHop - 1 : handledHop < 0 && args.Handled ? _routeHops.Count - 1 : -1;
+            handledIndex = handledHop > 0 ? handledHop - 1 : handledHop < 0 && args.Handled ? routeHops.Count - 1 : -1;
             if (handledIndex >= 0) handlers = hops[handledIndex].Handlers;
             // Reset so the next dispatch can't reuse these hops, and so the sender references
             // aren't kept alive until the next event.
-            _routeArgs = null; _routeHops.Clear();
+            _routes.Remove(args);
         }
         Publish(new TimelineEntry {
             Time = DateTime.Now,

@@ -5,6 +5,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
+using Avalonia.Controls.Primitives;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -203,5 +204,76 @@ public class TabsTests
         toolbar.OfType<ComboBox>().Single().SelectedIndex = 2;
         Assert.NotEqual(cardsVisual, scene.RepeatedPaintForTest());
         Assert.NotEqual(faint, Shot(scene));
+    }
+
+    /// <summary>Opens a timeline row's detail flyout with a click and returns what it shows.</summary>
+    static string OpenRow(TimelineTab tab, TimelineEntry entry)
+    {
+        var list = tab.GetVisualDescendants().OfType<ListBox>().First();
+        list.ScrollIntoView(entry);
+        Settle(TopLevel.GetTopLevel(tab)!);
+        var button = (Button)list.ContainerFromItem(entry)!.GetVisualDescendants().OfType<Button>().First();
+        Click(button);
+        var shown = Text((Control)((Flyout)button.Flyout!).Content!);
+        button.Flyout!.Hide();
+        return shown;
+    }
+
+    static IReadOnlyList<TimelineEntry> Rows(TimelineTab tab)
+        => Field<System.Collections.ObjectModel.ObservableCollection<TimelineEntry>>(tab, "_rows").ToList();
+
+    [AvaloniaFact]
+    public void Timeline_records_events_properties_and_focus_with_route_and_handlers_and_filters_them()
+    {
+        var app = new BelbeTec.Views.PasswordWindow();
+        var dt = Open(app);
+        dt.SelectTab("Timeline");
+        var tab = Field<TimelineTab>(dt, "_timelineTab");
+        Settle(dt);
+        Click(ButtonWith(tab, "＋ whole window"));
+        Assert.Matches(@"^Events · \d+ ▾$", (string)Field<Button>(tab, "_eventsButton").Content!);
+        var first = app.FindControl<TextBox>("textbox_password")!;
+        tab.ObserveElement(first);
+        app.Activate();
+        first.Focus();
+        app.KeyTextInput("a");
+        // The app's own KeyDown handler moves focus to the second box on Enter.
+        app.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Settle(dt);
+
+        var rows = Rows(tab);
+        Assert.Contains(rows, r => r.Lane == TimelineLane.Property && r.Title == "Text" && r.Detail == "(null) → a");
+        Assert.Contains(rows, r => r.Lane == TimelineLane.Focus && r.Detail == "TextBox \"textbox_password\" → TextBox \"textbox_password2\"");
+        var enter = rows.Last(r => r.Title == "InputElement.KeyDown");
+        Assert.Equal("← TextBox \"textbox_password\"", enter.Detail);
+        var route = OpenRow(tab, enter);
+        Assert.Contains("Tunnel, Bubble · not handled", route);
+        Assert.Contains("PasswordWindow.textbox_password_KeyDown", route);
+        Assert.Contains("Route — every element visited, in order (↓ tunnel pass, ↑ bubble pass)", route);
+
+        // Lanes, the filter, pause and clear act on the list.
+        Click(Field<ToggleButton>(tab, "_laneProperties"));
+        Assert.DoesNotContain(Rows(tab), r => r.Lane == TimelineLane.Property);
+        Click(Field<ToggleButton>(tab, "_laneProperties"));
+        Assert.Equal(tab.Capture.Count, Rows(tab).Count);
+        Click(Field<TextBox>(tab, "_searchBox"));
+        dt.KeyTextInput("password2");
+        Settle(dt);
+        Assert.All(Rows(tab), r => Assert.Contains("password2", r.Title + r.Detail + r.SubjectLabel));
+        Assert.NotEmpty(Rows(tab));
+        Field<TextBox>(tab, "_searchBox").Clear();
+        Click(ButtonWith(tab, "Pause"));
+        var count = tab.Capture.Count;
+        app.Activate();
+        app.KeyTextInput("b");
+        Settle(dt);
+        Assert.Equal(count, tab.Capture.Count);
+        Click(ButtonWith(tab, "Resume"));
+        Click(ButtonWith(tab, "Clear"));
+        Assert.Empty(Rows(tab));
+        app.Activate();
+        app.KeyTextInput("c");
+        Settle(dt);
+        Assert.NotEmpty(Rows(tab));
     }
 }
