@@ -13,7 +13,7 @@ internal static class CauseCapture
     public const int MaxFrames = 12;
 
     private static readonly string[] s_frameworkPrefixes =
-        { "Avalonia", "System", "Microsoft", "netstandard", "mscorlib", "HarfBuzzSharp", "SkiaSharp" };
+        { "Avalonia", "System", "Microsoft", "netstandard", "mscorlib", "HarfBuzzSharp", "SkiaSharp", "CommunityToolkit" };
 
     private static readonly object s_gate = new();
     private static readonly Dictionary<Assembly, bool> s_isFramework = new();

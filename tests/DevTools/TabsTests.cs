@@ -206,8 +206,8 @@ public class TabsTests
         Assert.NotEqual(faint, Shot(scene));
     }
 
-    /// <summary>Opens a timeline row's detail flyout with a click and returns what it shows.</summary>
-    static string OpenRow(TimelineTab tab, TimelineEntry entry)
+    /// <summary>Opens a timeline row's detail flyout with a click; returns what the row and the flyout show.</summary>
+    static (string Row, string Details) OpenRow(TimelineTab tab, TimelineEntry entry)
     {
         var list = tab.GetVisualDescendants().OfType<ListBox>().First();
         list.ScrollIntoView(entry);
@@ -216,7 +216,7 @@ public class TabsTests
         Click(button);
         var shown = Text((Control)((Flyout)button.Flyout!).Content!);
         button.Flyout!.Hide();
-        return shown;
+        return (Text(button), shown);
     }
 
     static IReadOnlyList<TimelineEntry> Rows(TimelineTab tab)
@@ -246,7 +246,7 @@ public class TabsTests
         Assert.Contains(rows, r => r.Lane == TimelineLane.Focus && r.Detail == "TextBox \"textbox_password\" → TextBox \"textbox_password2\"");
         var enter = rows.Last(r => r.Title == "InputElement.KeyDown");
         Assert.Equal("← TextBox \"textbox_password\"", enter.Detail);
-        var route = OpenRow(tab, enter);
+        var route = OpenRow(tab, enter).Details;
         Assert.Contains("Tunnel, Bubble · not handled", route);
         Assert.Contains("PasswordWindow.textbox_password_KeyDown", route);
         Assert.Contains("Route — every element visited, in order (↓ tunnel pass, ↑ bubble pass)", route);
@@ -275,5 +275,51 @@ public class TabsTests
         app.KeyTextInput("c");
         Settle(dt);
         Assert.NotEmpty(Rows(tab));
+    }
+
+    /// <summary>A view model with the Timer's start-of-day only; its other two bindings find no property.</summary>
+    public sealed class DayVm : BelbeTec.ViewModels.BaseViewModel
+    {
+        string? _start;
+        public string? DayStart { get => _start; set => SetProperty(ref _start, value); }
+    }
+
+    [AvaloniaFact]
+    public void Timeline_links_view_model_notifications_binding_rows_and_cause_stacks_and_breaks_once()
+    {
+        var vm = new DayVm { DayStart = "07:00" };
+        var app = new Window { Content = new BelbeTec.UserControls.Timer(), DataContext = vm };
+        var dt = Open(app);
+        dt.SelectTab("Timeline");
+        var tab = Field<TimelineTab>(dt, "_timelineTab");
+        var start = app.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "07:00");
+        tab.ObserveElement(start);
+        tab.ObserveNotify(vm);
+        Click(tab.CauseToggle);
+        vm.DayStart = "08:00";
+        app.DataContext = new DayVm();   // the missing DayStop and Duration are reported again
+        Settle(dt);
+
+        var rows = Rows(tab);
+        var notify = rows.Single(r => r.Lane == TimelineLane.Notify && r.Title == "DayVm.DayStart" && r.Detail == "= 08:00");
+        var bound = rows.First(r => r.Lane == TimelineLane.Property && r.Title == "Text");
+        Assert.Equal("07:00 → 08:00  ⇠ binding", bound.Detail);
+        Assert.Equal("DayVm.DayStart", bound.CausedByTitle);
+        Assert.Contains(rows, r => r.Lane == TimelineLane.Error && r.Title.StartsWith("Binding") && r.Detail.Contains("DayStop"));
+
+        // The first app frame is the setter, with the stack below it.
+        var (row, details) = OpenRow(tab, notify);
+        Assert.Contains("⟲ DayVm.DayStart set", row);
+        Assert.Contains("Cause — the stack that led here (innermost first)", details);
+        Assert.Contains("DayVm.DayStart set", details);
+        Assert.Contains(nameof(Timeline_links_view_model_notifications_binding_rows_and_cause_stacks_and_breaks_once), details);
+        Assert.DoesNotContain("ObservableObject", details);
+
+        // Break next fires on the next change once, then disarms.
+        tab.BreakToggle.IsChecked = true;
+        vm.DayStart = "09:00";
+        Settle(dt);
+        Assert.False(tab.BreakToggle.IsChecked);
+        Assert.False(tab.Capture.BreakOnNextChange);
     }
 }
