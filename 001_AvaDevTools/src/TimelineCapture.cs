@@ -455,7 +455,7 @@ internal sealed class TimelineCapture : IDisposable
             Title = perf.Kind == PerfKind.Frame ? "Slow frame" : "Slow layout",
             Detail = perf.Kind == PerfKind.Frame
                 ? $"{perf.Milliseconds:0.#} ms between frames{budgetText}"
-                : $"{perf.Milliseconds:0.#} ms in layout" + (perf.Passes > 0 ? $"  ·  {perf.Passes} pass{(perf.Passes == 1 ? "" : "es")}" : ""),
+                : $"{perf.Milliseconds:0.#} ms in layout" + (perf.Passes > 0 ? $"  ·  pass #{perf.Passes}" : ""),
             Perf = perf
         };
         Publish(entry);

@@ -857,7 +857,7 @@ internal sealed class TimelineTab : Grid, IDisposable
         panel.Children.Add(DetailUi.DetailRow("Budget", perf.BudgetMs > 0 ? $"{perf.BudgetMs:0.##} ms — the interval this display is actually keeping" : "not established yet"));
         if (perf.Kind == PerfKind.Layout)
         {
-            panel.Children.Add(DetailUi.DetailRow("Passes", perf.Passes.ToString()));
+            panel.Children.Add(DetailUi.DetailRow("Pass", "#" + perf.Passes));
         }
         panel.Children.Add(DetailUi.Note(perf.Kind == PerfKind.Frame
             ? "The gap between two presented frames overran twice the budget. The rows around this one are what the app was doing while it lasted."

@@ -322,4 +322,55 @@ public class TabsTests
         Assert.False(tab.BreakToggle.IsChecked);
         Assert.False(tab.Capture.BreakOnNextChange);
     }
+
+    /// <summary>A control whose measure takes a while, as a heavy view does.</summary>
+    sealed class SlowMeasure : Control
+    {
+        protected override Size MeasureOverride(Size availableSize) { Thread.Sleep(15); return new Size(10, 10); }
+    }
+
+    /// <summary>How many pixels a control paints.</summary>
+    static int Inked(Control c)
+    {
+        using var bmp = new Avalonia.Media.Imaging.RenderTargetBitmap(new PixelSize((int)c.Bounds.Width, (int)c.Bounds.Height));
+        bmp.Render(c);
+        var pixels = new byte[bmp.PixelSize.Width * bmp.PixelSize.Height * 4];
+        var handle = System.Runtime.InteropServices.GCHandle.Alloc(pixels, System.Runtime.InteropServices.GCHandleType.Pinned);
+        try { bmp.CopyPixels(new PixelRect(bmp.PixelSize), handle.AddrOfPinnedObject(), pixels.Length, bmp.PixelSize.Width * 4); }
+        finally { handle.Free(); }
+        return Enumerable.Range(0, pixels.Length / 4).Count(i => pixels[i * 4 + 3] != 0);
+    }
+
+    [AvaloniaFact]
+    public void Timeline_perf_lane_draws_frame_intervals_and_files_slow_frames_and_layout_passes()
+    {
+        var app = new BelbeTec.Views.PasswordWindow();
+        var dt = Open(app);
+        dt.SelectTab("Timeline");
+        var tab = Field<TimelineTab>(dt, "_timelineTab");
+        Settle(dt);
+        Click(tab.PerfToggle);
+        var slow = new SlowMeasure();
+        for (var i = 0; i < 40; i++)
+        {
+            // Steady frames, one long stall, and a heavy view laid out near the end.
+            Thread.Sleep(i == 30 ? 150 : 10);
+            if (i == 34) ((Panel)((Border)app.Content!).Child!).Children.Add(slow);
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+        }
+        Settle(dt);
+
+        Assert.True(tab.Spark.IsVisible);
+        Assert.True(Inked(tab.Spark) > 20);
+        var rows = Rows(tab);
+        var frame = rows.First(r => r.Lane == TimelineLane.Perf && r.Title == "Slow frame");
+        Assert.Matches(@"^\d+(\.\d)? ms between frames  \(budget \d+(\.\d)? ms\)$", frame.Detail);
+        var layout = rows.Last(r => r.Lane == TimelineLane.Perf && r.Title == "Slow layout");
+        // The layout pass is one pass, named by its number.
+        Assert.Matches(@"^\d+(\.\d)? ms in layout  ·  pass #\d+$", layout.Detail);
+        Assert.Contains("Took", OpenRow(tab, layout).Details);
+        Click(tab.PerfToggle);
+        Assert.False(tab.Spark.IsVisible);
+    }
 }
