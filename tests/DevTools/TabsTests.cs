@@ -373,4 +373,48 @@ public class TabsTests
         Click(tab.PerfToggle);
         Assert.False(tab.Spark.IsVisible);
     }
+
+    static void Scan(ProblemsTab tab)
+    {
+        Click(ButtonWith(tab, "Scan now"));
+        var button = Field<Button>(tab, "_scanButton");
+        for (var i = 0; i < 100 && !button.IsEnabled; i++) { Thread.Sleep(20); Dispatcher.UIThread.RunJobs(); }
+        Settle(TopLevel.GetTopLevel(tab)!);
+    }
+
+    [AvaloniaFact]
+    public void Problems_scan_lists_missing_paths_duplicate_keys_and_accessibility_errors_first_and_reveals_the_element()
+    {
+        var app = new Window { Content = new BelbeTec.UserControls.Timer(), DataContext = new DayVm { DayStart = "07:00" } };
+        app.Resources["CloseWindow"] = "Zapri";   // the language dictionary defines it as well
+        var dt = Open(app);
+        dt.SelectTab("Problems");
+        var tab = Field<ProblemsTab>(dt, "_problemsTab");
+        var summary = Field<TextBlock>(tab, "_summary");
+        app.DataContext = new DayVm();   // DayStop and Duration are logged as they fail
+        Settle(dt);
+        Assert.Equal("0 errors · 2 warnings", summary.Text);
+        Scan(tab);
+
+        Assert.Matches(@"^2 errors · 5 warnings · scanned \d+ elements, \d+ bindings$", summary.Text);
+        var rows = Field<System.Collections.ObjectModel.ObservableCollection<Problem>>(tab, "_rows").ToList();
+        Assert.Equal(rows.OrderByDescending(r => r.Severity).ToList(), rows);
+        Assert.Equal(ProblemSeverity.Error, rows[0].Severity);
+        Assert.Contains(rows, r => r.Category == "Resource" && r.ElementLabel == "CloseWindow" && r.Reason.StartsWith("defined 2 times"));
+        Assert.Contains(rows, r => r.Category == "Accessibility" && r.ElementLabel == "Image \"Image\"" && r.Reason.Contains("no accessible name"));
+        var stop = rows.Single(r => r.Reason == "path 'DayStop' not found on TabsTests+DayVm");
+        Assert.Equal((ProblemSeverity.Error, 2, "Text"), (stop.Severity, stop.Count, stop.PropertyName));
+
+        // The row's card names the element; "reveal" selects it in the tree.
+        var list = tab.GetVisualDescendants().OfType<ListBox>().First();
+        var button = (Button)list.ContainerFromItem(stop)!.GetVisualDescendants().OfType<Button>().First();
+        Assert.Contains("×2", Text(button));
+        Click(button);
+        var card = (Control)((Flyout)button.Flyout!).Content!;
+        Assert.Contains("Binding problem", Text(card));
+        Click(ButtonWith(card, "reveal"));
+        // The Timer's three values are its 24-point texts: start, stop, duration.
+        var stopText = app.GetVisualDescendants().OfType<TextBlock>().Where(t => t.FontSize == 24).ElementAt(1);
+        Assert.Same(stopText, ((AvaDevTools.ViewModels.DevToolsViewModel)dt.DataContext!).SelectedElement);
+    }
 }
