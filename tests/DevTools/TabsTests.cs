@@ -417,4 +417,53 @@ public class TabsTests
         var stopText = app.GetVisualDescendants().OfType<TextBlock>().Where(t => t.FontSize == 24).ElementAt(1);
         Assert.Same(stopText, ((AvaDevTools.ViewModels.DevToolsViewModel)dt.DataContext!).SelectedElement);
     }
+
+    [AvaloniaFact]
+    public void Logs_tab_shows_published_lines_filtered_by_level_area_and_text_pauses_clears_and_files_errors_as_problems()
+    {
+        var app = new BelbeTec.Views.CardWindow();
+        var dt = Open(app);
+        dt.SelectTab("Logs");
+        var tab = Field<LogsTab>(dt, "_logsTab");
+        Settle(dt);
+        Click(ButtonWith(tab, "Clear"));
+        var lines = Field<System.Collections.ObjectModel.ObservableCollection<string>>(tab, "_lines");
+        LogCapture.Publish(Avalonia.Logging.LogEventLevel.Warning, "Sync", "upload retry 2/5");
+        LogCapture.Publish(Avalonia.Logging.LogEventLevel.Error, "Sync", "upload failed", app, new IOException("disk full"));
+        LogCapture.Publish(Avalonia.Logging.LogEventLevel.Warning, "Tracking", "window title unreadable");
+        Settle(dt);
+        Assert.Equal(3, lines.Count);
+        Assert.EndsWith("[Error] Sync  CardWindow: upload failed — IOException: disk full", lines[1]);
+
+        var level = tab.GetVisualDescendants().OfType<ComboBox>().Single();
+        level.SelectedItem = Avalonia.Logging.LogEventLevel.Error;
+        Assert.Single(lines);
+        level.SelectedItem = Avalonia.Logging.LogEventLevel.Warning;
+        TextBox area = Field<TextBox>(tab, "_areaBox"), search = Field<TextBox>(tab, "_searchBox");
+        Click(area);
+        dt.KeyTextInput("track");
+        Settle(dt);
+        Assert.EndsWith("window title unreadable", Assert.Single(lines));
+        area.Clear();
+        Click(search);
+        dt.KeyTextInput("retry");
+        Settle(dt);
+        Assert.EndsWith("upload retry 2/5", Assert.Single(lines));
+        search.Clear();
+        Settle(dt);
+
+        // Paused, nothing is captured; Clear empties the log.
+        Click(ButtonWith(tab, "Pause"));
+        LogCapture.Publish(Avalonia.Logging.LogEventLevel.Error, "Sync", "while paused");
+        Click(ButtonWith(tab, "Resume"));
+        Assert.DoesNotContain(lines, l => l.Contains("while paused"));
+        Click(ButtonWith(tab, "Clear"));
+        Assert.Empty(lines);
+
+        // The error is a problem too, on the window that logged it.
+        dt.SelectTab("Problems");
+        Settle(dt);
+        var problem = Field<ProblemsTab>(dt, "_problemsTab").Collector.Snapshot().Single(p => p.Category == "Sync");
+        Assert.Equal((ProblemSeverity.Error, "CardWindow", "upload failed — IOException: disk full"), (problem.Severity, problem.ElementLabel, problem.Reason));
+    }
 }
