@@ -13,16 +13,23 @@ using AvaDevTools;
 
 namespace Zaldelin.Tests.DevTools;
 
-public class TabsTests
+public class TabsTests : IDisposable
 {
     static DevToolsWindow? s_last;
     static TabsTests() => Control.LoadedEvent.AddClassHandler<DevToolsWindow>((w, _) => s_last = w);
+    readonly List<Window> _opened = [];
+
+    /// <summary>Closing the app window closes its inspector too, so no capture outlives its test.</summary>
+    public void Dispose() => _opened.ForEach(w => w.Close());
 
     /// <summary>Shows the app window and opens the inspector over it with F12, as the program does.</summary>
-    static DevToolsWindow Open(Window app)
+    DevToolsWindow Open(Window app)
     {
+        _opened.Add(app);
         app.Show();
         Dispatcher.UIThread.RunJobs();
+        // The captured log is process-wide: earlier tests' lines stay out of this inspector.
+        LogCapture.Clear();
         s_last = null;
         app.KeyPressQwerty(PhysicalKey.F12, RawInputModifiers.None);
         Dispatcher.UIThread.RunJobs();
@@ -407,6 +414,8 @@ public class TabsTests
 
         // The row's card names the element; "reveal" selects it in the tree.
         var list = tab.GetVisualDescendants().OfType<ListBox>().First();
+        list.ScrollIntoView(stop);
+        Settle(dt);
         var button = (Button)list.ContainerFromItem(stop)!.GetVisualDescendants().OfType<Button>().First();
         Assert.Contains("×2", Text(button));
         Click(button);
