@@ -6,7 +6,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Controls.Primitives;
-using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaDevTools;
@@ -58,14 +57,17 @@ public class TabsTests : IDisposable
         .Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
 
     /// <summary>A left click at the middle of a control, through the window's input.</summary>
-    static void Click(Control c, RawInputModifiers mods = RawInputModifiers.None)
+    static void Click(Control c)
     {
         var top = TopLevel.GetTopLevel(c)!;
         c.BringIntoView();
         Settle(top);
         var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), top)!.Value;
-        top.MouseDown(p, MouseButton.Left, mods);
-        top.MouseUp(p, MouseButton.Left, mods);
+        // Moving there first closes a tooltip the last control left open over it.
+        top.MouseMove(p);
+        Settle(top);
+        top.MouseDown(p, MouseButton.Left);
+        top.MouseUp(p, MouseButton.Left);
         Settle(top);
     }
 
@@ -172,7 +174,6 @@ public class TabsTests : IDisposable
         Settle(dt);
         var tab = Field<View3DTab>(dt, "_view3DTab");
         var scene = tab.ViewForTest;
-        var top = TopLevel.GetTopLevel(scene)!;
         var centre = scene.TranslatePoint(new Point(scene.Bounds.Width / 2, scene.Bounds.Height / 2), dt)!.Value;
         var start = scene.CameraForTest;
         var before = Shot(scene);
@@ -190,10 +191,12 @@ public class TabsTests : IDisposable
         Assert.Equal(before, Shot(scene));
 
         // A click on a card selects its element in the tree.
+        var vm = (AvaDevTools.ViewModels.DevToolsViewModel)dt.DataContext!;
+        var was = vm.SelectedElement;
         Click(scene);
-        var picked = Assert.IsAssignableFrom<Visual>(((AvaDevTools.ViewModels.DevToolsViewModel)dt.DataContext!).SelectedElement);
+        var picked = Assert.IsAssignableFrom<Visual>(vm.SelectedElement);
         Assert.Same(app, TopLevel.GetTopLevel(picked));
-        Assert.NotSame(app, picked);
+        Assert.NotSame(was, picked);
 
         // Own paint off repeats children's pixels on their parents' cards; depth, opacity and mode redraw.
         var toolbar = tab.ToolbarForTest.Children;
