@@ -31,6 +31,10 @@ internal static class Program
         }
 
         _log.Information("Zaldelin Daemon {Version} serving {Pipe}", AppInfo.Version, IpcConstants.PipeName);
+        // An instance that never waits keeps the shared listening socket open between one accepted
+        // connection and the next waiting instance, so a client arriving then is not dropped.
+        using var keeper = new NamedPipeServerStream(IpcConstants.PipeName, PipeDirection.InOut,
+            NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         while (!_shutdown.IsCancellationRequested)
         {
             // One server instance waits for each next connection; a connected one is served on its own task.
