@@ -87,7 +87,15 @@ public class SettingsTests
     {
         var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!;
         var entry = Path.Combine(config, "autostart", "zaldelin-desktop.desktop");
+        // A fresh account has no autostart folder: signing in turns the absent entry off, quietly.
+        if (Directory.Exists(Path.GetDirectoryName(entry))) Directory.Delete(Path.GetDirectoryName(entry)!, true);
+        var failures = new List<Exception>();
+        EventHandler<System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs> record =
+            (_, e) => { if (e.Exception.Message.Contains("zaldelin-desktop.desktop")) failures.Add(e.Exception); };
+        AppDomain.CurrentDomain.FirstChanceException += record;
         var (window, _) = await Dashboard("autostart@example.com");
+        AppDomain.CurrentDomain.FirstChanceException -= record;
+        Assert.Empty(failures);
         var settings = await OpenSettings(window);
         settings.cbx_autoStart.IsChecked = true;
         await Save(window, settings);

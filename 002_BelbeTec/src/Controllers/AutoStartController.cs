@@ -44,7 +44,7 @@ public static class AutoStartController
             Directory.CreateDirectory(Path.GetDirectoryName(entry)!);
             File.WriteAllText(entry, text);
         }
-        else
+        else if (File.Exists(entry))
         {
             File.Delete(entry);
         }
