@@ -97,7 +97,7 @@ public sealed partial class DevToolsWindow
             // element with no parent always returns true.
             return parent is null || !ReferenceEquals(tracker.GroupOf(element), tracker.GroupOf(parent));
         });
-        _treeView.SetSelectedLine(root, ensureVisible: true);
+        _treeView.SetSelectedLine(root, focus: false, ensureVisible: true);
     }
 
     /// <summary>The footer's value-tracking legend: the tracked property, then one group per distinct
@@ -364,7 +364,7 @@ public sealed partial class DevToolsWindow
         {
             HoldMoment.PinClass(item, ":pointerover", true);
             if (_treeDoc.FindLine(item) is { } line)
-                { _treeView.SetSelectedLine(line, ensureVisible: true); _treeView.InputTarget.Focus(); }
+                _treeView.SetSelectedLine(line, focus: true, ensureVisible: true);
             SelectTab("Styles");
         }
     }

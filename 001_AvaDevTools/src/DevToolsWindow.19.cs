@@ -28,7 +28,7 @@ namespace AvaDevTools
                 _treeDoc.Reveal(fleetPanel);
                 var fleetLine = _treeDoc.FindLine(fleetPanel);
                 _treeDoc.Expand(fleetLine, allDescendants: false);
-                _treeView.SetSelectedLine(fleetLine, true); _treeView.InputTarget.Focus(); // spotlight it
+                _treeView.SetSelectedLine(fleetLine, true, focus: true); // spotlight it
                 await Task.Delay(400);
 
                 var fleetButton = _inspectedRoot.GetVisualDescendants()

@@ -103,7 +103,7 @@ namespace AvaDevTools
                 if (ph != null)
                 {
                     scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(ph)));
-                    _treeView.SetSelectedLine(ph, announce: true);
+                    _treeView.SetSelectedLine(ph, focus: false, announce: true);
                     await Task.Delay(400);
                     ShowPlaceholderPicker(ph); // the placeholder button opens this menu
                     await Task.Delay(1600);
@@ -123,7 +123,7 @@ namespace AvaDevTools
                     var chosen = ph.CoveredRoots[mid];
                     var realized = _treeDoc.MaterializeInCompact(chosen);
                     // When nothing is realized, the selection stays on the placeholder.
-                    if (realized != null) { _treeView.SetSelectedLine(realized, announce: true); _treeView.InputTarget.Focus(); }
+                    if (realized != null) _treeView.SetSelectedLine(realized, focus: true, announce: true);
                 }
 
                 await Task.Delay(1800);
@@ -142,7 +142,7 @@ namespace AvaDevTools
                 if (cm != null)
                 {
                     scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(cm)));
-                    _treeView.SetSelectedLine(cm, announce: true); _treeView.InputTarget.Focus();
+                    _treeView.SetSelectedLine(cm, focus: true, announce: true);
                     await Task.Delay(400);
                     ShowLineContextMenu(cm);
                     await Task.Delay(1200);
@@ -169,7 +169,7 @@ namespace AvaDevTools
                 if (target != null)
                 {
                     scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(target)));
-                    _treeView.SetSelectedLine(target, announce: true); _treeView.InputTarget.Focus();
+                    _treeView.SetSelectedLine(target, focus: true, announce: true);
                     await Task.Delay(700);
                     ScopeToLine(target);
                     await Task.Delay(1200);

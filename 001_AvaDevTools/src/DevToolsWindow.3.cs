@@ -187,7 +187,7 @@ public sealed partial class DevToolsWindow : Window
         var focusLine = _treeDoc.FocusOn(target);
         UpdateTreeBanner();
         if (focusLine is not null)
-            { _treeView.SetSelectedLine(focusLine, ensureVisible: true); _treeView.InputTarget.Focus(); }
+            _treeView.SetSelectedLine(focusLine, ensureVisible: true, focus: true);
     }
 
     /// <summary>Returns from focus mode to the full tree, restoring the captured tree state.</summary>

@@ -52,8 +52,8 @@ public sealed partial class DevToolsWindow : Window
             bool isRoot = ReferenceEquals(line.Element, _treeDoc.Root);
             // Both step targets are resolved when the menu is built. If the tree changes while the
             // menu is open, they are not recomputed.
-            var stepDown = _treeDoc.ResolveStep(line.Element, ancestor: false).Item1 as Visual;
-            var stepUp = _treeDoc.ResolveStep(line.Element, ancestor: true).Item1 as Visual;
+            var stepDown = _treeDoc.ResolveStep(line.Element, ancestor: false).Target as Visual;
+            var stepUp = _treeDoc.ResolveStep(line.Element, ancestor: true).Target as Visual;
             var ancestors = menu.Item("Ancestors", "collapse-all");
             ancestors.Item("Show next", "step-up", () => StepTo(stepUp), shortcut: "Alt+Up", enabled: stepUp is not null);
             ancestors.Item("Collapse · keep views", "fold-views", () => CollapseToSegment(line, keepViews: true), shortcut: "Shift+Up", enabled: !isRoot);
@@ -194,7 +194,7 @@ public sealed partial class DevToolsWindow : Window
     private void OnTreeStepRequested(AvaloniaObject element, bool ancestor)
     {
         // Targets that are not Visuals are ignored, so nothing is selected.
-        if (_treeDoc.ResolveStep(element, ancestor).Item1 is Visual target)
+        if (_treeDoc.ResolveStep(element, ancestor).Target is Visual target)
             StepTo(target);
     }
 
@@ -233,7 +233,7 @@ public sealed partial class DevToolsWindow : Window
                     ? _treeDoc.MaterializeInCompact(root)
                     : _treeDoc.SplitPlaceholder(chip, root);
                 if (revealed != null)
-                    { _treeView.SetSelectedLine(revealed); _treeView.InputTarget.Focus(); }
+                    _treeView.SetSelectedLine(revealed, focus: true);
             };
             flyout.Items.Add(entry);
         }
@@ -282,7 +282,7 @@ public sealed partial class DevToolsWindow : Window
         var root = fromBottom ? chainLine.CoveredRoots[^1] : chainLine.CoveredRoots[0];
         var revealed = _treeDoc.MaterializeInCompact(root);
         if (revealed != null)
-            { _treeView.SetSelectedLine(revealed); _treeView.InputTarget.Focus(); }
+            _treeView.SetSelectedLine(revealed, focus: true);
     }
 
     /// <summary>Reveals what is hidden around the line's element in the compact tree
@@ -294,7 +294,7 @@ public sealed partial class DevToolsWindow : Window
         if (target == null) return;
         var revealed = _treeDoc.RevealCompact(target, keepUserRoots);
         if (revealed != null)
-            { _treeView.SetSelectedLine(revealed); _treeView.InputTarget.Focus(); }
+            _treeView.SetSelectedLine(revealed, focus: true);
     }
 
     /// <summary>An element's opening tag as it'd be written in a XAML file —
