@@ -69,6 +69,9 @@ public class McpTests
 
     static void Allow(bool input, bool hold = false, bool variants = false)
     {
+        // The input bridge is resolved once for the program's one application; each headless test
+        // runs a new application, so it is resolved again for this one.
+        typeof(McpInput).GetNestedType("Bridge", BindingFlags.NonPublic)!.GetField("s_resolved", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
         McpInput.Allowed = input;
         McpHold.Allowed = hold;
         McpVariants.Allowed = variants;

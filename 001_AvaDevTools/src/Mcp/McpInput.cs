@@ -1427,7 +1427,6 @@ internal static class McpInput
     private static class Bridge
     {
         private static bool s_resolved;
-        private static Application? s_resolvedFor;
         private static System.Reflection.PropertyInfo? s_inputRootProperty;
         private static System.Reflection.PropertyInfo? s_hitTestProperty;
         private static System.Reflection.PropertyInfo? s_handledProperty;
@@ -1450,8 +1449,7 @@ internal static class McpInput
         /// <summary>Whether everything needed to inject input is in place.</summary>
         public static bool Ready(out string error)
         {
-            // Resolution happens once per application, on first use, and every later call returns the
-            // same answer.
+            // Resolution happens once, on first use, and every later call returns the same answer.
             Resolve();
             error = s_error;
             return error.Length == 0;
@@ -1563,18 +1561,14 @@ internal static class McpInput
 
         private static void Resolve()
         {
-            if (s_resolved && ReferenceEquals(s_resolvedFor, Application.Current))
+            if (s_resolved)
             {
                 return;
             }
 
             // Marked as resolved before the attempt, so a failure is never retried; its message in
-            // s_error is what Ready reports from then on. The input manager and keyboard belong to
-            // the application, so a new one (a headless test run makes one per test) is resolved
-            // afresh: its windows' pointer-over tracking listens to its own input manager only.
+            // s_error is what Ready reports from then on.
             s_resolved = true;
-            s_resolvedFor = Application.Current;
-            s_error = "";
             try
             {
                 var api = typeof(Avalonia.Input.InputElement).Assembly;
