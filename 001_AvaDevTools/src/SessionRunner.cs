@@ -19,16 +19,13 @@ internal static class SessionRunner
 
     /// <summary>Plays the script, then exits. It does not return.</summary>
     public static async System.Threading.Tasks.Task RunAsync(string path)
-        => System.Environment.Exit(await PlayAsync(path));
-
-    /// <summary>Plays the script, says how each step went, and returns the exit code.</summary>
-    internal static async System.Threading.Tasks.Task<int> PlayAsync(string path)
     {
         var script = SessionScript.Load(path, out var error);
         if (script == null)
         {
             System.Console.WriteLine("REPLAY FAIL " + error);
-            return Unreadable;
+            System.Environment.Exit(Unreadable);
+            return;
         }
 
         // The window has to be up. On a cold launch it is not at the moment
@@ -50,7 +47,7 @@ internal static class SessionRunner
             System.Console.WriteLine("REPLAY      screenshot: " + report.Screenshot);
         System.Console.WriteLine($"REPLAY {pass} pass, {fail} fail  ({System.IO.Path.GetFileName(path)})");
         // The exit code follows report.Passed, not the pass and fail counts printed above.
-        return report.Passed ? 0 : Diverged;
+        System.Environment.Exit(report.Passed ? 0 : Diverged);
     }
 
     static string Describe(StepOutcome outcome)

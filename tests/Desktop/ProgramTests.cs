@@ -18,9 +18,10 @@ public sealed class ProgramTests : IDisposable
     private readonly List<Process> _started = [];
     private string Bin { get; } = Path.Combine(Services.RepoRoot, "002_BelbeTec", "bin", "Debug", "net10.0");
 
-    private Process Run(string file)
+    private Process Run(string file, params (string Name, string Value)[] settings)
     {
         var start = new ProcessStartInfo(file) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var (name, value) in settings) start.Environment[name] = value;
         foreach (var (name, folder) in new[] { ("TMPDIR", "tmp"), ("XDG_DATA_HOME", "data"), ("XDG_CONFIG_HOME", "config") })
             start.Environment[name] = Directory.CreateDirectory(Path.Combine(_home, folder)).FullName;
         var process = Process.Start(start)!;
@@ -113,5 +114,35 @@ public sealed class ProgramTests : IDisposable
         Assert.True(daemon.WaitForExit(15000));
         Assert.True(program.WaitForExit(15000));
         Assert.Equal(0, program.ExitCode);
+    }
+
+    [Fact]
+    public void AReplayedSessionPrintsALinePerStepAndExitsByItsOutcome()
+    {
+        (int Code, string Printed) Replay(string script)
+        {
+            var path = Path.Combine(_home, script);
+            var program = Run(Path.Combine(Bin, "Zaldelin Desktop"), ("AVA_DEVTOOLS_REPLAY", path), ("AVA_DEVTOOLS_AUTO_OPEN", "1"));
+            Assert.True(program.WaitForExit(60000));
+            // The daemon the program started shares its output; once it is gone the output ends.
+            Ask(IpcMessage.For(IpcCommand.Shutdown));
+            return (program.ExitCode, program.StandardOutput.ReadToEnd());
+        }
+        const string check = """{"steps":[{"kind":"check","check":"property","target":{"window":"MainWindow","type":"Border","name":"RootBorder"},"property":"IsVisible","expect":"True"}]}""";
+        File.WriteAllText(Path.Combine(_home, "pass.json"), check);
+        var (code, printed) = Replay("pass.json");
+        Assert.Equal(0, code);
+        Assert.Contains("REPLAY PASS 1. ✓ Border #RootBorder.IsVisible is True\nREPLAY 1 pass, 0 fail  (pass.json)", printed);
+
+        File.WriteAllText(Path.Combine(_home, "fail.json"), check.Replace("True", "False"));
+        (code, printed) = Replay("fail.json");
+        Assert.Equal(1, code);
+        Assert.Contains("REPLAY FAIL 1. ✓ Border #RootBorder.IsVisible is False\nREPLAY      IsVisible is True, and the session expected False.", printed);
+        Assert.Contains("REPLAY      screenshot: " + Path.Combine(_home, "session-step-1.png"), printed);
+        Assert.True(File.Exists(Path.Combine(_home, "session-step-1.png")));
+
+        File.WriteAllText(Path.Combine(_home, "broken.json"), "{ not json");
+        Assert.Equal(2, Replay("broken.json").Code);
+        Assert.Contains("REPLAY FAIL cannot read missing.json", Replay("missing.json").Printed);
     }
 }

@@ -154,56 +154,6 @@ public class SessionTests
         finally { app.Close(); Dispatcher.UIThread.RunJobs(); }
     }
 
-    /// <summary>What AVA_DEVTOOLS_REPLAY runs (DevToolsWindow's Opened), short of its Environment.Exit: the printed lines and the exit code.</summary>
-    static (int Code, string Printed) RunReplay(string path)
-    {
-        var was = Console.Out;
-        var printed = new StringWriter();
-        Console.SetOut(printed);
-        try
-        {
-            var run = SessionRunner.PlayAsync(path);
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!run.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(20)) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(5); }
-            Assert.True(run.IsCompleted);
-            return (run.Result, printed.ToString());
-        }
-        finally { Console.SetOut(was); }
-    }
-
-    [AvaloniaFact]
-    public void Replay_without_the_window_prints_a_line_per_step_and_exits_by_outcome()
-    {
-        var app = new ManualInputWindow { Title = "Session runner" };
-        app.Show();
-        Dispatcher.UIThread.RunJobs();
-        var folder = Directory.CreateTempSubdirectory("session").FullName;
-        try
-        {
-            var script = new SessionScript { Steps = {
-                new SessionStep { Kind = "click", Target = ElementSelector.For(app.btn_confirm) },
-                new SessionStep { Kind = "check", Check = "property", Target = ElementSelector.For(app.label_error), Property = "IsVisible", Expect = "True" } } };
-            script.Save(Path.Combine(folder, "pass.json"));
-            var (code, printed) = RunReplay(Path.Combine(folder, "pass.json"));
-            Assert.Equal(0, code);
-            Assert.Contains("REPLAY PASS 1. click Button #btn_confirm\n", printed);
-            Assert.Contains("REPLAY PASS 2. ✓ TextBlock #label_error.IsVisible is True\n", printed);
-
-            script.Steps[1].Expect = "False";
-            script.Save(Path.Combine(folder, "fail.json"));
-            (code, printed) = RunReplay(Path.Combine(folder, "fail.json"));
-            Assert.Equal(1, code);
-            Assert.Contains("REPLAY FAIL 2. ✓ TextBlock #label_error.IsVisible is False\nREPLAY      IsVisible is True, and the session expected False.", printed);
-            Assert.Contains("REPLAY      screenshot: " + Path.Combine(folder, "session-step-2.png"), printed);
-            Assert.True(File.Exists(Path.Combine(folder, "session-step-2.png")));
-
-            File.WriteAllText(Path.Combine(folder, "broken.json"), "{ not json");
-            Assert.Equal(2, RunReplay(Path.Combine(folder, "broken.json")).Code);
-            Assert.StartsWith("REPLAY FAIL cannot read missing.json", RunReplay(Path.Combine(folder, "missing.json")).Printed);
-        }
-        finally { app.Close(); Dispatcher.UIThread.RunJobs(); }
-    }
-
     /// <summary>Opens the Variants tab over the comment window (with the desktop's languages declared), runs it, and returns what it shows.</summary>
     static (ManualInputWindow App, DevToolsWindow Tools, VariantsTab Tab) OpenVariants(string title)
     {
