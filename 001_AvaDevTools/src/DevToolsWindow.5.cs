@@ -109,7 +109,17 @@ public sealed partial class DevToolsWindow : Window
         }
         else
         {
-            menu.Item("Copy path", "path", () => CopyLinePath(line), shortcut: "Ctrl+C");
+            menu.Item("Copy path", "path", () =>
+            {
+#if false // property-anchored lines (AnchorValue, LineCopy) exist nowhere (see README)
+                // A line with an anchor value copies the anchor with its property name and value
+                // instead of a path.
+                if (line.AnchorValue is { } anchor)
+                    LineCopy.Text(anchor, line.PropertyName, line.PropertyValue);
+                else
+#endif
+                    CopyLinePath(line);
+            }, shortcut: "Ctrl+C");
         }
 
         return menu;
