@@ -119,14 +119,15 @@ public sealed class ProgramTests : IDisposable
     [Fact]
     public void AReplayedSessionPrintsALinePerStepAndExitsByItsOutcome()
     {
+        // A daemon already running is used, not started by the program, so the program's output ends when it exits.
+        Run(Path.Combine(Bin, "Zaldelin Daemon"));
+        Assert.True(Wait(() => Ask(IpcMessage.For(IpcCommand.Ping))?.Command == IpcCommand.Pong));
         (int Code, string Printed) Replay(string script)
         {
-            var path = Path.Combine(_home, script);
-            var program = Run(Path.Combine(Bin, "Zaldelin Desktop"), ("AVA_DEVTOOLS_REPLAY", path), ("AVA_DEVTOOLS_AUTO_OPEN", "1"));
+            var program = Run(Path.Combine(Bin, "Zaldelin Desktop"), ("AVA_DEVTOOLS_REPLAY", Path.Combine(_home, script)), ("AVA_DEVTOOLS_AUTO_OPEN", "1"));
+            var printed = program.StandardOutput.ReadToEnd();
             Assert.True(program.WaitForExit(60000));
-            // The daemon the program started shares its output; once it is gone the output ends.
-            Ask(IpcMessage.For(IpcCommand.Shutdown));
-            return (program.ExitCode, program.StandardOutput.ReadToEnd());
+            return (program.ExitCode, printed);
         }
         const string check = """{"steps":[{"kind":"check","check":"property","target":{"window":"MainWindow","type":"Border","name":"RootBorder"},"property":"IsVisible","expect":"True"}]}""";
         File.WriteAllText(Path.Combine(_home, "pass.json"), check);
