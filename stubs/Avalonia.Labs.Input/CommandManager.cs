@@ -1,4 +1,4 @@
-// Stand-in for Avalonia.Labs.Input's CommandManager (the package is not served here): only the
+// Stand-in for Avalonia.Labs.Input's CommandManager: only the
 // members Zaldelin Desktop calls. Commands listen to RequerySuggested and re-query CanExecute.
 namespace Avalonia.Labs.Input;
 

@@ -1,4 +1,4 @@
-// Stand-in for the SharpHook package (not served here): only the members Zaldelin Desktop calls.
+// Stand-in for the SharpHook package: only the members Zaldelin Desktop calls.
 // The hook reads the X11 keyboard of $DISPLAY, so a chord pressed anywhere on the display raises
 // KeyPressed; without a display it runs and raises nothing.
 namespace SharpHook;

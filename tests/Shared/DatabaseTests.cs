@@ -20,7 +20,8 @@ public class DatabaseTests
         using var connection = new SqliteConnection($"Data Source={AppPaths.DatabaseFile}");
         connection.Open();
         using var cmd = connection.CreateCommand();
-        cmd.CommandText = $"SELECT name FROM pragma_table_info('{table}')";
+        cmd.CommandText = "SELECT name FROM pragma_table_info($table)";
+        cmd.Parameters.AddWithValue("$table", table);
         using var reader = cmd.ExecuteReader();
         var names = new List<string>();
         while (reader.Read()) names.Add(reader.GetString(0));
