@@ -98,6 +98,8 @@ internal static class ContrastCheck
             var c = SolidOf(brush);
             if (c is null)
                 return null;
+            if (brush.Opacity < 1)
+                c = Color.FromArgb((byte)Math.Round(c.Value.A * brush.Opacity), c.Value.R, c.Value.G, c.Value.B);
             // A fully transparent solid colour hides nothing and is skipped like a missing
             // background.
             if (c.Value.A == 0)
