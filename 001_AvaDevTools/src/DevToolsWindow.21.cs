@@ -137,8 +137,8 @@ namespace AvaDevTools
                 scene.Announce("menu");
                 await Task.Delay(700);
                 // right-click an element line, preferring a button
-                var cm = _treeDoc.Lines.FirstOrDefault(l => l.Kind == TreeLineKind.Element && l.Element is Button)
-                         ?? _treeDoc.Lines.FirstOrDefault(l => l.Kind == TreeLineKind.Element);
+                var cm = _treeDoc.Lines.FirstOrDefault(l => l != null && l.Kind == TreeLineKind.Element && l.Element is Button)
+                         ?? _treeDoc.Lines.FirstOrDefault(l => l != null && l.Kind == TreeLineKind.Element);
                 if (cm != null)
                 {
                     scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(cm)));
