@@ -123,7 +123,7 @@ static class EditorLauncher
         var expanded = template.Replace("{file}", fileRef).Replace("{line}", line.ToString());
         var command = !OperatingSystem.IsWindows()
             ? new ProcessStartInfo("/bin/sh") { ArgumentList = { "-c", expanded }, UseShellExecute = false }
-            : new ProcessStartInfo("cmd.exe") { ArgumentList = { "/v:on", "/c", expanded }, UseShellExecute = false };
+            : new ProcessStartInfo("cmd.exe") { Arguments = "/v:on /s /c \"" + expanded + "\"", UseShellExecute = false };
         command.Environment["AVA_DEVTOOLS_FILE"] = filePath;
         return command;
     }
@@ -135,8 +135,16 @@ static class EditorLauncher
         var info = new ProcessStartInfo(viaCmd ? "cmd.exe" : launcher) { UseShellExecute = false };
         if (viaCmd)
         {
-            info.ArgumentList.Add("/c");
-            info.ArgumentList.Add(launcher);
+            // The launcher and arguments reach cmd.exe as variable references, never as command text.
+            info.Environment["AVA_DEVTOOLS_LAUNCHER"] = launcher;
+            var commandLine = new StringBuilder("/v:on /s /c \"\"!AVA_DEVTOOLS_LAUNCHER!\"");
+            for (var i = 0; i < args.Length; i++)
+            {
+                info.Environment["AVA_DEVTOOLS_ARG" + i] = args[i];
+                commandLine.Append(" \"!AVA_DEVTOOLS_ARG").Append(i).Append("!\"");
+            }
+            info.Arguments = commandLine.Append('"').ToString();
+            return info;
         }
         foreach (var arg in args) info.ArgumentList.Add(arg);
         return info;
