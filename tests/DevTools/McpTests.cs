@@ -340,6 +340,10 @@ public class McpTests
             Assert.Contains("Its text is now \"hello\"", await Act("type_text", On(box, ",\"text\":\"hello\"")));
             Assert.StartsWith("Pressed Backspace 2 times", await Act("press_key", "{\"keys\":\"Backspace\",\"repeat\":2}"));
             Assert.Equal("hel", box.Text);
+            var pressed = Key.None;
+            box.AddHandler(InputElement.KeyDownEvent, (_, e) => pressed = e.Key, RoutingStrategies.Tunnel);
+            await Act("press_key", "{\"keys\":\"1\"}");
+            Assert.Equal(Key.D1, pressed);
             Assert.EndsWith("has keyboard focus. This moves focus inside the application rather than activating its window with the operating system — which is what press_key and type_text need.", await Act("focus_element", On(close)));
             Assert.True(close.IsFocused);
             Assert.EndsWith("The scroll offset moved from (0, 0) to (0, 150).", await Act("scroll", On(scroller, ",\"lines\":3")));

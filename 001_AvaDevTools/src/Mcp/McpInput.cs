@@ -1306,9 +1306,16 @@ internal static class McpInput
         }
 
         var name = parts[^1];
+        // A bare digit is its digit key, not the key whose number it is.
+        if (name.Length == 1 && name[0] is >= '0' and <= '9')
+        {
+            key = Key.D0 + (name[0] - '0');
+            return true;
+        }
+
         // Avalonia's own names are tried first, ignoring case. "None" is refused, since it names
         // no key.
-        if (Enum.TryParse(name, ignoreCase: true, out key) && key != Key.None)
+        if (char.IsLetter(name[0]) && Enum.TryParse(name, ignoreCase: true, out key) && key != Key.None)
         {
             return true;
         }
