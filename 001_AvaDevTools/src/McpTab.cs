@@ -50,11 +50,15 @@ internal sealed class McpTab : DockPanel, IDisposable
         _copyButton = new Button { Content = "Copy", FontSize = 12, Padding = new Thickness(8, 2) };
         _copyButton.Click += async (_, _) =>
         {
-            var clip = TopLevel.GetTopLevel(this)?.Clipboard;
-            if (clip != null && _configBox.Text != null) await clip.SetTextAsync(_configBox.Text);
-            _copyButton.Content = "Copied";
-            // The label goes back after 2 s so the button can be used again.
-            DispatcherTimer.RunOnce(() => _copyButton.Content = "Copy", TimeSpan.FromSeconds(2));
+            try
+            {
+                var clip = TopLevel.GetTopLevel(this)?.Clipboard;
+                if (clip != null && _configBox.Text != null) await clip.SetTextAsync(_configBox.Text);
+                _copyButton.Content = "Copied";
+                // The label goes back after 2 s so the button can be used again.
+                DispatcherTimer.RunOnce(() => _copyButton.Content = "Copy", TimeSpan.FromSeconds(2));
+            }
+            catch { /* No clipboard available — the config stays on screen. */ }
         };
 
         // The switch, the port and the two permissions live on the ⚙ card's MCP page, which is where
