@@ -342,10 +342,10 @@ sealed class SessionRecorder : IDisposable
 
         var chord = Chord(key.KeyModifiers);
 
-        // A bare letter is text going into a box, and that reaches here as a
+        // A letter, bare or shifted, is text going into a box, and that reaches here as a
         // key AND a text input. Recording both would type everything twice.
         // Enter/Escape/arrows are commands, so they stay.
-        if (chord == null && !IsCommandKey(key.Key) &&
+        if ((key.KeyModifiers & ~KeyModifiers.Shift) == KeyModifiers.None && !IsCommandKey(key.Key) &&
             args.Source is TextBox or AutoCompleteBox)
             return;
 

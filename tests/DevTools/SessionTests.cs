@@ -53,6 +53,9 @@ public class SessionTests
             Assert.Equal("■  Stop", tab.RecordButtonForTest.Content);
             Click(app.textbox_comment);
             app.KeyTextInput("hello");
+            // A shifted character is typed once: as its text, not also as a key press.
+            app.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.Shift);
+            app.KeyTextInput("!");
             app.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
             Click(app.btn_confirm);
             Assert.True(app.label_error.IsVisible);
@@ -72,12 +75,12 @@ public class SessionTests
             var steps = JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetProperty("steps").EnumerateArray().Select(s =>
                 s.GetProperty("kind").GetString() + ":" + (s.TryGetProperty("check", out var c) ? c : s.TryGetProperty("text", out var t) ? t
                     : s.TryGetProperty("keys", out var k) ? k : s.GetProperty("target").GetProperty("name")).GetString());
-            Assert.Equal(new[] { "click:textbox_comment", "type_text:hello", "press_key:Return", "click:btn_confirm", "check:property", "check:exists", "check:no_new_problems", "check:no_binding_errors" }, steps);
+            Assert.Equal(new[] { "click:textbox_comment", "type_text:hello!", "press_key:Return", "click:btn_confirm", "check:property", "check:exists", "check:no_new_problems", "check:no_binding_errors" }, steps);
 
             tab.LoadForTest(new SessionScript { Steps = { new SessionStep { Kind = "check", Check = "no_new_problems" } } });
             Click(tools.GetVisualDescendants().OfType<Button>().Single(b => b.Content is "Open"));
             Assert.Equal($"Opened 8 step(s) from {path}", tab.StatusForTest);
-            Assert.Contains("type \"hello\" into TextBox #textbox_comment", Texts(tab));
+            Assert.Contains("type \"hello!\" into TextBox #textbox_comment", Texts(tab));
         }
         finally { app.Close(); Dispatcher.UIThread.RunJobs(); }
     }
