@@ -612,7 +612,16 @@ internal sealed class TimelineTab : Grid, IDisposable
         // marker relative to a row that is no longer shown.
         _lastRowTime = null;
 
-        foreach (var entry in _capture.Snapshot())
+        var snapshot = _capture.Snapshot().ToList();
+        // Queued entries already in the snapshot are dropped so the pending flush does not list
+        // them a second time.
+        var shown = new HashSet<TimelineEntry>(snapshot, ReferenceEqualityComparer.Instance);
+        lock (_pendingLock)
+        {
+            _pending.RemoveAll(shown.Contains);
+        }
+
+        foreach (var entry in snapshot)
         {
             if (Passes(entry))
             {
