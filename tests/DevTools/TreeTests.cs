@@ -112,6 +112,22 @@ public class TreeTests
         app.Close();
     }
 
+    [AvaloniaFact]
+    public void ExpandingAKeepViewsChainKeepsTheSiblingsAfterItsView()
+    {
+        var stack = new StackPanel { Children = { new Border { Child = new BelbeTec.UserControls.Spinner() }, new TextBlock { Text = "after" } } };
+        var app = new Window { Content = stack };
+        var (dt, view) = Open(app);
+        Press(dt, PhysicalKey.ArrowRight, RawInputModifiers.Shift);
+        Click(dt, view.InputTarget, view.LineTextPoint(view.Document!.Lines.First(l => l.Element == stack)));
+        Press(dt, PhysicalKey.ArrowDown, RawInputModifiers.Shift);
+        Assert.Contains("<StackPanel>\n          ⋯ 1 level\n          <Spinner> ⋯ </Spinner>\n          ⋯ 1 element\n        </StackPanel>", Tree(view));
+        Press(dt, PhysicalKey.ArrowDown);
+        Press(dt, PhysicalKey.ArrowRight);
+        Assert.Contains("<StackPanel>\n          <Border>\n            <Spinner> ⋯ </Spinner>\n          </Border>\n          ⋯ 1 element\n        </StackPanel>", Tree(view));
+        app.Close();
+    }
+
     static string Banner(DevToolsWindow dt) => dt.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Content is "Exit scope" or "Exit focus" && b.IsEffectivelyVisible)?.Parent is Visual bar ? Texts(bar) : "";
 
     [AvaloniaFact]

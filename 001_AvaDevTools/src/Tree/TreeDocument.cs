@@ -195,7 +195,8 @@ internal sealed class TreeDocument {
 		if (line.IsChain) {
 			// Expand the whole chain run — every consecutive chain along it — in one step.
 			int end = index;
-			while (end + 1 < Lines.Count && Lines[end + 1].Depth >= line.Depth) end++;
+			if (end + 1 < Lines.Count && Lines[end + 1] is { Kind: TreeLineKind.Element } owned && owned.ParentLine == line.ParentLine)
+				end = SubtreeEndIndex(end + 1);
 			// The covered roots of this chain and every later one are marked expanded. That is
 			// what makes the AppendElement call below open the path down again, instead of showing
 			// the first root collapsed.
