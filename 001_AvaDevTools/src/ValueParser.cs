@@ -13,12 +13,13 @@ internal static class ValueParser
     public static object? Parse(Type type, string text)
     {
         // Unwrap Nullable<T> so an edit of an int? property parses the text as an int.
-        type = Nullable.GetUnderlyingType(type) ?? type;
+        var underlying = Nullable.GetUnderlyingType(type);
+        type = underlying ?? type;
         text = text.Trim();
 
-        // Only reference types can take null here. For a value type, "null" falls through to the
-        // parsers below.
-        if (text is "(null)" or "null" && !type.IsValueType)
+        // Only reference types and Nullable<T> can take null here. For a non-nullable value type,
+        // "null" falls through to the parsers below.
+        if (text is "(null)" or "null" && (!type.IsValueType || underlying != null))
             return null;
 
         if (type == typeof(string) || type == typeof(object))
