@@ -150,7 +150,7 @@ public partial class Activities : UserControl
         await new Views.PasswordWindow().ShowDialog(parent);
         await vm.UpdateActivitiesContent(true);
 
-        if (AuthController.LoginUser.EncryptionKey != null)//password screen hide and start tracking.
+        if (!string.IsNullOrEmpty(AuthController.LoginUser.EncryptionKey))//password screen hide and start tracking.
         {
             vm.StartTrackingAfterPasswordSet();
             grid_screen_show_password.IsVisible = false;
