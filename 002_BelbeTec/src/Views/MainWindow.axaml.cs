@@ -77,6 +77,8 @@ public partial class MainWindow : Window
 
 	protected override void OnApplyTemplate(Avalonia.Controls.Primitives.TemplateAppliedEventArgs e)
 	{
+		base.OnApplyTemplate(e);
+
 		if (!OperatingSystem.IsWindows())
 		{
 			return;
