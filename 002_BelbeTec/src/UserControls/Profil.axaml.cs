@@ -51,9 +51,9 @@ public partial class Profil : UserControl
         // reflects the new key.
         if (ViewModel != null) await ViewModel.UpdateActivitiesContent(true);
 
-        // A null key after the dialog closes means no password was set, so the user is warned and
-        // tracking stays stopped.
-        if (AuthController.LoginUser.EncryptionKey == null)
+        // A null or empty key after the dialog closes means no password was set, so the user is
+        // warned and tracking stays stopped.
+        if (string.IsNullOrEmpty(AuthController.LoginUser.EncryptionKey))
             await new PasswordNotSetWindow().ShowDialog(mainWindow);
         else
             ViewModel?.StartTrackingAfterPasswordSet();
