@@ -162,7 +162,13 @@ sealed class LogsTab : DockPanel, IDisposable
     void Rebuild()
     {
         _lines.Clear();
-        foreach (var entry in LogCapture.Snapshot())
+        var snapshot = LogCapture.Snapshot();
+        // Queued entries already in the snapshot are dropped so the pending flush does not list
+        // them a second time.
+        var shown = new HashSet<LogEntry>(snapshot, ReferenceEqualityComparer.Instance);
+        lock (_pendingLock)
+            _pending.RemoveAll(shown.Contains);
+        foreach (var entry in snapshot)
             if (Passes(entry)) Append(entry.Display);
     }
 

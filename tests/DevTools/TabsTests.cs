@@ -464,6 +464,11 @@ public class TabsTests : IDisposable
         search.Clear();
         Settle(dt);
 
+        LogCapture.Publish(Avalonia.Logging.LogEventLevel.Warning, "Sync", "queued");
+        level.SelectedItem = Avalonia.Logging.LogEventLevel.Error;
+        level.SelectedItem = Avalonia.Logging.LogEventLevel.Warning;
+        Settle(dt);
+        Assert.Single(lines, l => l.EndsWith("queued"));
         // Paused, nothing is captured; Clear empties the log.
         Click(ButtonWith(tab, "Pause"));
         LogCapture.Publish(Avalonia.Logging.LogEventLevel.Error, "Sync", "while paused");
