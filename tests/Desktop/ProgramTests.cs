@@ -16,7 +16,7 @@ public sealed class ProgramTests : IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory("program").FullName;
     private readonly List<Process> _started = [];
-    private string Bin { get; } = Path.Combine(Services.RepoRoot, "002_BelbeTec", "bin", "Debug", "net10.0");
+    private string Bin { get; } = Path.Combine(Services.RepoRoot, "BelbeTec", "bin", "Debug", "net10.0");
 
     private Process Run(string file, params (string Name, string Value)[] settings)
     {

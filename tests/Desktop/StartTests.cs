@@ -47,7 +47,7 @@ public class StartTests
     [AvaloniaFact]
     public void EveryTextKeyResolvesInEnglishAndSlovenian()
     {
-        var source = Path.Combine(Services.RepoRoot, "002_BelbeTec", "src");
+        var source = Path.Combine(Services.RepoRoot, "BelbeTec", "src");
         var keys = Directory.GetFiles(source, "*.axaml", SearchOption.AllDirectories)
             .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"DynamicResource ([\w-]+)").Select(m => m.Groups[1].Value))
             .Concat(Directory.GetFiles(source, "*.cs", SearchOption.AllDirectories)

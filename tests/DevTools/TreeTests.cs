@@ -271,7 +271,7 @@ public class TreeTests
             Press(dt, PhysicalKey.E, RawInputModifiers.Control);
             var args = Path.Combine(dir, "args.txt");
             Assert.True(await WaitFor(() => File.Exists(args) && File.ReadAllText(args).EndsWith("\n")));
-            Assert.EndsWith("/002_BelbeTec/src/Views/CardWindow.axaml\n57\n", File.ReadAllText(args));
+            Assert.EndsWith("/BelbeTec/src/Views/CardWindow.axaml\n57\n", File.ReadAllText(args));
             app.Close();
         }
         finally { Environment.SetEnvironmentVariable("AVA_DEVTOOLS_EDITOR", null); }
