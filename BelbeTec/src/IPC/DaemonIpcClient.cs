@@ -77,7 +77,7 @@ public static class DaemonIpcClient
     {
         try
         {
-            var response = await SendAndReceive(IpcMessage.For(IpcCommand.Ping), 3000);
+            var response = await SendAndReceive(IpcMessage.For(IpcCommand.Ping), IpcConstants.PingTimeoutMs);
             _log.Debug("Pong {@Response}", response);
             if (response is not null)
             {
@@ -138,7 +138,7 @@ public static class DaemonIpcClient
                 }
                 // ContinueWith swallows the cancellation, so the loop ends through its condition
                 // instead of faulting the task.
-                await Task.Delay(5000, ct).ContinueWith(_ => { });
+                await Task.Delay(IpcConstants.WatchdogIntervalMs, ct).ContinueWith(_ => { });
             }
         }, ct);
     }
@@ -217,7 +217,7 @@ public static class DaemonIpcClient
         {
             // The 15 s limit covers only the reply; connecting is still capped at 3 s.
             var response = await SendAndReceive(
-                IpcMessage.For(IpcCommand.SyncNow), 15000);
+                IpcMessage.For(IpcCommand.SyncNow), IpcConstants.DataTimeoutMs);
             // True only for SyncNowResponse with a payload of true.
             return response is not null
                 && response.Command == IpcCommand.SyncNowResponse
@@ -263,7 +263,7 @@ public static class DaemonIpcClient
                 IsPhoneCall = isPhoneCall
             };
             var response = await SendAndReceive(
-                IpcMessage.For(IpcCommand.InsertManualLog, request), 15000);
+                IpcMessage.For(IpcCommand.InsertManualLog, request), IpcConstants.DataTimeoutMs);
 
             // Covers both a missing reply and an unexpected command.
             if (response?.Command != IpcCommand.InsertManualLogResponse)
@@ -316,7 +316,7 @@ public static class DaemonIpcClient
         try
         {
             var response = await SendAndReceive(
-                IpcMessage.For(IpcCommand.DaemonVersionInfo, forceCheck), 15000);
+                IpcMessage.For(IpcCommand.DaemonVersionInfo, forceCheck), IpcConstants.DataTimeoutMs);
             var version = response?.GetPayload<DaemonLatestVersionResponse>();
             // Never returns null; on failure, callers get an empty response object.
             if (version is null)
@@ -338,7 +338,7 @@ public static class DaemonIpcClient
         try
         {
             var response = await SendAndReceive(
-                IpcMessage.For(IpcCommand.DashboardGetDailyEventList), 15000);
+                IpcMessage.For(IpcCommand.DashboardGetDailyEventList), IpcConstants.DataTimeoutMs);
             if (response is null)
             {
                 _log.Warning("Daily events: no response from the daemon");
@@ -373,7 +373,7 @@ public static class DaemonIpcClient
         try
         {
             using var client = new NamedPipeClientStream(
-                ".", "zaldelin-daemon",
+                ".", IpcConstants.PipeName,
                 PipeDirection.InOut, PipeOptions.Asynchronous);
             // Throws TimeoutException after 3 s if nothing is listening; the catch below logs it.
             await client.ConnectAsync(3000);
@@ -396,7 +396,7 @@ public static class DaemonIpcClient
     private static async Task<IpcMessage?> SendAndReceive(IpcMessage message, int timeoutMs)
     {
         using var client = new NamedPipeClientStream(
-            ".", "zaldelin-daemon",
+            ".", IpcConstants.PipeName,
             PipeDirection.InOut, PipeOptions.Asynchronous);
 
         // Connecting never waits more than 3 s; timeoutMs mainly bounds the read. With 15000, that
