@@ -23,8 +23,7 @@ public partial class TrackedActivities : UserControl
     private void UserControl_Loaded(object? sender, RoutedEventArgs e)
     {
         // Throws if DataContext is another type.
-        var dataContext = (DashboardViewModel)DataContext;
-        Vm = dataContext;
+        Vm = (DashboardViewModel)DataContext;
     }
 
   

@@ -59,8 +59,7 @@ public partial class PasswordWindow : Window
                 // password as the first.
                 vm.SetEncryptionPassword(textbox_password2.Text);
 
-                var logger = Log.ForContext<PasswordWindow>();
-                logger.Information("Encryption password changed");
+                Log.ForContext<PasswordWindow>().Information("Encryption password changed");
 
                 ViewModelHelper.ViewModel.SetStatusMessage("SuccessfullyChangedEncryptedPassword");
                 Close();

@@ -7,11 +7,8 @@ public static class DateTimeHelper
     /// </summary>
     public static string GetDateTime()
     {
-        DateTime thisDay = DateTime.Now;
         // Generar un string con el formato "2023-08-31 12:00:00"
-        var thisDayString = thisDay.ToString("yyyy-MM-dd HH:mm:ss");
-
-        return thisDayString;
+        return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
     }
 
     /// <summary>
@@ -19,20 +16,14 @@ public static class DateTimeHelper
     /// </summary>
     public static string GetUTCDateTime()
     {
-        DateTime thisDay = DateTime.UtcNow;
         // Generar un string con el formato "2023-08-31 12:00:00"
-        var thisDayString = thisDay.ToString("yyyy-MM-dd HH:mm:ss");
-
-        return thisDayString;
+        return DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
     }
 
     public static string GetDate()
     {
-        DateTime thisDay = DateTime.Now;
         // Generar un string con el formato "2023-08-31"
-        var currentDate = thisDay.ToString("yyyy-MM-dd");
-
-        return currentDate;
+        return DateTime.Now.ToString("yyyy-MM-dd");
     }
 
     /// <summary>
