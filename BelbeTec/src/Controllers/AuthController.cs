@@ -85,7 +85,7 @@ public static class AuthController
             user.AutoLogin = 1;
             LoginUser = user;
             LanguageHelper.Apply(user.Language);
-            await UserSettingsController.LoadAsync(user.Id, user.Email, applyTheme: true);
+            await UserSettingsController.LoadAsync(user.Id, user.Email, applyHotKey: true);
             return true;
         }
         catch (Exception ex)

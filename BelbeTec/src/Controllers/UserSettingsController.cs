@@ -7,10 +7,10 @@ namespace BelbeTec.Controllers;
 public static class UserSettingsController
 {
     /// <summary>
-    /// Local settings from the daemon, overlaid by the server's when it answers. applyTheme also
+    /// Local settings from the daemon, overlaid by the server's when it answers. applyHotKey also
     /// applies them to the running program (the comment shortcut).
     /// </summary>
-    public static async Task LoadAsync(int userId, string? email, bool applyTheme)
+    public static async Task LoadAsync(int userId, string? email, bool applyHotKey)
     {
         var setting = await DaemonIpcClient.GetLoggedUserSettings(userId) ?? new Setting();
         if (!string.IsNullOrEmpty(email))
@@ -20,7 +20,7 @@ public static class UserSettingsController
         }
         Apply(setting);
 
-        if (!applyTheme) return;
+        if (!applyHotKey) return;
         if (setting.UseHotKeyForComment)
             KeyboardHotKeyConfig.SetHotKey();
         else

@@ -14,9 +14,9 @@ public static class TrayAvailability
     private static bool? _canHide;
 
     public static bool CanHideToTray() => _canHide ??= OperatingSystem.IsWindows()
-        || (OperatingSystem.IsLinux() && Task.Run(HasStatusNotifierWatcherAsync).Wait(2000) && _watcher);
+        || (OperatingSystem.IsLinux() && Task.Run(HasStatusNotifierWatcherAsync).Wait(2000) && _hasWatcher);
 
-    private static bool _watcher;
+    private static bool _hasWatcher;
 
     private static async Task HasStatusNotifierWatcherAsync()
     {
@@ -34,11 +34,11 @@ public static class TrayAvailability
                 writer.WriteString("org.kde.StatusNotifierWatcher");
                 message = writer.CreateMessage();
             }
-            _watcher = await connection.CallMethodAsync(message, (Message reply, object? _) => reply.GetBodyReader().ReadBool(), null);
+            _hasWatcher = await connection.CallMethodAsync(message, (Message reply, object? _) => reply.GetBodyReader().ReadBool(), null);
         }
         catch (Exception)
         {
-            _watcher = false;
+            _hasWatcher = false;
         }
     }
 

@@ -28,12 +28,12 @@ public partial class Header : UserControl
         {
             btn_open_accessibility_settings.IsVisible = false;
 
-            var triedOnGnome = (Environment.GetEnvironmentVariable("XDG_CURRENT_DESKTOP") ?? "")
+            var isGnome = (Environment.GetEnvironmentVariable("XDG_CURRENT_DESKTOP") ?? "")
                 .Contains("GNOME", StringComparison.OrdinalIgnoreCase);
             // Selects resource keys such as "AccessibilityMissingLinuxGnome" or
             // "AccessibilityMissingLinux"; an unset XDG_CURRENT_DESKTOP falls back to the plain
             // Linux text.
-            var linuxKey = triedOnGnome ? "LinuxGnome" : "Linux";
+            var linuxKey = isGnome ? "LinuxGnome" : "Linux";
             var hint = Application.Current.GetResourceObservable($"AccessibilityMissingHint{linuxKey}", null);
             AccessibilityBannerText.Bind(TextBlock.TextProperty, Application.Current.GetResourceObservable($"AccessibilityMissing{linuxKey}", null));
             AccessibilityBanner.Bind(ToolTip.TipProperty, hint);

@@ -369,9 +369,9 @@ public class DashboardViewModel : BaseViewModel
         }
     }
 
-    private void OnTimerInfoChanged(Zaldelin.Shared.Models.Day status)
+    private void OnTimerInfoChanged(Zaldelin.Shared.Models.Day dayInfo)
     {
-        Avalonia.Threading.Dispatcher.UIThread.Post(() => ApplyTimerInfo(status));
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => ApplyTimerInfo(dayInfo));
     }
 
     private void UpdateDuration()
@@ -531,7 +531,7 @@ public class DashboardViewModel : BaseViewModel
                                 string icon = EncryptionController.DecryptText(DailyListOfEvents[i].Icon, encryptedPassword);
                                 DailyListOfEvents[i].WindowName = windowName;
                                 DailyListOfEvents[i].ProcessName = processName;
-                                DailyListOfEvents[i].ImageIcon = Convert.FromBase64String(icon.ToString());
+                                DailyListOfEvents[i].ImageIcon = Convert.FromBase64String(icon);
                                 DailyListOfEvents[i].IsEncrypted = false;
                             }
                             else
@@ -575,9 +575,9 @@ public class DashboardViewModel : BaseViewModel
         if (isPhoneCall)
         {
             string[] time = PhoneCallDuration.Split(':');
-            TimeSpan tmSpan = new TimeSpan(0, int.Parse(time[0]), int.Parse(time[1]));
-            window.Duration = int.Parse(tmSpan.TotalSeconds.ToString());
-            window.StartTracking = DateTime.Now.AddSeconds(-tmSpan.TotalSeconds);
+            TimeSpan callDuration = new TimeSpan(0, int.Parse(time[0]), int.Parse(time[1]));
+            window.Duration = int.Parse(callDuration.TotalSeconds.ToString());
+            window.StartTracking = DateTime.Now.AddSeconds(-callDuration.TotalSeconds);
         }
 
         Zaldelin.Shared.Models.ManualLogResult result = await DaemonIpcClient.InsertManualLogAsync(window, isComment, isPhoneCall);
@@ -601,8 +601,7 @@ public class DashboardViewModel : BaseViewModel
     public void SetStatusMessage(string message)
     {
         // The message argument is a resource key, and the shown text is its localized value.
-        string dialogMessage = ViewModelHelper.ResourceDictionary[message].ToString();
-        ProcessStatus = dialogMessage;
+        ProcessStatus = ViewModelHelper.ResourceDictionary[message].ToString();
     }
 
     private async void StopStartTracking(object action)

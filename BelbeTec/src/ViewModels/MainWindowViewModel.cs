@@ -254,7 +254,7 @@ public class MainWindowViewModel : BaseViewModel
         // The user and the latest-version info are both fetched before any dialog, because the
         // optional-update decision depends on the saved login.
         User user = await DaemonIpcClient.GetLoggedUserInfo();
-        var svm = await UpdateController.GetLatestAsync(false);
+        var latest = await UpdateController.GetLatestAsync(false);
                 
         // This is null when no provider has been set.
         var owner = OwnerWindowProvider?.Invoke();
@@ -262,9 +262,9 @@ public class MainWindowViewModel : BaseViewModel
         // A forced update is shown to everyone. An optional one is shown only to an auto-login
         // user whose last skipped version differs from this one, so other users see no prompt
         // here.
-        if (svm.VersionInfo.Length > 0 && svm.UpdateAvalable)
+        if (latest.VersionInfo.Length > 0 && latest.UpdateAvalable)
         {
-            if (svm.ForceUpdate)
+            if (latest.ForceUpdate)
             {
                 mandatoryUpdate = true;
                 ShowIfStartedMinimized();
@@ -277,7 +277,7 @@ public class MainWindowViewModel : BaseViewModel
                 // Expose the saved user before offering the optional update.
                 AuthController.LoginUser = user;
 
-                if (user.LastSkipVersion != svm.VersionInfo)
+                if (user.LastSkipVersion != latest.VersionInfo)
                 {
                     ShowIfStartedMinimized();
                     var window = new UpdateAvailableWindow();
@@ -297,7 +297,7 @@ public class MainWindowViewModel : BaseViewModel
                 (owner as MainWindow)?.SetLanguageDictionary();
 
                 // Load and apply the user's saved remote settings.
-                await UserSettingsController.LoadAsync(user.Id, user.Email, applyTheme: true);
+                await UserSettingsController.LoadAsync(user.Id, user.Email, applyHotKey: true);
 
                 // Navigate only after remote settings have been read and applied;
                 // otherwise Dashboard captures default UI state first.

@@ -20,16 +20,16 @@ public class PasswordViewModel : BaseViewModel
     /// Sends the encrypted key to the daemon for the logged-in user and keeps the same encrypted
     /// value locally. AuthController.LoginUser must be set.
     /// </summary>
-    public void SetEncryptionPassword(string Key)
+    public void SetEncryptionPassword(string password)
     {
-        string encryptedKey = EncryptionController.EncryptKey(Key);
+        string encryptedKey = EncryptionController.EncryptKey(password);
 
-        IPCUserPatcEncryptionRequest rese = new IPCUserPatcEncryptionRequest()
+        IPCUserPatcEncryptionRequest request = new IPCUserPatcEncryptionRequest()
         {
             EncryptionKey = encryptedKey,
             UserId = AuthController.LoginUser.Id
         };
-        DaemonIpcClient.PatchUserPassword(rese);
+        DaemonIpcClient.PatchUserPassword(request);
         AuthController.LoginUser.EncryptionKey = encryptedKey;
 
         // Hides the password screen on the shared dashboard, if one exists.

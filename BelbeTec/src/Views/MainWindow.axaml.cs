@@ -103,9 +103,8 @@ public partial class MainWindow : Window
    public void SetLanguageDictionary()
    {
       LanguageHelper.Apply(AuthController.LoginUser.Language);
-      var user = AuthController.LoginUser;
       // This runs after Apply, so a user with no language gets the language Apply left in effect.
-      user.Language ??= LanguageHelper.CurrentLanguage;
+      AuthController.LoginUser.Language ??= LanguageHelper.CurrentLanguage;
    }
 
    private void SetupTrayIcon()
@@ -181,7 +180,7 @@ public partial class MainWindow : Window
 
          // This runs on every state change. IsFullScreen is true only while the window is
          // Maximized.
-         ToggleFullScreenState();
+         UpdateFullScreenState();
       }
 
       if (change.Property == IsActiveProperty)
@@ -201,7 +200,7 @@ public partial class MainWindow : Window
       }
    }
 
-   private void ToggleFullScreenState()
+   private void UpdateFullScreenState()
    {
       vm.IsFullScreen = WindowState == WindowState.Maximized;
    }
@@ -332,9 +331,9 @@ public partial class MainWindow : Window
       ShowManualInput("tray");
    }
 
-   private void ShowManualInput(string eventType)
+   private void ShowManualInput(string caller)
    {
-      KeyboardHotKeyConfig.ShowManualInput(eventType);
+      KeyboardHotKeyConfig.ShowManualInput(caller);
    }
 
    private void CloseButton_Click(object sender, RoutedEventArgs e)

@@ -131,13 +131,13 @@ namespace BelbeTec.Views
             // Resolve the localised type label
             string eventTypeLabel = ResolveTypeLabel();
 
-            bool r;
+            bool inserted;
             // The tray caller takes precedence over eventType and always reports the comment
             // success message, even when eventType is "phone".
             if (eventCaller == "tray")
             {
-                r = await vm.ManualInputInsertTray(eventTypeLabel, textbox_comment.Text);
-                if (r)
+                inserted = await vm.ManualInputInsertTray(eventTypeLabel, textbox_comment.Text);
+                if (inserted)
                 {
                     vm.SetStatusMessage("TheCommentWasSuccessfullyEntered");
                 }
@@ -145,8 +145,8 @@ namespace BelbeTec.Views
             else if (eventType == "phone")
             {
                 // event Type phone
-                r = await vm.ManualInputInsert(eventTypeLabel, textbox_comment.Text, false, true);
-                if (r)
+                inserted = await vm.ManualInputInsert(eventTypeLabel, textbox_comment.Text, false, true);
+                if (inserted)
                 {
                     vm.SetStatusMessage("PhoneCallWasSuccessfullyEntered");
                 }
@@ -154,8 +154,8 @@ namespace BelbeTec.Views
             else
             {
                 // Default event Type comment
-                r = await vm.ManualInputInsert(eventTypeLabel, textbox_comment.Text, true, false);
-                if (r)
+                inserted = await vm.ManualInputInsert(eventTypeLabel, textbox_comment.Text, true, false);
+                if (inserted)
                 {
                     vm.SetStatusMessage("TheCommentWasSuccessfullyEntered");
                 }
@@ -163,7 +163,7 @@ namespace BelbeTec.Views
 
             // On failure the dialog stays open and shows the same required-comment label, so the
             // text is kept for another attempt.
-            if (!r)
+            if (!inserted)
             {
                 label_error.IsVisible = true;
                 return;

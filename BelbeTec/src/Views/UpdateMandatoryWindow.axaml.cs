@@ -14,7 +14,7 @@ public partial class UpdateMandatoryWindow : Window
 
     /// <summary>
     /// Static, so every instance of this window shares it. It only picks the log message in
-    /// DataWindow_Closing.
+    /// Window_Closing.
     /// </summary>
     static bool _closeWithoutUpdate = true;
 
@@ -60,7 +60,7 @@ public partial class UpdateMandatoryWindow : Window
         ExitApplication();
     }
 
-    void DataWindow_Closing(object? sender, WindowClosingEventArgs e)
+    void Window_Closing(object? sender, WindowClosingEventArgs e)
     {
         _log.Information(_closeWithoutUpdate ? "Closed without updating" : "Closed after starting the update");
         // Every way of closing this window goes through ExitApplication.
