@@ -240,7 +240,7 @@ internal static class BugReport
     }
 
     /// <summary>Tool name + version, so pasted reports identify the build.</summary>
-    private static string CapturedWith() => "AvaDevTools 12.1.8";
+    private static string CapturedWith() => "AvaDevTools " + DevToolsVersion.Current;
 
     /// <summary>
     /// "&amp;" has to be replaced first, or the "&amp;" in the entities added by the later

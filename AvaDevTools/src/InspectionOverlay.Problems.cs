@@ -199,8 +199,8 @@ internal sealed class ProblemsTab : DockPanel, IDisposable
         var parts = new List<string> { $"{errors} errors · {snapshot.Count - errors} warnings" };
         if (_collector.DroppedCount > 0)
         {
-            // The cap figure is fixed text in this string and is not read from the collector.
-            parts.Add($"{_collector.DroppedCount} dropped (over the {500} cap)");
+            // The cap figure is read from the collector's own constant.
+            parts.Add($"{_collector.DroppedCount} dropped (over the {ProblemsCollector.MaxProblems} cap)");
         }
         // A deferred message replaces the element and binding counts rather than being added next
         // to them.

@@ -356,7 +356,7 @@ internal static class McpServer
             writer.WriteEndObject();
             writer.WriteStartObject("serverInfo");
             writer.WriteString("name", ServerName);
-            writer.WriteString("version", "12.1.8");
+            writer.WriteString("version", DevToolsVersion.Current);
             writer.WriteEndObject();
             writer.WriteString("instructions",
                 "Inspect a running Avalonia application. Call list_windows first: everything else takes "

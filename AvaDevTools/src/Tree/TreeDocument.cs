@@ -1065,7 +1065,7 @@ internal sealed class TreeDocument {
 	private static int CountNodes(IReadOnlyList<AvaloniaObject> roots) {
 		int count = 0;
 		var stack = new Stack<AvaloniaObject>(roots);
-		while (stack.Count > 0 && count < 999) {
+		while (stack.Count > 0 && count < TreeLine.NodeCountCap) {
 			var element = stack.Pop();
 			count++;
 			foreach (var child in TreeStructure.VisualChildrenOf(element).Concat(TreeStructure.ContentChildrenOf(element))) stack.Push(child);

@@ -47,9 +47,9 @@ namespace AvaDevTools.Variants
             }
 
             // 25–800. Outside that range a pass measures a layout nothing could be read in.
-            if (percent is < 25 or > 800)
+            if (percent is < VariantLimits.MinScalePercent or > VariantLimits.MaxScalePercent)
             {
-                why = $"{percent:0.#}% is outside {25d:0}–{800d:0}% — beyond that a pass measures a layout nothing could be read in.";
+                why = $"{percent:0.#}% is outside {VariantLimits.MinScalePercent:0}–{VariantLimits.MaxScalePercent:0}% — beyond that a pass measures a layout nothing could be read in.";
                 return false;
             }
 

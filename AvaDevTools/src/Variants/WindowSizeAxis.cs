@@ -49,9 +49,9 @@ namespace AvaDevTools.Variants
             }
 
             // 120–8000 px, for width and height alike.
-            if (width is < 120 or > 8000)
+            if (width is < VariantLimits.NarrowestWidth or > VariantLimits.WidestWidth)
             {
-                why = $"{width:0} px is outside {120d:0}–{8000d:0} px — beyond that a pass measures a window nothing could be laid out in.";
+                why = $"{width:0} px is outside {VariantLimits.NarrowestWidth:0}–{VariantLimits.WidestWidth:0} px — beyond that a pass measures a window nothing could be laid out in.";
                 return false;
             }
 
@@ -65,9 +65,9 @@ namespace AvaDevTools.Variants
                     return false;
                 }
 
-                if (h is < 120 or > 8000)
+                if (h is < VariantLimits.ShortestHeight or > VariantLimits.TallestHeight)
                 {
-                    why = $"{h:0} px is outside {120d:0}–{8000d:0} px.";
+                    why = $"{h:0} px is outside {VariantLimits.ShortestHeight:0}–{VariantLimits.TallestHeight:0} px.";
                     return false;
                 }
 
