@@ -195,15 +195,15 @@ internal static class AccessibilityAudit
 
             var contrast = ContrastCheck.For(element);
             // A null result (nothing measured) and a passing one are both skipped.
-            if (contrast is not { Passes: false } c2)
+            if (contrast is not { Passes: false } failing)
                 continue;
 
             findings.Add(new A11yFinding(
                 Key(element, "contrast"),
                 ProblemSeverity.Warning,
-                $"text contrast is {c2.Describe()} — "
-                    + $"{Hex(c2.Foreground)} on {Hex(c2.Background)}"
-                    + (c2.IsLargeText ? " (large text)" : ""),
+                $"text contrast is {failing.Describe()} — "
+                    + $"{Hex(failing.Foreground)} on {Hex(failing.Background)}"
+                    + (failing.IsLargeText ? " (large text)" : ""),
                 element));
         }
     }

@@ -49,7 +49,7 @@ internal static class CauseCapture
                 var method = frame.GetMethod();
                 if (method is null) continue;
 
-                var (type, method_, property) = Unwrap(method);
+                var (type, methodName, property) = Unwrap(method);
                 // This tool's own frames are dropped outright. They neither appear nor add to an
                 // elided run.
                 if (IsOurs(type)) continue;
@@ -69,7 +69,7 @@ internal static class CauseCapture
                     elidedRun = 0;
                 }
 
-                result.Add(new CauseFrame($"{type.Name}.{method_}{property}", type, method_, true));
+                result.Add(new CauseFrame($"{type.Name}.{methodName}{property}", type, methodName, true));
                 kept++;
             }
 

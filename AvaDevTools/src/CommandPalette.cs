@@ -177,7 +177,7 @@ internal sealed class CommandPalette : Panel
 
     private Button BuildRow(PaletteEntry entry, int index)
     {
-        var grid = new DockPanel();
+        var layout = new DockPanel();
 
         if (!string.IsNullOrEmpty(entry.Hotkey))
         {
@@ -193,7 +193,7 @@ internal sealed class CommandPalette : Panel
             // DockPanel lets its last child fill the remaining space. So the right-docked hotkey
             // goes in first and the title block last.
             DockPanel.SetDock(hotkey, Dock.Right);
-            grid.Children.Add(hotkey);
+            layout.Children.Add(hotkey);
         }
 
         // Left block: kind badge + title + detail.
@@ -230,11 +230,11 @@ internal sealed class CommandPalette : Panel
             });
         }
 
-        grid.Children.Add(left);
+        layout.Children.Add(left);
 
         var row = new Button
         {
-            Content = grid,
+            Content = layout,
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
             CornerRadius = new CornerRadius(4),

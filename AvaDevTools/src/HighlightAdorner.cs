@@ -87,14 +87,14 @@ namespace AvaDevTools
         internal static double LabelOffset(Visual target, double textHeight)
         {
             // For example, textHeight 14 gives -20, which places the label above the target.
-            var label = -textHeight - 6;
+            var offsetY = -textHeight - 6;
             var host = TopLevel.GetTopLevel(target);
             if (host is not null &&
-                target.TranslatePoint(new Point(0, label), host) is { Y: < 0 })
+                target.TranslatePoint(new Point(0, offsetY), host) is { Y: < 0 })
             {
-                label = 2;
+                offsetY = 2;
             }
-            return label;
+            return offsetY;
         }
 
         /// <summary>两矩形之间那圈环带(outer 去掉 inner 的部分)的几何。</summary>

@@ -215,9 +215,9 @@ internal static class LayoutExplainer
                 var dock = DockPanel.GetDock(dc);
                 // Only the last child fills, and only when LastChildFill is on. Every other child
                 // gets the docking text.
-                var lastChildShowsFirst = dp.LastChildFill
+                var fillsRemainingSpace = dp.LastChildFill
                     && dp.Children.LastOrDefault() == element;
-                return lastChildShowsFirst
+                return fillsRemainingSpace
                     ? "DockPanel: this is the last child — it gets all the remaining space."
                     : $"DockPanel, docked {dock}: it gets its desired size on the docking axis, the full panel on the other.";
             }

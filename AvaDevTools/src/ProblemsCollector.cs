@@ -117,11 +117,11 @@ internal sealed class ProblemsCollector : IDisposable
         // this session's scope is somebody ELSE's window — a SidePanel detail window,
         // its own session's — not a problem in what you opened us on. A binding error
         // with no element behind it can't be attributed and is still kept.
-        if (sourceObject is { } livePing)
+        if (sourceObject is { } liveSource)
         {
             // The entry is dropped only when both an anchor and its top level are found and the
             // scope does not own that top level. In every other case it is kept.
-            var anchored = TreeStructure.VisualAnchorOf(livePing);
+            var anchored = TreeStructure.VisualAnchorOf(liveSource);
             if (anchored is not null
                 && TopLevel.GetTopLevel(anchored) is { } owningWindow
                 && !_scope.OwnsTopLevel(owningWindow))
@@ -395,14 +395,14 @@ internal sealed class ProblemsCollector : IDisposable
             if (warn is null) continue;
 
             var variants = warn.ToList();
-            var last     = variants[0];
+            var winner   = variants[0];
             // An empty variant adds no bracketed suffix.
             string v  = warn.Key.Length > 0 ? $" [{warn.Key}]" : "";
 
-            string rk  = "res|" + name;
-            state.Seen.Add(rk);
-            if (Upsert(rk, ProblemSeverity.Warning,
-                       $"defined {variants.Count} times{v} — the {last.Scope} definition wins where its scope applies",
+            string rowKey  = "res|" + name;
+            state.Seen.Add(rowKey);
+            if (Upsert(rowKey, ProblemSeverity.Warning,
+                       $"defined {variants.Count} times{v} — the {winner.Scope} definition wins where its scope applies",
                        element: null, property: null, propertyName: null, source: null,
                        origin: ProblemOrigin.Scan, time: DateTime.Now,
                        fallbackLabel: name, category: "Resource", resourceKey: name))

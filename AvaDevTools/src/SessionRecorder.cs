@@ -221,7 +221,7 @@ sealed class SessionRecorder : IDisposable
             return false;
         // A source that is not an AvaloniaObject, or that sits in no app window, is never
         // recorded.
-        return source is AvaloniaObject visual && ElementSelector.WindowOf(visual) != null;
+        return source is AvaloniaObject element && ElementSelector.WindowOf(element) != null;
     }
 
     void OnPointerPressed(RoutedEventArgs args)

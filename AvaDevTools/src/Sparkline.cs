@@ -57,21 +57,21 @@ internal sealed class Sparkline : Control
             context.DrawLine(s_budgetPen, new Point(0, y), new Point(w, y));
         }
 
-        var geometry = new PathFigure { IsClosed = false, IsFilled = false };
+        var figure = new PathFigure { IsClosed = false, IsFilled = false };
         var segments = new PathSegments();
 
         for (var i = 0; i < _samples.Count; i++)
         {
             // Values over the ceiling are clamped to the top edge.
             var point = new Point(i * step, h - h * Math.Min(_samples[i] / ceiling, 1));
-            if (i == 0) geometry.StartPoint = point;
+            if (i == 0) figure.StartPoint = point;
             else segments.Add(new LineSegment { Point = point });
 
             if (slowLine > 0 && _samples[i] > slowLine)
                 context.FillRectangle(s_slowBrush, new Rect(point.X - 0.5, 0, 1.5, h));
         }
 
-        geometry.Segments = segments;
-        context.DrawGeometry(null, s_linePen, new PathGeometry { Figures = [geometry] });
+        figure.Segments = segments;
+        context.DrawGeometry(null, s_linePen, new PathGeometry { Figures = [figure] });
     }
 }

@@ -164,7 +164,6 @@ internal sealed class StylesTab : DockPanel
             catch { return; }
             if (pseudoClasses.Count == 0) return;
 
-            var children = _pinPanel.Children;
             var label = new TextBlock
             {
                 Text = "📌 Pin states",
@@ -173,7 +172,7 @@ internal sealed class StylesTab : DockPanel
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 6, 0)
             };
-            children.Add(label);
+            _pinPanel.Children.Add(label);
 
             foreach (var pc in pseudoClasses)
             {

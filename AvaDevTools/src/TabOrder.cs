@@ -174,7 +174,7 @@ internal static class TabOrder
 
         // Where this container's stops begin in the shared list, so a Once container can be cut
         // back to its first stop.
-        int cycleStart = elements.Count;
+        int containerStart = elements.Count;
 
         // OrderBy is stable, so children with equal TabIndex keep their visual-tree order.
         foreach (Control child in children)
@@ -185,11 +185,11 @@ internal static class TabOrder
             Descend(child, elements, depth + 1);
 
             // Once: the container keeps only its first stop.
-            if (mode == KeyboardNavigationMode.Once && elements.Count > cycleStart)
+            if (mode == KeyboardNavigationMode.Once && elements.Count > containerStart)
             {
-                // Keeps exactly one stop. With cycleStart 3 and 7 elements, the 3 entries from
+                // Keeps exactly one stop. With containerStart 3 and 7 elements, the 3 entries from
                 // index 4 go, leaving 4.
-                elements.RemoveRange(cycleStart + 1, elements.Count - cycleStart - 1);
+                elements.RemoveRange(containerStart + 1, elements.Count - containerStart - 1);
                 break;
             }
         }

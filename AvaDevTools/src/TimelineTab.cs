@@ -523,7 +523,7 @@ internal sealed class TimelineTab : Grid, IDisposable
             Foreground = Palette.TextPrimary,
             VerticalAlignment = VerticalAlignment.Center,
         });
-        var remove1 = new Button
+        var removeButton = new Button
         {
             Content = "✕",
             FontSize = 9,
@@ -534,9 +534,9 @@ internal sealed class TimelineTab : Grid, IDisposable
             Foreground = Palette.TextSecondary,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        ToolTip.SetTip(remove1, "Stop observing");
-        remove1.Click += (_, _) => remove();
-        row.Children.Add(remove1);
+        ToolTip.SetTip(removeButton, "Stop observing");
+        removeButton.Click += (_, _) => remove();
+        row.Children.Add(removeButton);
 
         var chip = new Border
         {

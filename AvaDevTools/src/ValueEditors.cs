@@ -171,11 +171,10 @@ internal static class ValueEditors
             }
         }
 
-        // GetValues yields boxed enum values, so "name" is a value and its label comes from
-        // ToString.
-        foreach (var name in Enum.GetValues(enumType))
+        // GetValues yields boxed enum values, so each value's label comes from ToString.
+        foreach (var value in Enum.GetValues(enumType))
         {
-            var label = new TextBlock { Text = name.ToString(), FontSize = 11 };
+            var label = new TextBlock { Text = value.ToString(), FontSize = 11 };
             var button = new Button
             {
                 Content = label,
@@ -186,7 +185,7 @@ internal static class ValueEditors
                 MinHeight = 22,
                 Cursor = new Cursor(StandardCursorType.Hand),
             };
-            var captured = name;
+            var captured = value;
             button.Click += (_, _) =>
             {
                 if (updating)
@@ -197,7 +196,7 @@ internal static class ValueEditors
                 Highlight(captured);
                 apply(captured);
             };
-            segments.Add((button, label, name));
+            segments.Add((button, label, value));
             bar.Children.Add(button);
         }
 

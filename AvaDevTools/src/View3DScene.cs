@@ -222,14 +222,14 @@ internal sealed class View3DScene : Control, IDisposable
     /// </summary>
     private Matrix CardMatrix(int depth, int maxDepth)
     {
-        var root = _root.Bounds.Size;
-        var fit = root.Width > 0 && root.Height > 0
-            ? Math.Min(Bounds.Width / root.Width, Bounds.Height / root.Height) * 0.7
+        var rootSize = _root.Bounds.Size;
+        var fit = rootSize.Width > 0 && rootSize.Height > 0
+            ? Math.Min(Bounds.Width / rootSize.Width, Bounds.Height / rootSize.Height) * 0.7
             : 1;
         var s = fit * _zoom;
         var z = (depth - maxDepth / 2.0) * _spacing;   // the stack turns about its middle
         double cy = Math.Cos(_yaw), sy = Math.Sin(_yaw), cp = Math.Cos(_pitch), sp = Math.Sin(_pitch);
-        double x0 = -root.Width / 2, y0 = -root.Height / 2;
+        double x0 = -rootSize.Width / 2, y0 = -rootSize.Height / 2;
         return new Matrix(
             s * cy, s * sy * sp,
             0, s * cp,

@@ -293,8 +293,8 @@ internal static class HoldMoment
                         hosts.Add(popupHost);
                 // For a held tooltip, the host of the owner's open ToolTip.
                 foreach (var h in _toolTips)
-                    if (PopupDiagnostics.OpenToolTipOf(h.Owner) is { } clone
-                        && PopupDiagnostics.HostOf(clone) is { } tipHost)
+                    if (PopupDiagnostics.OpenToolTipOf(h.Owner) is { } tip
+                        && PopupDiagnostics.HostOf(tip) is { } tipHost)
                         hosts.Add(tipHost);
                 return hosts;
             }

@@ -107,10 +107,10 @@ static class PopupDiagnostics
             if (ReferenceEquals(current, root)) return true;
             // Popups come first so a detached one follows its remembered parent instead of
             // stopping.
-            if (current is Popup p0 && EffectiveParentOf(p0) is { } effective) { current = effective; continue; }
-            if (current is StyledElement se0 && se0.Parent is { } sp) { current = sp; continue; }
-            if (current is not Visual v0) return false;
-            current = v0.GetVisualParent();
+            if (current is Popup popup && EffectiveParentOf(popup) is { } effective) { current = effective; continue; }
+            if (current is StyledElement styled && styled.Parent is { } logicalParent) { current = logicalParent; continue; }
+            if (current is not Visual visual) return false;
+            current = visual.GetVisualParent();
         }
         return false;
     }
@@ -185,10 +185,10 @@ static class PopupDiagnostics
     /// <summary>Whether a host's visual ancestry (up to eight levels) reaches no window.</summary>
     static bool IsFloatingHost(Visual host)
     {
-        var hostRoot = host.GetVisualParent();
+        var ancestor = host.GetVisualParent();
         // Only eight levels are checked. A host nested deeper under a window counts as floating.
-        for (var depth = 0; depth < 8 && hostRoot is not null; depth++, hostRoot = hostRoot.GetVisualParent())
-            if (hostRoot is TopLevel) return false;
+        for (var depth = 0; depth < 8 && ancestor is not null; depth++, ancestor = ancestor.GetVisualParent())
+            if (ancestor is TopLevel) return false;
         return true;
     }
 

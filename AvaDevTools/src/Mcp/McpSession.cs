@@ -81,8 +81,8 @@ internal static class McpSession
     /// <summary>Says what should be true, and checks it now if it can be.</summary>
     public static string Check(AvaloniaObject? element, string? check, string? property, string? expect)
     {
-        var on = SessionRecorder.Active;
-        if (on is null)
+        var recorder = SessionRecorder.Active;
+        if (recorder is null)
         {
             return "Nothing is being recorded. Start with record_session, then state what should " +
                 "be true as you go.";
@@ -96,7 +96,7 @@ internal static class McpSession
         // elementId requirement below.
         if (kind is "no_new_problems" or "no_binding_errors")
         {
-            on.Add(new SessionStep { Kind = "check", Check = kind });
+            recorder.Add(new SessionStep { Kind = "check", Check = kind });
             return $"Checked: {kind}. It is added to every recording anyway when it stops.";
         }
 
@@ -140,7 +140,7 @@ internal static class McpSession
             }
         }
 
-        on.Add(step);
+        recorder.Add(step);
         return $"Checked: {step.Describe()}";
     }
 

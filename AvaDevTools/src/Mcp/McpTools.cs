@@ -198,7 +198,7 @@ internal static class McpTools
                 var structure = session.Structure(mode);
                 var depth = Math.Clamp(Int(args, "depth") ?? 6, 1, 40);
                 var lines = 0;
-                Tree(structure, (AvaloniaObject?)element ?? Application.Current!, 0, depth, text, ref lines);
+                Tree(structure, element ?? Application.Current!, 0, depth, text, ref lines);
                 if (lines >= MaxTreeLines)
                     text.Append("… stopped at ").Append(MaxTreeLines).Append(" lines — ask for a subtree by elementId, or less depth.");
                 break;

@@ -351,7 +351,7 @@ internal sealed partial class TreeEditorView : Grid
     /// <summary>Geometry for the up / down step buttons on a Control line: near the right edge,
     /// before the column rail, with a flag per direction that resolves. Null when the line is not a
     /// Control with an element, neither direction resolves, or there is no room left of the rail.</summary>
-    private (Rect Back, Rect Forward, bool BackDim, bool BackReveals, bool ForwardDim, bool ForwardReveals)? StepButtons(TreeLine line, int index)
+    private (Rect Back, Rect Forward, bool BackEnabled, bool BackReveals, bool ForwardEnabled, bool ForwardReveals)? StepButtons(TreeLine line, int index)
     {
         if (_document is not { } doc || line is not { Kind: TreeLineKind.Element } || line.Element is not { } element) return null;
         var (back, reveals) = doc.ResolveStep(element, ancestor: true);
@@ -407,12 +407,12 @@ internal sealed partial class TreeEditorView : Grid
         {
             // The row index is recomputed from the pointer y, which matches IndexOf for the line
             // that LineAtY returned.
-            if (StepButtons(line, (int)((pos.Y + _offset) / LineH)) is (var back, var forward, var backDim, _, var forwardDim, _))
+            if (StepButtons(line, (int)((pos.Y + _offset) / LineH)) is (var back, var forward, var backEnabled, _, var forwardEnabled, _))
             {
                 // The flag is true only when that direction resolved to a target, so a button with
                 // no target never raises StepRequested.
-                if (backDim && back.Contains(pos)) { StepRequested?.Invoke(line.Element!, true); return true; }
-                if (forwardDim && forward.Contains(pos)) { StepRequested?.Invoke(line.Element!, false); return true; }
+                if (backEnabled && back.Contains(pos)) { StepRequested?.Invoke(line.Element!, true); return true; }
+                if (forwardEnabled && forward.Contains(pos)) { StepRequested?.Invoke(line.Element!, false); return true; }
             }
         }
         // The modifier must be exactly Control; Ctrl+Shift+click falls through to a normal click.
@@ -455,7 +455,7 @@ internal sealed partial class TreeEditorView : Grid
     /// <summary>Internal: current pixel scroll offset.</summary>
     internal double ScrollOffset => _offset;
     /// <summary>Internal: step button rects for a line. Null when not rendered.</summary>
-    internal (Rect Back, Rect Forward, bool BackDim, bool BackReveals, bool ForwardDim, bool ForwardReveals)? StepButtonsFor(TreeLine line)
+    internal (Rect Back, Rect Forward, bool BackEnabled, bool BackReveals, bool ForwardEnabled, bool ForwardReveals)? StepButtonsFor(TreeLine line)
     {
         int index = _document?.IndexOf(line) ?? -1;
         return index < 0 ? null : StepButtons(line, index);
@@ -501,8 +501,8 @@ internal sealed partial class TreeEditorView : Grid
         if (!ReferenceEquals(line, _hoverLine)) { _hoverLine = line; _surface.InvalidateVisual(); }
         bool hand = line is not null && (IsOverChevron(line, point.X) || line.Kind == TreeLineKind.Placeholder);
         if (!hand && line is not null && ReferenceEquals(line, _selectedLine)
-            && StepButtons(line, (int)((point.Y + _offset) / LineH)) is (var back, var forward, var backDim, _, var forwardDim, _))
-            hand = backDim && back.Contains(point) || forwardDim && forward.Contains(point);
+            && StepButtons(line, (int)((point.Y + _offset) / LineH)) is (var back, var forward, var backEnabled, _, var forwardEnabled, _))
+            hand = backEnabled && back.Contains(point) || forwardEnabled && forward.Contains(point);
         _surface.Cursor = hand ? s_handCursor : null;
     }
 

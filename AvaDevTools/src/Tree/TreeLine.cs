@@ -132,8 +132,7 @@ internal sealed class TreeLine
     private IReadOnlyList<TreeSegment> BuildSegments()
     {
         var segments = new List<TreeSegment>();
-        var kind = Kind;
-        switch (kind)
+        switch (Kind)
         {
             case TreeLineKind.Closing:
                 segments.Add(new TreeSegment("</", TreeSegmentKind.Punct));
@@ -187,9 +186,9 @@ internal sealed class TreeLine
                 // An element without children closes itself on its own row, as in "<Border />".
                 segments.Add(new TreeSegment(HasChildren ? ">" : " />", TreeSegmentKind.Punct));
                 // ⧉ only for a template part that is still a direct visual child of its template owner.
-                if (Element is StyledElement templPart && templPart.TemplatedParent is { } part
+                if (Element is StyledElement templPart && templPart.TemplatedParent is { } templateOwner
                     && Element is Avalonia.Visual templPartV
-                    && ReferenceEquals(templPartV.GetVisualParent(), part))
+                    && ReferenceEquals(templPartV.GetVisualParent(), templateOwner))
                     segments.Add(new TreeSegment(" ⧉", TreeSegmentKind.Dim));
                 // The freeze and pin states are read only when segments are built.
                 if (IsFrozen) segments.Add(new TreeSegment(" ❄", TreeSegmentKind.Frozen));

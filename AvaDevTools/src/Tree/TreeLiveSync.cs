@@ -261,16 +261,16 @@ internal sealed class TreeLiveSync : IDisposable
     {
         if (hidden.Count == 0) return;
         var flashed = new HashSet<TreeLine>();
-        // Deconstruction follows _hiddenAnchors: effective is the parent key and owner is the
+        // Deconstruction follows _hiddenAnchors: the key is the parent and the value is the
         // reparented element.
-        foreach (var (effective, owner) in hidden)
+        foreach (var (parent, reparented) in hidden)
         {
             try
             {
                 // An element that still has its own row needs no flash.
-                if (_doc.FindLine(owner) is not null)
+                if (_doc.FindLine(reparented) is not null)
                     continue;
-                var line = _doc.NearestLinedAncestor(effective);
+                var line = _doc.NearestLinedAncestor(parent);
                 if (line is not null && flashed.Add(line)) _doc.FlashLine(line);
             }
             catch

@@ -93,11 +93,11 @@ namespace AvaDevTools.Tree
             if (element is Visual v) return v;
             // The element is not a Visual here, so the search starts at its logical parent. Null
             // when no Visual lies up the chain.
-            ILogical? lg = element is ILogical li ? li.GetLogicalParent() : null;
-            while (lg != null)
+            ILogical? logical = element is ILogical logicalElement ? logicalElement.GetLogicalParent() : null;
+            while (logical != null)
             {
-                if (lg is Visual vv) return vv;
-                lg = lg.GetLogicalParent();
+                if (logical is Visual visual) return visual;
+                logical = logical.GetLogicalParent();
             }
             return null;
         }

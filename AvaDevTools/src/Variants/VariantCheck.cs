@@ -83,7 +83,7 @@ internal static class VariantChecks
 
                 // a disabled element draws its text dimmed on purpose, so its contrast is not read
                 var reads = visual.IsEffectivelyVisible;
-                var bar = reads && element is not Control { IsEffectivelyEnabled: false }
+                var contrast = reads && element is not Control { IsEffectivelyEnabled: false }
                     ? ContrastCheck.For(element)
                     : null;
                 // Later roots overwrite an element already seen. An invisible element is never
@@ -91,7 +91,7 @@ internal static class VariantChecks
                 // Threshold is 0.
                 observed[element] = new ElementObservation(reads, reads && IsTextClipped(element),
                     FontSizeOf(element), reads && IsOutsideRoot(visual, root, clientSize),
-                    bar?.Ratio, bar?.Threshold ?? 0);
+                    contrast?.Ratio, contrast?.Threshold ?? 0);
             }
         }
 

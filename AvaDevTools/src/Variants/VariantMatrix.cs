@@ -357,25 +357,25 @@ internal static class VariantMatrix
         var pinned = new List<(AvaloniaObject Element, double Size)>();
         var moved = new List<double>();
 
-        // Here `was` is the baseline observation and `before` is the one taken under the variant.
-        foreach ((AvaloniaObject element, var before) in under)
+        // Here `was` is the baseline observation and `varied` is the one taken under the variant.
+        foreach ((AvaloniaObject element, var varied) in under)
         {
             // Only elements visible both at the baseline and under the variant are compared.
-            if (!baseline.TryGetValue(element, out ElementObservation was) || !was.Visible || !before.Visible)
+            if (!baseline.TryGetValue(element, out ElementObservation was) || !was.Visible || !varied.Visible)
             {
                 continue;
             }
 
             // Only a change from not clipped to clipped is reported; text already clipped at the
             // baseline is not reported again. The same holds for the two checks below.
-            if (!was.TextClipped && before.TextClipped)
+            if (!was.TextClipped && varied.TextClipped)
             {
                 Add(findings, variant, element, "clipped", "Text cut off", ProblemSeverity.Error,
                     "text is cut off here and reads in full at the baseline — the words that go missing are the "
                     + "end of the sentence, and nothing on screen says so");
             }
 
-            if (!was.OutsideRoot && before.OutsideRoot)
+            if (!was.OutsideRoot && varied.OutsideRoot)
             {
                 Add(findings, variant, element, "outside", "Pushed off the window", ProblemSeverity.Error,
                     "pushed outside the window, with nothing scrollable between it and the edge — it is on "
@@ -384,11 +384,11 @@ internal static class VariantMatrix
 
             // Both ratios must have been measured: a baseline with no ratio cannot be said to have
             // passed, and the message prints the ratio under the variant.
-            if (was.ContrastRatio is double && !was.ContrastFails && before.ContrastFails && before.ContrastRatio is double ratio)
+            if (was.ContrastRatio is double && !was.ContrastFails && varied.ContrastFails && varied.ContrastRatio is double ratio)
             {
                 Add(findings, variant, element, "contrast", "Text too faint to read", ProblemSeverity.Warning,
                     $"the text and the colour behind it are too close here — {ratio:0.0}:1, where "
-                    + $"{before.ContrastThreshold:0.0}:1 is the least the WCAG guidelines ask for at this "
+                    + $"{varied.ContrastThreshold:0.0}:1 is the least the WCAG guidelines ask for at this "
                     + $"size. It passes at the baseline");
             }
 
@@ -398,13 +398,13 @@ internal static class VariantMatrix
                 // Baseline 14 and 14.005 under the variant counts as pinned; 14 and 17.5 counts as
                 // moved, with ratio 1.25. The baseline size must be above zero because it is the
                 // divisor.
-                if (Math.Abs(before.FontSize - was.FontSize) < SizeEpsilon)
+                if (Math.Abs(varied.FontSize - was.FontSize) < SizeEpsilon)
                 {
                     pinned.Add((element, was.FontSize));
                 }
                 else
                 {
-                    moved.Add(before.FontSize / was.FontSize);
+                    moved.Add(varied.FontSize / was.FontSize);
                 }
             }
         }
@@ -426,7 +426,7 @@ internal static class VariantMatrix
     /// </param>
     /// <param name="findings">Where the finding is written.</param>
     private static void ReportPinned(
-        Variant variant, List<(AvaloniaObject Element, double Size)> pinned, (double Largest, bool Whole)? moved, List<VariantFinding> findings)
+        Variant variant, List<(AvaloniaObject Element, double Size)> pinned, (double Median, bool Whole)? moved, List<VariantFinding> findings)
     {
         // Nothing pinned, nothing reported.
         if (pinned.Count == 0)
@@ -441,7 +441,7 @@ internal static class VariantMatrix
         bool one = pinned.Count == 1;
 
         // The direction is named from what was measured rather than assumed.
-        bool smaller = moved.HasValue && moved.Value.Largest < 1d;
+        bool smaller = moved.HasValue && moved.Value.Median < 1d;
         // When no size moved, the wording falls back to "did not get bigger". The first pinned
         // element stands for the finding, and pinned.Count - 1 is passed with it as the number of
         // pinned elements beyond it. A whole move of 1.25 reads "went to 125%".
@@ -454,7 +454,7 @@ internal static class VariantMatrix
                 + string.Join(", ", sizes) + "px while "
                 + (moved.HasValue && moved.Value.Whole
                     ? "the theme's own sizes went to "
-                      + (moved.Value.Largest * 100d).ToString("0.#", CultureInfo.InvariantCulture) + "%"
+                      + (moved.Value.Median * 100d).ToString("0.#", CultureInfo.InvariantCulture) + "%"
                     : "every size the theme hands out changed")
                 + ". " + (one ? "Its size is written on the control itself or in a style" : "Their sizes are written on the controls themselves or in styles") + " rather than taken from the theme, so "
                 + (one ? "it stays" : "they stay") + " this size whatever the reader sets",
@@ -476,7 +476,7 @@ internal static class VariantMatrix
     /// How the sizes that moved under the variant changed: the median ratio, and whether
     /// at least ninety percent of them lie within one percent of it. Null when none moved.
     /// </summary>
-    private static (double Largest, bool Whole)? Moved(List<double> ratios)
+    private static (double Median, bool Whole)? Moved(List<double> ratios)
     {
         // Null tells ReportPinned that no size moved, so it names no percentage.
         if (ratios.Count == 0)
@@ -485,7 +485,7 @@ internal static class VariantMatrix
         }
 
         List<double> sorted = ratios.OrderBy(ratio => ratio).ToList();
-        // The upper median: for 1.1, 1.2, 1.3, 1.4 this takes 1.3. The tuple's Largest holds this
+        // The upper median: for 1.1, 1.2, 1.3, 1.4 this takes 1.3. The tuple's Median holds this
         // value.
         double middle = sorted[sorted.Count / 2];
         // Within one percent of the median: around 1.25, ratios from 1.2375 to 1.2625 count.
