@@ -4,8 +4,6 @@ using AvaDevTools.ViewModels;
 using Avalonia.Input.Platform;
 using System.Reflection;
 using System.Windows.Input;
-using A = Avalonia;
-using ASys = System;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
@@ -13,7 +11,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using M = Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia;
@@ -213,17 +210,17 @@ public sealed partial class DevToolsWindow : Window
 
     void ApplyTreeColumnWidth(ITreeColumn column, double width)
     {
-        double spaceSum = _treeColumnHeaderGrid?.Bounds.Width ?? 0;
-        double max = spaceSum > 200
-            ? spaceSum - 140
+        double headerWidth = _treeColumnHeaderGrid?.Bounds.Width ?? 0;
+        double max = headerWidth > 200
+            ? headerWidth - 140
             : 320;
         // Whole pixels, at least 40 to match the column MinWidth. A header 500 wide caps at 360;
         // one 200 or narrower, or not yet measured, caps at 320. Max(40, max) keeps the upper
         // bound no lower than the lower one, since Math.Clamp throws when min exceeds max.
-        width = ASys.Math.Clamp(ASys.Math.Round(width), 40, ASys.Math.Max(40, max));
+        width = Math.Clamp(Math.Round(width), 40, Math.Max(40, max));
         // Skips changes under half a pixel, so pointer moves that round to the current width cause
         // no refresh.
-        if (ASys.Math.Abs(column.Width - width) < 0.5)
+        if (Math.Abs(column.Width - width) < 0.5)
             return;
         column.Width = width;
 
@@ -455,9 +452,9 @@ public sealed partial class DevToolsWindow : Window
         if (held.Count > 0)
         {
             // Takes the first held host root that has a line in the rebuilt tree.
-            var lastHeld = held.Select(h => _treeDoc.FindLine(h)).FirstOrDefault(l => l != null);
-            if (lastHeld != null)
-                _treeView.EnsureVisible(lastHeld);
+            var firstHeldLine = held.Select(h => _treeDoc.FindLine(h)).FirstOrDefault(l => l != null);
+            if (firstHeldLine != null)
+                _treeView.EnsureVisible(firstHeldLine);
         }
         else if (StyleContextTarget(session) is { } target)
         {

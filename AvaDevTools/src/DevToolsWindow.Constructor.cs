@@ -30,9 +30,7 @@ public sealed partial class DevToolsWindow : Window
 {
     /// <summary>
     /// The window, adapted to what it was opened on — the whole app ("App tree" visible by
-    /// default) or a single Window ("App tree" hidden, "<name> tree" visible). The mode-aware
-    /// slice of the design: <c>Docs/reference/TOOLBAR_TOOLTIPS.md §14</c>,
-    /// <c>Docs/plans/DEVTOOLSWINDOW_SCOPE.md</c>.
+    /// default) or a single Window ("App tree" hidden, "<name> tree" visible).
     /// </summary>
     internal DevToolsWindow(InspectionScope scope, DevToolsOptions options)
     {
@@ -40,8 +38,8 @@ public sealed partial class DevToolsWindow : Window
         _inspectedRoot = scope.PrimaryRoot;
         _options = options;
         _viewModel = new DevToolsViewModel();
-        // The first tree row is this root itself — its Kind is the design's own
-        // (Mode-labeled source chips, §14 — "App tree"/"<name> tree").
+        // The first tree row is this root itself (the mode-labeled source chips read
+        // "App tree"/"<name> tree").
         _treeDoc = new AvaDevTools.Tree.TreeDocument(scope.TreeRoot, AvaDevTools.Tree.TreeStructureMode.Visual);
         EditorLauncher.EnsureModifierTracking();
         // A null window Title falls back to the root's type name. An empty Title is used as it is.
@@ -221,7 +219,7 @@ public sealed partial class DevToolsWindow : Window
         _versionArrow.IsVisible = false;
         _versionText = new TextBlock
         {
-            Text = "12.1.8",
+            Text = DevToolsVersion.Current,
             FontSize = 11.5,
             Foreground = Palette.TextSecondary,
             VerticalAlignment = VerticalAlignment.Center
@@ -245,7 +243,7 @@ public sealed partial class DevToolsWindow : Window
             IsHitTestVisible = false
         };
         // The version string here must match the badge text above.
-        ToolTip.SetTip(_versionBadge, "AvaDevTools 12.1.8");
+        ToolTip.SetTip(_versionBadge, "AvaDevTools " + DevToolsVersion.Current);
         _versionBadge.PointerEntered += (_, _) => _updateFlyout?.ShowAt(_versionBadge);
         _versionBadge.Click += (_, _) => _updateFlyout?.ShowAt(_versionBadge);
         static Border ToolbarSeparator() => new()
@@ -383,7 +381,7 @@ public sealed partial class DevToolsWindow : Window
         _treeView.PlaceholderPickRequested += ShowPlaceholderPicker;
         // Each document reset schedules a refresh of the tracking state against the new rows.
         _treeDoc.Reset += ScheduleTrackingRefresh;
-        // Live sync (design slice): coalesce runtime structure changes into the tree on-screen in
+        // Live sync: coalesce runtime structure changes into the tree on-screen in
         // place — EffectiveLiveTree = the Options gate too (off: no scan, no tick subscription);
         // the same upkeep the Agent's settle reconciles off, seen.
         if (options.EffectiveLiveTree)
@@ -497,7 +495,7 @@ public sealed partial class DevToolsWindow : Window
 
         // Actively "set the moment aside" — one held moment at a time, across windows. Popups
         // open during a hold join the luminous set (they're torn by drags, so the subscription is
-        // what re-claims them); releasing reopens captured popups BG-3-style. Released moments are
+        // what re-claims them); releasing reopens captured popups. Released moments are
         // replayed through a fresh capture so the next hold can take them again.
         HoldMoment.Changed += OnHoldChanged;
         RefreshHostHandlers();

@@ -16,7 +16,7 @@ public sealed partial class DevToolsWindow : Window
     Directory.CreateDirectory(frameDir);
     var frame = 0;
     var t = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-    void Tick(object? a, EventArgs b)
+    void Tick(object? sender, EventArgs e)
     {
       // frame advances only after both shots save, so a failed tick retries the same number and
       // may overwrite an app_ file. D4 keeps names sorting in order up to 9999.
@@ -33,8 +33,8 @@ public sealed partial class DevToolsWindow : Window
       Avalonia.Controls.TopLevel? tl = Avalonia.Controls.TopLevel.GetTopLevel(target); if (tl is null) return;
       var side = ReferenceEquals(tl, this) ? "dt" : "app";
       // An 80x20 target gives local point (40,10) before translation.
-      Avalonia.Point? b = target.TranslatePoint(new Avalonia.Point(target.Bounds.Width / 2, target.Bounds.Height / 2), tl); if (b is null) return;
-      System.Console.WriteLine($"CURSORPT {frame} {side} {b.Value.X:0} {b.Value.Y:0} {(click ? 1 : 0)}");
+      Avalonia.Point? center = target.TranslatePoint(new Avalonia.Point(target.Bounds.Width / 2, target.Bounds.Height / 2), tl); if (center is null) return;
+      System.Console.WriteLine($"CURSORPT {frame} {side} {center.Value.X:0} {center.Value.Y:0} {(click ? 1 : 0)}");
     }
   }
 }

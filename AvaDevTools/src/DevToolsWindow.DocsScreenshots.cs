@@ -73,7 +73,7 @@ public sealed partial class DevToolsWindow : Window
                 bg.Flyout?.ShowAt(bg);
                 await Task.Delay(900);
                 SaveStill2x(this, Path.Combine(frameDir, "x-provenance.png"));
-                (bg.Flyout as PopupFlyoutBase)?.Hide();
+                bg.Flyout?.Hide();
             }
             SetFilter("");
             await Task.Delay(300);
@@ -95,7 +95,7 @@ public sealed partial class DevToolsWindow : Window
                 lat.Flyout.ShowAt(lat);
                 await Task.Delay(900);
                 SaveStill2x(this, Path.Combine(frameDir, "x-problem-detail.png"));
-                (lat.Flyout as PopupFlyoutBase)?.Hide();
+                lat.Flyout?.Hide();
                 await Task.Delay(300);
             }
 
@@ -136,7 +136,7 @@ public sealed partial class DevToolsWindow : Window
                 rec.Flyout.ShowAt(rec);
                 await Task.Delay(900);
                 SaveStill2x(this, Path.Combine(frameDir, "x-route.png"));
-                (rec.Flyout as PopupFlyoutBase)?.Hide();
+                rec.Flyout?.Hide();
                 await Task.Delay(300);
             }
 
@@ -161,7 +161,7 @@ public sealed partial class DevToolsWindow : Window
                 Placement = PlacementMode.Bottom,
             };
             chooserFlyout.Content = EditorLauncher.BuildChooserContent("MainWindow.axaml", 87,
-                new Action(() => { DevLog($"CHOOSER pick -> {Path.GetFileName("MainWindow.axaml")}"); chooserFlyout.Hide(); }));
+                () => { DevLog($"CHOOSER pick -> {Path.GetFileName("MainWindow.axaml")}"); chooserFlyout.Hide(); });
             chooserFlyout.ShowAt(_pickButton);
             await Task.Delay(700);
             SaveStill2x(this, Path.Combine(frameDir, "x-chooser.png"));
@@ -186,7 +186,7 @@ public sealed partial class DevToolsWindow : Window
             SaveStill2x(this, Path.Combine(frameDir, "x-update.png"));
             _updateFlyout.Hide();
 
-            _versionText.Text = "12.1.8";
+            _versionText.Text = DevToolsVersion.Current;
             _versionText.Foreground = Palette.TextSecondary;
             _versionArrow.IsVisible = false;
             _versionBadge.IsHitTestVisible = false;
@@ -197,9 +197,9 @@ public sealed partial class DevToolsWindow : Window
                 .First(p => p.Name == "FleetPods");
             _treeDoc.Rebuild();
             _treeDoc.Reveal(pods);
-            var podL = _treeDoc.FindLine(pods);
-            _treeDoc.Expand(podL, false);
-            _treeView.SetSelectedLine(podL, true, true);
+            var podsLine = _treeDoc.FindLine(pods);
+            _treeDoc.Expand(podsLine, false);
+            _treeView.SetSelectedLine(podsLine, true, true);
             SelectTab("Properties");
             await Task.Delay(400);
 
@@ -234,7 +234,7 @@ public sealed partial class DevToolsWindow : Window
             if (_settingsFlyout?.Content is Control host &&
                 host.GetVisualDescendants().OfType<TabControl>().FirstOrDefault() is { } flyTabs)
             {
-                flyTabs.SelectedIndex = 1;
+                flyTabs.SelectedIndex = McpSettingsPageIndex;
                 await Task.Delay(600);
                 SaveStill2x(this, Path.Combine(frameDir, "x-settings-mcp.png"));
             }

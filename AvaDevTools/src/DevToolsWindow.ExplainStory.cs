@@ -48,7 +48,7 @@ namespace AvaDevTools
 
             // Snapshot errors are swallowed so a missing frame never stops the walkthrough; the
             // file is named after the step, for example "e02.png".
-            void wz(string name)
+            void SaveStep(string name)
             {
                 try
                 {
@@ -85,7 +85,7 @@ namespace AvaDevTools
                 _layoutTab.UpdateLayout();
                 _layoutTab.ScrollToEnd();
                 await pause(300);
-                wz("e02");
+                SaveStep("e02");
 
                 // ============================================================
                 // 2. DataContext property flyout
@@ -95,10 +95,10 @@ namespace AvaDevTools
                 SetFilter("DataContext");
                 await pause(500);
 
-                var dataGrid = RowGrid("DataContext");
+                var dataContextRow = RowGrid("DataContext");
 
                 var browseDataContextButton =
-                    dataGrid?
+                    dataContextRow?
                     .GetVisualDescendants()
                     .OfType<Button>()
                     .FirstOrDefault(b => b.Content as string == "🔍");
@@ -114,7 +114,7 @@ namespace AvaDevTools
                 dataContextFlyout.ShowAt(
                     browseDataContextButton);
                 await pause(800);
-                wz("e03");
+                SaveStep("e03");
 
                 // ============================================================
                 // 3. Pin card fields
@@ -136,7 +136,7 @@ namespace AvaDevTools
                 dataContextFlyout.ShowAt(
                     browseDataContextButton);
                 await pause(600);
-                wz("e04");
+                SaveStep("e04");
 
                 // ============================================================
                 // 4. Close flyout
@@ -185,7 +185,7 @@ namespace AvaDevTools
                 deployBtn.Focus();
 
                 await pause(700);
-                wz("e05");
+                SaveStep("e05");
 
                 // ============================================================
                 // 6. Background: pattern swatch flyout
@@ -216,7 +216,7 @@ namespace AvaDevTools
 
                 patternFlyout.ShowAt(patternButton);
                 await pause(700);
-                wz("e06");
+                SaveStep("e06");
             }
             catch (Exception ex)
             {

@@ -27,16 +27,16 @@ public sealed partial class DevToolsWindow : Window
             try
             {
                 // Tooltips are closed before rendering so they do not appear in the saved image.
-                foreach (Control control in PopupDiagnostics.ScanOpen(bpl.bna).Item2)
+                foreach (Control control in PopupDiagnostics.ScanOpen(request.root).ToolTipOwners)
                     ToolTip.SetIsOpen(control, false);
                 // The bitmap is sized in physical pixels. For example, an 800x600 client area at
                 // scaling 1.5 gives a 1200x900 bitmap at 144 DPI.
-                var scale = bpl.bna.RenderScaling;
+                var scale = request.root.RenderScaling;
                 using var bitmap = new RenderTargetBitmap(
-                    PixelSize.FromSize(bpl.bna.ClientSize, scale),
+                    PixelSize.FromSize(request.root.ClientSize, scale),
                     new Vector(96 * scale, 96 * scale));
-                bitmap.Render(bpl.bna);
-                bitmap.Save(bpl.screenshotPath);
+                bitmap.Render(request.root);
+                bitmap.Save(request.screenshotPath);
             }
             finally
             {

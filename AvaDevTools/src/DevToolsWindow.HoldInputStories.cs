@@ -69,19 +69,19 @@ public sealed partial class DevToolsWindow : Window
 
             // h03: the properties of the first menu item, which is then
             // pinned to :pointerover.
-            var holder = _inspectedRoot.GetVisualDescendants()
+            var menuItem = _inspectedRoot.GetVisualDescendants()
                 .OfType<MenuItem>().FirstOrDefault();
-            if (holder is not null)
+            if (menuItem is not null)
             {
-                var holderLine = _treeDoc.FindLine(holder);
-                if (holderLine is not null) _treeView.SetSelectedLine(holderLine);
+                var menuItemLine = _treeDoc.FindLine(menuItem);
+                if (menuItemLine is not null) _treeView.SetSelectedLine(menuItemLine);
             }
             SelectTab("Properties");
             await Task.Delay(500);
             SaveStill2x(this, Path.Combine(frameDir, "h03.png"));
             // The pin is applied after h03 is saved, so only h04 shows the item in its pinned
             // :pointerover state.
-            if (holder is not null) HoldMoment.PinClass(holder, ":pointerover", pin: true);
+            if (menuItem is not null) HoldMoment.PinClass(menuItem, ":pointerover", pin: true);
 
             // h04: the styles of that item.
             SelectTab("Styles");
@@ -89,13 +89,13 @@ public sealed partial class DevToolsWindow : Window
             SaveStill2x(this, Path.Combine(frameDir, "h04.png"));
 
             // h05: the first button after the hold button, clicked.
-            var dragSurface = _holdButton.Parent as Avalonia.Controls.Panel;
+            var toolbarPanel = _holdButton.Parent as Avalonia.Controls.Panel;
             // If the hold button is not among the panel's children, SkipWhile skips them all and
-            // pill is null. The same happens when its parent is not a Panel.
-            var pill = dragSurface?.Children
+            // nextButton is null. The same happens when its parent is not a Panel.
+            var nextButton = toolbarPanel?.Children
                 .SkipWhile(c => c != _holdButton).Skip(1)
                 .OfType<Button>().FirstOrDefault();
-            ClickButton(pill);
+            ClickButton(nextButton);
             await Task.Delay(500);
             SaveStill2x(this, Path.Combine(frameDir, "h05.png"));
 
@@ -182,7 +182,7 @@ public sealed partial class DevToolsWindow : Window
                 var settingsTabs = flyoutContent.GetVisualDescendants().OfType<TabControl>().FirstOrDefault();
                 if (settingsTabs is not null)
                 {
-                    settingsTabs.SelectedIndex = 1; // Timeline
+                    settingsTabs.SelectedIndex = McpSettingsPageIndex;
                     await Task.Delay(600);
                     SaveStill2x(this, Path.Combine(frameDir, "i04.png"));
                 }

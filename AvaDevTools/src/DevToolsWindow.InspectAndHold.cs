@@ -212,10 +212,10 @@ public sealed partial class DevToolsWindow : Window {
             return;
         }
         Visual root = _lastPointerRoot ?? _inspectedRoot;
-        IInputElement? shortHit = root is IInputElement inputRoot
+        IInputElement? inputHit = root is IInputElement inputRoot
             ? inputRoot.InputHitTest(_lastAppPointerPosition)
             : null;
-        Visual? visualCandidate = shortHit as Visual ??
+        Visual? visualCandidate = inputHit as Visual ??
             root.GetVisualsAt(_lastAppPointerPosition, v => v.IsVisible && v is not HighlightAdorner)
                 .FirstOrDefault();
         // Hovering over the already-selected visual returns early, so repeated pointer moves over
@@ -229,10 +229,10 @@ public sealed partial class DevToolsWindow : Window {
     private Visual? HitTest(object? sender, PointerEventArgs e) {
         Visual root = sender as Visual ?? _inspectedRoot;
         Point point = e.GetPosition(root);
-        IInputElement? shortHit = root is IInputElement inputRoot
+        IInputElement? inputHit = root is IInputElement inputRoot
             ? inputRoot.InputHitTest(point)
             : null;
-        return shortHit as Visual ??
+        return inputHit as Visual ??
             root.GetVisualsAt(point, v => v.IsVisible && v is not HighlightAdorner)
                 .FirstOrDefault();
     }
@@ -460,7 +460,7 @@ public sealed partial class DevToolsWindow : Window {
         }
         if (mcpPage) {
             // Without mcpPage the last shown page is kept across opens.
-            _settingsPage = 1;
+            _settingsPage = McpSettingsPageIndex;
         }
         // The content is rebuilt on every open, so it reflects current settings rather than those
         // at first open.

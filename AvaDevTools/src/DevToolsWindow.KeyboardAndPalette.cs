@@ -89,7 +89,7 @@ public sealed partial class DevToolsWindow : Window
                 // when there is one.
                 case Key.E:
                     {
-                        var selected = line?.Element ?? (AvaloniaObject)null;
+                        var selected = line?.Element;
                         var source = selected != null ? SourceInfoHelper.Get(selected) : null;
                         if (source != null && source.FilePath != null)
                         {

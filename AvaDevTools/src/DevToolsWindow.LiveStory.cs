@@ -22,7 +22,7 @@ namespace AvaDevTools
             {
                 await Task.Delay(800);
 
-                // 1) Scope the INSPECTED Fleet panel so the whole tree isn't shown
+                // Scope the INSPECTED Fleet panel so the whole tree isn't shown
                 var fleetPanel = _inspectedRoot.GetVisualDescendants()
                     .OfType<WrapPanel>().First(p => p.Name == "FleetPods");
                 _treeDoc.Reveal(fleetPanel);
@@ -52,24 +52,24 @@ namespace AvaDevTools
                 _liveButton.IsChecked = true;
                 await Task.Delay(400);
 
-                // 4) Console preferences page opens; then scope to THAT page
+                // Console preferences page opens; then scope to THAT page
                 var envButton = _inspectedRoot.GetVisualDescendants()
                     .OfType<Button>().First(b => b.Name == "EnvMenuButton");
                 // If the flyout or its menu item is absent, nothing opens and prefs stays null, so
                 // the later scoping steps are skipped.
                 if (envButton.Flyout is MenuFlyout envFlyout
                     && envFlyout.Items.OfType<MenuItem>().FirstOrDefault(
-                        m => m.Header as string == "Console preferences…") is { } ep)
+                        m => m.Header as string == "Console preferences…") is { } prefsItem)
                 {
-                    ep.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                    prefsItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 }
                 Control? prefs = null;
                 // The lambda assigns prefs so the found page is still available after the wait.
                 await WaitUntil(() => (prefs = _inspectedRoot.GetVisualDescendants()
                     .OfType<Control>().FirstOrDefault(c => c.Name == "PreferencesPage")) != null, 3000);
                 Activate();
-                var env = _treeDoc.FindLine(_inspectedRoot);
-                if (env != null && env.IsExpanded) _treeDoc.Collapse(env);
+                var rootLine = _treeDoc.FindLine(_inspectedRoot);
+                if (rootLine != null && rootLine.IsExpanded) _treeDoc.Collapse(rootLine);
 
                 if (prefs != null)
                 {
@@ -93,7 +93,7 @@ namespace AvaDevTools
                 ExitScope();
                 await Task.Delay(300);
 
-                // 5) Settings opens last
+                // Settings opens last
                 OpenSettings(_settingsButton, mcpPage: false);
                 await Task.Delay(500);
                 FrameSamplerLog.Mark("l06");

@@ -72,10 +72,10 @@ public sealed partial class DevToolsWindow : Window
             menu.Item("Hide ⋯", "hide", () => HideLine(line), shortcut: "Delete", enabled: !isRoot);
             menu.Item("Focus", "focus", () => EnterFocusedTree(line), shortcut: "F");
             menu.Item("Scope", "scope", () => EnterScope(line), shortcut: "S", enabled: !isRoot);
-            var element = menu.Item("Element", "focus-el");
-            element.Item("Bring into view", "into-view", () => BringToView(line), enabled: line.Element is Control);
-            element.Item("Focus element", "focus-el", () => FocusElement(line), enabled: line.Element is InputElement { Focusable: true });
-            element.Item("Invalidate visual", "repaint", () => InvalidateVisual(line), enabled: line.Element is Visual);
+            var elementMenu = menu.Item("Element", "focus-el");
+            elementMenu.Item("Bring into view", "into-view", () => BringToView(line), enabled: line.Element is Control);
+            elementMenu.Item("Focus element", "focus-el", () => FocusElement(line), enabled: line.Element is InputElement { Focusable: true });
+            elementMenu.Item("Invalidate visual", "repaint", () => InvalidateVisual(line), enabled: line.Element is Visual);
             // Focus and scope can both be active, so both exit items may appear, each bound to
             // Escape.
             if (_focusSnapshot is not null)
@@ -86,22 +86,22 @@ public sealed partial class DevToolsWindow : Window
 
         menu.Items.Add(new Separator());
         // A placeholder line gets only the path copy below, even if it carries an Element.
-        var element2 = line.Kind == TreeLineKind.Placeholder ? null : line.Element;
-        if (element2 != null)
+        var element = line.Kind == TreeLineKind.Placeholder ? null : line.Element;
+        if (element != null)
         {
             var copy = menu.Item("Copy", "copy");
             copy.Item("Path", "path", () => CopyPath(line), shortcut: "Ctrl+C");
             copy.Item("As XAML", "xaml", () => CopyXaml(line), shortcut: "Ctrl+Shift+C");
-            copy.Item("Screenshot", "camera", () => CopyElementScreenshot(element2), enabled: element2 is Visual);
-            copy.Item("As bug report", "report", () => CopyBugReport(line), enabled: element2 is Visual);
-            var location = SourceInfoHelper.Get(element2);
+            copy.Item("Screenshot", "camera", () => CopyElementScreenshot(element), enabled: element is Visual);
+            copy.Item("As bug report", "report", () => CopyBugReport(line), enabled: element is Visual);
+            var location = SourceInfoHelper.Get(element);
             // Disabled both when no source info is found and when it has no file path.
             menu.Item("Select in editor", "editor", () => SelectInEditor(line), shortcut: "Ctrl+E", enabled: location?.FilePath != null);
             menu.Items.Add(new Separator());
             menu.Item("Properties", "properties", () => SelectProperties(line), shortcut: "Enter");
             menu.Item("Observe in Timeline", "timeline", () => ObserveInTimeline(line));
             // An element bound to a view-model gets the one-click "what writes this DataContext".
-            if (element2 is StyledElement styled
+            if (element is StyledElement styled
                 && styled.DataContext is System.ComponentModel.INotifyPropertyChanged dataContext)
             {
                 menu.Item($"Observe DataContext · {dataContext.GetType().Name}", "data", () => ObserveDataContext(dataContext));

@@ -269,7 +269,7 @@ public sealed partial class DevToolsWindow : Window
             var theme = DetectAppTheme();
             if (theme is not null)
             {
-                panel.Children.Add(TypeInfoRow("App theme", theme.Value.First + " (" + theme.Value.Second + ")"));
+                panel.Children.Add(TypeInfoRow("App theme", theme.Value.Name + " (" + theme.Value.Assembly + ")"));
             }
 
             panel.Children.Add(new TextBlock
@@ -373,21 +373,21 @@ public sealed partial class DevToolsWindow : Window
         if (value.Contains("Binding", StringComparison.Ordinal))
         {
             // {Binding User.Name} and {CompiledBinding User.Name} both capture "User.Name".
-            var path = Regex.Match(value, @"\{(?:Compiled)?Binding\s+([\w\.\[\]]+)");
+            var bindingMatch = Regex.Match(value, @"\{(?:Compiled)?Binding\s+([\w\.\[\]]+)");
             var dataContext = (entry.Target as StyledElement)?.DataContext;
             if (dataContext is not null)
             {
                 panel.Children.Add(TypeInfoRow("DataContext", dataContext.GetType().Name));
-                if (path.Success)
+                if (bindingMatch.Success)
                 {
                     // Bindings usually point at a view-model property, not something this tree
                     // shows — resolve that member and let it open too.
-                    var member = path.Groups[1].Value.Split('.')[0];
+                    var member = bindingMatch.Groups[1].Value.Split('.')[0];
                     if (LocatePropertyDeclaration(dataContext.GetType(), member) is
                         { FilePath: { } vmPath } vmLocation)
                     {
                         Button? jump = null;
-                        jump = SmallButton($"{dataContext.GetType().Name}.{path.Groups[1].Value} ↗",
+                        jump = SmallButton($"{dataContext.GetType().Name}.{bindingMatch.Groups[1].Value} ↗",
                             () => EditorLauncher.Open(vmPath, vmLocation.Line, jump));
                         ToolTip.SetTip(jump, "Open the bound view-model member (" + vmLocation.Display + ")");
                         jump.Margin = new Thickness(0, 4, 0, 0);
@@ -463,7 +463,7 @@ public sealed partial class DevToolsWindow : Window
         }
     }
 
-    private static (string First, string Second, string? Project)? DetectAppTheme()
+    private static (string Name, string Assembly, string? Project)? DetectAppTheme()
     {
         var app = Application.Current;
         if (app is null)
@@ -488,7 +488,7 @@ public sealed partial class DevToolsWindow : Window
                 "SimpleTheme" => "Avalonia.Themes.Simple",
                 _ => null
             };
-            // Second is the assembly name and version, e.g. "Avalonia.Themes.Fluent 11.0.10";
+            // Assembly is the assembly name and version, e.g. "Avalonia.Themes.Fluent 11.0.10";
             // Project is null for themes other than the two mapped above.
             return (type.Name, $"{assemblyName.Name} {assemblyName.Version}", project);
         }

@@ -120,7 +120,7 @@ public sealed partial class DevToolsWindow : Window
             if (valueHint != null)
             {
                 // A DockPanel lets its last child fill the leftover space, so docked children must
-                // be added before the fill child. The same order is used for valueRow and grid
+                // be added before the fill child. The same order is used for valueRow and nameCell
                 // below.
                 var pair = new DockPanel();
                 DockPanel.SetDock(valueHint, Dock.Right);
@@ -196,12 +196,12 @@ public sealed partial class DevToolsWindow : Window
         var pinCell = new Border { Width = 16, Child = pinButton };
         DockPanel.SetDock(pinCell, Dock.Left);
 
-        var grid = new DockPanel();
-        grid.Children.Add(pinCell);
-        grid.Children.Add(actions);
-        grid.Children.Add(nameButton);
+        var nameCell = new DockPanel();
+        nameCell.Children.Add(pinCell);
+        nameCell.Children.Add(actions);
+        nameCell.Children.Add(nameButton);
 
-        var cells = BuildRowGrid(grid, valueCell, PriorityCell(entry), TypeCell(entry));
+        var rowGrid = BuildRowGrid(nameCell, valueCell, PriorityCell(entry), TypeCell(entry));
 
         void UpdatePinVisual()
         {
@@ -262,7 +262,7 @@ public sealed partial class DevToolsWindow : Window
             actions.Opacity = isTrackedRow ? 1 : 0;
         };
 
-        rowBorder.Child = cells;
+        rowBorder.Child = rowGrid;
         UpdatePinVisual();
 
         // Post runs UpdatePinVisual on the UI thread, whichever thread raised PropertyChanged. Any

@@ -57,7 +57,7 @@ public sealed partial class DevToolsWindow
             => SaveStill2x(owner, Path.Combine(frameDir, name + ".png"));
 
         internal bool HasOpenPopups()
-            => PopupDiagnostics.ScanOpen(owner._inspectedRoot).Item1.Count > 0;
+            => PopupDiagnostics.ScanOpen(owner._inspectedRoot).Popups.Count > 0;
 
         internal bool IsHeld()
             => HoldMoment.IsHeld(owner._inspectedRoot);

@@ -82,7 +82,7 @@ public sealed partial class DevToolsWindow : Window
         _versionText.Foreground = Palette.AccentSoft;
         _versionBadge.IsHitTestVisible = true;
         _versionBadge.Cursor = new global::Avalonia.Input.Cursor(global::Avalonia.Input.StandardCursorType.Hand);
-        Avalonia.Controls.ToolTip.SetTip(_versionBadge, $"AvaDevTools {info.Version} is available — you are on 12.1.8");
+        Avalonia.Controls.ToolTip.SetTip(_versionBadge, $"AvaDevTools {info.Version} is available — you are on {DevToolsVersion.Current}");
     }
 
     /// <summary>Renders the release notes: headings, bullets and nested bullets.</summary>
@@ -298,7 +298,7 @@ public sealed partial class DevToolsWindow : Window
                 return ap;
         }
         // Stop AT a key (popup window / deferred root) or the inspected root.
-        var p = element is Visual vq ? vq.GetVisualParent() : null;
+        var p = element is Visual visual ? visual.GetVisualParent() : null;
         while (p != null)
         {
             if (ReferenceEquals(p, _inspectedRoot) || KeyStructure.IsKey(p))
@@ -335,7 +335,7 @@ public sealed partial class DevToolsWindow : Window
         // The Child is dropped so a hidden banner keeps no stale buttons or closures.
         if (!_treeBanner.IsVisible)
         {
-            ((Border)_treeBanner).Child = null;
+            _treeBanner.Child = null;
             return;
         }
 
@@ -448,7 +448,7 @@ public sealed partial class DevToolsWindow : Window
 
         var crumbScroll = new ScrollViewer { HorizontalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, VerticalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, VerticalAlignment = VerticalAlignment.Center, Content = crumbPanel };
         dock.Children.Add(crumbScroll);
-        ((Border)_treeBanner).Child = dock;
+        _treeBanner.Child = dock;
 
         // After layout, force the scroll to the right so the LAST crumb (closest to the tree = current
         // depth) is always visible; older crumbs are scrolled out to the left.

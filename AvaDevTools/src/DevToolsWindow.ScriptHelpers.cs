@@ -112,7 +112,7 @@ public sealed partial class DevToolsWindow
         var shot = new ExitShotState
         {
             timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1200) },
-            bpl = new ShotRequest { bna = _inspectedRoot, screenshotPath = screenshotPath },
+            request = new ShotRequest { root = _inspectedRoot, screenshotPath = screenshotPath },
         };
         shot.timer.Tick += shot.OnTick;
         shot.timer.Start();
@@ -121,13 +121,13 @@ public sealed partial class DevToolsWindow
     private sealed partial class ExitShotState
     {
         internal DispatcherTimer timer;
-        internal ShotRequest bpl;
+        internal ShotRequest request;
     }
 
     /// <summary>What the exit shot renders and where it saves it.</summary>
     private sealed class ShotRequest
     {
-        internal TopLevel bna;
+        internal TopLevel root;
         internal string screenshotPath;
     }
 }

@@ -196,13 +196,13 @@ public sealed partial class DevToolsWindow
         };
         void Refresh()
         {
-            string? running = Mcp.McpServer.Endpoint;
-            status.Text = running != null
+            string? endpoint = Mcp.McpServer.Endpoint;
+            status.Text = endpoint != null
                 ? "Listening — clients have unrestricted control over this process. "
                   + "There is no authentication: any local process can connect."
                 : "Not serving.";
-            hint.Text = running != null
-                ? $"Endpoint: {running}   ·   .vscode/mcp.json, .cursor/mcp.json and "
+            hint.Text = endpoint != null
+                ? $"Endpoint: {endpoint}   ·   .vscode/mcp.json, .cursor/mcp.json and "
                   + $".kiro/settings/mcp.json already carry it."
                 : "Enabling it writes .vscode/mcp.json, .cursor/mcp.json and "
                   + ".kiro/settings/mcp.json into the developer's checkout — "
@@ -312,10 +312,10 @@ public sealed partial class DevToolsWindow
             return true;
         }
         // Modifier-only presses arrive as the keys themselves (Ctrl alone = Key.LeftCtrl).
-        bool modifierLess = e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt
+        bool isModifierKey = e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt
             or Key.RightAlt or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin;
         // The capture stays active until a non-modifier key arrives.
-        if (modifierLess) return true;                   // wait for the rest of the chord
+        if (isModifierKey) return true;                  // wait for the rest of the chord
         bool functionKey = e.Key >= Key.F1 && e.Key <= Key.F24;
         var modifiers = e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Alt | KeyModifiers.Meta);
         // Shift is left out of this mask, so Shift+letter counts as a bare letter. Function keys
@@ -382,10 +382,10 @@ public sealed partial class DevToolsWindow
     {
         // Only the exact value "1" in the environment variable counts as starting enabled. A
         // choice equal to this startup default clears the saved override.
-        bool bornOn = _options.McpServer
+        bool enabledAtStartup = _options.McpServer
             || Environment.GetEnvironmentVariable("AVA_DEVTOOLS_MCP") == "1";
         // Matching the startup default clears the override.
-        Settings.Set("mcp.enabled", enabled == bornOn ? null : enabled ? "true" : "false");
+        Settings.Set("mcp.enabled", enabled == enabledAtStartup ? null : enabled ? "true" : "false");
         if (enabled)
         {
             // The allowances are taken when the server starts.

@@ -42,10 +42,10 @@ namespace AvaDevTools
             // The root gets its model first, so elements below that copy their parent's context
             // pick up this model.
             _inspectedRoot.DataContext = new MainViewModel();
-            var throttle = FindAppControl("ThrottleCard") as Control;
+            var throttle = FindAppControl("ThrottleCard");
             if (throttle != null)
                 throttle.DataContext = new OrbitViewModel();
-            var success = FindAppControl("SuccessCard") as Control;
+            var success = FindAppControl("SuccessCard");
             if (success != null)
                 success.DataContext = null;
             // The list is taken in full before any write, so a DataContext change that alters the
@@ -428,7 +428,7 @@ namespace AvaDevTools
                 // Both stills are taken of the same state with no delay between them.
                 SaveStill2x(this, Path.Combine(frameDir, "t03.png"));
 
-                var builds = FindAppControl("Builds") as Control;
+                var builds = FindAppControl("Builds");
                 // Giving Builds a new model is the change that the 1300 ms wait and the "Fold to
                 // changes" click show.
                 if (builds != null)
@@ -490,8 +490,8 @@ namespace AvaDevTools
                     // The camera is read back after the grab, so the log shows what was drawn next
                     // to what was asked for.
                     var cam = _view3DTab.ViewForTest.CameraForTest;
-                    Console.WriteLine($"ORBIT {stop:00} {name} yaw={cam.Item1:0.00} "
-                        + $"pitch={cam.Item2:0.00} zoom={cam.Item3:0.00}");
+                    Console.WriteLine($"ORBIT {stop:00} {name} yaw={cam.Yaw:0.00} "
+                        + $"pitch={cam.Pitch:0.00} zoom={cam.Zoom:0.00}");
                     stop++;
                 }
                 // Own paint toggled off, then on again, from the front view.

@@ -282,7 +282,7 @@ public sealed partial class DevToolsWindow : Window
             // 28 and is restored to 14.
             foreach (var r in roots)
                 ledger.Set(r, global::Avalonia.Controls.Primitives.TemplatedControl.FontSizeProperty,
-                    ((AvaloniaObject)r).GetValue(global::Avalonia.Controls.Primitives.TemplatedControl.FontSizeProperty) * 2);
+                    r.GetValue(global::Avalonia.Controls.Primitives.TemplatedControl.FontSizeProperty) * 2);
             return true;
         }
     }
@@ -430,10 +430,10 @@ public sealed partial class DevToolsWindow : Window
     /// <summary>
     /// Ancestry is checked from the parent upward, so a line is not counted as under itself.
     /// </summary>
-    internal static bool FromTreeSelection(TreeLine line, TreeLine root)
+    internal static bool IsDescendantLineOf(TreeLine line, TreeLine ancestor)
     {
         var p = line.ParentLine;
-        while (p is not null) { if (ReferenceEquals(p, root)) return true; p = p.ParentLine; }
+        while (p is not null) { if (ReferenceEquals(p, ancestor)) return true; p = p.ParentLine; }
         return false;
     }
 

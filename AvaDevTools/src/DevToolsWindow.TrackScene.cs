@@ -102,7 +102,7 @@ namespace AvaDevTools
 
                 recorder.Announce("legend");
                 await Task.Delay(500);
-                List<StackPanel>? legendItems = ((Visual)_trackLegend).GetVisualDescendants().OfType<WrapPanel>().FirstOrDefault()
+                List<StackPanel>? legendItems = _trackLegend.GetVisualDescendants().OfType<WrapPanel>().FirstOrDefault()
                     ?.Children.OfType<StackPanel>().ToList();
                 if (legendItems != null && legendItems.Count > 0)
                 {

@@ -178,17 +178,17 @@ public sealed partial class DevToolsWindow
     private static string LegendHint(ValueTracker tracker, ValueTracker.Group group)
     {
         // This gives "1 element" but "3 elements".
-        var shape = group.Count == 1 ? "1 element" : $"{group.Count} elements";
+        var countText = group.Count == 1 ? "1 element" : $"{group.Count} elements";
         if (group.IsMissing)
-            return shape + " — no " + tracker.DisplayName + " property on these types.";
+            return countText + " — no " + tracker.DisplayName + " property on these types.";
         if (group.IsNull)
-            return shape + " — the value is null.";
+            return countText + " — the value is null.";
         var value = group.Value;
         // Strings and value types are shown by value. Any other object gets the "this exact
         // instance" wording with its type name.
         if (value is null || value is string || value.GetType().IsValueType)
-            return shape + " — value " + ValueFormatter.Format(group.Value);
-        return $"{shape} — this exact {value.GetType().Name} instance: {ValueFormatter.Format(value)}";
+            return countText + " — value " + ValueFormatter.Format(group.Value);
+        return $"{countText} — this exact {value.GetType().Name} instance: {ValueFormatter.Format(value)}";
     }
 }
 
@@ -386,7 +386,7 @@ public sealed partial class DevToolsWindow
         // finite.
         for (var i = 0; i < 20; i++)
         {
-            var placeholder = _treeDoc.Lines.FirstOrDefault(l => l.Kind == TreeLineKind.Placeholder && FromTreeSelection(l, hostLine));
+            var placeholder = _treeDoc.Lines.FirstOrDefault(l => l.Kind == TreeLineKind.Placeholder && IsDescendantLineOf(l, hostLine));
             if (placeholder is null)
                 break;
             _treeDoc.ExpandPlaceholder(placeholder, false);
@@ -483,10 +483,10 @@ public sealed partial class DevToolsWindow
             hitProperty.SetValue(args, holder);
         }
 
-        var startupType = inputAssembly.GetType("Avalonia.Input.InputManager")!;
-        var manager = startupType.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)!
+        var inputManagerType = inputAssembly.GetType("Avalonia.Input.InputManager")!;
+        var manager = inputManagerType.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)!
             .GetValue(null)!;
-        startupType.GetMethod("ProcessInput")!.Invoke(manager, new[] { args });
+        inputManagerType.GetMethod("ProcessInput")!.Invoke(manager, new[] { args });
     }
 }
 

@@ -87,8 +87,8 @@ namespace AvaDevTools
                     if (sel != null)
                     {
                         var step = _treeView.StepButtonsFor(sel);
-                        if (step.HasValue && step.Value.Item3)
-                            scene.CursorAtPoint(scene.ToHost(step.Value.Item1.Center));
+                        if (step.HasValue && step.Value.BackEnabled)
+                            scene.CursorAtPoint(scene.ToHost(step.Value.Back.Center));
                     }
                     await Task.Delay(350);
                     RaiseKey(Key.Up, KeyModifiers.Alt);
@@ -111,14 +111,14 @@ namespace AvaDevTools
                     int mid = ph.CoveredRoots.Count / 2;
                     // Skip then FirstOrDefault gives null when the menu has fewer items, so the
                     // hover is skipped.
-                    var items = (_openTreeMenu as MenuFlyout)?.Items.OfType<MenuItem>().Skip(mid).FirstOrDefault();
-                    if (items != null)
+                    var middleItem = (_openTreeMenu as MenuFlyout)?.Items.OfType<MenuItem>().Skip(mid).FirstOrDefault();
+                    if (middleItem != null)
                     {
-                        scene.CursorAt(items, click: false);
-                        items.Focus();
+                        scene.CursorAt(middleItem, click: false);
+                        middleItem.Focus();
                     }
                     await Task.Delay(2200);
-                    ((FlyoutBase)_openTreeMenu)?.Hide();
+                    _openTreeMenu?.Hide();
                     await Task.Delay(400);
                     var chosen = ph.CoveredRoots[mid];
                     var realized = _treeDoc.MaterializeInCompact(chosen);
@@ -129,28 +129,28 @@ namespace AvaDevTools
                 await Task.Delay(1800);
                 scene.Announce("hide");
                 await Task.Delay(700);
-                var hdr = _treeView.SelectedLine;
-                if (hdr != null) scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(hdr)));
+                var selectedLine = _treeView.SelectedLine;
+                if (selectedLine != null) scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(selectedLine)));
                 await Task.Delay(350);
                 RaiseKey(Key.Delete, KeyModifiers.None);
                 await Task.Delay(2000);
                 scene.Announce("menu");
                 await Task.Delay(700);
                 // right-click an element line, preferring a button
-                var cm = _treeDoc.Lines.FirstOrDefault(l => l != null && l.Kind == TreeLineKind.Element && l.Element is Button)
+                var menuLine = _treeDoc.Lines.FirstOrDefault(l => l != null && l.Kind == TreeLineKind.Element && l.Element is Button)
                          ?? _treeDoc.Lines.FirstOrDefault(l => l != null && l.Kind == TreeLineKind.Element);
-                if (cm != null)
+                if (menuLine != null)
                 {
-                    scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(cm)));
-                    _treeView.SetSelectedLine(cm, focus: true, announce: true);
+                    scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(menuLine)));
+                    _treeView.SetSelectedLine(menuLine, focus: true, announce: true);
                     await Task.Delay(400);
-                    ShowLineContextMenu(cm);
+                    ShowLineContextMenu(menuLine);
                     await Task.Delay(1200);
                     // The third menu item, or null when the menu has fewer than three.
-                    var mi = (_openTreeMenu as MenuFlyout)?.Items.OfType<MenuItem>().Skip(2).FirstOrDefault();
-                    if (mi != null) scene.CursorAt(mi, click: true);
+                    var thirdItem = (_openTreeMenu as MenuFlyout)?.Items.OfType<MenuItem>().Skip(2).FirstOrDefault();
+                    if (thirdItem != null) scene.CursorAt(thirdItem, click: true);
                     await Task.Delay(2200);
-                    ((FlyoutBase)_openTreeMenu)?.Hide();
+                    _openTreeMenu?.Hide();
                     await Task.Delay(400);
                 }
                 // Fold by key
@@ -163,9 +163,9 @@ namespace AvaDevTools
                 scene.Announce("scope");
                 await Task.Delay(700);
                 // scope: select a text box's line, scope the view to it, then leave the scope
-                var btn = _inspectedRoot.GetVisualDescendants().OfType<TextBox>().FirstOrDefault();
+                var textBox = _inspectedRoot.GetVisualDescendants().OfType<TextBox>().FirstOrDefault();
                 // Reveal runs only when the inspected tree holds a TextBox.
-                var target = btn == null ? null : _treeDoc.Reveal(btn);
+                var target = textBox == null ? null : _treeDoc.Reveal(textBox);
                 if (target != null)
                 {
                     scene.CursorAtPoint(scene.ToHost(_treeView.LineTextPoint(target)));

@@ -42,18 +42,18 @@ public sealed partial class DevToolsWindow : Window {
             // last index.
             Check("root subtree spans document", doc.SubtreeEndIndex(0) == doc.Lines.Count - 1);
 
-            var stack = doc.Lines.FirstOrDefault(l => l != null && l.Kind == TreeLineKind.Element && l.HasChildren && l.Depth >= 2);
-            Check("found foldable line", stack != null);
-            doc.CollapseChildrenToPlaceholder(stack!);
-            var kids = doc.DirectChildLines(stack!);
+            var foldableLine = doc.Lines.FirstOrDefault(l => l != null && l.Kind == TreeLineKind.Element && l.HasChildren && l.Depth >= 2);
+            Check("found foldable line", foldableLine != null);
+            doc.CollapseChildrenToPlaceholder(foldableLine!);
+            var kids = doc.DirectChildLines(foldableLine!);
             var ph = kids.FirstOrDefault();
-            Check("children fold to one placeholder", ph != null && ph.Kind == TreeLineKind.Placeholder && doc.DirectChildLines(stack!).Count == 1);
+            Check("children fold to one placeholder", ph != null && ph.Kind == TreeLineKind.Placeholder && doc.DirectChildLines(foldableLine!).Count == 1);
             // Each covered root counts at least itself, so the node count can never be below the
             // root count.
             Check("placeholder counts hidden nodes", ph!.CoveredRoots.Count >= 1 && ph.CoveredNodeCount >= ph.CoveredRoots.Count);
 
             doc.ExpandPlaceholder(ph!, allDescendants: false);
-            Check("placeholder expands back to elements", doc.DirectChildLines(stack!).All(l => l.Kind == TreeLineKind.Element));
+            Check("placeholder expands back to elements", doc.DirectChildLines(foldableLine!).All(l => l.Kind == TreeLineKind.Element));
 
             // Reveal + auto-expand: find a deep button line in the app content.
             var btn = _inspectedRoot.GetVisualDescendants().OfType<Button>().FirstOrDefault();
@@ -127,17 +127,16 @@ public sealed partial class DevToolsWindow : Window {
 
                 // Peeling reveals exactly one next ancestor.
                 var outer = presenter!.GetVisualParent();
-                var aux = outer?.GetVisualParent();
-                var revSel = outer != null ? doc.MaterializeInCompact(outer) : null;
-                Check("peel reveals exactly the next ancestor", revSel != null && ReferenceEquals(revSel!.Element, outer));
+                var outerParent = outer?.GetVisualParent();
+                var peeledLine = outer != null ? doc.MaterializeInCompact(outer) : null;
+                Check("peel reveals exactly the next ancestor", peeledLine != null && ReferenceEquals(peeledLine!.Element, outer));
                 // The TextBox is allowed to stay visible, because compact selection of a templated
                 // part keeps its owning control as a line.
-                Check("deeper ancestors stay folded after peel", aux == null || aux is TextBox || doc.FindLine(aux!) == null);
+                Check("deeper ancestors stay folded after peel", outerParent == null || outerParent is TextBox || doc.FindLine(outerParent!) == null);
 
                 // Stepping down from the selected ancestor prefers the visible child over hidden siblings.
-                var down = outer != null ? doc.ResolveStep(outer!, ancestor: false) : (by: (Avalonia.AvaloniaObject?)null, sibling: false);
-                // Item1 and Item2 are the by and sibling fields of the step result.
-                Check("step-down prefers the visible child over hidden siblings", ReferenceEquals(down.Item1, presenter) && !down.Item2);
+                var down = outer != null ? doc.ResolveStep(outer!, ancestor: false) : (Target: (Avalonia.AvaloniaObject?)null, Reveals: false);
+                Check("step-down prefers the visible child over hidden siblings", ReferenceEquals(down.Target, presenter) && !down.Reveals);
 
                 // Hiding folds the selected level back behind a chain.
                 if (outer != null) {
@@ -166,10 +165,10 @@ public sealed partial class DevToolsWindow : Window {
             // Hide: folding a concrete element leaves a placeholder covering it.
             doc.Expand(doc.Lines[0], allDescendants: true);
             var levelLine = doc.Lines.FirstOrDefault(l => l != null && l.Kind == TreeLineKind.Element && l.ParentLine != null);
-            var dirAnchor = levelLine == null ? null : doc.HideElement(levelLine!);
+            var chipLine = levelLine == null ? null : doc.HideElement(levelLine!);
             Check("hide concrete element folds to a chip",
-                dirAnchor != null && dirAnchor!.Kind == TreeLineKind.Placeholder &&
-                dirAnchor!.CoveredRoots.Contains(levelLine!.Element!));
+                chipLine != null && chipLine!.Kind == TreeLineKind.Placeholder &&
+                chipLine!.CoveredRoots.Contains(levelLine!.Element!));
             doc.Rebuild();
 
             // --- Incremental tree surgery ---
@@ -347,27 +346,27 @@ public sealed partial class DevToolsWindow : Window {
             host.Children.Add(wrap0);
             doc.Rebuild();
             doc.Expand(doc.Lines[0], allDescendants: true);
-            var holdLine = doc.FindLine(wrap0)!;
-            doc.FoldDescendantsWhere(holdLine, el => el is Button);
+            var wrapLine = doc.FindLine(wrap0)!;
+            doc.FoldDescendantsWhere(wrapLine, el => el is Button);
             var sibBLine0 = doc.FindLine(sibB);
             Check("skeleton renders chain + sibling anchors",
-                doc.DirectChildLines(holdLine).Any(l => l != null && l.Kind == TreeLineKind.Placeholder && l.IsChain) &&
+                doc.DirectChildLines(wrapLine).Any(l => l != null && l.Kind == TreeLineKind.Placeholder && l.IsChain) &&
                 sibBLine0 != null && doc.FindLine(wrappedBtn) != null);
             // Appending after the last sibling forces a splice that runs past the chain, and the
             // chain's line span must not shift.
             wrap0.Children.Add(new Border());
-            bool chainChange = doc.ResyncChildren(holdLine);
+            bool chainChange = doc.ResyncChildren(wrapLine);
             Check("chain-run resync keeps following siblings intact",
                 chainChange && ReferenceEquals(doc.FindLine(sibB), sibBLine0) &&
                 doc.Lines.Count(l => l.Kind == TreeLineKind.Element && ReferenceEquals(l.Element, sibB)) == 1 &&
                 doc.Lines.Count(l => l.Kind == TreeLineKind.Element && ReferenceEquals(l.Element, sibC)) == 1);
             Check("the chain and its anchor survive the resync",
-                doc.DirectChildLines(holdLine).Any(l => l != null && l.Kind == TreeLineKind.Placeholder && l.IsChain) &&
+                doc.DirectChildLines(wrapLine).Any(l => l != null && l.Kind == TreeLineKind.Placeholder && l.IsChain) &&
                 doc.FindLine(wrappedBtn) != null);
 
             // Removing a sibling after a chain must not corrupt the chain's span.
             wrap0.Children.Remove(sibC);
-            bool chainFirstRemove = doc.ResyncChildren(holdLine);
+            bool chainFirstRemove = doc.ResyncChildren(wrapLine);
             Check("sibling removal after a chain leaves the chain's unit alone",
                 chainFirstRemove && doc.FindLine(sibC) == null &&
                 doc.FindLine(wrappedBtn) != null && ReferenceEquals(doc.FindLine(sibB), sibBLine0));
@@ -375,8 +374,8 @@ public sealed partial class DevToolsWindow : Window {
             doc.ResyncChildren(doc.FindLine(host)!);
 
             // --- Live sync: watches follow subtrees, changes flash the right line ---
-            var ls = _liveSync;
-            if (ls != null) {
+            var liveSync = _liveSync;
+            if (liveSync != null) {
                 var bRoot = new StackPanel();
                 var bInner = new StackPanel();
                 bInner.Children.Add(new Border());
@@ -385,15 +384,15 @@ public sealed partial class DevToolsWindow : Window {
                 doc.Rebuild();
                 doc.Expand(doc.Lines[0], allDescendants: true);
                 Check("live sync watches the new subtree",
-                    ls!.IsWatchedForTest(bRoot) && ls.IsWatchedForTest(bInner));
-                int beforeWatches = ls.WatchCountForTest;
+                    liveSync!.IsWatchedForTest(bRoot) && liveSync.IsWatchedForTest(bInner));
+                int beforeWatches = liveSync.WatchCountForTest;
                 host.Children.Remove(bRoot);
                 // The test runs a live-sync pass now rather than waiting, so the removal is
                 // processed before the watch counts are read.
-                ls.RunPassNowForTest();
+                liveSync.RunPassNowForTest();
                 Check("watches drop with their spliced-out subtree",
-                    !ls.IsWatchedForTest(bRoot) && !ls.IsWatchedForTest(bInner) &&
-                    ls.WatchCountForTest < beforeWatches && doc.FindLine(bRoot) == null);
+                    !liveSync.IsWatchedForTest(bRoot) && !liveSync.IsWatchedForTest(bInner) &&
+                    liveSync.WatchCountForTest < beforeWatches && doc.FindLine(bRoot) == null);
 
                 // Fold flash: changes below a collapsed fold land on the nearest visible line.
                 var fa = new StackPanel();
@@ -406,25 +405,25 @@ public sealed partial class DevToolsWindow : Window {
                 doc.Collapse(faLine);
                 // This pass absorbs the collapse itself before the flash is cleared, so the next
                 // flash comes only from the child change.
-                ls.RunPassNowForTest();
+                liveSync.RunPassNowForTest();
                 faLine.FlashTick = 0;
                 fb.Children.Add(new Border());   // change below the fold
-                ls.RunPassNowForTest();
+                liveSync.RunPassNowForTest();
                 Check("a change below the fold flashes the nearest visible line",
                     doc.FindLine(fa) is { } ffLine && !ffLine.IsExpanded && ffLine.FlashTick > 0);
                 doc.Expand(faLine, allDescendants: true);
                 // Same as above: the expansion is synced first so the cleared flash on fa stays at
                 // zero unless the new Border is attributed to it.
-                ls.RunPassNowForTest();
+                liveSync.RunPassNowForTest();
                 faLine.FlashTick = 0;
                 var visAdd = new Border();
                 fb.Children.Add(visAdd);
-                ls.RunPassNowForTest();
+                liveSync.RunPassNowForTest();
                 Check("a visible change flashes its own line, not an ancestor",
                     doc.FindLine(visAdd) is { } vLine && vLine.FlashTick > 0 &&
                     doc.FindLine(fa) is { } faLine2 && faLine2.FlashTick == 0);
                 host.Children.Remove(fa);
-                ls.RunPassNowForTest();
+                liveSync.RunPassNowForTest();
             }
 
             // Index maps still consistent after the whole run of ops.
