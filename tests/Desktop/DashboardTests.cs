@@ -147,13 +147,15 @@ public class DashboardTests
         phone.Command!.Execute(null);
         Assert.True(vm.PhoneCall);
         await Desk.Until(() => vm.PhoneCallDuration == "00:02");
+        vm.PhoneCallDuration = "59:59";
+        await Desk.Until(() => vm.PhoneCallDuration == "60:00");
 
         phone.Command.Execute(null);
         await Desk.Until(() => opened.Count == 1);
         opened[0].textbox_comment.Text = "client call";
         Click(opened[0].btn_confirm);
         await Desk.Until(() => !vm.PhoneCall);
-        Assert.InRange(Desk.Scalar<long>("SELECT TimeInterval FROM WorkLogs WHERE IsPhoneCall = 1 AND WindowName = 'client call'"), 2, 3);
+        Assert.InRange(Desk.Scalar<long>("SELECT TimeInterval FROM WorkLogs WHERE IsPhoneCall = 1 AND WindowName = 'client call'"), 3600, 3601);
         SignInTests.Close(window);
     }
 

@@ -570,8 +570,8 @@ public class DashboardViewModel : BaseViewModel
             Icon = isComment ? ConfigController.DefaultCommentIcon : ConfigController.DefaultPhoneIcon
         };
 
-        // PhoneCallDuration is "mm:ss". For "03:25" the duration is 205 seconds, and the start is
-        // set to 205 seconds before now.
+        // PhoneCallDuration is "mm:ss", the minutes going on past 59. For "03:25" the duration is
+        // 205 seconds, and the start is set to 205 seconds before now.
         if (isPhoneCall)
         {
             string[] time = PhoneCallDuration.Split(':');
@@ -713,11 +713,12 @@ public class DashboardViewModel : BaseViewModel
 
     private void timer_Tick(object sender, EventArgs e)
     {
-        // The "mm:ss" text is read as a time of day, advanced by one second and formatted back, so
-        // "01:59" becomes "02:00".
-        DateTime date = DateTime.Parse("00:" + PhoneCallDuration);
-        date = date.AddSeconds(1);
-        PhoneCallDuration = date.ToString("mm:ss");
+        // The "mm:ss" text is read as minutes and seconds, advanced by one second and formatted back
+        // with the minutes going on past 59, so "01:59" becomes "02:00" and "59:59" becomes "60:00".
+        string[] time = PhoneCallDuration.Split(':');
+        TimeSpan date = new TimeSpan(0, int.Parse(time[0]), int.Parse(time[1]));
+        date = date.Add(TimeSpan.FromSeconds(1));
+        PhoneCallDuration = $"{(int)date.TotalMinutes:00}:{date.Seconds:00}";
     }
 
     bool _isSynchronizing = false;
